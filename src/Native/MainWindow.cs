@@ -1,0 +1,605 @@
+using System;
+using System.Collections.Generic;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Shapes;
+using Bravatix.Native.Models;
+using Bravatix.Native.Services;
+
+namespace Bravatix.Native.Views;
+
+internal sealed partial class SpkEditMockupEditorWindow : Window
+{
+    private sealed partial class bbk
+    {
+        internal void mnm(object sender, MouseButtonEventArgs e)
+        {
+            if (!mnl.mnj.mni._canEdit)
+            {
+                return;
+            }
+            mnl.mnj.mni.SelectLogoKey(mnl.logo.Key, append: false);
+            mnl.mnj.mni.UpdateScaleLabel();
+            mnl.mnj.mni.RefreshNamaStyleBar(mnl.logo, true);
+            mnl.mnj.mni.RefreshCorelPropertyBar();
+            mnl.mnj.mni.RefreshCorelObjectList();
+            if (SpkEditMockupEditorWindow.IsNamaMark(job))
+            {
+                mnl.mnj.mni.ShowTextObjectContextMenu(wrap, true);
+                e.Handled = true;
+            }
+        }
+
+        internal void mnn(object sender, MouseButtonEventArgs e)
+        {
+            if (!mnl.mnj.mni._canEdit)
+            {
+                return;
+            }
+            if (mnl.mnj.mni.IsApkDesain)
+            {
+                int tool = (int)mnl.mnj.mni._corelTool;
+                if (tool >= 1 && tool <= 6)
+                {
+                    return;
+                }
+            }
+            bool ctrl = (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control;
+            bool wasSelected = mnl.mnj.mni.IsLogoSelected(mnl.logo.Key);
+            mnl.mnj.mni.SelectLogoKey(mnl.logo.Key, ctrl);
+            if (mnl.mnj.mni.IsApkDesain && e.ClickCount >= 2 && !ctrl)
+            {
+                mnl.mnj.mni.UpdateScaleLabel();
+                mnl.mnj.mni.RefreshNamaStyleBar(mnl.logo, true);
+                e.Handled = true;
+                object task = mnl.mnj.mni.ShowEditTextDialogAsync(mnl.logo);
+            }
+            else if (ctrl || !wasSelected)
+            {
+                mnl.mnj.mni.DrawLogos();
+                mnl.mnj.mni.UpdateScaleLabel();
+                mnl.mnj.mni.RefreshCorelPropertyBar();
+                mnl.mnj.mni.RefreshNamaStyleBar(mnl.logo, true);
+                mnl.mnj.mni.RefreshCorelObjectList();
+                mnl.mnj.mni.UpdateSelectionStatus();
+                e.Handled = true;
+            }
+            else
+            {
+                SpkDesignPlacement placement = mnl.mnj.mni.EnsurePlacement(mnl.logo);
+                lastPlX = placement.X;
+                lastPlY = placement.Y;
+                dragStart = e.GetPosition(mnl.mnj.mni._overlay);
+                didDrag = false;
+                wrap.CaptureMouse();
+                e.Handled = true;
+            }
+        }
+
+        internal void mno(object sender, MouseEventArgs e)
+        {
+            if (!dragStart.HasValue || e.LeftButton != MouseButtonState.Pressed)
+            {
+                return;
+            }
+            if (!wrap.IsMouseCaptured)
+            {
+                wrap.CaptureMouse();
+            }
+            Point point = e.GetPosition(mnl.mnj.mni._overlay);
+            double dx = point.X - dragStart.Value.X;
+            double dy = point.Y - dragStart.Value.Y;
+            if (!didDrag && Math.Abs(dx) < 2.0 && Math.Abs(dy) < 2.0)
+            {
+                return;
+            }
+            if (!didDrag)
+            {
+                mnl.mnj.mni.PushDesignHistory();
+            }
+            didDrag = true;
+            double left = Canvas.GetLeft(wrap) + dx;
+            double top = Canvas.GetTop(wrap) + dy;
+            Canvas.SetLeft(wrap, left);
+            Canvas.SetTop(wrap, top);
+            foreach (Border handle in handles)
+            {
+                Canvas.SetLeft(handle, Canvas.GetLeft(handle) + dx);
+                Canvas.SetTop(handle, Canvas.GetTop(handle) + dy);
+            }
+            dragStart = point;
+            SpkDesignPlacement placement = mnl.mnj.mni.EnsurePlacement(mnl.logo);
+            double pctX = (left + wrap.Width / 2.0 - mnl.mnj.mni._artboard.X) / mnl.mnj.aw * 100.0;
+            double pctY = (top + wrap.Height / 2.0 - mnl.mnj.mni._artboard.Y) / mnl.mnj.ah * 100.0;
+            placement.X = Math.Clamp(pctX, 2.0, 98.0);
+            placement.Y = Math.Clamp(pctY, 2.0, 98.0);
+            double deltaX = placement.X - lastPlX;
+            double deltaY = placement.Y - lastPlY;
+            lastPlX = placement.X;
+            lastPlY = placement.Y;
+            if (mnl.mnj.mni.SelectionCount() > 1 && (Math.Abs(deltaX) > 0.0001 || Math.Abs(deltaY) > 0.0001))
+            {
+                mnl.mnj.mni.NudgeSelectionByPercent(deltaX, deltaY, mnl.logo.Key, null);
+                mnl.mnj.mni.TranslateSelectionVisuals(dx, dy, "logo:" + mnl.logo.Key);
+            }
+            mnl.mnj.mni.ShowSnapGuides(SpkEditMockupEditorWindow.NearSnapGuide(pctX), SpkEditMockupEditorWindow.NearSnapGuide(pctY));
+            mnl.logo.Placed = true;
+            mnl.logo.MockupId = mnl.mnj.activeMockupId;
+            e.Handled = true;
+        }
+
+        internal void mnp(object sender, MouseButtonEventArgs e)
+        {
+            if (wrap.IsMouseCaptured)
+            {
+                wrap.ReleaseMouseCapture();
+            }
+            if (didDrag)
+            {
+                SpkDesignPlacement placement = mnl.mnj.mni.EnsurePlacement(mnl.logo);
+                double snappedX = SpkEditMockupEditorWindow.SnapPct(placement.X, out var _);
+                double snappedY = SpkEditMockupEditorWindow.SnapPct(placement.Y, out var _);
+                double deltaX = snappedX - placement.X;
+                double deltaY = snappedY - placement.Y;
+                placement.X = Math.Clamp(snappedX, 2.0, 98.0);
+                placement.Y = Math.Clamp(snappedY, 2.0, 98.0);
+                if (mnl.mnj.mni.SelectionCount() > 1 && (Math.Abs(deltaX) > 0.0001 || Math.Abs(deltaY) > 0.0001))
+                {
+                    mnl.mnj.mni.NudgeSelectionByPercent(deltaX, deltaY, mnl.logo.Key, null);
+                }
+            }
+            dragStart = null;
+            mnl.mnj.mni.ClearSnapGuides();
+            e.Handled = true;
+            mnl.mnj.mni.DrawLogos();
+            mnl.mnj.mni.UpdateScaleLabel();
+            mnl.mnj.mni.RefreshCorelPropertyBar();
+            mnl.mnj.mni.UpdateSelectionStatus();
+        }
+    }
+
+    private sealed class bbl
+    {
+        public double contentAspect;
+        public (double Dx, double Dy, Cursor cursor, string Edge)[] specs;
+        public Point? resizeStart;
+        public string activeEdge;
+        public double startW;
+        public double startH;
+        public double startLeft;
+        public double startTop;
+        public bool namaFontDrag;
+        public int namaBottomStart;
+        public int namaBottomLive;
+        public double namaBottomTop;
+        public double namaBottomLeft;
+        public double baseLogoW;
+        public bbk mnq;
+        public MouseEventHandler mnr;
+
+        internal (double W, double H) mns(SpkDesignPlacement pl)
+        {
+            if (!mnq.mnl.mnj.mni.IsApkDesain || !(mnq.mnl.mnj.mni._pxPerCm > 1.0))
+            {
+                return NativeImageLoader.LogoDisplaySizeXy(mnq.mnl.mnj.aw, pl, contentAspect, 22.0);
+            }
+            return mnq.mnl.mnj.mni.LogoSizeRealCm(pl, contentAspect);
+        }
+
+        internal void mnt()
+        {
+            double left = Canvas.GetLeft(mnq.wrap);
+            double top = Canvas.GetTop(mnq.wrap);
+            double width = mnq.wrap.Width;
+            double height = mnq.wrap.Height;
+            for (int i = 0; i < mnq.handles.Count; i++)
+            {
+                var (dx, dy, _, _) = specs[i];
+                Canvas.SetLeft(mnq.handles[i], left + width * dx - 5.0);
+                Canvas.SetTop(mnq.handles[i], top + height * dy - 5.0);
+            }
+        }
+
+        internal void mnu(object sender, MouseEventArgs e)
+        {
+            if (!resizeStart.HasValue || e.LeftButton != MouseButtonState.Pressed || activeEdge == null)
+            {
+                return;
+            }
+            Point point = e.GetPosition(mnq.mnl.mnj.mni._overlay);
+            double dx = point.X - resizeStart.Value.X;
+            double dy = point.Y - resizeStart.Value.Y;
+            bool fromCenter = Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift);
+            if (!fromCenter && SpkEditMockupEditorWindow.IsNamaMark(mnq.job) && activeEdge == "s" && namaBottomStart >= 20)
+            {
+                namaFontDrag = true;
+                namaBottomLive = (int)Math.Clamp(Math.Round(namaBottomStart + dy / 1.8), 20.0, 160.0);
+                double grow = startH * (namaBottomLive - namaBottomStart) / Math.Max(40, namaBottomStart);
+                mnq.wrap.Width = startW;
+                mnq.wrap.Height = Math.Max(28.0, startH + grow);
+                mnq.mark.Width = startW;
+                mnq.mark.Height = startH;
+                mnq.mark.VerticalAlignment = VerticalAlignment.Top;
+                mnq.mark.HorizontalAlignment = HorizontalAlignment.Center;
+                Canvas.SetLeft(mnq.wrap, namaBottomLeft);
+                Canvas.SetTop(mnq.wrap, namaBottomTop);
+                mnt();
+                mnq.mnl.mnj.mni.SetCorelStatus($"Baris bawah {mnq.mnl.mnj.mni.TextSizePctToHeightCm(namaBottomLive):0.##} cm");
+                e.Handled = true;
+                return;
+            }
+            namaFontDrag = false;
+            SpkDesignPlacement placement = mnq.mnl.mnj.mni.EnsurePlacement(mnq.mnl.logo);
+            string edge = activeEdge;
+            bool isCorner = edge == "nw" || edge == "ne" || edge == "se" || edge == "sw";
+            bool keepAspect = isCorner && placement.IsAspectLocked;
+            if (!isCorner)
+            {
+                placement.SetAspectLocked(false);
+            }
+            double newW = startW;
+            double newH = startH;
+            if (edge.Contains('e'))
+            {
+                newW = startW + (fromCenter ? (dx * 2.0) : dx);
+            }
+            if (edge.Contains('w'))
+            {
+                newW = startW - (fromCenter ? (dx * 2.0) : dx);
+            }
+            if (edge.Contains('s'))
+            {
+                newH = startH + (fromCenter ? (dy * 2.0) : dy);
+            }
+            if (edge.Contains('n'))
+            {
+                newH = startH - (fromCenter ? (dy * 2.0) : dy);
+            }
+            newW = Math.Clamp(newW, 28.0, baseLogoW * 3.0);
+            newH = Math.Clamp(newH, 28.0, baseLogoW * 3.0);
+            if (keepAspect && startW > 1.0)
+            {
+                newH = Math.Clamp(newW * (startH / startW), 28.0, baseLogoW * 3.0);
+            }
+            if (keepAspect)
+            {
+                placement.SetScaleX(Math.Round(newW / baseLogoW * 100.0, 0), true);
+            }
+            else
+            {
+                placement.SetScaleX(Math.Round(newW / baseLogoW * 100.0, 0), false);
+                placement.SetScaleY(Math.Round(newH / baseLogoW * 100.0, 0), false);
+            }
+            var (w, h) = mns(placement);
+            double right = startLeft + startW;
+            double bottom = startTop + startH;
+            double centerX = startLeft + startW / 2.0;
+            double centerY = startTop + startH / 2.0;
+            double left;
+            double top;
+            if (fromCenter)
+            {
+                left = centerX - w / 2.0;
+                top = centerY - h / 2.0;
+            }
+            else
+            {
+                bool anchorLeft = edge == "e" || edge == "ne" || edge == "se";
+                bool anchorRight = edge == "w" || edge == "nw" || edge == "sw";
+                bool anchorTop = edge == "s" || edge == "se" || edge == "sw";
+                bool anchorBottom = edge == "n" || edge == "ne" || edge == "nw";
+                left = (anchorLeft ? startLeft : (anchorRight ? (right - w) : (centerX - w / 2.0)));
+                top = (anchorTop ? startTop : (anchorBottom ? (bottom - h) : (centerY - h / 2.0)));
+            }
+            placement.X = (left + w / 2.0 - mnq.mnl.mnj.mni._artboard.X) / Math.Max(1.0, mnq.mnl.mnj.aw) * 100.0;
+            placement.Y = (top + h / 2.0 - mnq.mnl.mnj.mni._artboard.Y) / Math.Max(1.0, mnq.mnl.mnj.ah) * 100.0;
+            mnq.wrap.Width = w;
+            mnq.wrap.Height = h;
+            mnq.mark.Width = w;
+            mnq.mark.Height = h;
+            mnq.mark.HorizontalAlignment = HorizontalAlignment.Stretch;
+            mnq.mark.VerticalAlignment = VerticalAlignment.Stretch;
+            if (mnq.mark is Image image)
+            {
+                image.Stretch = Stretch.Fill;
+            }
+            Canvas.SetLeft(mnq.wrap, left);
+            Canvas.SetTop(mnq.wrap, top);
+            mnt();
+            mnq.mnl.mnj.mni.UpdateScaleLabel();
+            mnq.mnl.mnj.mni.SetCorelStatus(edge switch
+            {
+                "n" => fromCenter ? "Atas dan bawah" : "Atas",
+                "s" => fromCenter ? "Atas dan bawah" : "Bawah",
+                "e" => fromCenter ? "Kiri dan kanan" : "Kanan",
+                "w" => fromCenter ? "Kiri dan kanan" : "Kiri",
+                _ => fromCenter ? "Sudut, dari tengah" : "Sudut",
+            });
+            e.Handled = true;
+        }
+    }
+
+    private sealed class bbm
+    {
+        public string edge;
+        public Border hnd;
+        public bbl mnv;
+
+        internal void mnw(object sender, MouseButtonEventArgs e)
+        {
+            mnv.mnq.mnl.mnj.mni._selectedLogoKey = mnv.mnq.mnl.logo.Key;
+            mnv.resizeStart = e.GetPosition(mnv.mnq.mnl.mnj.mni._overlay);
+            mnv.activeEdge = edge;
+            var (width, height) = mnv.mns(mnv.mnq.mnl.mnj.mni.EnsurePlacement(mnv.mnq.mnl.logo));
+            mnv.startW = width;
+            mnv.startH = height;
+            mnv.startLeft = Canvas.GetLeft(mnv.mnq.wrap);
+            mnv.startTop = Canvas.GetTop(mnv.mnq.wrap);
+            if (double.IsNaN(mnv.startLeft))
+            {
+                mnv.startLeft = 0.0;
+            }
+            if (double.IsNaN(mnv.startTop))
+            {
+                mnv.startTop = 0.0;
+            }
+            mnv.namaFontDrag = false;
+            if (SpkEditMockupEditorWindow.IsNamaMark(mnv.mnq.job) && edge == "s")
+            {
+                List<NamaPreviewLine> lines = SpkEditMockupEditorWindow.ResolveNamaLinesForLogo(mnv.mnq.mnl.logo, mnv.mnq.job);
+                mnv.namaBottomStart = ((lines.Count > 0) ? (lines[lines.Count - 1].Size ?? 100) : 100);
+                mnv.namaBottomLive = mnv.namaBottomStart;
+                mnv.namaBottomTop = mnv.startTop;
+                mnv.namaBottomLeft = mnv.startLeft;
+            }
+            hnd.CaptureMouse();
+            e.Handled = true;
+        }
+
+        internal void mnx(object sender, MouseButtonEventArgs e)
+        {
+            hnd.ReleaseMouseCapture();
+            bool commitFont = mnv.namaFontDrag && SpkEditMockupEditorWindow.IsNamaMark(mnv.mnq.job) && edge == "s" && mnv.namaBottomStart >= 20 && mnv.namaBottomLive >= 20 && mnv.namaBottomLive != mnv.namaBottomStart;
+            int bottomSize = mnv.namaBottomLive;
+            mnv.resizeStart = null;
+            mnv.activeEdge = null;
+            mnv.namaBottomStart = -1;
+            mnv.namaBottomLive = -1;
+            e.Handled = true;
+            if (commitFont && mnv.mnq.job != null)
+            {
+                List<NamaPreviewLine> lines = SpkEditMockupEditorWindow.ResolveNamaLinesForLogo(mnv.mnq.mnl.logo, mnv.mnq.job);
+                if (lines.Count > 0)
+                {
+                    lines[lines.Count - 1].Size = bottomSize;
+                    mnv.mnq.mnl.mnj.mni._activeTextLineIndex = lines.Count - 1;
+                    object task = mnv.mnq.mnl.mnj.mni.CommitNamaStyleAsync(mnv.mnq.mnl.logo, mnv.mnq.job, SpkEditMockupEditorWindow.ResolveNamaColorForLogo(mnv.mnq.mnl.logo, mnv.mnq.job), lines, SpkEditMockupEditorWindow.ResolveNamaAlignForLogo(mnv.mnq.mnl.logo, mnv.mnq.job));
+                    return;
+                }
+            }
+            mnv.mnq.mnl.mnj.mni.DrawLogos();
+        }
+    }
+
+    private sealed class bbt
+    {
+        public FrameworkElement grip;
+        public (double Dx, double Dy, Cursor cursor, string Edge)[] specs;
+        public List<Border> handles;
+        public SpkEditMockupEditorWindow moz;
+        public Shape shape;
+        public SpkMockupAnnotation ann;
+        public Point? resizeStart;
+        public string activeEdge;
+        public double startLeft;
+        public double startTop;
+        public double startW;
+        public double startH;
+        public MouseEventHandler mpa;
+
+        internal void mpb()
+        {
+            double left = Canvas.GetLeft(grip);
+            double top = Canvas.GetTop(grip);
+            double width = grip.Width;
+            double height = grip.Height;
+            if (double.IsNaN(left))
+            {
+                left = 0.0;
+            }
+            if (double.IsNaN(top))
+            {
+                top = 0.0;
+            }
+            for (int i = 0; i < handles.Count; i++)
+            {
+                var (dx, dy, _, _) = specs[i];
+                Canvas.SetLeft(handles[i], left + width * dx - 5.0);
+                Canvas.SetTop(handles[i], top + height * dy - 5.0);
+            }
+        }
+
+        internal void mpc(double left, double top, double w, double h)
+        {
+            if (moz._artboard.Width < 2.0)
+            {
+                return;
+            }
+            w = Math.Max(8.0, w);
+            h = Math.Max(8.0, h);
+            Canvas.SetLeft(shape, left);
+            Canvas.SetTop(shape, top);
+            shape.Width = w;
+            shape.Height = h;
+            Canvas.SetLeft(grip, left);
+            Canvas.SetTop(grip, top);
+            grip.Width = w;
+            grip.Height = h;
+            var (fromX, fromY) = MockupAnnotationCanvas.PointToPct(moz._artboard, moz._artboard.Width, moz._artboard.Height, new Point(left, top));
+            var (toX, toY) = MockupAnnotationCanvas.PointToPct(moz._artboard, moz._artboard.Width, moz._artboard.Height, new Point(left + w, top + h));
+            ann.From.X = Math.Clamp(fromX, 0.0, 100.0);
+            ann.From.Y = Math.Clamp(fromY, 0.0, 100.0);
+            ann.To.X = Math.Clamp(toX, 0.0, 100.0);
+            ann.To.Y = Math.Clamp(toY, 0.0, 100.0);
+            mpb();
+            if (moz._pxPerCm > 1.0)
+            {
+                moz.SetCorelStatus($"Ukuran {w / moz._pxPerCm:0.##} × {h / moz._pxPerCm:0.##} cm");
+            }
+        }
+
+        internal void mpd(object sender, MouseEventArgs e)
+        {
+            if (!resizeStart.HasValue || e.LeftButton != MouseButtonState.Pressed || activeEdge == null)
+            {
+                return;
+            }
+            Point point = e.GetPosition(moz._overlay);
+            double dx = point.X - resizeStart.Value.X;
+            double dy = point.Y - resizeStart.Value.Y;
+            bool fromCenter = Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift);
+            string edge = activeEdge;
+            bool isCorner = edge == "nw" || edge == "ne" || edge == "se" || edge == "sw";
+            double newW = startW;
+            double newH = startH;
+            if (edge.Contains('e'))
+            {
+                newW = startW + (fromCenter ? (dx * 2.0) : dx);
+            }
+            if (edge.Contains('w'))
+            {
+                newW = startW - (fromCenter ? (dx * 2.0) : dx);
+            }
+            if (edge.Contains('s'))
+            {
+                newH = startH + (fromCenter ? (dy * 2.0) : dy);
+            }
+            if (edge.Contains('n'))
+            {
+                newH = startH - (fromCenter ? (dy * 2.0) : dy);
+            }
+            double maxW = Math.Max(8.0, moz._artboard.Width * 0.98);
+            double maxH = Math.Max(8.0, moz._artboard.Height * 0.98);
+            newW = Math.Clamp(newW, 8.0, maxW);
+            newH = Math.Clamp(newH, 8.0, maxH);
+            if (isCorner && startW > 1.0)
+            {
+                newH = Math.Clamp(newW * (startH / startW), 8.0, maxH);
+            }
+            double right = startLeft + startW;
+            double bottom = startTop + startH;
+            double centerX = startLeft + startW / 2.0;
+            double centerY = startTop + startH / 2.0;
+            double left;
+            double top;
+            if (fromCenter)
+            {
+                left = centerX - newW / 2.0;
+                top = centerY - newH / 2.0;
+            }
+            else
+            {
+                bool anchorLeft = edge == "e" || edge == "ne" || edge == "se";
+                bool anchorRight = edge == "w" || edge == "nw" || edge == "sw";
+                bool anchorTop = edge == "s" || edge == "se" || edge == "sw";
+                bool anchorBottom = edge == "n" || edge == "ne" || edge == "nw";
+                left = (anchorLeft ? startLeft : (anchorRight ? (right - newW) : startLeft));
+                top = (anchorTop ? startTop : (anchorBottom ? (bottom - newH) : startTop));
+                if (edge == "n" || edge == "s")
+                {
+                    left = startLeft;
+                }
+                if (edge == "e" || edge == "w")
+                {
+                    top = startTop;
+                }
+            }
+            mpc(left, top, newW, newH);
+            e.Handled = true;
+        }
+    }
+
+    private sealed class bbu
+    {
+        public string edge;
+        public Border hnd;
+        public bbt mpe;
+
+        internal void mpf(object sender, MouseButtonEventArgs e)
+        {
+            mpe.moz._selectedAnnotationId = mpe.ann.Id;
+            mpe.moz._selectedLogoKey = null;
+            mpe.resizeStart = e.GetPosition(mpe.moz._overlay);
+            mpe.activeEdge = edge;
+            mpe.startLeft = Canvas.GetLeft(mpe.grip);
+            mpe.startTop = Canvas.GetTop(mpe.grip);
+            if (double.IsNaN(mpe.startLeft))
+            {
+                mpe.startLeft = 0.0;
+            }
+            if (double.IsNaN(mpe.startTop))
+            {
+                mpe.startTop = 0.0;
+            }
+            mpe.startW = Math.Max(8.0, mpe.grip.Width);
+            mpe.startH = Math.Max(8.0, mpe.grip.Height);
+            hnd.CaptureMouse();
+            e.Handled = true;
+        }
+
+        internal void mpg(object sender, MouseButtonEventArgs e)
+        {
+            if (hnd.IsMouseCaptured)
+            {
+                hnd.ReleaseMouseCapture();
+            }
+            mpe.resizeStart = null;
+            mpe.activeEdge = null;
+            e.Handled = true;
+            mpe.moz.DrawLogos();
+            mpe.moz.RefreshCorelPropertyBar();
+        }
+    }
+
+    private sealed partial class bbx
+    {
+        public FrameworkElement grip;
+        public (double Dx, double Dy, Cursor cursor, string Edge)[] specs;
+        public List<Border> handles;
+        public double startH;
+        public SpkMockupAnnotation ann;
+        public double startSize;
+        public FrameworkElement textVisual;
+        public SpkEditMockupEditorWindow mpp;
+        public Point? resizeStart;
+        public string activeEdge;
+        public double startLeft;
+        public double startTop;
+        public double startW;
+        public MouseEventHandler mpq;
+
+        internal void mpr()
+        {
+            double left = Canvas.GetLeft(grip);
+            double top = Canvas.GetTop(grip);
+            double width = grip.Width;
+            double height = grip.Height;
+            if (double.IsNaN(left))
+            {
+                left = 0.0;
+            }
+            if (double.IsNaN(top))
+            {
+                top = 0.0;
+            }
+            for (int i = 0; i < handles.Count; i++)
+            {
+                var (dx, dy, _, _) = specs[i];
+                Canvas.SetLeft(handles[i], left + width * dx - 5.0);
+                Canvas.SetTop(handles[i], top + height * dy - 5.0);
+            }
+        }
+    }
+}

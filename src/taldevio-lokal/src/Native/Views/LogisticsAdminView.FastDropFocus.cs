@@ -1,0 +1,6 @@
+namespace Bravatix.Native.Views
+{
+    public sealed partial class LogisticsAdminView
+    {
+    }
+}

@@ -152,32 +152,22 @@ namespace Bravatix.Native.Views
             }
 
             Dictionary<int, TextBox> approveBoxes = new Dictionary<int, TextBox>();
+            // Keadaan detail untuk handler tombol (OnApproveClick, OnEditMetaClick, ...).
+            this.po = po;
+            this.poId = poId;
+            this.detail = detail;
+            this.approveBoxes = approveBoxes;
             StackPanel actions = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 14) };
             if (!settledPurchase)
             {
                 Button editBtn = SecondaryButton("Ubah deadline dan pengiriman");
-                editBtn.Click += async (_, _) =>
-                {
-                    UpdatePurchaseOrderDto request = await PurchaseOrderEditDialog.ShowAsync(po);
-                    if (request == null)
-                    {
-                        return;
-                    }
-                    await App.Api.UpdatePurchaseOrderAsync(poId, request);
-                    await LoadPurchaseOrdersAsync();
-                    await ShowPurchaseOrderAsync(poId, detail);
-                };
+                editBtn.Click += OnEditMetaClick;
                 actions.Children.Add(editBtn);
             }
             if (po.CanSubmit)
             {
                 Button send = SecondaryButton("Kirim pengingat ke Owner");
-                send.Click += async (_, _) =>
-                {
-                    await App.Api.SubmitPurchaseOrderAsync(poId);
-                    await LoadPurchaseOrdersAsync();
-                    await ShowPurchaseOrderAsync(poId, detail);
-                };
+                send.Click += OnRemindClick;
                 actions.Children.Add(send);
             }
             if (po.CanDelete)
@@ -185,24 +175,7 @@ namespace Bravatix.Native.Views
                 Button deleteBtn = SecondaryButton("Hapus faktur");
                 deleteBtn.Margin = new Thickness(actions.Children.Count > 0 ? 8 : 0, 0, 0, 0);
                 deleteBtn.Foreground = UiTheme.Danger;
-                deleteBtn.Click += async (_, _) =>
-                {
-                    if (MessageBox.Show("Hapus faktur " + po.DisplayNumber + "? Permintaan restock untuk produk ini akan muncul lagi di Atur minimum.",
-                            "Konfirmasi", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
-                    {
-                        return;
-                    }
-                    try
-                    {
-                        await App.Api.DeletePurchaseOrderAsync(poId);
-                        await LoadPurchaseOrdersAsync();
-                        detail.Content = TextBlockMuted("Faktur dihapus.");
-                    }
-                    catch (Exception ex)
-                    {
-                        MessageBox.Show(ex.Message, "Gagal hapus faktur", MessageBoxButton.OK, MessageBoxImage.Error);
-                    }
-                };
+                deleteBtn.Click += OnDeleteClick;
                 actions.Children.Add(deleteBtn);
             }
             if (po.CanReject)
@@ -212,7 +185,7 @@ namespace Bravatix.Native.Views
                 rejectBtn.Foreground = UiTheme.Danger;
                 rejectBtn.Click += async (_, _) =>
                 {
-                    RejectDialogResult result = InputDialog.PromptReject(
+                    RejectDialogResult result = PromptReject(
                         "Tolak permintaan pembelian " + po.DisplayNumber,
                         "Alasan ditampilkan ke Logistik Admin. Stok tidak berubah.");
                     if (result == null)
@@ -222,7 +195,7 @@ namespace Bravatix.Native.Views
                     try
                     {
                         await App.Api.RejectPurchaseOrderAsync(poId, result.Reason);
-                        if (GlobalSearchDialog.IsIdentifierMovedToWone(result.InventoryAction))
+                        if (IsIdentifierMovedToWone(result.InventoryAction))
                         {
                             try
                             {
@@ -282,20 +255,7 @@ namespace Bravatix.Native.Views
 
                 Button approve = PrimaryButton("Setujui pembelian");
                 approve.Margin = new Thickness(actions.Children.Count > 0 ? 8 : 0, 0, 0, 0);
-                approve.Click += async (_, _) =>
-                {
-                    Dictionary<int, decimal> overrides = new Dictionary<int, decimal>();
-                    foreach (KeyValuePair<int, TextBox> box in approveBoxes)
-                    {
-                        if (decimal.TryParse(box.Value.Text.Trim().Replace(",", "."), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal q) && q > 0)
-                        {
-                            overrides[box.Key] = q;
-                        }
-                    }
-                    await App.Api.ApprovePurchaseOrderAsync(poId, overrides);
-                    await LoadPurchaseOrdersAsync();
-                    await ShowPurchaseOrderAsync(poId, detail);
-                };
+                approve.Click += OnApproveClick;
                 actions.Children.Add(approve);
             }
             else if (string.Equals(po.Status, "pending_approval", StringComparison.OrdinalIgnoreCase))
@@ -321,17 +281,7 @@ namespace Bravatix.Native.Views
             {
                 Button revise = SecondaryButton("Revisi qty");
                 revise.Margin = new Thickness(actions.Children.Count > 0 ? 8 : 0, 0, 0, 0);
-                revise.Click += async (_, _) =>
-                {
-                    RevisePurchaseOrderDto? request = await PurchaseOrderReviseDialog.ShowAsync(po);
-                    if (request == null)
-                    {
-                        return;
-                    }
-                    await App.Api.RevisePurchaseOrderAsync(poId, request);
-                    await LoadPurchaseOrdersAsync();
-                    await ShowPurchaseOrderAsync(poId, detail);
-                };
+                revise.Click += OnReviseClick;
                 actions.Children.Add(revise);
             }
             if (actions.Children.Count > 0)
@@ -349,21 +299,7 @@ namespace Bravatix.Native.Views
                     Button packingBtn = SecondaryButton("Unduh PDF packing");
                     packingBtn.Margin = new Thickness(0, 0, 0, 14);
                     packingBtn.HorizontalAlignment = HorizontalAlignment.Left;
-                    packingBtn.Click += async (_, _) =>
-                    {
-                        try
-                        {
-                            string? fileName = po.DocumentKindCode == "SPO"
-                                ? $"PO-Supplier-{po.PoNumber}.pdf"
-                                : $"Packing-PO-{(string.IsNullOrWhiteSpace(po.PoNumber) ? po.Id.ToString() : po.PoNumber)}.pdf";
-                            string path = await App.Api.DownloadPackingPdfAsync(poId, fileName);
-                            Process.Start(new ProcessStartInfo { FileName = path, UseShellExecute = true });
-                        }
-                        catch (Exception ex)
-                        {
-                            MessageBox.Show(ex.Message, "Gagal unduh PDF packing", MessageBoxButton.OK, MessageBoxImage.Error);
-                        }
-                    };
+                    packingBtn.Click += OnPackingClick;
                     panel.Children.Add(packingBtn);
                 }
             }
@@ -379,31 +315,12 @@ namespace Bravatix.Native.Views
                 StackPanel addRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 8, 0, 14) };
                 TextBox qtyAdd = null!;
                 qtyAdd = Input("1", 90);
+                this.picker = picker;
+                this.qtyAdd = qtyAdd;
                 addRow.Children.Add(qtyAdd);
                 Button addBtn = PrimaryButton(po.CanApprove ? "Tambah + qty" : "Tambah restock");
                 addBtn.Margin = new Thickness(8, 0, 0, 0);
-                addBtn.Click += async (_, _) =>
-                {
-                    if (picker.SelectedItem is not StockItemDto sel)
-                    {
-                        MessageBox.Show("Pilih produk dulu.", "Perlu memilih", MessageBoxButton.OK, MessageBoxImage.Information);
-                        return;
-                    }
-                    if (!int.TryParse(qtyAdd.Text.Trim(), out int qty) || qty <= 0)
-                    {
-                        qty = 1;
-                    }
-                    try
-                    {
-                        await App.Api.AddPurchaseOrderLineAsync(poId, sel.Id, qty);
-                        await LoadPurchaseOrdersAsync();
-                        await ShowPurchaseOrderAsync(poId, detail);
-                    }
-                    catch (Exception ex)
-                    {
-                        MessageBox.Show(ex.Message, "Gagal", MessageBoxButton.OK, MessageBoxImage.Error);
-                    }
-                };
+                addBtn.Click += OnRestockClick;
                 addRow.Children.Add(addBtn);
                 panel.Children.Add(addRow);
             }

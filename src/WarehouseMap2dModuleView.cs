@@ -81,7 +81,7 @@ public partial class WarehouseMap2dModuleView
         var label = NormalizeRackLabel(name);
         if (label.Length == 0)
             label = string.IsNullOrWhiteSpace(rack.Code) ? "RAK" : rack.Code;
-        var updated = await App.Api.UpdateWarehouseRackAsync(rack.Id, new(
+        var updated = await App.Api.UpdateWarehouseRackAsync(rack.Id, new WarehouseRackRequest(
             label,
             label,
             rack.XM,
@@ -98,7 +98,7 @@ public partial class WarehouseMap2dModuleView
             var undoLabel = label;
             RememberUndo(async () =>
             {
-                var restored = await App.Api.UpdateWarehouseRackAsync(rackId, new(
+                var restored = await App.Api.UpdateWarehouseRackAsync(rackId, new WarehouseRackRequest(
                     undoLabel,
                     undoLabel,
                     rack.XM,
@@ -120,7 +120,7 @@ public partial class WarehouseMap2dModuleView
     {
         var previous = shape.Color;
         var shapeId = shape.Id;
-        var updated = await App.Api.UpdateWarehouseShapeAsync(shape.Id, new(
+        var updated = await App.Api.UpdateWarehouseShapeAsync(shape.Id, new WarehouseShapeRequest(
             shape.Kind,
             label.Trim(),
             shape.XM,
@@ -134,7 +134,7 @@ public partial class WarehouseMap2dModuleView
         {
             RememberUndo(async () =>
             {
-                var restored = await App.Api.UpdateWarehouseShapeAsync(shapeId, new(
+                var restored = await App.Api.UpdateWarehouseShapeAsync(shapeId, new WarehouseShapeRequest(
                     shape.Kind,
                     label.Trim(),
                     shape.XM,
@@ -166,7 +166,7 @@ public partial class WarehouseMap2dModuleView
         var centerY = shape.YM + shape.DepthM / 2;
         var x = Math.Clamp(centerX - width / 2, 0, Math.Max(0, map.WidthM - width));
         var y = Math.Clamp(centerY - depth / 2, 0, Math.Max(0, map.DepthM - depth));
-        var updated = await App.Api.UpdateWarehouseShapeAsync(shape.Id, new(
+        var updated = await App.Api.UpdateWarehouseShapeAsync(shape.Id, new WarehouseShapeRequest(
             shape.Kind,
             shape.Label,
             x,
@@ -178,7 +178,7 @@ public partial class WarehouseMap2dModuleView
         AcceptLayout(updated);
         RememberUndo(async () =>
         {
-            var restored = await App.Api.UpdateWarehouseShapeAsync(shapeId, new(
+            var restored = await App.Api.UpdateWarehouseShapeAsync(shapeId, new WarehouseShapeRequest(
                 shape.Kind,
                 shape.Label,
                 oldX,
@@ -197,7 +197,7 @@ public partial class WarehouseMap2dModuleView
         var map = _data?.Map;
         if (map is null)
             return;
-        var updated = await App.Api.CreateWarehouseShapeAsync(map.Id, new(
+        var updated = await App.Api.CreateWarehouseShapeAsync(map.Id, new WarehouseShapeRequest(
             shape.Kind,
             shape.Label,
             Math.Min(Math.Max(0, map.WidthM - shape.WidthM), shape.XM + .4),
@@ -353,7 +353,7 @@ public partial class WarehouseMap2dModuleView
                             },
                             slotLevel,
                             slotRow,
-                            reload: true);
+                            refreshInspector: true);
                         StatusText.Text = slotLevel > 0
                             ? "Produk dipasang di " + CellTitle(rack, slotLevel, slotRow) + "."
                             : "Produk dipasang di rak " + rack.Code + ".";
@@ -389,7 +389,7 @@ public partial class WarehouseMap2dModuleView
         var map = _data?.Map;
         if (map is null)
             return;
-        var updated = await App.Api.CreateWarehouseRackAsync(map.Id, new(
+        var updated = await App.Api.CreateWarehouseRackAsync(map.Id, new WarehouseRackRequest(
             NextRackCode(IsHanger(rack) ? "GANTUNG" : "BARU"),
             rack.Name,
             Math.Min(map.WidthM - rack.WidthM, rack.XM + .3),
@@ -449,7 +449,7 @@ public partial class WarehouseMap2dModuleView
                 await App.Api.DeleteWarehouseRackAsync(rackId);
                 RememberUndo(async () =>
                 {
-                    var updated = await App.Api.CreateWarehouseRackAsync(mapId, new(rackCode, rackName, rackX, rackY, rackW, rackD, 2, rackLevels, rackColor, rackNotes));
+                    var updated = await App.Api.CreateWarehouseRackAsync(mapId, new WarehouseRackRequest(rackCode, rackName, rackX, rackY, rackW, rackD, 2, rackLevels, rackColor, rackNotes));
                     _selectedRackId = updated.Racks.MaxBy(r => r.Id)?.Id ?? 0;
                     _selectedShapeId = 0;
                     AcceptLayout(updated);
@@ -460,7 +460,7 @@ public partial class WarehouseMap2dModuleView
                 await App.Api.DeleteWarehouseShapeAsync(shapeId);
                 RememberUndo(async () =>
                 {
-                    var updated = await App.Api.CreateWarehouseShapeAsync(mapId, new(shapeKind, shapeLabel, shapeX, shapeY, shapeW, shapeD, shapeColor));
+                    var updated = await App.Api.CreateWarehouseShapeAsync(mapId, new WarehouseShapeRequest(shapeKind, shapeLabel, shapeX, shapeY, shapeW, shapeD, shapeColor));
                     _selectedShapeId = updated.Shapes.MaxBy(s => s.Id)?.Id ?? 0;
                     _selectedRackId = 0;
                     AcceptLayout(updated);

@@ -152,23 +152,6 @@ public partial class WarehouseMap2dModuleView
         internal void OnCancel(object sender, RoutedEventArgs e) => window.Close();
     }
 
-    private sealed class RackProductMove
-    {
-        public WarehouseRackDto rack = null!;
-        public WarehouseRackProductDto product = null!;
-        public WarehouseRackDto target = null!;
-
-        internal bool IsSourceRack(WarehouseRackDto r) => r.Id == rack.Id;
-
-        internal bool IsProduct(WarehouseRackProductDto p) => p.Id == product.Id;
-
-        internal bool IsSameProduct(WarehouseRackProductDto p) => p.Id == product.Id;
-
-        internal bool IsTargetRack(WarehouseRackDto r) => r.Id == target.Id;
-
-        internal bool IsMovedProduct(WarehouseRackProductDto p) => p.Id == product.Id;
-    }
-
     private sealed class RackDivisionControls
     {
         public WarehouseMap2dModuleView view = null!;

@@ -20,7 +20,7 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
             {
                 return;
             }
-            mnl.mnj.mni.SelectLogoKey(mnl.logo.Key, append: false);
+            mnl.mnj.mni.SelectLogoKey(mnl.logo.Key, additive: false);
             mnl.mnj.mni.UpdateScaleLabel();
             mnl.mnj.mni.RefreshNamaStyleBar(mnl.logo, true);
             mnl.mnj.mni.RefreshCorelPropertyBar();

@@ -92,7 +92,7 @@ internal sealed class MfBgraMp4Writer : IAsyncDisposable
         var expected = _width * _height * 4;
         if (bgraPacked.Length < expected) throw new ArgumentException("Buffer frame terlalu kecil.");
         var copy = new byte[expected];
-        Buffer.BlockCopy(bgraPacked, 0, copy, 0, expected);
+        System.Buffer.BlockCopy(bgraPacked, 0, copy, 0, expected);
         _frames.Writer.TryWrite(copy);
     }
 

@@ -26,7 +26,6 @@ public partial class ShippingModuleView : UserControl
     private readonly bool _startOnShipping;
     private bool _showDashboard;
     private bool _historyMode;
-    private bool _contentLoaded;
     private bool _busy;
     private int _chartDays = 7;
     private string _dashChannel = "all";
@@ -835,8 +834,8 @@ public partial class ShippingModuleView : UserControl
                         tracking: trackingBox.Text.Trim(),
                         courier: courierBox.Text.Trim(),
                         labelVerified: labelVerify.IsChecked == true,
-                        ct: CancellationToken.None,
-                        selfDelivered: selfDelivery);
+                        selfDelivery: selfDelivery,
+                        cancellationToken: CancellationToken.None);
                     ClearDetail();
                     await LoadQueueAsync();
                     ActionStatus.Text = string.Empty;

@@ -763,7 +763,7 @@ public partial class ProductionBordirQueueView : UserControl
             {
                 try
                 {
-                    await App.Api.CompleteBordirDesainAsync(row.JobId, reused: false);
+                    await App.Api.CompleteBordirDesainAsync(row.JobId, reuse: false);
                     await RefreshDesainAfterActionAsync(spkId);
                 }
                 catch (Exception ex)
@@ -786,7 +786,7 @@ public partial class ProductionBordirQueueView : UserControl
             {
                 try
                 {
-                    await App.Api.CompleteBordirDesainAsync(row.JobId, reused: true);
+                    await App.Api.CompleteBordirDesainAsync(row.JobId, reuse: true);
                     await RefreshDesainAfterActionAsync(spkId);
                 }
                 catch (Exception ex)

@@ -284,10 +284,6 @@ public partial class WarehouseMap2dModuleView : UserControl
         var rows = RackRows(rack);
         var hanging = IsHanger(rack);
         var warehouseSplit = UsesWarehouseShelfArt(rack);
-        var gridCols = rows;
-        var cellOrder = BuildViewOnlyCellOrder(levels, rows, true);
-        (int level, int row) picked = DefaultViewOnlyCell(rack, levels, rows, true);
-
         var window = CreateViewOnlyRackWindow(hanging ? $"Gantungan {rack.Code}" : $"Kotak rak {rack.Code}");
         var cellProducts = rack.Products.Count(p => p.SlotLevel is > 0 && p.SlotRow is > 0);
         var shelfChips = new[]
@@ -298,25 +294,25 @@ public partial class WarehouseMap2dModuleView : UserControl
             hanging ? HangerNote : "kotak",
             cellProducts == 0 ? "kosong" : $"{cellProducts} produk"
         };
-        var cellPicked = picked;
-        var onProductsPage = false;
-        Func<(int level, int row), bool>? shelfKeyNav = null;
-        Action? paintSelection = null;
 
-        _viewOnlyEscapeOverride = () =>
+        // Keadaan popup (sel terpilih, halaman produk) dan tombol panahnya ada di boj.
+        var popup = new boj
         {
-            if (warehouseSplit && onProductsPage)
-            {
-                BuildCellsPage();
-                return true;
-            }
-
-            return false;
+            osi = this,
+            rack = rack,
+            window = window,
+            levels = levels,
+            rows = rows,
+            gridCols = rows,
+            hanging = hanging,
+            warehouseSplit = warehouseSplit,
+            cellOrder = BuildViewOnlyCellOrder(levels, rows, true),
+            picked = DefaultViewOnlyCell(rack, levels, rows, true),
         };
 
         void BuildCellsPage()
         {
-            onProductsPage = false;
+            popup.onProductsPage = false;
             rack.Products.Sort((a, b) =>
             {
                 var la = a.SlotLevel ?? int.MaxValue;
@@ -328,100 +324,34 @@ public partial class WarehouseMap2dModuleView : UserControl
                 return string.Compare(a.Sku, b.Sku, StringComparison.OrdinalIgnoreCase);
             });
 
-            HandleEscape = OnViewOnlyWindowEscape;
-            PreviewKeyDown += OnViewOnlyWindowKeyDown;
-
-            var grid = new Grid();
-            grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-
-            var wrap = new WrapPanel
-            {
-                Orientation = System.Windows.Controls.Orientation.Horizontal,
-                Margin = new Thickness(0, 0, 0, 10)
-            };
-            foreach (var chip in shelfChips)
-            {
-                wrap.Children.Add(new Border
-                {
-                    Background = new SolidColorBrush(Color.FromRgb(0xF1, 0xF5, 0xF9)),
-                    BorderBrush = new SolidColorBrush(Color.FromRgb(0xE2, 0xE8, 0xF0)),
-                    BorderThickness = new Thickness(1),
-                    CornerRadius = new CornerRadius(2),
-                    Padding = new Thickness(8, 4, 8, 4),
-                    Margin = new Thickness(0, 0, 6, 4),
-                    Child = new TextBlock
-                    {
-                        Text = chip,
-                        FontSize = 11,
-                        FontWeight = FontWeights.SemiBold,
-                        Foreground = new SolidColorBrush(Color.FromRgb(0x47, 0x55, 0x69))
-                    }
-                });
-            }
-
-            Grid.SetRow(wrap, 0);
-            grid.Children.Add(wrap);
-
-            FrameworkElement previewPanel = warehouseSplit
-                ? BuildWarehousePendekPanjangPanel(rack, levels, rows)
-                : BuildViewOnlyShelf2d(rack, levels, rows, true, cellPicked, out shelfKeyNav);
-
-            Grid.SetRow(previewPanel, 1);
-            grid.Children.Add(previewPanel);
-            window.Content = grid;
-
-            if (warehouseSplit)
-            paintSelection = () =>
-            {
-                Border? Find(int level, int row)
-                {
-                    if (FindFirstChildOfType<Border>(
-                        previewPanel,
-                        b => Equals(b.Tag, new CellPickTag(level, row))) is { } b)
-                        return b;
-                    if (previewPanel is WrapPanel wp)
-                    {
-                        return wp.Children.OfType<Border>().FirstOrDefault(
-                            cell => cell.Child is Grid g
-                                    && g.Children.OfType<Border>().Any(
-                                        x => Equals(x.Tag, new CellPickTag(level, row)) && x.IsVisible));
-                    }
-
-                    return null;
-                }
-
-                HighlightShelfCell(Find(cellPicked.level, cellPicked.row));
-            };
-        }
-
-        void BuildProductsPage((int level, int row)? focusCell)
-        {
-            onProductsPage = true;
-            shelfKeyNav = null;
-            paintSelection = null;
-            HandleEscape = () => false;
-            PreviewKeyDown -= OnViewOnlyWindowKeyDown;
-            var body = BuildViewOnlyRackGarmentList(
-                rack,
-                hanging,
-                focusCell,
-                warehouseSplit ? levels : null,
-                () =>
-                {
-                    BuildCellsPage();
-                    return true;
-                });
-            window.Content = BuildViewOnlyPopupChrome(
+            var chrome = BuildViewOnlyPopupChrome(
                 window,
                 rack,
-                warehouseSplit ? null : "Produk di rak ini",
+                hanging ? "Klik bagian gantungan untuk melihat produk" : "Klik kotak untuk melihat produk",
                 shelfChips,
                 null,
-                out Border host);
-            host.Padding = new Thickness(16);
-            host.Child = body;
+                out Border body);
+            body.Padding = new Thickness(12, 10, 12, 14);
+            if (warehouseSplit)
+            {
+                popup.paintSelection = null;
+                body.Child = BuildWarehousePendekPanjangPanel(rack, levels, rows);
+            }
+            else
+            {
+                var shelf = BuildInteractiveDisplayRakShelf(rack, levels, rows, out var hits, out var paint, true);
+                popup.paintSelection = paint;
+                foreach (var hit in hits)
+                    hit.Host.MouseLeftButtonDown += new RackCellClick { hit = hit, popup = popup }.OnMouseLeftButtonDown;
+                paint(popup.picked.Item1, popup.picked.Item2);
+                body.Child = shelf;
+            }
+            window.Content = chrome;
         }
+
+        popup.osl = BuildCellsPage;
+        _viewOnlyEscapeOverride = popup.TryReturnToRack;
+        window.PreviewKeyDown += popup.HandleKeyDown;
 
         BuildCellsPage();
         window.Show();

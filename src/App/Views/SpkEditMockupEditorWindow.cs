@@ -271,7 +271,7 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
         foreach (var key in _multiLogoKeys)
             _namaLocalBmp.Remove(key);
         DrawLogos();
-        RefreshNamaStyleBar(SelectedLogo(), resetScrollZoom: true);
+        RefreshNamaStyleBar(SelectedLogo(), force: true);
         RefreshCorelPropertyBar();
         RefreshCorelObjectList();
         UpdateSelectionStatus();

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
 using System.Windows;
@@ -100,7 +101,7 @@ public partial class SpkStudioDetailView : UserControl
 
         if (_canEdit)
             _ = PersistEditLayoutQuietAsync();
-        _ = ReloadAsync(keepDetail: true);
+        _ = ReloadAsync(quiet: true);
     }
 
     private async System.Threading.Tasks.Task PersistEditLayoutQuietAsync()
@@ -214,7 +215,7 @@ public partial class SpkStudioDetailView : UserControl
                 if (!quality.Proceed) return;
                 var uploadPath = await BundleFilesForUploadAsync(dlg.FileNames);
                 await App.Api.UploadSpkJobProductionFileAsync(_spk!.Id, job.Id, uploadPath).ConfigureAwait(true);
-                await ReloadAsync(keepDetail: true).ConfigureAwait(true);
+                await ReloadAsync(quiet: true).ConfigureAwait(true);
                 Flash(dlg.FileNames.Length > 1
                     ? $"{dlg.FileNames.Length} file diunggah (paket ZIP)."
                     : "File jasa diunggah.");

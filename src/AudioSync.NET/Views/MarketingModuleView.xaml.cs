@@ -57,7 +57,7 @@ public partial class MarketingModuleView
             try
             {
                 var refreshed = await App.Api.GetMarketingCalendarEventsAsync();
-                MarketingCalendarEvents.ReplaceShared(refreshed.Data, persist: true);
+                MarketingCalendarEvents.ReplaceShared(refreshed.Data, fromServer: true);
             }
             catch
             {
@@ -280,10 +280,10 @@ public partial class MarketingModuleView
 
     private void StyleAnalyticsPeriodButtons()
     {
-        SetAnalyticsPeriodButton(AnalyticsPeriodDayBtn, AiPeriodDayBtn, "day");
-        SetAnalyticsPeriodButton(AnalyticsPeriodWeekBtn, AiPeriodWeekBtn, "week");
-        SetAnalyticsPeriodButton(AnalyticsPeriodMonthBtn, AiPeriodMonthBtn, "month");
-        SetAnalyticsPeriodButton(AnalyticsPeriodCustomBtn, AiPeriodCustomBtn, "custom");
+        ApplyPeriodTabStyle(AnalyticsPeriodDayBtn, AiPeriodDayBtn, "day");
+        ApplyPeriodTabStyle(AnalyticsPeriodWeekBtn, AiPeriodWeekBtn, "week");
+        ApplyPeriodTabStyle(AnalyticsPeriodMonthBtn, AiPeriodMonthBtn, "month");
+        ApplyPeriodTabStyle(AnalyticsPeriodCustomBtn, AiPeriodCustomBtn, "custom");
     }
 
     private void ApplyAnalyticsPeriodFilter()

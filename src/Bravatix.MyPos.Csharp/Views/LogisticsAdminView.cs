@@ -221,12 +221,17 @@ public sealed partial class LogisticsAdminView : UserControl
                 data.Notes = notesInput.Text;
             }
             _result = data;
-            win.Close();
+            win.DialogResult = true;
         };
         buttons.Children.Add(cancel);
         buttons.Children.Add(ok);
 
-        win.PreviewKeyDown += (_, e) => { if (e.Key == Key.Escape) { win.Close(); } };
+        PoMeta.win = win;
+        PoMeta.supplier = supplier;
+        PoMeta.note = meta;
+        PoMeta.notes = notesInput;
+        PoMeta.popup = _poPopup;
+        win.PreviewKeyDown += PoMeta.OnPreviewKeyDown;
         var content = new StackPanel();
         content.Children.Add(layout);
         content.Children.Add(new Border { Height = 1, Background = Hex("#E2E8F0") });
@@ -234,7 +239,7 @@ public sealed partial class LogisticsAdminView : UserControl
         content.Children.Add(new Border { Height = 1, Background = Hex("#E2E8F0"), Margin = new Thickness(0, 10, 0, 0) });
         content.Children.Add(buttons);
         win.Content = content;
-        win.Loaded += (_, _) => supplier.Focus();
+        win.Loaded += PoMeta.OnLoaded;
         return win.ShowDialog() == true ? _result : null;
     }
 
@@ -320,7 +325,7 @@ public sealed partial class LogisticsAdminView : UserControl
 
             foreach (var courier in current)
             {
-                var key = courier.Id!.Value;
+                var key = courier.Id;
                 var display = courier.SupplierName ?? courier.MethodLabel;
                 var isEditing = editingId == key;
 
@@ -383,21 +388,19 @@ public sealed partial class LogisticsAdminView : UserControl
                     assembled = row;
                 }
 
-                ok.Click += (_, _) =>
+                ok.Click += async (_, _) =>
                 {
                     if (isEditing)
                     {
-                        var newValue = new Models.PurchaseCourierUpdateRequest { SupplierName = nameBox!.Text.Trim() };
                         try
                         {
-                            _api.UpdatePurchaseCourierAsync(key, newValue).GetAwaiter().GetResult();
+                            current = await _api.SavePurchaseCourierAsync(key, nameBox!.Text.Trim());
                         }
                         catch (Exception ex)
                         {
                             ShowError(ex.Message);
                             return;
                         }
-                        current = _api.GetPurchaseCouriersAsync().GetAwaiter().GetResult();
                         editingId = null;
                         ShowError(null);
                         changed = true;
@@ -410,7 +413,7 @@ public sealed partial class LogisticsAdminView : UserControl
                     ShowError(null);
                 };
 
-                delete.Click += (_, _) =>
+                delete.Click += async (_, _) =>
                 {
                     if (MessageBox.Show($"Hapus \"{display}\" dari daftar?", "Hapus pengiriman", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
                     {
@@ -418,14 +421,13 @@ public sealed partial class LogisticsAdminView : UserControl
                     }
                     try
                     {
-                        _api.DeletePurchaseCourierAsync(key).GetAwaiter().GetResult();
+                        current = await _api.DeletePurchaseCourierAsync(key);
                     }
                     catch (Exception ex)
                     {
                         ShowError(ex.Message);
                         return;
                     }
-                    current = _api.GetPurchaseCouriersAsync().GetAwaiter().GetResult();
                     editingId = null;
                     ShowError(null);
                     changed = true;
@@ -436,7 +438,7 @@ public sealed partial class LogisticsAdminView : UserControl
             }
         }
 
-        add.Click += (_, _) =>
+        add.Click += async (_, _) =>
         {
             var name = newName.Text.Trim();
             if (name == "")
@@ -446,14 +448,13 @@ public sealed partial class LogisticsAdminView : UserControl
             }
             try
             {
-                _api.CreatePurchaseCourierAsync(new Models.PurchaseCourierCreateRequest { SupplierName = name }).GetAwaiter().GetResult();
+                current = await _api.SavePurchaseCourierAsync(null, name);
             }
             catch (Exception ex)
             {
                 ShowError(ex.Message);
                 return;
             }
-            current = _api.GetPurchaseCouriersAsync().GetAwaiter().GetResult();
             newName.Text = "";
             ShowError(null);
             changed = true;

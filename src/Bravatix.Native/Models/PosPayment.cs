@@ -56,6 +56,12 @@ public sealed class PosPaymentMethod
 
     public bool IsTempo => string.Equals((Value ?? "").Trim(), "tempo", StringComparison.OrdinalIgnoreCase);
 
+    /// <summary>Bayar pakai saldo member (bukan pembayaran kas/non-tunai biasa).</summary>
+    public bool IsMember => string.Equals((Value ?? "").Trim(), "member", StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>Bisa dipakai melunasi nota tempo / cicilan (bukan tempo lagi, bukan saldo member).</summary>
+    public bool CanSettleTempo => !IsTempo && !IsMember;
+
     /// <summary>Jenis untuk label teks (bawah kolom nominal).</summary>
     public string KindLabel => IsTempo ? "Bayar nanti" : (IsCash ? "Tunai" : "Non-tunai");
 

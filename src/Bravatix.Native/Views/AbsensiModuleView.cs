@@ -7,6 +7,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Win32;
@@ -862,7 +863,7 @@ namespace Bravatix.Native.Views
             var data = await App.Api.GetAbsensiAsync(
                 page: _page,
                 search: string.IsNullOrWhiteSpace(_search) ? null : _search,
-                day: _day.ToString("yyyy-MM-dd"),
+                date: _day.ToString("yyyy-MM-dd"),
                 view: view,
                 month: _month,
                 period: period,

@@ -9,7 +9,7 @@ using Bravatix.Native.Services;
 
 namespace Bravatix.Native.Views;
 
-public class DesignerModuleView : UserControl
+public class DesignerModuleView : UserControl, IRefreshableModule
 {
     private readonly string _tab;
     private readonly ListView _list = new();
@@ -56,6 +56,8 @@ public class DesignerModuleView : UserControl
 
         Loaded += async (_, _) => await LoadAsync();
     }
+
+    public void RefreshFromHeader() => _ = LoadAsync();
 
     private async Task LoadAsync()
     {

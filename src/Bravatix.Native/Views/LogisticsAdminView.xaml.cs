@@ -17,7 +17,7 @@ public sealed partial class LogisticsAdminView : UserControl
 
     private async void FpPlan_Click(object sender, RoutedEventArgs e)
     {
-        if (sender is Button { Tag: PurchaseOrderDetailDto spo })
+        if (sender is Button { Tag: SalesPurchaseOrderDto spo })
         {
             var owner = Window.GetWindow(this);
             var plan = new SalesPoCreateFpWindow(spo, owner);
@@ -57,7 +57,7 @@ public sealed partial class LogisticsAdminView : UserControl
 
     private async void FulfillSalesPo_Click(object sender, RoutedEventArgs e)
     {
-        if (sender is not Button { Tag: PurchaseOrderDetailDto spo })
+        if (sender is not Button { Tag: SalesPurchaseOrderDto spo })
         {
             return;
         }
@@ -88,7 +88,7 @@ public sealed partial class LogisticsAdminView : UserControl
 
     private async void SavePackingPdf_Click(object sender, RoutedEventArgs e)
     {
-        if (sender is not Button { Tag: PurchaseOrderDetailDto spo })
+        if (sender is not Button { Tag: SalesPurchaseOrderDto spo })
         {
             return;
         }
@@ -100,7 +100,7 @@ public sealed partial class LogisticsAdminView : UserControl
 
     private async void DeleteSalesPo_Click(object sender, RoutedEventArgs e)
     {
-        if (sender is not Button { Tag: PurchaseOrderDetailDto spo })
+        if (sender is not Button { Tag: SalesPurchaseOrderDto spo })
         {
             return;
         }
@@ -137,7 +137,7 @@ public sealed partial class LogisticsAdminView : UserControl
         CaptureQty(new Dictionary<string, TextBox>());
         _stockSearch = raw.Trim();
         JumpToMatchingBand(data, _stockSearch);
-        await SwitchTabAsync("po");
+        await SwitchTabAsync(_activeTab);
     }
 
     private void AttachLookupHandlers(

@@ -317,7 +317,7 @@ public partial class PosModuleView : UserControl
                 _lastSuccessfulScanUtc = DateTime.UtcNow;
                 RefreshScannerStatusUi(detectHardware: false);
                 ShowScannedProductCard(lookup.Product);
-                await TryAddProductWithConfigAsync(lookup.Product, lookup.Variant?.Id);
+                await AddCatalogItemAsync(lookup.Product, lookup.Variant?.Id);
                 return;
             }
 
@@ -374,7 +374,7 @@ public partial class PosModuleView : UserControl
     {
         try
         {
-            await TryAddProductWithConfigAsync(item);
+            await AddCatalogItemAsync(item);
         }
         catch (Exception ex)
         {

@@ -202,7 +202,7 @@ public partial class PosModuleView : UserControl
                 PosToast.Visibility = Visibility.Collapsed;
             }
         };
-        _qrisPollTimer.Tick += async (_, _) => await PollQrisStatusAsync();
+        _qrisPollTimer.Tick += async (_, _) => await RefreshQrisStatusAsync();
         _qrisRefreshDebounce.Tick += QrisDebounceTick;
 
         Loaded += OnLoadedAsync;

@@ -71,7 +71,7 @@ public partial class PosModuleView : UserControl
                 ShipErrorText.Visibility = Visibility.Visible;
             }
 
-            ClearShippingSelection(applyFeeUpdate: false);
+            ClearShippingSelection();
             UpdatePlaceholders();
         }
         catch (Exception ex)
@@ -269,7 +269,7 @@ public partial class PosModuleView : UserControl
                     {
                         new TextBlock
                         {
-                            Text = group.Label,
+                            Text = group.Display,
                             FontWeight = FontWeights.SemiBold,
                             FontSize = 12,
                             Foreground = new SolidColorBrush(Color.FromRgb(0x0F, 0x17, 0x2A)),

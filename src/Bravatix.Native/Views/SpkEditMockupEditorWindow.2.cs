@@ -9,6 +9,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
+using Path = System.Windows.Shapes.Path;
 using System.Windows.Threading;
 using Bravatix.Native.Models;
 using Bravatix.Native.Services;
@@ -570,7 +571,7 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
 		internal void PreviewAtMouse(MouseEventArgs e)
 		{
 			Point position = e.GetPosition(list);
-			string text = SpkEditMockupEditorWindow.eex(VisualTreeHelper.HitTest(list, position)?.VisualHit);
+			string text = SpkEditMockupEditorWindow.FindListBoxItemText(VisualTreeHelper.HitTest(list, position)?.VisualHit);
 			if (!string.IsNullOrWhiteSpace(text))
 			{
 				ShowPreview(text);
@@ -600,7 +601,7 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
 		internal void PreviewAtCursor()
 		{
 			Point point = Mouse.GetPosition(list);
-			string text = SpkEditMockupEditorWindow.eex(VisualTreeHelper.HitTest(list, point)?.VisualHit);
+			string text = SpkEditMockupEditorWindow.FindListBoxItemText(VisualTreeHelper.HitTest(list, point)?.VisualHit);
 			if (!string.IsNullOrWhiteSpace(text))
 			{
 				ShowPreview(text);
@@ -631,7 +632,7 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
 
 		internal void OnListItemClick(object sender, MouseButtonEventArgs e)
 		{
-			string text = SpkEditMockupEditorWindow.eex(e.OriginalSource as DependencyObject);
+			string text = SpkEditMockupEditorWindow.FindListBoxItemText(e.OriginalSource as DependencyObject);
 			if (!string.IsNullOrWhiteSpace(text))
 			{
 				ChooseFont(text);
@@ -709,7 +710,7 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
 		internal void OnOutsideMouseDown(object sender, MouseButtonEventArgs e)
 		{
 			DependencyObject src = e.OriginalSource as DependencyObject;
-			if (!SpkEditMockupEditorWindow.eew(src, shell) && !SpkEditMockupEditorWindow.eew(src, combo))
+			if (!SpkEditMockupEditorWindow.IsDescendantOf(src, shell) && !SpkEditMockupEditorWindow.IsDescendantOf(src, combo))
 			{
 				ClosePicker();
 			}
@@ -874,6 +875,8 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
 		public double ah;
 
 		public int? activeMockupId;
+
+		public SpkEditMockupEditorWindow mni => window;
 	}
 
 	private sealed class LogoScope
@@ -881,6 +884,8 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
 		public SpkEditLogoEntry logo;
 
 		public ArtboardScope artboard;
+
+		public ArtboardScope mnj => artboard;
 
 		internal bool IsLogoJob(SpkJobItem j)
 		{

@@ -217,6 +217,9 @@ namespace Bravatix.Native.Views
             if (_namaStyleHost == null || !_canEdit)
                 return;
             _namaStyleHost.Visibility = Visibility.Visible;
+            // Handler bar teks bebas ada di closure bar (+ ToggleButtonStyler, AlignOption, ColorSwatch).
+            var fb = new bar { mjm = this, ann = ann };
+            _freeTextBar = fb;
             var row = NewNamaStyleRow();
             _namaStyleHost.Children.Add(row);
 
@@ -267,6 +270,7 @@ namespace Bravatix.Native.Views
             if (sharpCombo != null)
                 fontCombo.Style = sharpCombo;
             FillFontPreviewCombo(fontCombo, ann.Font, 14, () => ann.Text);
+            fb.fontCombo = fontCombo;
             row.Children.Add(fontCombo);
 
             row.Children.Add(new TextBlock
@@ -328,6 +332,10 @@ namespace Bravatix.Native.Views
 
             var boldBtn = NewNamaToggleChip("B", !(ann.Bold == false), "Bold");
             var italicBtn = NewNamaToggleChip("I", ann.Italic == true, "Italic");
+            fb.boldBtn = boldBtn;
+            fb.italicBtn = italicBtn;
+            boldBtn.Click += (_, _) => fb.ApplyFreeText();
+            italicBtn.Click += (_, _) => fb.ApplyFreeText();
 
             void SyncBoldItalic()
             {
@@ -388,6 +396,7 @@ namespace Bravatix.Native.Views
                 StaysOpen = false,
                 AllowsTransparency = true
             };
+            fb.warnaPopup = warnaPopup;
             var wrpBorder = new Border
             {
                 Background = Brushes.White,
@@ -413,11 +422,7 @@ namespace Bravatix.Native.Views
                     Cursor = Cursors.Hand,
                     ToolTip = h
                 };
-                sw.MouseLeftButtonUp += (_, _) =>
-                {
-                    warnaPopup.IsOpen = false;
-                    _ = SetDesainColorAsync(h);
-                };
+                sw.MouseLeftButtonDown += new ColorSwatch { hex = h, owner = fb }.OnSwatchMouseDown;
                 wrp.Children.Add(sw);
             }
 
@@ -427,13 +432,7 @@ namespace Bravatix.Native.Views
             row.Children.Add(warnaBtn);
             row.Children.Add(new Border { Width = 0, Height = 0, Child = warnaPopup });
 
-            fontCombo.SelectionChanged += async (_, _) =>
-            {
-                if (fontCombo.SelectedItem is not ComboBoxItem it)
-                    return;
-                ann.Font = it.Content?.ToString() ?? "Segoe UI";
-                await RenderPreviewAsync();
-            };
+            fontCombo.SelectionChanged += fb.OnFontComboSelectionChanged;
 
             AppendTextCurveControls(
                 _namaStyleHost,
@@ -441,41 +440,11 @@ namespace Bravatix.Native.Views
                 ann.EffectiveCurveMode,
                 ann.LetterSpacing,
                 ann.EffectivePathOffset,
-                curve =>
-                {
-                    ann.Curve = SpkMockupAnnotation.ClampCurve(curve);
-                    ann.SyncCurveLegacy();
-                    _ = RenderPreviewAsync();
-                },
-                mode =>
-                {
-                    ann.CurveMode = NormalizeCurveMode(mode);
-                    if (ann.CurveMode != "bezier")
-                    {
-                        ann.BezierHandleOut = null;
-                        ann.Bezier2HandleOut = null;
-                    }
-                    ann.SyncCurveLegacy();
-                    _ = RenderPreviewAsync();
-                },
-                spacing =>
-                {
-                    ann.LetterSpacing = spacing == null ? null : SpkMockupAnnotation.ClampLetterSpacing(spacing.Value);
-                    _ = RenderPreviewAsync();
-                },
-                offset =>
-                {
-                    ann.PathOffset = SpkMockupAnnotation.ClampPathOffset(offset);
-                    _ = RenderPreviewAsync();
-                },
-                () =>
-                {
-                    SkemaAutoName.ClearMockupTextCurve(ann);
-                    _ = RenderPreviewAsync();
-                    SyncAfterShapeDesignMutation(ann);
-                    ShowCurveLineEditor(true);
-                    SetCorelStatus("Teks: lurus (bukan lengkung / Bezier)");
-                });
+                fb.OnCurveChanged,
+                fb.SetCurveMode,
+                fb.SetLetterSpacing,
+                fb.SetPathOffset,
+                fb.StraightenText);
 
             _applyNamaFromBar = async () =>
             {
@@ -489,6 +458,7 @@ namespace Bravatix.Native.Views
                     sz = Math.Clamp(ann.Size ?? 100, 20, 200);
                 sz = Math.Clamp(Math.Round(sz), 20, 200);
                 ann.Size = sz;
+                fb.ApplyFreeText();
                 await RenderPreviewAsync();
             };
 

@@ -13,6 +13,7 @@ using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using Bravatix.Native.Models;
 using Bravatix.Native.Services;
+using Path = System.Windows.Shapes.Path;
 
 namespace Bravatix.Native.Views;
 
@@ -248,25 +249,7 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
             HorizontalContentAlignment = HorizontalAlignment.Center,
             VerticalContentAlignment = VerticalAlignment.Center
         };
-        _lockBtn.Click += (_, _) =>
-        {
-            if (!_canEdit) return;
-            var ent = SelectedLogo();
-            if (ent != null)
-            {
-                var p = EnsurePlacement(ent);
-                var next = !(p.ProportionalLock ?? true);
-                p.ProportionalLock = next;
-                foreach (var l in Placements.Where(q => q.IsGroup && q.GroupMemberPlacementId == ent.PlacementId))
-                    l.ProportionalLock = next;
-            }
-            else
-            {
-                var slot = _productSlots[_productActiveIndex];
-                slot.Proportional = !slot.Proportional;
-            }
-            RefreshCorelPropertyBar();
-        };
+        _lockBtn.Click += CorelPropLockButton_Click;
         row.Children.Add(_lockBtn);
         row.Children.Add(CorelPropSep());
 
@@ -388,7 +371,7 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
         void AddTool(Func<Brush, UIElement> iconFactory, string tip, CorelTool t, bool mockup = false)
         {
             var apkDesain = IsApkDesain;
-            var active = (!mockup && _tool == t) || (mockup && !apkDesain);
+            var active = (!mockup && _corelTool == t) || (mockup && !apkDesain);
             var b = new Button
             {
                 Content = iconFactory(active ? iconOn : iconFg),

@@ -162,23 +162,32 @@ public sealed partial class SpkEditView : UserControl
             select = combo.Items[0] as ComboBoxItem;
         combo.SelectedItem = select;
 
-        var suppress = false;
-
-        void Apply()
+        // Pilihan disimpan ke server (pratinjau mockup / teks contoh Nama) lewat MockupSampleSelection.
+        var selection = new MockupSampleSelection
         {
-            if (suppress || combo.SelectedItem is not ComboBoxItem item || item.Tag is not string tag)
+            view = this,
+            combo = combo,
+            job = job,
+            select = select,
+        };
+
+        async Task Apply()
+        {
+            if (selection.suppress || combo.IsDropDownOpen
+                || combo.SelectedItem is not ComboBoxItem item || item.Tag is not string tag
+                || ReferenceEquals(item, selection.select))
                 return;
             var o = options.FirstOrDefault(x => Tag(x) == tag);
             if (o == default)
                 return;
             job.MockupPreviewMode = o.Mode;
             job.MockupPreviewFileId = o.Mode == "designer_file" ? o.FileId : null;
-            SyncPanelSelections();
-            RebuildUi();
+            await selection.ApplyAsync();
+            selection.select = combo.SelectedItem as ComboBoxItem;
         }
 
-        combo.SelectionChanged += (_, _) => Apply();
-        combo.DropDownClosed += (_, _) => Apply();
+        combo.SelectionChanged += async (_, _) => await Apply();
+        combo.DropDownClosed += async (_, _) => await Apply();
 
         return combo;
     }

@@ -13,6 +13,21 @@ public partial class WarehouseMap2dModuleView : UserControl
 {
     private sealed partial class SlotEditBootstrap
     {
+        public WarehouseMap2dModuleView owf = null!;
+        public WarehouseRackModelDto model = null!;
+        public string? localImagePath;
+        public Window window = null!;
+        public Canvas stage = null!;
+        public Button saveBtn = null!;
+        public double designW;
+        public double designH;
+        public List<SlotEditorBox> boxes = new();
+        public SlotEditorBox? selected;
+        public Action<SlotEditorBox> owl = null!;
+        public Border? dragBox;
+        public Point dragOffset;
+        public WarehouseRackModelSlotsDto? result;
+
         internal async void OnSaveClick(
             object _,
             RoutedEventArgs __)

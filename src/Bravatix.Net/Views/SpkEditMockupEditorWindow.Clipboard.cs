@@ -26,19 +26,19 @@ internal sealed partial class SpkEditMockupEditorWindow
                      || SelectedShapeAnnotation() != null;
         var hasClip = _designClipboard != null;
 
-        menu.Items.Add(eds("Undo\tCtrl+Z", "Batalkan aksi terakhir", () => UndoDesign(), _undoStack.Count > 0));
-        menu.Items.Add(eds("Redo\tCtrl+Y", "Ulangi aksi yang dibatalkan", () => RedoDesign(), _redoStack.Count > 0));
+        menu.Items.Add(CreateMenuItem("Undo\tCtrl+Z", "Batalkan aksi terakhir", () => UndoDesign(), _undoStack.Count > 0));
+        menu.Items.Add(CreateMenuItem("Redo\tCtrl+Y", "Ulangi aksi yang dibatalkan", () => RedoDesign(), _redoStack.Count > 0));
         menu.Items.Add(new Separator());
-        menu.Items.Add(eds("Cut\tCtrl+X", "Potong objek ke clipboard", () => CutSelectedDesignObject(), hasObj));
-        menu.Items.Add(eds("Copy\tCtrl+C", "Salin objek ke clipboard", () => CopySelectedDesignObject(), hasObj));
-        menu.Items.Add(eds("Paste\tCtrl+V", "Tempel dari clipboard", () => PasteDesignClipboard(), hasClip));
-        menu.Items.Add(eds("Duplicate\tCtrl+D", "Gandakan objek di tempat", () => DuplicateSelectedDesignObject(), hasObj));
+        menu.Items.Add(CreateMenuItem("Cut\tCtrl+X", "Potong objek ke clipboard", () => CutSelectedDesignObject(), hasObj));
+        menu.Items.Add(CreateMenuItem("Copy\tCtrl+C", "Salin objek ke clipboard", () => CopySelectedDesignObject(), hasObj));
+        menu.Items.Add(CreateMenuItem("Paste\tCtrl+V", "Tempel dari clipboard", () => PasteDesignClipboard(), hasClip));
+        menu.Items.Add(CreateMenuItem("Duplicate\tCtrl+D", "Gandakan objek di tempat", () => DuplicateSelectedDesignObject(), hasObj));
         menu.Items.Add(new Separator());
-        menu.Items.Add(eds("Delete\tDel", "Hapus objek", () => TryDeleteSelectedObject(), hasObj));
+        menu.Items.Add(CreateMenuItem("Delete\tDel", "Hapus objek", () => TryDeleteSelectedObject(), hasObj));
         if (forText)
         {
             menu.Items.Add(new Separator());
-            menu.Items.Add(eds("Edit Text…", "Ubah isi teks", () => OpenEditTextForSelection(), hasObj));
+            menu.Items.Add(CreateMenuItem("Edit Text…", "Ubah isi teks", () => OpenEditTextForSelection(), hasObj));
         }
         menu.Items.Add(new Separator());
 
@@ -49,10 +49,10 @@ internal sealed partial class SpkEditMockupEditorWindow
             Padding = new Thickness(10, 4, 24, 4),
             IsEnabled = hasObj && _canEdit
         };
-        order.Items.Add(eds("To Front", "Ke depan sekali", () => OrderSelectedDesignObject("front"), hasObj));
-        order.Items.Add(eds("Forward One", "Maju satu layer", () => OrderSelectedDesignObject("forward"), hasObj));
-        order.Items.Add(eds("Backward One", "Mundur satu layer", () => OrderSelectedDesignObject("backward"), hasObj));
-        order.Items.Add(eds("To Back", "Ke belakang sekali", () => OrderSelectedDesignObject("back"), hasObj));
+        order.Items.Add(CreateMenuItem("To Front", "Ke depan sekali", () => OrderSelectedDesignObject("front"), hasObj));
+        order.Items.Add(CreateMenuItem("Forward One", "Maju satu layer", () => OrderSelectedDesignObject("forward"), hasObj));
+        order.Items.Add(CreateMenuItem("Backward One", "Mundur satu layer", () => OrderSelectedDesignObject("backward"), hasObj));
+        order.Items.Add(CreateMenuItem("To Back", "Ke belakang sekali", () => OrderSelectedDesignObject("back"), hasObj));
         menu.Items.Add(order);
 
         return menu;

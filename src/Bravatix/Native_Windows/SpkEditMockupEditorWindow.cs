@@ -23,8 +23,7 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
 
         if (logo is not null)
         {
-            mark = _spk.Jobs.FirstOrDefault(j => j.Produk.Contains("mark", StringComparison.OrdinalIgnoreCase) ||
-                                                   j.Produk.Contains("nama", StringComparison.OrdinalIgnoreCase));
+            mark = _spk.Jobs.FirstOrDefault(j => j.Id == logo.JobId);
             if (mark is not null && IsNamaMark(mark))
             {
                 var linesSig = string.Join("|", ResolveNamaLinesForLogo(logo, mark).Select(l => $"{l.Text}:{l.Font}:{l.Size}:{l.Bold}:{l.Italic}"));
@@ -143,7 +142,8 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
 
         var fontCombo = new ComboBox { Width = 180, Height = 26, MinHeight = 0, FontSize = 13, Margin = new Thickness(0, 0, 6, 0), VerticalContentAlignment = VerticalAlignment.Center, MaxDropDownHeight = 380, ToolTip = "Font. Saat daftar terbuka, kanan menampilkan pratinjau teks." };
         if (Application.Current?.TryFindResource("SharpComboBoxCompact") is Style fontCompactStyle) fontCombo.Style = fontCompactStyle;
-        FillFontPreviewCombo(fontCombo, active.Font, 15, ApplyNamaStyleFast);
+        FillFontPreviewCombo(fontCombo, active.Font, 15, () => _propTextContent?.Text ?? active.Text);
+        _propFontCombo = fontCombo;
         row.Children.Add(fontCombo);
 
         Button boldBtn = MakeTinyToggle("B", active.Bold != false, "Bold");
@@ -189,6 +189,7 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
                 ApproveMockupCutLogo(logo);
                 logo.NamaCatatan = namaStyleEditPrefix + NormalizeHex(hex);
                 logo.NamaCatatanFrom = "editor-inline";
+                logo.NamaColor = NormalizeHex(hex) ?? hex;
                 colorBtn.Background = Hex(hex);
                 warnaPopup.IsOpen = false;
                 _namaStyleBarKey = "";

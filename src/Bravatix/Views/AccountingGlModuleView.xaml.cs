@@ -525,7 +525,7 @@ public partial class AccountingGlModuleView : UserControl
             ContentHost.Children.Add(card);
             void RenderCashDonut()
                 => AccountingChartRenderer.RenderDonut(canvas,
-                    closings.Select(c => c.Label).ToList(), closings.Select(c => c.Amount).ToList(), true, centerLabel: "Kas");
+                    closings.Select(c => c.Label).ToList(), closings.Select(c => c.Amount).ToList(), true, centerCaption: "Kas");
             canvas.SizeChanged += (_, _) => RenderCashDonut();
             Dispatcher.BeginInvoke(new Action(RenderCashDonut), System.Windows.Threading.DispatcherPriority.Loaded);
         }
@@ -618,11 +618,11 @@ public partial class AccountingGlModuleView : UserControl
             System.Windows.Media.Color.FromRgb(225, 29, 72),
             net >= 0 ? System.Windows.Media.Color.FromRgb(5, 150, 105) : System.Windows.Media.Color.FromRgb(190, 18, 60),
         };
-        flowCanvas.SizeChanged += (_, _) => AccountingChartRenderer.RenderBars(flowCanvas, labels, values, horizontal: true, colorByIndex: flowColors);
+        flowCanvas.SizeChanged += (_, _) => AccountingChartRenderer.RenderBars(flowCanvas, labels, values, horizontal: true, colors: flowColors);
         flowCard.Child = flowCanvas;
         flowCard.Margin = new Thickness(0, 0, 0, 12);
         ContentHost.Children.Add(flowCard);
-        Dispatcher.BeginInvoke(new Action(() => AccountingChartRenderer.RenderBars(flowCanvas, labels, values, horizontal: true, colorByIndex: flowColors)),
+        Dispatcher.BeginInvoke(new Action(() => AccountingChartRenderer.RenderBars(flowCanvas, labels, values, horizontal: true, colors: flowColors)),
             System.Windows.Threading.DispatcherPriority.Loaded);
 
         // Contribution donut
@@ -656,7 +656,7 @@ public partial class AccountingGlModuleView : UserControl
             ContentHost.Children.Add(card);
             void RenderExpenseDonut()
                 => AccountingChartRenderer.RenderDonut(canvas,
-                    expenseRows.Select(x => x.Label).ToList(), expenseRows.Select(x => x.Amount).ToList(), true, centerLabel: "Beban");
+                    expenseRows.Select(x => x.Label).ToList(), expenseRows.Select(x => x.Amount).ToList(), true, centerCaption: "Beban");
             canvas.SizeChanged += (_, _) => RenderExpenseDonut();
             Dispatcher.BeginInvoke(new Action(RenderExpenseDonut), System.Windows.Threading.DispatcherPriority.Loaded);
         }

@@ -100,7 +100,7 @@ namespace Bravatix.Native.Views
             var labels = _dashData.Stats.Select(ShortStatLabel).ToList();
             var values = _dashData.Stats.Select(s => (double)s.Value).ToList();
             var colors = _dashData.Stats.Select(s => (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(s.Color)).ToList();
-            AccountingChartRenderer.RenderDonut(_statusChart, labels, values, false, "Total", colors, legend: true);
+            AccountingChartRenderer.RenderDonut(_statusChart, labels, values, false, "Total", colors, showLegend: true);
         }
 
         /// <summary>Label donut — harus diterjemahkan agar tidak tampil bahasa Inggris teknis.</summary>

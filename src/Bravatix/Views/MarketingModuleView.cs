@@ -23,8 +23,8 @@ public partial class MarketingModuleView : UserControl
         var cacheKey = BuildAiPostCacheKey(post);
         var chatMessages = new ObservableCollection<MarketingAiChatMessage>();
         string? category = null;
-        ManualPostMetrics? metrics = null;
-        AiPostAiAnalysis? analysis = null;
+        Dictionary<string, object?>? metrics = null;
+        MarketingAiAnalysisResult? analysis = null;
         if (_aiPostAnalysisCache.TryGetValue(cacheKey, out var cached))
         {
             category = cached.Category;
@@ -76,12 +76,10 @@ public partial class MarketingModuleView : UserControl
 
         var headerGrid = new DockPanel { LastChildFill = true };
 
-        var closeBtn = MakeAiDialogHeaderBtn("✕", "Tutup");
+        var closeBtn = CreateAiHeaderButton("✕", "Tutup");
         closeBtn.Margin = new Thickness(0);
-        closeBtn.Click += (_, _) => dlg.Close();
 
-        var maxBtn = MakeAiDialogHeaderBtn("⛶", "Fullscreen / kecilkan");
-        maxBtn.Click += (_, _) => dlg.WindowState = WindowState.Normal;
+        var maxBtn = CreateAiHeaderButton("⛶", "Fullscreen / kecilkan");
 
         var actions = new StackPanel
         {
@@ -107,7 +105,6 @@ public partial class MarketingModuleView : UserControl
 
         header.Child = headerGrid;
         header.Cursor = Cursors.SizeAll;
-        header.MouseLeftButtonDown += (_, e) => { if (e.ClickCount == 1) dlg.DragMove(); else dlg.WindowState = WindowState.Normal; };
         DockPanel.SetDock(header, Dock.Top);
         dialogShell.Children.Add(header);
 
@@ -124,22 +121,44 @@ public partial class MarketingModuleView : UserControl
         var sharesBox = CreateAiManualInput(post.SharesValue > 0 ? post.SharesValue.ToString() : "");
 
         var manualFieldsGrid = new System.Windows.Controls.Primitives.UniformGrid { Columns = 2 };
+        var ctx = new AiPostAnalysisDialogContext
+        {
+            owner = this,
+            dlg = dlg,
+            shell = shell,
+            manualFieldsGrid = manualFieldsGrid,
+            post = post,
+            cacheKey = cacheKey,
+            isTikTok = isTikTok,
+            autoCategory = autoCategory,
+            category = category ?? autoCategory,
+            metrics = metrics ?? BuildAiMetricsFromPost(post, autoCategory, cached?.NicheNote ?? ""),
+            analysis = analysis,
+            chatMessages = chatMessages,
+            nicheBox = nicheBox,
+            reachBox = reachBox,
+            viewsBox = viewsBox,
+            likesBox = likesBox,
+            commentsBox = commentsBox,
+            savesBox = savesBox,
+            sharesBox = sharesBox,
+        };
         if (isTikTok)
         {
-            AddAiManualField(manualFieldsGrid, "Views / Impresi", viewsBox);
-            AddAiManualField(manualFieldsGrid, "Likes", likesBox);
-            AddAiManualField(manualFieldsGrid, "Komentar", commentsBox);
-            AddAiManualField(manualFieldsGrid, "Share", sharesBox);
-            AddAiManualField(manualFieldsGrid, "Favorit / Save", savesBox);
+            ctx.AddManualField("Views / Impresi", viewsBox);
+            ctx.AddManualField("Likes", likesBox);
+            ctx.AddManualField("Komentar", commentsBox);
+            ctx.AddManualField("Share", sharesBox);
+            ctx.AddManualField("Favorit / Save", savesBox);
         }
         else
         {
-            AddAiManualField(manualFieldsGrid, "Jangkauan (Reach)", reachBox);
-            AddAiManualField(manualFieldsGrid, "Tayangan / Views", viewsBox);
-            AddAiManualField(manualFieldsGrid, "Suka", likesBox);
-            AddAiManualField(manualFieldsGrid, "Komentar", commentsBox);
-            AddAiManualField(manualFieldsGrid, "Simpan (Saves)", savesBox);
-            AddAiManualField(manualFieldsGrid, "Share", sharesBox);
+            ctx.AddManualField("Jangkauan (Reach)", reachBox);
+            ctx.AddManualField("Tayangan / Views", viewsBox);
+            ctx.AddManualField("Suka", likesBox);
+            ctx.AddManualField("Komentar", commentsBox);
+            ctx.AddManualField("Simpan (Saves)", savesBox);
+            ctx.AddManualField("Share", sharesBox);
         }
 
         var nicheRow = new StackPanel { Margin = new Thickness(0, 0, 0, 12) };
@@ -193,13 +212,6 @@ public partial class MarketingModuleView : UserControl
             FontWeight = FontWeights.SemiBold,
             FontSize = 12
         };
-        toggleManualBtn.Click += (_, _) =>
-        {
-            var show = manualPanel.Visibility != Visibility.Visible;
-            manualPanel.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
-            toggleManualBtn.Content = show ? "Sembunyikan analisis manual" : "Analisis manual";
-        };
-
         var statusText = new TextBlock
         {
             FontSize = 12,
@@ -327,8 +339,6 @@ public partial class MarketingModuleView : UserControl
         resultPanel.Children.Add(diagnosisCard);
         resultPanel.Children.Add(bulletGrid);
         resultPanel.Children.Add(tipsCard);
-        if (analysis != null)
-            RenderAiAnalysisResult(analysis, diagnosisText, strengthsList, issuesList, tipsList, targetsPanel, targetsList);
 
         var chatList = new ItemsControl
         {
@@ -352,7 +362,6 @@ public partial class MarketingModuleView : UserControl
             FontSize = 13,
             BorderBrush = new SolidColorBrush(Color.FromRgb(226, 232, 240)),
             BorderThickness = new Thickness(1),
-            IsEnabled = analysis != null
         };
 
         var sendBtn = new Button
@@ -366,126 +375,6 @@ public partial class MarketingModuleView : UserControl
             Foreground = Brushes.White,
             BorderThickness = new Thickness(0),
             FontWeight = FontWeights.SemiBold,
-            IsEnabled = analysis != null
-        };
-
-        analyzeBtn.Click += async (_, _) =>
-        {
-            if (!await EnsureAiReadyAsync())
-                return;
-
-            var m = ReadManualMetrics(reachBox, likesBox, commentsBox, savesBox, viewsBox, nicheBox, sharesBox);
-            category = m.CategoryKey ?? autoCategory;
-            metrics = m;
-            analysis = null;
-            chatMessages.Clear();
-            _aiPostAnalysisCache.Remove(cacheKey);
-            diagnosisText.Text = "";
-            strengthsList.ItemsSource = null;
-            issuesList.ItemsSource = null;
-            tipsList.ItemsSource = null;
-            targetsList.ItemsSource = null;
-            targetsPanel.Visibility = Visibility.Collapsed;
-            resultPanel.Visibility = Visibility.Collapsed;
-            sendBtn.IsEnabled = false;
-            chatBox.IsEnabled = false;
-            statusText.Text = "Menganalisis…";
-            analyzeBtn.IsEnabled = false;
-
-            try
-            {
-                analysis = await RunAiPostDeepAnalysisAsync(post, category, m);
-                diagnosisText.Text = analysis.Diagnosis;
-                RenderAiAnalysisResult(analysis, diagnosisText, strengthsList, issuesList, tipsList, targetsPanel, targetsList);
-                resultPanel.Visibility = Visibility.Visible;
-                statusText.Text = "Analisis siap. Diskusi tips di bawah.";
-                sendBtn.IsEnabled = true;
-                chatBox.IsEnabled = true;
-                _aiPostAnalysisCache[cacheKey] = new AiPostAnalysisCacheEntry
-                {
-                    Category = category,
-                    Metrics = m,
-                    Analysis = analysis,
-                    Chat = chatMessages.ToList()
-                };
-            }
-            catch (Exception ex)
-            {
-                diagnosisText.Text = ex.Message;
-                statusText.Text = "Analisis gagal.";
-            }
-            finally
-            {
-                analyzeBtn.IsEnabled = true;
-            }
-        };
-
-        sendBtn.Click += async (_, _) =>
-        {
-            if (category == null || analysis == null) return;
-            var text = chatBox.Text?.Trim();
-            if (string.IsNullOrEmpty(text)) return;
-
-            chatMessages.Add(new MarketingAiChatMessage
-            {
-                Role = "user",
-                Content = text,
-                TimeLabel = $"{post.PlatformLabel} · {DateTime.Now:HH:mm}"
-            });
-            chatBox.Clear();
-            chatScroll.ScrollToEnd();
-
-            var thinking = new MarketingAiChatMessage
-            {
-                Role = "ai",
-                Content = "Sedang memikirkan jawaban…",
-                TimeLabel = "",
-                IsThinking = true
-            };
-            chatMessages.Add(thinking);
-            chatScroll.ScrollToEnd();
-            sendBtn.IsEnabled = false;
-
-            try
-            {
-                var reply = await SendAiAdvisorChatAsync(
-                    post,
-                    category,
-                    BuildAiPostContextCard(post, autoCategory, metrics ?? BuildManualPostMetricsFromPost(post), category),
-                    BuildAiPostMetricSummary(post, category, metrics ?? BuildManualPostMetricsFromPost(post)),
-                    analysis,
-                    chatMessages.Where(m => !m.IsThinking));
-
-                chatMessages.Remove(thinking);
-                chatMessages.Add(new MarketingAiChatMessage
-                {
-                    Role = "ai",
-                    Content = reply,
-                    TimeLabel = $"{post.PlatformLabel} · {DateTime.Now:HH:mm}"
-                });
-                _aiPostAnalysisCache[cacheKey] = new AiPostAnalysisCacheEntry
-                {
-                    Category = category,
-                    Metrics = metrics ?? BuildManualPostMetricsFromPost(post),
-                    Analysis = analysis,
-                    Chat = chatMessages.ToList()
-                };
-            }
-            catch (Exception ex)
-            {
-                chatMessages.Remove(thinking);
-                chatMessages.Add(new MarketingAiChatMessage
-                {
-                    Role = "ai",
-                    Content = $"Maaf, chat gagal: {ex.Message}",
-                    TimeLabel = $"{post.PlatformLabel} · {DateTime.Now:HH:mm}"
-                });
-            }
-            finally
-            {
-                chatScroll.ScrollToEnd();
-                sendBtn.IsEnabled = true;
-            }
         };
 
         var content = new StackPanel();
@@ -537,26 +426,30 @@ public partial class MarketingModuleView : UserControl
 
         shell.Child = dialogShell;
         dlg.Content = shell;
-        dlg.Loaded += (_, _) =>
-        {
-            UiMotion.AnimateWindowOpen(dlg, shell);
-            dlg.WindowState = WindowState.Normal;
-            dlg.WindowStartupLocation = WindowStartupLocation.Manual;
-        };
-        dlg.Closed += (_, _) =>
-        {
-            if (category != null && analysis != null)
-            {
-                _aiPostAnalysisCache[cacheKey] = new AiPostAnalysisCacheEntry
-                {
-                    Category = category,
-                    Metrics = metrics ?? BuildManualPostMetricsFromPost(post),
-                    Analysis = analysis,
-                    NicheNote = nicheBox.Text?.Trim() ?? "",
-                    Chat = chatMessages.ToList()
-                };
-            }
-        };
+        ctx.manualPanel = manualPanel;
+        ctx.toggleManualBtn = toggleManualBtn;
+        ctx.statusText = statusText;
+        ctx.diagnosisText = diagnosisText;
+        ctx.strengthsList = strengthsList;
+        ctx.issuesList = issuesList;
+        ctx.tipsList = tipsList;
+        ctx.targetsList = targetsList;
+        ctx.targetsPanel = targetsPanel;
+        ctx.resultPanel = resultPanel;
+        ctx.chatBox = chatBox;
+        ctx.sendBtn = sendBtn;
+        ctx.chatScroll = chatScroll;
+        if (analysis != null)
+            ctx.ShowAnalysis(analysis);
+
+        closeBtn.Click += ctx.OnCloseClick;
+        maxBtn.Click += ctx.OnMaximizeToggleClick;
+        header.MouseLeftButtonDown += ctx.OnHeaderMouseDown;
+        toggleManualBtn.Click += ctx.OnToggleManualClick;
+        analyzeBtn.Click += ctx.OnAnalyzeClick;
+        sendBtn.Click += ctx.OnSendChatClick;
+        dlg.Loaded += ctx.OnDialogLoaded;
+        dlg.Closed += ctx.OnDialogClosed;
         _ = dlg.ShowDialog();
     }
 }

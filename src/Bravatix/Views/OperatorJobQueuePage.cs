@@ -18,8 +18,8 @@ namespace Bravatix.Native.Views
         public string Customer => _source.Customer;
         public string Services => _source.Services;
         public string WorkButtonLabel => _source.WorkButtonLabel;
-        public string PreviewUrl => _source.PreviewUrl;
-        public Visibility PreviewVisibility => _source.PreviewVisibility;
+        public string PreviewUrl => _source.PreviewUrl ?? string.Empty;
+        public Visibility PreviewVisibility => string.IsNullOrWhiteSpace(_source.PreviewUrl) ? Visibility.Collapsed : Visibility.Visible;
 
         // Progress summary
         public string ProgressLine => string.IsNullOrWhiteSpace(_source.ProgressSummary)

@@ -212,6 +212,16 @@ public partial class PosDraftsModuleView : UserControl
         }
     }
 
+    private bool MatchesDate(PosDraftSummary d)
+    {
+        if (_date != "custom")
+            return true;
+        if (d.UpdatedAt is not { } at)
+            return false;
+        var day = at.ToLocalTime().Date;
+        return day >= RangePicker.FromDate.Date && day <= RangePicker.ToDate.Date;
+    }
+
     private static bool Contains(string? haystack, string needle) =>
         !string.IsNullOrWhiteSpace(haystack)
         && haystack.Contains(needle, StringComparison.OrdinalIgnoreCase);

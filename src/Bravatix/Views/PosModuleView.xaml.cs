@@ -502,7 +502,7 @@ namespace Bravatix.Native.Views
             if (!(customer.IsVip && customer.Id > 0))
             {
                 if (wasVip || !string.IsNullOrWhiteSpace(_vipDiscountKind))
-                    ClearVipDiscount(refreshTotals: true);
+                    ClearVipDiscount(updateTotals: true);
             }
             else if (DiscountOverlay.Visibility == Visibility.Visible)
                 RefreshVipDiscountPanel();
@@ -532,7 +532,7 @@ namespace Bravatix.Native.Views
 
                 try
                 {
-                    var input = PromptWhatsAppPhone(typedName, createMode: true, requireName, requirePhone);
+                    var input = PromptWhatsAppPhone(typedName, walkIn: true, requireName, requirePhone);
                     if (input == null)
                         return false;
                     if (requirePhone && string.IsNullOrWhiteSpace(input.Phone))
@@ -570,7 +570,7 @@ namespace Bravatix.Native.Views
 
             try
             {
-                var input = PromptWhatsAppPhone(_selectedCustomer.Name, createMode: false, requireName, requirePhone);
+                var input = PromptWhatsAppPhone(_selectedCustomer.Name, walkIn: false, requireName, requirePhone);
                 if (input == null)
                     return false;
                 if (requirePhone && string.IsNullOrWhiteSpace(input.Phone))

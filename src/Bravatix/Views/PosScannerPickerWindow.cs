@@ -199,7 +199,7 @@ public sealed class PosScannerPickerWindow : Window
             string? error = null;
             try
             {
-                devices = BarcodeScannerDeviceService.ListDevices(null, refresh: true);
+                devices = BarcodeScannerDeviceService.ListDevices(null, forceRefresh: true);
             }
             catch (Exception ex)
             {

@@ -17,36 +17,6 @@ namespace Bravatix.Native.Views;
 
 internal sealed partial class SpkEditMockupEditorWindow : Window
 {
-    private async Task ApplyNamaStyleAsync(
-        SpkJobItem job,
-        string hex,
-        IReadOnlyList<NamaPreviewLine> lines,
-        string align = "center")
-    {
-        const string namaSampleMarker = "__SPK_GET_SNAPSHOT__";
-        var sampleJobKey = "custom:" + namaSampleMarker;
-        var customMockupName = "03_NAMA_" + Guid.NewGuid().ToString("N");
-        var prepared = await _spk.PrepareOneAsync(
-            sampleJobKey,
-            null,
-            true,
-            namaSampleMarker,
-            new StudioApplyOverride { NamaJadi = namaSampleMarker },
-            customMockupName,
-            "nama",
-            hex,
-            false,
-            new StudioMockupLayout
-            {
-                NamaX = 61m,
-                NamaY = 40m,
-                NamaWidth = 34m,
-                NamaAlign = align,
-                NamaLines = lines
-            });
-        await _spk.ApplyPreparedMockupBatchAsync(new[] { prepared });
-    }
-
     private List<string> CollectNamaSampleOptions()
     {
         var list = new List<string> { "Nama" };

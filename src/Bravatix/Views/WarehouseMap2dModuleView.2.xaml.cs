@@ -132,15 +132,14 @@ public partial class WarehouseMap2dModuleView : UserControl
             var deleteBtn = MakeModelDialogButton("Hapus", false);
             deleteBtn.Click += async (_, _) =>
             {
-                var ok = await Services.StyledDialogService.ConfirmAsync(
+                var ok = await StyledDialogService.ConfirmAsync(
                     form,
                     "Hapus model rak?",
                     $"Model \"{existing.Name}\" akan dihapus dari perpustakaan gambar.",
                     "Hapus",
                     "Batal");
                 if (!ok) return;
-                await WarehouseMap2dMinioService.DeleteModelAsync(existing.Id);
-                WarehouseMap2dApiService.InvalidateCatalogCache();
+                await App.Api.DeleteWarehouseRackModelAsync(existing.Id);
                 await RefreshLibrary();
                 form.DialogResult = false;
                 form.Close();
@@ -185,18 +184,17 @@ public partial class WarehouseMap2dModuleView : UserControl
             {
                 if (isNew)
                 {
-                    await WarehouseMap2dMinioService.UploadModelAsync(name, imagePath!, levels, rows, face);
+                    await App.Api.UploadWarehouseRackModelAsync(name, face, levels, rows, imagePath!);
                 }
                 else
                 {
                     if (!string.IsNullOrWhiteSpace(replaceImagePath))
                     {
-                        await WarehouseMap2dMinioService.DeleteModelAsync(existing!.Id);
-                        await WarehouseMap2dMinioService.UploadModelAsync(name, replaceImagePath, levels, rows, face);
+                        await App.Api.UpdateWarehouseRackModelAsync(existing!.Id, name, face, levels, rows, replaceImagePath);
                     }
                     else
                     {
-                        await WarehouseMap2dApiService.UpdateModelAsync(existing!.Id, name, levels, rows, face);
+                        await App.Api.UpdateWarehouseRackModelAsync(existing!.Id, name, face, levels, rows);
                     }
                 }
                 form.DialogResult = true;

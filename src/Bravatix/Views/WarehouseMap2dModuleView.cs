@@ -468,7 +468,7 @@ public partial class WarehouseMap2dModuleView : UserControl
                     Text = sz.ChipLabel,
                     FontSize = fillCell ? 11 : 9,
                     FontWeight = FontWeights.SemiBold,
-                    Foreground = sz.ChipForeground,
+                    Foreground = (Brush)sz.ChipForeground,
                 },
             });
         }

@@ -16,11 +16,44 @@ public partial class WarehouseMap2dModuleView : UserControl
 {
     private sealed class SlotEditorBox
     {
+        public SlotEditorBox()
+        {
+        }
+
+        [System.Diagnostics.CodeAnalysis.SetsRequiredMembers]
+        public SlotEditorBox(int level, int row, Rect designRect, FrameworkElement frame, Border rect, TextBlock label, Thumb resizeBR)
+        {
+            Level = level;
+            Row = row;
+            DesignRect = designRect;
+            Frame = frame;
+            Box = rect;
+            Grip = resizeBR;
+            Label = label;
+        }
+
         public int Level { get; set; }
         public int Row { get; set; }
         public required Border Box { get; init; }
         public required Thumb Grip { get; init; }
         public required TextBlock Label { get; init; }
+
+        /// <summary>Posisi dan ukuran kotak dalam koordinat gambar model.</summary>
+        public Rect DesignRect { get; set; }
+
+        /// <summary>Wadah kotak + label + pegangan ukuran di atas gambar.</summary>
+        public FrameworkElement Frame { get; init; } = null!;
+
+        public Border Rect => Box;
+
+        public Thumb ResizeBR => Grip;
+
+        /// <summary>Garis tepi tegas (kotak terpakai) atau redup (tidak menyentuh sel mana pun).</summary>
+        public bool Stroke
+        {
+            get => Box.Opacity >= 1;
+            set => Box.Opacity = value ? 1 : 0.55;
+        }
     }
 
     /// <summary>Urutan alami kode rak (1.1, 1.2, …, 1.10).</summary>
@@ -95,8 +128,6 @@ public partial class WarehouseMap2dModuleView : UserControl
         public bool Selected { get; set; }
     }
 
-    private static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
-    private static readonly SolidColorBrush InkBrush = Freeze(Color.FromRgb(15, 23, 42));
     private static readonly SolidColorBrush AmberBrush = Freeze(Color.FromRgb(245, 158, 11));
     private static readonly SolidColorBrush TealBrush = Freeze(Color.FromRgb(15, 118, 110));
     private static readonly SolidColorBrush GoldBrush = Freeze(Color.FromRgb(184, 134, 11));
@@ -120,7 +151,7 @@ public partial class WarehouseMap2dModuleView : UserControl
         StatusText.Text = "Gantungan diputar.";
     }
 
-    private static (string Kind, string? Label, double WidthM, double DepthM, string Color) ShapeSpec(string tool) => tool switch
+    private static (string Kind, string? Label, double Width, double Depth, string Color) ShapeSpec(string tool) => tool switch
     {
         "wall" => ("wall", null, 4, 0.28, "#111827"),
         "pillar" => ("pillar", null, 0.5, 0.5, "#111827"),

@@ -110,7 +110,7 @@ public partial class PosModuleView : UserControl
         bool serverOnline = mainOnline != null && mainOnline.IsServerOnline;
         if (!serverOnline)
         {
-            serverOnline = await EnsureServerOnlineForCheckoutAsync().ConfigureAwait(true);
+            serverOnline = await EnsureServerConnectionForCheckoutAsync().ConfigureAwait(true);
         }
 
         if (method.EffectiveMode == "va")
@@ -255,7 +255,7 @@ public partial class PosModuleView : UserControl
             {
                 var mainS = ResolveHostMainWindow();
                 if (!(mainS != null && mainS.IsServerOnline)
-                    && !await EnsureServerOnlineForCheckoutAsync().ConfigureAwait(true))
+                    && !await EnsureServerConnectionForCheckoutAsync().ConfigureAwait(true))
                 {
                     ShowCheckoutError("Bayar nota Studio butuh Online — tidak bisa disimpan offline.");
                     return;
@@ -414,7 +414,7 @@ public partial class PosModuleView : UserControl
                 }).ToList(),
             };
 
-            bool serverReady = await EnsureServerOnlineForCheckoutAsync().ConfigureAwait(true);
+            bool serverReady = await EnsureServerConnectionForCheckoutAsync().ConfigureAwait(true);
             if (!serverReady || string.IsNullOrWhiteSpace(_activeQrisOrderId))
             {
                 var payMode = method.EffectiveMode;

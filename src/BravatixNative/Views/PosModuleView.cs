@@ -201,7 +201,7 @@ public partial class PosModuleView : UserControl
         var raw = (ManualDiscountValueBox.Text ?? string.Empty).Trim();
         if (string.IsNullOrWhiteSpace(raw) || raw == "0")
         {
-            ClearManualDiscount(clearUi: true);
+            ClearManualDiscount(updateTotals: true);
             ManualDiscountValueBox.Text = "0";
             SetManualDiscountStatus("Diskon manual dihapus.", false);
             UpdateDiscountPopupAmount();
@@ -224,7 +224,7 @@ public partial class PosModuleView : UserControl
         amount = Math.Round(Math.Max(0, amount), 0, MidpointRounding.AwayFromZero);
         if (amount <= 0)
         {
-            ClearManualDiscount(clearUi: true);
+            ClearManualDiscount(updateTotals: true);
             ManualDiscountValueBox.Text = "0";
             SetManualDiscountStatus("Diskon manual dihapus.", false);
             UpdateDiscountPopupAmount();
@@ -273,8 +273,8 @@ public partial class PosModuleView : UserControl
         }
 
         // Nominal tidak otomatis ikut member — kode/promo manual bukan kartu member.
-        ClearAppliedPromoCode(clearUi: true);
-        ClearVipDiscount(showStatus: false);
+        ClearAppliedPromoCode(clearInput: true);
+        ClearVipDiscount(updateTotals: false);
         SetVipDiscountStatus(string.Empty, false);
         if (DiscountCombo.Items.Count > 0)
         {

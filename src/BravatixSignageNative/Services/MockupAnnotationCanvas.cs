@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Shapes;
+using Path = System.Windows.Shapes.Path;
 using Bravatix.Native.Models;
 
 namespace Bravatix.Native.Services;

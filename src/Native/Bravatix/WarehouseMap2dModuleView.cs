@@ -12,6 +12,20 @@ public partial class WarehouseMap2dModuleView : System.Windows.Controls.UserCont
     /// <summary>Popup rak mode lihat saja: pilih sel dengan panah, Enter/Spasi buka produk di sel.</summary>
     private sealed partial class boj
     {
+        public WarehouseMap2dModuleView osi = null!;
+        public WarehouseRackDto rack = null!;
+        public Window window = null!;
+        public int levels;
+        public int rows;
+        public int gridCols;
+        public bool hanging;
+        public bool warehouseSplit;
+        public bool onProductsPage;
+        public List<(int, int)> cellOrder = new();
+        public (int, int) picked;
+        public Action<int, int>? paintSelection;
+        public Action osl = null!;
+
         internal void HandleKeyDown(object sender, KeyEventArgs e)
         {
             if (onProductsPage)

@@ -59,6 +59,21 @@ public sealed partial class NativeApiClient
         await EnsureSuccessAsync(response, cancellationToken);
     }
 
+    // --- Marketing: analisis AI per post -------------------------------
+
+    /// <summary>Analisis AI satu post (server menyimpan hasil &amp; chat per post; <c>force</c> = hitung ulang).</summary>
+    public async Task<MarketingAiAnalyzeResponse> AnalyzeMarketingContentAiAsync(
+        MarketingAiAnalyzeRequest request,
+        CancellationToken cancellationToken = default)
+    {
+        var response = await _http.PostAsJsonAsync(
+            "api/native/v1/marketing/ai/analyze", request, JsonOptions(), cancellationToken);
+        await EnsureSuccessAsync(response, cancellationToken);
+
+        return await response.Content.ReadFromJsonAsync<MarketingAiAnalyzeResponse>(JsonOptions(), cancellationToken)
+               ?? new MarketingAiAnalyzeResponse();
+    }
+
     // --- Marketing: media / komentar / DM -----------------------------
 
     public async Task<MarketingListResponse<MarketingMediaItem>> GetMarketingMediaAsync(

@@ -903,30 +903,25 @@ public partial class AccountingModuleView : UserControl
             charts.DailyLabels,
             charts.DailyRevenue,
             charts.DailyNetProfit,
-            fillColor: null,
-            label1: "Omzet",
-            label2: "Laba bersih",
-            showTooltip: true);
+            series1Name: "Omzet",
+            series2Name: "Laba bersih");
         AccountingChartRenderer.RenderBars(
             HomeExpenseChart,
             charts.ExpenseLabels,
             charts.ExpenseValues,
-            gradient: true,
-            showTooltip: true);
+            horizontal: false);
         AccountingChartRenderer.RenderGroupedBars(
             HomeCashChart,
             charts.DailyLabels,
             charts.DailyCashIn,
             charts.DailyCashOut,
-            label1: "Masuk",
-            label2: "Keluar");
+            nameA: "Masuk",
+            nameB: "Keluar");
         AccountingChartRenderer.RenderDonut(
             HomePaymentChart,
             charts.PaymentLabels,
             charts.PaymentValues,
-            showTooltip: true,
-            centerLabel: "Total",
-            slices: null,
+            centerCaption: "Total",
             showLegend: true);
     }
 
@@ -1111,10 +1106,8 @@ public partial class AccountingModuleView : UserControl
             charts.DailyLabels,
             charts.DailyRevenue,
             charts.DailyNetProfit,
-            fillColor: null,
-            label1: "Omzet",
-            label2: "Laba",
-            showTooltip: true);
+            series1Name: "Omzet",
+            series2Name: "Laba");
         var channelRows = _reportChannels
             .Where(r => !string.Equals(r.Channel, "marketplace", StringComparison.OrdinalIgnoreCase))
             .ToList();
@@ -1130,17 +1123,13 @@ public partial class AccountingModuleView : UserControl
             ReportPaymentChart,
             paymentLabels,
             paymentValues,
-            showTooltip: true,
-            centerLabel: "Omzet",
-            slices: null,
+            centerCaption: "Omzet",
             showLegend: false);
         AccountingChartRenderer.RenderDonut(
             ReportExpenseChart,
             charts.ExpenseLabels,
             charts.ExpenseValues,
-            showTooltip: true,
-            centerLabel: "Total",
-            slices: null,
+            centerCaption: "Total",
             showLegend: false);
     }
 
@@ -1363,15 +1352,13 @@ public partial class AccountingModuleView : UserControl
             ReceivableAgingChart,
             labels,
             values,
-            showTooltip: true,
-            centerLabel: "Piutang",
+            centerCaption: "Piutang",
             showLegend: true);
         AccountingChartRenderer.RenderBars(
             ReceivableBucketChart,
             labels,
             values,
-            gradient: true,
-            showTooltip: true);
+            horizontal: false);
     }
 
     private async Task LoadTaxPackAsync()

@@ -26,6 +26,8 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
 
         var kind = (ann.Kind ?? "").Trim().ToLowerInvariant();
         bool isRoundrect = kind is "rect" or "rectangle" or "roundrect" or "rounded_rect";
+        // Handler isi/outline/sudut ada di closure ShapeStyleEditor / CornerRadiusEditor.
+        var editor = new ShapeStyleEditor { window = this, ann = ann, kind = kind };
 
         // Shape kind label (and full name for rect)
         row.Children.Add(new TextBlock
@@ -64,14 +66,8 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
         var fillBtn = MakeShapeColorButton(fillNone ? null : fillHex ?? "#93C5FD", fillNone, "Warna isi. Klik untuk memilih.");
         var fillPopup = AttachShapeColorPopup(fillBtn, fillHex ?? "#93C5FD", hex =>
         {
-            if (_draggingLogo is not null)
-            {
-                PushDesignHistory();
-                _draggingLogo.FillColor = string.Equals(hex, "#FFFFFF", StringComparison.OrdinalIgnoreCase) ? "none" : hex;
-                DrawAnnotations();
-                RefreshCorelObjectList();
-                SetCorelStatus("Warna isi diubah");
-            }
+            PushDesignHistory();
+            editor.SetFill(hex);
         });
         row.Children.Add(fillBtn);
         row.Children.Add(new Border { Width = 0, Height = 0, Child = fillPopup });
@@ -93,18 +89,8 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
             IsEnabled = _canEdit,
             ToolTip = "Tanpa isi (hanya outline)"
         };
-        noneBtn.Click += async (_, _) =>
-        {
-            if (_draggingLogo is not null)
-            {
-                PushDesignHistory();
-                _draggingLogo.FillColor = "none";
-                DrawAnnotations();
-                RefreshCorelObjectList();
-                SetCorelStatus("Warna isi dihapus (Tanpa)");
-            }
-            await Task.CompletedTask;
-        };
+        noneBtn.Click += (_, _) => PushDesignHistory();
+        noneBtn.Click += editor.OnNoFillClick;
         row.Children.Add(noneBtn);
         row.Children.Add(CorelPropSep());
 
@@ -123,28 +109,18 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
         var strokeBtn = MakeShapeColorButton(strokeHex, false, "Warna outline. Klik untuk memilih.");
         var strokePopup = AttachShapeColorPopup(strokeBtn, strokeHex, hex =>
         {
-            if (_draggingLogo is not null)
-            {
-                PushDesignHistory();
-                _draggingLogo.StrokeColor = hex;
-                DrawAnnotations();
-                RefreshCorelObjectList();
-                SetCorelStatus("Warna outline diubah");
-            }
+            PushDesignHistory();
+            editor.SetStroke(hex);
         });
         row.Children.Add(strokeBtn);
         row.Children.Add(new Border { Width = 0, Height = 0, Child = strokePopup });
 
-        var outlineBox = MakeCorelThicknessBox(ann.StrokeWidth ?? 1.8d,
+        var outlineBox = editor.CreateNumberBox(ann.StrokeWidth ?? 1.8d,
             "Ketebalan outline (0 = tanpa garis, max 24)",
             width: 52);
-        outlineBox.LostFocus += async (_, _) => await CommitStrokeWidthFromOutlineBoxAsync();
-        outlineBox.KeyDown += async (_, e) =>
-        {
-            if (e.Key is not (Key.Enter or Key.Tab)) return;
-            e.Handled = true;
-            await CommitStrokeWidthFromOutlineBoxAsync();
-        };
+        editor.outlineBox = outlineBox;
+        outlineBox.LostFocus += editor.OnOutlineLostFocus;
+        outlineBox.KeyDown += editor.OnOutlineKeyDown;
         row.Children.Add(outlineBox);
         row.Children.Add(CorelPropSep());
 
@@ -160,16 +136,14 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
                 Margin = new Thickness(0, 0, 4, 0),
                 ToolTip = "Radius sudut membulat (0–50), seperti Round corner di Corel"
             });
-            var cornerBox = MakeCorelThicknessBox(ann.CornerRadius ?? 0,
-                "0 = siku, 50 = sangat membulat",
-                width: 52);
-            cornerBox.LostFocus += async (_, _) => await CommitCornerRadiusFromBoxAsync();
-            cornerBox.KeyDown += async (_, e) =>
+            var cornerEditor = new CornerRadiusEditor
             {
-                if (e.Key is not (Key.Enter or Key.Tab)) return;
-                e.Handled = true;
-                await CommitCornerRadiusFromBoxAsync();
+                editor = editor,
+                cornerBox = editor.CreateNumberBox(ann.CornerRadius ?? 0, "0 = siku, 50 = sangat membulat", width: 52)
             };
+            var cornerBox = cornerEditor.cornerBox;
+            cornerBox.LostFocus += cornerEditor.OnCornerLostFocus;
+            cornerBox.KeyDown += cornerEditor.OnCornerKeyDown;
             row.Children.Add(cornerBox);
         }
 

@@ -30,7 +30,7 @@ internal sealed partial class SpkEditMockupEditorWindow
         M = 3,
     }
 
-    private async Task ApplyNamaStyleAsync(SpkJobItem job, string hex, IReadOnlyList<NamaPreviewLine> lines, string align)
+    private async Task ApplyNamaStyleAsync(SpkJobItem job, string hex, IReadOnlyList<NamaPreviewLine> lines, string align = "center")
     {
         if (_namaStyleBusy)
         {
@@ -53,15 +53,16 @@ internal sealed partial class SpkEditMockupEditorWindow
         {
             var specs = ResolveNamaLineSpecs(job);
             var oldMeasure = WidestNamaLineCm(specs);
-            var logoEntry = _card.LogoJobs.FirstOrDefault(x => x.Job.Id == job.Id)
-                            ?? _card.LogoJobs.FirstOrDefault(x => StringComparer.OrdinalIgnoreCase.Equals(x.Key, job.Id));
+            var scope = new JobLogoScope { job = job, window = this };
+            var logoEntry = _card.LogoJobs.FirstOrDefault(scope.IsSelectedPlacedLogo)
+                            ?? _card.LogoJobs.FirstOrDefault(scope.IsPlacedLogo);
             double? topPx = null;
             double oldH = 0;
             if (logoEntry != null && _artboard.Width > 2)
             {
                 var pOld = EnsurePlacement(logoEntry);
                 var srcOld = job.DesignFileUrl ?? job.DesignerFileUrl;
-                var bmpOld = string.IsNullOrWhiteSpace(srcOld) ? null : NativeImageLoader.LoadLogoBitmap(srcOld!, maxDecodeWidth: 512, cacheBust: _logoCacheBust);
+                var bmpOld = string.IsNullOrWhiteSpace(srcOld) ? null : NativeImageLoader.LoadLogoBitmap(srcOld!, decodeWidth: 512, cacheBust: _logoCacheBust);
                 var arOld = bmpOld != null ? NativeImageLoader.BitmapAspectWh(bmpOld) : 1.0;
                 var (wOld, hOld) = NamaPlacementSize(pOld, arOld);
                 oldH = hOld;
@@ -72,7 +73,7 @@ internal sealed partial class SpkEditMockupEditorWindow
             NativeImageLoader.InvalidateUrl(job.DesignFileUrl ?? job.DesignerFileUrl);
 
             var clean = lines.Where(l => !string.IsNullOrWhiteSpace(l.Text)).Take(8)
-                .Select(l => l.Clone()).ToList();
+                .Select(scope.NormalizePreviewLine).ToList();
             if (clean.Count == 0)
                 clean.Add(NamaPreviewLine.FromText("Nama", CorelNamaFonts()[0], 100, true, false));
 
@@ -87,6 +88,15 @@ internal sealed partial class SpkEditMockupEditorWindow
                              + Math.Clamp(spacingTrack, 0, 1.2) * 0.35
                              + (curveMode == "circle" ? 0.15 : Math.Clamp(curveMag, 0, 100) / 100.0 * 0.12);
             var newMeasure = WidestNamaLineCm(clean) * curveWiden;
+            var resize = new NamaResizeScope
+            {
+                logoEntry = logoEntry,
+                oldMeasure = oldMeasure,
+                newMeasure = newMeasure,
+                topPx = topPx,
+                oldH = oldH,
+                scope = scope
+            };
 
             byte[]? mock = null;
             try
@@ -118,22 +128,22 @@ internal sealed partial class SpkEditMockupEditorWindow
                 _spk.Id,
                 job.Id,
                 mark: "nama",
-                hex: hex,
+                color: hex,
                 font: clean[0].Font,
-                text1: clean[0].Text,
-                text2: clean.Count > 1 ? clean[1].Text : null,
+                text: clean[0].Text,
+                subtitle: clean.Count > 1 ? clean[1].Text : null,
                 bold: clean[0].Bold,
                 italic: clean[0].Italic,
                 align: align,
-                namaLines: clean,
-                previewPngBase64: b64,
-                ct: ct);
+                lines: clean,
+                pngBase64: b64,
+                cancellationToken: ct);
 
             ct.ThrowIfCancellationRequested();
 
             foreach (var fresh in dest.Jobs)
             {
-                var local = _spk.Jobs.FirstOrDefault(j => j.Id == fresh.Id);
+                var local = _spk.Jobs.FirstOrDefault(new JobIdMatch { fj = fresh }.Matches);
                 if (local == null)
                     continue;
                 NativeImageLoader.InvalidateUrl(local.DesignFileUrl);
@@ -153,22 +163,22 @@ internal sealed partial class SpkEditMockupEditorWindow
 
             _logoCacheBust = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString();
             _namaStyleBarKey = null;
-            foreach (var key in _card.LogoJobs.Where(l => l.Job.StudioJasaMark is "nama" or "nama_2")
+            foreach (var key in _card.LogoJobs.Where(l => _spk.Jobs.FirstOrDefault(j => j.Id == l.JobId)?.StudioJasaMark is "nama" or "nama_2")
                          .Select(l => l.Key).ToList())
                 _namaLocalBmp.Remove(key);
             await Dispatcher.InvokeAsync(() =>
             {
                 // Render only — never run widen here so the bar stays locked and won't
                 // discard the new PNG. Preserve the spring-back logo rect if already done.
-                var maxL = Math.Max(0, _artboard.Width - _logoOverlay.ActualWidth);
-                var maxT = Math.Max(0, _artboard.Height - _logoOverlay.ActualHeight);
+                var maxL = Math.Max(0, _artboard.Width - (_logoOverlay?.ActualWidth ?? 0));
+                var maxT = Math.Max(0, _artboard.Height - (_logoOverlay?.ActualHeight ?? 0));
                 double? preservedTopPx = null;
                 if (_realignWidenDone && _showLogoBorder
                     && double.IsFinite(_logoBorderRect.Left) && double.IsFinite(_logoBorderRect.Top))
                     preservedTopPx = _logoBorderRect.Top;
                 RenderSpkMockupToArtboard(null);
                 RefreshNamaStyleCurveOffsetUi();
-                if (preservedTopPx != null)
+                if (preservedTopPx != null && _logoOverlay != null)
                 {
                     _logoOverlay.Margin = new Thickness(
                         Math.Clamp(_logoBorderRect.Left, 0, maxL),
@@ -176,8 +186,8 @@ internal sealed partial class SpkEditMockupEditorWindow
                 }
                 else
                 {
-                    _realignWidenDone = false;
-                    BeginNamaRealignWhileStarLock();
+                    _realignWidenDone = true;
+                    resize.ApplyResize();
                 }
             }, DispatcherPriority.Loaded);
         }

@@ -353,7 +353,7 @@ internal sealed partial class SpkEditMockupEditorWindow
                         e.Handled = true;
                 }
                 break;
-            case Key.Escape: _corelTool = CorelTool.Pick; ClearSelection(); RebuildToolboxButtons(); DrawLogos(); RefreshCorelPropertyBar(); RefreshNamaStyleBar(null, focusNama: true); RefreshCorelObjectList(); SetCorelStatus("Tool: Pick — seleksi dibersihkan"); e.Handled = true; break;
+            case Key.Escape: _corelTool = CorelTool.Pick; ClearSelection(); RebuildToolboxButtons(); DrawLogos(); RefreshCorelPropertyBar(); RefreshNamaStyleBar(null, force: true); RefreshCorelObjectList(); SetCorelStatus("Tool: Pick — seleksi dibersihkan"); e.Handled = true; break;
             case Key.G:
                 if (Keyboard.Modifiers == ModifierKeys.Control && _canEdit)
                 {

@@ -538,6 +538,6 @@ namespace Bravatix.Native.Views
             => ApplyPropScaleXY(true);
 
         private async Task PromptAddTextLineAsync()
-            => await PromptAddStandaloneTextAsync();
+            => await PromptAddStandaloneTextAsync(null);
     }
 }

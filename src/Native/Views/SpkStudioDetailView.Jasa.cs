@@ -317,7 +317,7 @@ public partial class SpkStudioDetailView
                 null,
                 null);
             _nameRosterExpanded = true;
-            await ReloadAsync(refreshLists: true);
+            await ReloadAsync(quiet: true);
         }
         catch (Exception ex)
         {
@@ -374,6 +374,27 @@ public partial class SpkStudioDetailView
         return "";
     }
 
-    private static List<NameRosterRow> ReadStudioRosterRows(Panel host, string jobSize) =>
-        [];
+    /// <summary>Baris daftar nama dari editor Studio (satu Grid per orang, baris kedua dipisah " / ").</summary>
+    private static List<NameRosterRow> ReadStudioRosterRows(Panel host, string jobSize)
+    {
+        var rows = new List<NameRosterRow>();
+        foreach (var grid in host.Children.OfType<Grid>())
+        {
+            var box = grid.Children.OfType<TextBox>().FirstOrDefault(t => Equals(t.Tag, "roster-line"));
+            var text = box?.Text?.Trim() ?? "";
+            if (text.Length == 0) continue;
+            var lines = text.Split(" / ", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
+            var row = grid.Tag as NameRosterRow ?? new NameRosterRow();
+            if (string.IsNullOrWhiteSpace(row.Id))
+                row.Id = Guid.NewGuid().ToString("N");
+            row.Lines = lines;
+            row.Name = lines[0];
+            row.Title = lines.Count > 1 ? lines[1] : null;
+            if (string.IsNullOrWhiteSpace(row.Size))
+                row.Size = jobSize;
+            row.Qty = Math.Max(1, row.Qty);
+            rows.Add(row);
+        }
+        return rows;
+    }
 }

@@ -312,7 +312,7 @@ public partial class SpkStudioDetailView : UserControl
 
     #region reload
 
-    private async Task ReloadAsync(bool quiet)
+    private async Task ReloadAsync(bool quiet = false)
     {
         if (!quiet)
         {

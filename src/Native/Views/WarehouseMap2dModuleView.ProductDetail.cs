@@ -295,7 +295,7 @@ public partial class WarehouseMap2dModuleView
         }
 
         panel.Children.Add(new TextBlock { Text = "Stok per ukuran", FontSize = 14, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 8) });
-        panel.Children.Add(BuildProductSizeStockBlock(product, viewOnly: true));
+        panel.Children.Add(BuildProductSizeStockBlock(product, fillCell: true));
         return panel;
     }
 }

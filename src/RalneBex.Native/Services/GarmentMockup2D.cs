@@ -9,7 +9,7 @@ namespace Bravatix.Native.Services;
 /// Template gambar referensi polo (lengan panjang / depan+belakang) dengan recolor; picker hanya warna.
 /// Fallback vektor jika aset referensi tidak tersedia.
 /// </summary>
-internal static class GarmentMockup2D
+public static class GarmentMockup2D
 {
     // ------------------------------------------------------------
     // Produksi langsung dari gambar upload:

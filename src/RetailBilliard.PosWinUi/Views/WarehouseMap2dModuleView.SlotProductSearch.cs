@@ -64,9 +64,8 @@ public partial class WarehouseMap2dModuleView
             FontSize = 12,
             Margin = new Thickness(0, 0, 12, 0)
         };
-        var doneBtn = MakeModelDialogButton("Selesai", accent: true);
+        var doneBtn = MakeModelDialogButton("Selesai", isPrimary: true);
         DockPanel.SetDock(doneBtn, Dock.Right);
-        doneBtn.Click += (_, _) => window.Close();
         barGrid.Children.Add(doneBtn);
         barGrid.Children.Add(statusText);
         bar.Child = barGrid;
@@ -174,27 +173,31 @@ public partial class WarehouseMap2dModuleView
         };
         popup.Children.Add(scroll);
 
-        // Search-as-you-type. The generation counter guarantees that even if an
-        // earlier request resolves after a later one, its results are discarded
-        // (a slow result for "ta" must not paint over "tal").
-        var searchGen = 0;
+        // Search-as-you-type. The generation counter (in the popup state) guarantees
+        // that even if an earlier request resolves after a later one, its results are
+        // discarded (a slow result for "ta" must not paint over "tal").
         var debounce = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(280) };
-        debounce.Tick += (_, _) =>
+        var popupState = new DisplayRakSlotPopupBootstrap
         {
-            debounce.Stop();
-            _ = SearchAsync(++searchGen);
+            window = window,
+            view = this,
+            rack = rack,
+            existingHost = existingHost,
+            slotLevel = slotLevel,
+            slotRow = slotRow,
+            cellName = cellName,
+            statusText = statusText,
+            debounce = debounce,
+            searchBox = searchBox,
+            resultsHost = resultsHost,
+            searchingLabel = searchingLabel,
         };
-        searchBox.TextChanged += (_, _) => debounce.Start();
-        searchBox.KeyDown += async (_, e) =>
-        {
-            if (e.Key == Key.Enter)
-            {
-                debounce.Stop();
-                await SearchAsync(++searchGen);
-            }
-        };
+        doneBtn.Click += popupState.OnCloseClick;
+        debounce.Tick += popupState.OnDebounceTick;
+        searchBox.TextChanged += popupState.OnSearchTextChanged;
+        searchBox.KeyDown += popupState.OnSearchKeyDown;
 
-        _ = RefreshExistingProductsAsync(rack, slotLevel, slotRow);
+        popupState.RefreshExisting();
 
         resultsHost.Children.Add(new TextBlock
         {
@@ -202,10 +205,11 @@ public partial class WarehouseMap2dModuleView
             Foreground = new SolidColorBrush(Color.FromRgb(148, 163, 184)),
             Margin = new Thickness(0, 6, 0, 0)
         });
-        window.Closed += (_, _) => debounce.Stop();
+        window.Closed += popupState.OnWindowClosed;
         // Keep the transient popup above the owning map window until the admin
         // closes it. Otherwise, clicking the 2D/3D map can refresh the collection
         // and make this separate Window look collapsed behind the map.
+        window.Loaded += popupState.OnWindowLoaded;
         window.Loaded += (_, _) =>
         {
             window.Activate();
@@ -213,7 +217,7 @@ public partial class WarehouseMap2dModuleView
             window.Topmost = false;
         };
         window.ShowDialog();
-        RestoreMainWindowAfterPopup(Window.GetWindow(this), activateMainWindow: true);
+        RestoreMainWindowAfterPopup(Window.GetWindow(this), activate: true);
     }
 
     private UIElement BuildSlotProductLine(
@@ -240,19 +244,16 @@ public partial class WarehouseMap2dModuleView
             VerticalAlignment = VerticalAlignment.Center
         };
         DockPanel.SetDock(detach, Dock.Right);
-        detach.Click += async (_, _) =>
+        var detachState = new bqb
         {
-            try
-            {
-                await DetachSlotProductAsync(owner, rack, product);
-                owner.Close();
-                afterDetach?.Invoke();
-            }
-            catch (Exception ex)
-            {
-                MessageBox.Show(ex.Message, "Tidak dapat melepas produk", MessageBoxButton.OK, MessageBoxImage.Warning);
-            }
+            lepas = detach,
+            rack = rack,
+            product = product,
+            oxz = this,
+            owner = owner,
+            afterDetach = afterDetach ?? (() => { }),
         };
+        detach.Click += detachState.OnDetachClick;
         grid.Children.Add(detach);
 
         var label = product.Name;
@@ -333,39 +334,22 @@ public partial class WarehouseMap2dModuleView
                     MaxWidth = 140
                 });
             }
-            var button = MakeModelDialogButton(productAccess is null ? "Pasang" : "Pindah ke sini", accent: true);
+            var button = MakeModelDialogButton(productAccess is null ? "Pasang" : "Pindah ke sini", isPrimary: true);
             button.HorizontalAlignment = HorizontalAlignment.Right;
             sidePanel.Children.Add(button);
 
-            button.Click += async (_, _) =>
+            var placement = new CellPlacement
             {
-                button.IsEnabled = false;
-                button.Content = item.LinkedOnly ? "Menyimpan…" : "Memuat gambar…";
-                try
-                {
-                    // Marketplace hits arrive as a bare POS row. Upgrade to the
-                    // image-backed catalog row after the human chooses, so mapping
-                    // and catalog thumbnails use the same media identity.
-                    var selected = await WarehouseDefectImageService.PrepareItemAsync(item);
-                    await AssignProductToRackCellAsync(rack, selected, slotLevel, slotRow);
-                    await RefreshExistingProductsAsync(rack, slotLevel, slotRow);
-                    onPlaced?.Invoke();
-                    window.Close();
-                }
-                catch (HttpRequestException ex)
-                {
-                    button.IsEnabled = true;
-                    button.Content = productAccess is null ? "Pasang" : "Pindah ke sini";
-                    MessageBox.Show(WarehouseDefectImageService.DescribeTransportFailure(ex),
-                        "Tidak dapat memuat produk", MessageBoxButton.OK, MessageBoxImage.Warning);
-                }
-                catch (Exception ex)
-                {
-                    button.IsEnabled = true;
-                    button.Content = productAccess is null ? "Pasang" : "Pindah ke sini";
-                    MessageBox.Show(ex.Message, "Tidak dapat memasang produk", MessageBoxButton.OK, MessageBoxImage.Warning);
-                }
+                side = sidePanel,
+                item = item,
+                view = this,
+                rack = rack,
+                slotLevel = slotLevel,
+                slotRow = slotRow,
+                onPlaced = onPlaced,
+                window = window,
             };
+            button.Click += new CellPlaceButton { button = button, placement = placement }.OnPlaceClick;
         }
 
         // Item name is always shown; SKU appended only when a real code exists.

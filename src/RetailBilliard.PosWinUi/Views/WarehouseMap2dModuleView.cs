@@ -82,56 +82,16 @@ public partial class WarehouseMap2dModuleView
             HorizontalAlignment = HorizontalAlignment.Right,
             Margin = new Thickness(0, 4, 0, 0)
         };
+        var detachState = new RackProductDetach { view = this, rack = rack, productId = product.Id };
         if (UsesCells(rack) && product.Id > 0)
         {
             var pick = new Button { Content = product.SlotLevel > 0 ? "Pindah kotak" : "Pilih kotak", Padding = new Thickness(8, 3, 8, 3), Margin = new Thickness(0, 0, 6, 0) };
-            pick.Click += async (_, _) =>
-            {
-                try
-                {
-                    // If the model map is already being used, the model picker wins.
-                    if (Map3D.PickSlot(product) is { } s)
-                    {
-                        await AssignSlotAsync(s.level, s.row, product);
-                        return;
-                    }
-                    var idx = RackLibrary.FlatIndexOf(rack);
-                    var created = await Map3D.CreateCustomSlotAsync(idx);
-                    if (created is null || idx < 0)
-                    {
-                        return;
-                    }
-                    await AssignSlotAsync(created.Value.level, created.Value.row, product);
-                }
-                catch (Exception ex)
-                {
-                    StatusText.Text = ex.Message;
-                }
-            };
+            var move = new RackProductMove { rack = rack, product = product, moving = product, pick = pick, detach = detachState };
+            pick.Click += move.OnPickClick;
             productActions.Children.Add(pick);
         }
-        var productId = product.Id;
         var detach = new Button { Content = "Lepas", Padding = new Thickness(8, 3, 8, 3) };
-        detach.Click += async (_, _) =>
-        {
-            try
-            {
-                var alreadyUnset = rack.SpaceModel == 2 && productId <= 0;
-                if (!alreadyUnset && rack.Products.Remove(product))
-                {
-                    await SaveRackProductsAsync(rack, rack.Products);
-                    StatusText.Text = "Produk dilepas.";
-                }
-                else
-                {
-                    StatusText.Text = "";
-                }
-            }
-            catch (Exception ex)
-            {
-                StatusText.Text = ex.Message;
-            }
-        };
+        detach.Click += detachState.OnDetachClick;
         productActions.Children.Add(detach);
         row.Children.Add(productActions);
         return row;

@@ -73,7 +73,7 @@ public partial class SpkStudioDetailView : UserControl
             {
                 try
                 {
-                    await App.Api.UpdateSpkDeadlineAsync(_spk!.Id, _spk.DeadlineAt, ct: default);
+                    await App.Api.UpdateSpkDeadlineAsync(_spk!.Id, _spk.DeadlineAt, cancellationToken: default);
                     Flash("Draft disimpan.");
                 }
                 catch (Exception ex)

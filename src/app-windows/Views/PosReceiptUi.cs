@@ -55,7 +55,7 @@ public static class PosReceiptUi
         var storeName = string.IsNullOrWhiteSpace(store?.StoreName) ? "BRAVATIX" : store!.StoreName!;
         var tagline = string.IsNullOrWhiteSpace(store?.Tagline) ? "Percetakan & DTF Palangkaraya" : store!.Tagline!;
 
-        var logo = NativeImageLoader.CreateStoreLogo(store?.LogoUrl, maxWidth: 160, maxHeight: 56);
+        var logo = NativeImageLoader.CreateStoreLogo(store?.LogoUrl, decodeWidth: 160, maxHeight: 56);
         if (logo != null)
         {
             logo.Margin = new Thickness(0, 0, 0, 6);
@@ -783,7 +783,7 @@ public static class PosReceiptUi
         var storeName = string.IsNullOrWhiteSpace(store?.StoreName) ? "BRAVATIX" : store!.StoreName!;
         var tagline = string.IsNullOrWhiteSpace(store?.Tagline) ? "Percetakan & DTF Palangkaraya" : store!.Tagline!;
 
-        var logo = NativeImageLoader.CreateStoreLogo(store?.LogoUrl, maxWidth: 160, maxHeight: 64);
+        var logo = NativeImageLoader.CreateStoreLogo(store?.LogoUrl, decodeWidth: 160, maxHeight: 64);
         if (logo != null)
         {
             logo.Margin = new System.Windows.Thickness(0, 0, 0, 8);

@@ -259,7 +259,7 @@ public sealed class QwenTrialModuleView : UserControl
         try
         {
             var settings = await App.Api.GetQwenTrialSettingsAsync();
-            if (!settings.Enabled)
+            if (!settings.configured)
             {
                 ShowError("API key belum diisi. Buka admin web → Pengaturan AI, bagian Qwen.");
             }
@@ -306,8 +306,8 @@ public sealed class QwenTrialModuleView : UserControl
                 turns[^1] = (last.Role, last.Content
                     + "\n\nJawab singkat, dua atau tiga kalimat, karena ini akan dibacakan.");
             }
-            var result = await App.Api.AskQwenTrialAsync(turns, sales: WantsSales(text),
-                imageBase64: image, imageMime: image is null ? null : "image/jpeg", rich: fromVoice);
+            var result = await App.Api.AskQwenTrialAsync(turns, includeSales: WantsSales(text),
+                imageBase64: image, imageMime: image is null ? null : "image/jpeg", voice: fromVoice);
             var answer = result.Answer;
             if (result.Audit is { Sections.Count: > 0 } audit)
             {

@@ -28,7 +28,7 @@ public static class AccountingAmountPrivacy
 
     public static void Toggle() => IsMasked = !IsMasked;
 
-    public static string Money(decimal amount)
+    public static string Money(this decimal amount)
         => IsMasked
             ? Masked
             : "Rp " + amount.ToString("N0", CultureInfo.GetCultureInfo("id-ID"));

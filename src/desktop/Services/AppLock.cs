@@ -279,3 +279,9 @@ public static class AppLock
         }
     }
 }
+
+public enum UnlockMode
+{
+    Pin,
+    Password,
+}

@@ -376,8 +376,8 @@ public partial class MessagesModuleView : UserControl
         ThreadTitle.Text = conversation.DisplayTitle;
         ThreadSubtitle.Text = conversation.Subtitle ?? (conversation.IsGroup ? "Grup" : "Chat pribadi");
         ThreadAvatarText.Text = conversation.AvatarText;
-        ThreadAvatar.Background = conversation.AvatarBrush;
-        ThreadAvatarText.Foreground = conversation.AvatarForeground;
+        ThreadAvatar.Background = (Brush)conversation.AvatarBrush;
+        ThreadAvatarText.Foreground = (Brush)conversation.AvatarForeground;
         _isGroupThread = conversation.IsGroup;
     }
 

@@ -68,6 +68,7 @@ public partial class MarketplaceModuleView : UserControl
         Loaded += OnLoadedAsync;
         Unloaded += (_, _) => _toastTimer.Stop();
         PackingPage.ExitRequested += OnPackingExitRequested;
+        RangePicker.Applied += OnDateRangeApplied;
         ApplySourceVisuals();
         RefreshMpNotifBadge();
     }
@@ -295,9 +296,9 @@ public partial class MarketplaceModuleView : UserControl
                 search: SearchBox.Text.Trim(),
                 source: _source,
                 status: _status,
-                archivePeriod: archivePeriod,
-                fromDate: fromDate,
-                toDate: toDate);
+                date: archivePeriod,
+                dateFrom: fromDate,
+                dateTo: toDate);
             MessageBox.Show($"File disimpan:\n{dlg.FileName}", "Unduh", MessageBoxButton.OK, MessageBoxImage.Information);
         }
         catch (Exception ex)
@@ -1504,7 +1505,7 @@ public partial class MarketplaceModuleView : UserControl
                 _page,
                 _source,
                 _status,
-                most: false,
+                unconvertedOnly: false,
                 tiktokSub,
                 refreshStats,
                 datePeriod,

@@ -342,6 +342,7 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
         var aw = _artboard.Width;
         var ah = _artboard.Height;
         var activeMockupId = _card.ActiveMockupId ?? _card.Mockups.FirstOrDefault()?.MockupId;
+        var artboardScope = new ArtboardScope { window = this, aw = aw, ah = ah, activeMockupId = activeMockupId };
 
         foreach (var logo in _card.LogoJobs)
         {
@@ -441,59 +442,36 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
             tg.Children.Add(new RotateTransform(place.EffectiveAngle, dw / 2, dh / 2));
             wrap.RenderTransform = tg;
 
-            Panel.SetZIndex(wrap, LayerPaintZ(logo.Z));
+            Panel.SetZIndex(wrap, LayerPaintZ(logo.Z, 0));
             _overlay.Children.Add(wrap);
 
             if (_canEdit)
             {
-                var handles = new List<Border>();
+                // Handler klik/geser/resize logo ada di closure bbk/bbl/bbm.
+                var drag = new bbk
+                {
+                    logoScope = new LogoScope { logo = logo, artboard = artboardScope },
+                    job = job,
+                    wrap = wrap,
+                    mark = (FrameworkElement)mark,
+                    handles = new List<Border>(),
+                    lastPlX = place.X,
+                    lastPlY = place.Y
+                };
                 if (isMainSelected)
                 {
-                    var specs = new (double Fx, double Fy, Cursor Cursor, string Edge)[]
+                    var resize = new bbl
                     {
-                        (0, 0, Cursors.SizeNWSE, "nw"),
-                        (0.5, 0, Cursors.SizeNS, "n"),
-                        (1, 0, Cursors.SizeNESW, "ne"),
-                        (1, 0.5, Cursors.SizeWE, "e"),
-                        (1, 1, Cursors.SizeNWSE, "se"),
-                        (0.5, 1, Cursors.SizeNS, "s"),
-                        (0, 1, Cursors.SizeNESW, "sw"),
-                        (0, 0.5, Cursors.SizeWE, "w")
+                        mnq = drag,
+                        contentAspect = aspect,
+                        specs = ResizeHandleSpecs(),
+                        baseLogoW = IsApkDesain && _pxPerCm > 1d ? Math.Max(1, 8 * _pxPerCm) : Math.Max(1, aw * 0.2),
+                        namaBottomStart = -1,
+                        namaBottomLive = -1
                     };
-
-                    var startW = dw;
-                    var startH = dh;
-                    double startLeft = 0, startTop = 0;
-                    Point? resizeStart = null;
-                    string? activeEdge = null;
-                    var contentAspect = aspect;
-                    var baseLogoW = IsApkDesain && _pxPerCm > 1d
-                        ? Math.Max(1, 8 * _pxPerCm)
-                        : Math.Max(1, aw * 0.2);
-                    var namaBottomStart = -1;
-                    var namaBottomLive = -1;
-                    var namaFontDrag = false;
-                    var namaBottomTop = 0d;
-                    var namaBottomLeft = 0d;
-
-                    void repositionHandles()
+                    foreach (var (_, _, cursor, edge) in resize.specs)
                     {
-                        var left = Canvas.GetLeft(wrap);
-                        var top = Canvas.GetTop(wrap);
-                        for (var hi = 0; hi < handles.Count && hi < specs.Length; hi++)
-                        {
-                            var local = wrap.RenderTransform.Transform(
-                                new MediaPoint(specs[hi].Fx * wrap.Width, specs[hi].Fy * wrap.Height));
-                            Canvas.SetLeft(handles[hi], left + local.X - handles[hi].Width / 2);
-                            Canvas.SetTop(handles[hi], top + local.Y - handles[hi].Height / 2);
-                        }
-                    }
-
-                    foreach (var (fx, fy, cursor, edge) in specs)
-                    {
-                        bool namaBottomOnly =
-                            IsNamaMark(job)
-                            && string.Equals(edge, "s", StringComparison.Ordinal);
+                        var namaBottomOnly = IsNamaMark(job) && string.Equals(edge, "s", StringComparison.Ordinal);
                         var hnd = new Border
                         {
                             Width = 10,
@@ -512,357 +490,22 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
                                 _ => "Tarik sudut. Shift: membesar dari tengah."
                             }
                         };
-                        handles.Add(hnd);
+                        drag.handles.Add(hnd);
                         Panel.SetZIndex(hnd, 120);
                         _overlay.Children.Add(hnd);
-
-                        hnd.PreviewMouseLeftButtonDown += (_, me) =>
-                        {
-                            if (namaBottomOnly)
-                            {
-                                namaBottomStart = GetNamaBottomRowStart(job!);
-                                if (namaBottomStart < 0)
-                                {
-                                    namaBottomOnly = false;
-                                }
-                            }
-
-                            resizeStart = me.GetPosition(_overlay);
-                            startW = dw;
-                            startH = dh;
-                            startLeft = Canvas.GetLeft(wrap);
-                            startTop = Canvas.GetTop(wrap);
-                            namaBottomTop = startTop;
-                            namaBottomLeft = startLeft;
-                            if (float.IsNaN((float)namaBottomLeft))
-                            {
-                                namaBottomLeft = wrap.Margin.Left;
-                            }
-
-                            namaBottomLive = namaBottomStart;
-                            namaFontDrag = namaBottomOnly;
-                            activeEdge = edge;
-                            hnd.CaptureMouse();
-                            me.Handled = true;
-                        };
-
-                        MouseEventHandler onMove = (_, me) =>
-                        {
-                            if (resizeStart is null
-                                || activeEdge != edge
-                                || !hnd.IsMouseCaptured)
-                            {
-                                return;
-                            }
-
-                            var pos = me.GetPosition(_overlay);
-                            var dx = pos.X - resizeStart.Value.X;
-                            var dy = pos.Y - resizeStart.Value.Y;
-                            const double minS = 8;
-                            var shift = (Keyboard.Modifiers & ModifierKeys.Shift) != 0;
-                            if (namaBottomOnly && namaBottomLive >= 1)
-                            {
-                                // Baris paling bawah: font + baris tambah ke bawah, atas tetap.
-                                var drag = shift ? -dy : dy;
-                                ResizeNamaBottomRow(job!, ref namaBottomLive, drag, wrap, namaBottomTop, namaBottomLeft);
-                                return;
-                            }
-
-                            var pinTopLeft = string.Equals(edge, "se", StringComparison.Ordinal)
-                                             || string.Equals(edge, "n", StringComparison.Ordinal)
-                                             || string.Equals(edge, "w", StringComparison.Ordinal)
-                                             || (namaBottomOnly && namaBottomLive < 1);
-                            var nw = startW;
-                            var nh = startH;
-                            var nl = startLeft;
-                            var nt = startTop;
-
-                            switch (edge)
-                            {
-                                case "n":
-                                    if (pinTopLeft)
-                                    {
-                                        nh = Math.Max(minS, startH - dy);
-                                        nt = startTop + dy;
-                                    }
-                                    else
-                                    {
-                                        var cy = startTop + startH / 2;
-                                        nh = Math.Max(minS, startH - 2 * dy);
-                                        nt = cy - nh / 2;
-                                    }
-
-                                    break;
-                                case "s":
-                                    nh = Math.Max(minS, startH + dy);
-                                    if (!pinTopLeft)
-                                    {
-                                        var cy = startTop + startH / 2;
-                                        nt = cy - nh / 2;
-                                    }
-
-                                    break;
-                                case "e":
-                                    nw = Math.Max(minS, startW + dx);
-                                    if (!pinTopLeft)
-                                    {
-                                        var cx = startLeft + startW / 2;
-                                        nl = cx - nw / 2;
-                                    }
-
-                                    break;
-                                case "w":
-                                    if (pinTopLeft)
-                                    {
-                                        nw = Math.Max(minS, startW - dx);
-                                        nl = startLeft + dx;
-                                    }
-                                    else
-                                    {
-                                        var cx = startLeft + startW / 2;
-                                        nw = Math.Max(minS, startW - 2 * dx);
-                                        nl = cx - nw / 2;
-                                    }
-
-                                    break;
-                                default:
-                                {
-                                    var scale = Math.Max(dx / startW, dy / startH);
-                                    nw = Math.Max(minS, startW * (1 + scale));
-                                    nh = Math.Max(minS, startH * (1 + scale));
-                                    if (pinTopLeft)
-                                    {
-                                        nl = startLeft;
-                                        nt = startTop;
-                                    }
-                                    else
-                                    {
-                                        var cx = startLeft + startW / 2;
-                                        var cy = startTop + startH / 2;
-                                        nl = cx - nw / 2;
-                                        nt = cy - nh / 2;
-                                    }
-
-                                    break;
-                                }
-                            }
-
-                            if (namaBottomOnly)
-                            {
-                                ApplyNamaBottomLift(wrap, nl, namaBottomTop, nw, nh);
-                            }
-                            else
-                            {
-                                wrap.Width = nw;
-                                wrap.Height = nh;
-                                Canvas.SetLeft(wrap, nl);
-                                Canvas.SetTop(wrap, nt);
-                            }
-
-                            var cmLayout = NamaMarkIsCorel(job) ? GetNamaCorelOptions(job!) : null;
-                            var jsonDragPt =
-                                cmLayout is { PathMode: "bezier", PathPoints: { Count: >= 3 } }
-                                    ? cmLayout.PathPoints
-                                    : null;
-                            var pLayoutShape = jsonDragPt is null
-                                ? new SpkDesignPlacement { CurveMode = null, PathPoints = null }
-                                : new SpkDesignPlacement
-                                {
-                                    CurveMode = "bezier",
-                                    PathPoints = jsonDragPt
-                                };
-                            var eff = pLayoutShape.EffectiveCurve;
-                            var mode = pLayoutShape.EffectiveCurveMode;
-                            var pt0 = pLayoutShape.PathPoints;
-                            if (Math.Abs(eff) >= 0.5
-                                || (mode == "bezier" && pt0 is not null && pt0.Count >= 3))
-                            {
-                                var basePair = jsonDragPt is null
-                                    ? NamaPlacementSize(new SpkDesignPlacement(), contentAspect)
-                                    : NamaBaselineFromCamData(jsonDragPt, contentAspect);
-                                var k2 = Math.Min(nw, Math.Max(nh, 1e-6)) / Math.Min(basePair.W, Math.Max(basePair.H, 1e-6));
-                                if (double.IsFinite(k2) && k2 > 1e-8)
-                                {
-                                    place.FontSizeScale = Math.Clamp(k2, 0.1, 12);
-                                }
-
-                                if (jsonDragPt is not null)
-                                {
-                                    var shaped = WarpCamDataToBbox(
-                                        jsonDragPt,
-                                        nw,
-                                        nh,
-                                        basePair.W,
-                                        basePair.H);
-                                    if (shaped.Count >= 3 && LayoutShapePointsChanged(pt0, shaped))
-                                    {
-                                        place.CurveMode = "bezier";
-                                        place.PathPoints = shaped;
-                                        _namaLocalBmp.Remove(logo.Key);
-                                        DrawLogos();
-
-                                        return;
-                                    }
-
-                                    if (place.PathPoints is { Count: >= 3 })
-                                    {
-                                        _namaLocalBmp.Remove(logo.Key);
-                                        DrawLogos();
-
-                                        return;
-                                    }
-                                }
-                            }
-
-                            if (Math.Abs(eff) >= 0.5
-                                || (mode == "bezier" && pt0 is not null && pt0.Count >= 3))
-                            {
-                                place.X = Math.Clamp((nl - _artboard.X) / aw * 100d, 0, 100);
-                                place.Y = Math.Clamp((ah - nt - nh) / ah * 100d, 0, 100);
-                                if (!isNamaLikeLayout(job!))
-                                {
-                                    if (NamaMarkIsCorel(job))
-                                    {
-                                        ApplyNamaCorelOptions(job!, o => o.BoxWidthCm = Math.Max(1d, Math.Round(nw / aw * 100d, 2)));
-                                    }
-                                    else
-                                    {
-                                        place.BoxWidthCm = Math.Max(1d, Math.Round(nw / aw * 100d, 2));
-                                    }
-                                }
-
-                                _namaLocalBmp.Remove(logo.Key);
-                                DrawLogos();
-
-                                return;
-                            }
-
-                            _namaLocalBmp.Remove(logo.Key);
-                            SyncPlacementFromCanvas(logo, wrap, job: job);
-                            DrawLogos();
-                        };
-
-                        hnd.PreviewMouseMove += onMove;
-                        hnd.PreviewMouseLeftButtonUp += (_, me) =>
-                        {
-                            if (resizeStart is null || activeEdge != edge)
-                            {
-                                return;
-                            }
-
-                            if (namaBottomOnly)
-                            {
-                                hnd.ReleaseMouseCapture();
-                                if (namaBottomLive >= 1)
-                                {
-                                    if (namaFontDrag)
-                                    {
-                                        if (!PushNamaBaselineAfterLift(job!, namaBottomLive, wrap, namaBottomTop, namaBottomLeft))
-                                        {
-                                            ApplyNamaBottomLift(
-                                                wrap,
-                                                Canvas.GetLeft(wrap),
-                                                namaBottomTop,
-                                                wrap.Width,
-                                                wrap.Height);
-                                        }
-                                    }
-                                    else
-                                    {
-                                        PushNamaLayoutRowsToScene(logo, job!);
-                                    }
-                                }
-
-                                _namaLocalBmp.Remove(logo.Key);
-                                SyncPlacementFromCanvas(logo, wrap, job: job);
-                                DrawLogos();
-                            }
-
-                            resizeStart = null;
-                            activeEdge = null;
-                            namaBottomStart = -1;
-                            namaBottomLive = -1;
-                            namaFontDrag = false;
-                            hnd.ReleaseMouseCapture();
-                        };
+                        var handleDrag = new bbm { mnv = resize, edge = edge, hnd = hnd };
+                        hnd.PreviewMouseLeftButtonDown += handleDrag.mnw;
+                        hnd.PreviewMouseMove += resize.mnr ??= resize.mnu;
+                        hnd.PreviewMouseLeftButtonUp += handleDrag.mnx;
                     }
 
-                    repositionHandles();
+                    resize.mnt();
                 }
 
-                Point? dragStart = null;
-                var didDrag = false;
-                var lastPlX = place.X;
-                var lastPlY = place.Y;
-
-                wrap.PreviewMouseRightButtonUp += (_, me) =>
-                {
-                    if (didDrag)
-                    {
-                        me.Handled = true;
-
-                        return;
-                    }
-
-                    _selectedLogoKey = logo.Key;
-                    DrawLogos();
-                    LogoContextMenu(wrap, logo);
-                    me.Handled = true;
-                };
-
-                wrap.PreviewMouseLeftButtonDown += (_, me) =>
-                {
-                    if ((!_selectedLogoKey?.Equals(logo.Key, StringComparison.Ordinal) ?? true) || _corelTool != CorelTool.Select)
-                    {
-                        _selectedLogoKey = logo.Key;
-                        if (_corelTool == CorelTool.Select)
-                        {
-                            DrawLogos();
-                        }
-                    }
-
-                    if (_corelTool != CorelTool.Select)
-                    {
-                        return;
-                    }
-
-                    dragStart = me.GetPosition(_overlay);
-                    didDrag = false;
-                    me.Handled = true;
-                };
-                wrap.PreviewMouseMove += (_, me) =>
-                {
-                    if (dragStart is null)
-                    {
-                        return;
-                    }
-
-                    var pos = me.GetPosition(_overlay);
-                    var dx = pos.X - dragStart.Value.X;
-                    var dy = pos.Y - dragStart.Value.Y;
-                    if (Math.Abs(dx) > 2 || Math.Abs(dy) > 2)
-                    {
-                        didDrag = true;
-                    }
-
-                    if (didDrag)
-                    {
-                        Canvas.SetLeft(wrap, Canvas.GetLeft(wrap) + dx);
-                        Canvas.SetTop(wrap, Canvas.GetTop(wrap) + dy);
-                        dragStart = pos;
-                        SyncPlacementFromCanvas(logo, wrap, job: job);
-                    }
-                };
-                wrap.PreviewMouseLeftButtonUp += (_, me) =>
-                {
-                    if (didDrag)
-                    {
-                        SyncPlacementFromCanvas(logo, wrap, job: job);
-                    }
-
-                    dragStart = null;
-                    me.Handled = true;
-                };
+                wrap.PreviewMouseRightButtonUp += drag.mnm;
+                wrap.PreviewMouseLeftButtonDown += drag.mnn;
+                wrap.PreviewMouseMove += drag.mno;
+                wrap.PreviewMouseLeftButtonUp += drag.mnp;
             }
         }
 
@@ -878,7 +521,7 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
             return;
         }
 
-        if (_corelTool != CorelTool.Select)
+        if (_corelTool != CorelTool.Pick)
         {
             return;
         }
@@ -927,8 +570,8 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
 
         DrawGuidePolyline(
             pts,
-            editable: true,
-            onPointChanged: (i, pt) =>
+            interactive: true,
+            onMove: (i, pt) =>
             {
                 if (place.EffectiveCurveMode != "bezier"
                     || place.PathPoints is not { Count: >= 3 })

@@ -307,12 +307,12 @@ public partial class PosModuleView : UserControl, System.Windows.Markup.ICompone
             }
 
             _manualDiscountAmount = amount;
-            _manualDiscountGrant = admin;
+            _manualDiscountGrant = admin.GrantId ?? admin.RequestId;
             ManualDiscountValueBox.Text = amount.ToString("N0", IdCulture);
             SetManualDiscountStatus(
                 "Diskon terbit: " + FormatIdr(amount) + ".\n" +
-                "ID: " + (_manualDiscountGrant.RequestId ?? "-") + "\n" +
-                "Pemberi: " + (_manualDiscountGrant.AdminEmail ?? "-"),
+                "ID: " + (admin.RequestId ?? "-") + "\n" +
+                "Pemberi: " + (admin.AdminEmail ?? "-"),
                 isError: false);
             UpdateDiscountPopupAmount();
             UpdateTotals();

@@ -383,8 +383,8 @@ internal static class OrderEditDialogs
         border.SetValue(Border.BackgroundProperty, new SolidColorBrush(Color.FromRgb(241, 245, 249)));
         border.SetValue(Border.CornerRadiusProperty, new CornerRadius(8));
 
-        var path = new FrameworkElementFactory(typeof(Path));
-        path.SetValue(Path.DataProperty, Geometry.Parse("M 9,9 L 19,19 M 19,9 L 9,19"));
+        var path = new FrameworkElementFactory(typeof(System.Windows.Shapes.Path));
+        path.SetValue(System.Windows.Shapes.Path.DataProperty, Geometry.Parse("M 9,9 L 19,19 M 19,9 L 9,19"));
         path.SetValue(Shape.StrokeProperty, new SolidColorBrush(Color.FromRgb(71, 85, 105)));
         path.SetValue(Shape.StrokeThicknessProperty, 2.0);
         path.SetValue(Shape.StrokeStartLineCapProperty, PenLineCap.Round);

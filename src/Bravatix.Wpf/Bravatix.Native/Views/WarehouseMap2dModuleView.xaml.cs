@@ -117,6 +117,13 @@ public partial class WarehouseMap2dModuleView : UserControl
 
     private sealed partial class bqb
     {
+        public Button lepas = null!;
+        public WarehouseRackDto rack = null!;
+        public WarehouseRackProductDto product = null!;
+        public WarehouseMap2dModuleView oxz = null!;
+        public Action afterDetach = null!;
+        public Window owner = null!;
+
         internal async void OnDetachClick(object? sender, RoutedEventArgs e)
         {
             lepas.IsEnabled = false;
@@ -197,7 +204,7 @@ public partial class WarehouseMap2dModuleView : UserControl
                     Id = placement.item.Id,
                     Name = placement.item.Name,
                     Sku = placement.item.Sku,
-                    Stock = placement.item.Stock,
+                    Stock = (double)placement.item.Stock,
                     ImageUrl = imageUrl
                 }, placement.slotLevel, placement.slotRow, false).ConfigureAwait(true);
                 placement.view.StatusText.Text = "Tersimpan di " + CellTitle(placement.rack, placement.slotLevel, placement.slotRow) + ".";
@@ -252,6 +259,21 @@ public partial class WarehouseMap2dModuleView : UserControl
 
     private sealed class RackProductMove
     {
+        public WarehouseRackDto rack = null!;
+        public WarehouseRackProductDto product = null!;
+        public WarehouseRackDto target = null!;
+
+        internal bool IsSourceRack(WarehouseRackDto r) => r.Id == rack.Id;
+
+        internal bool IsProduct(WarehouseRackProductDto p) => p.Id == product.Id;
+
+        internal bool IsSameProduct(WarehouseRackProductDto p) => p.Id == product.Id;
+
+        internal bool IsTargetRack(WarehouseRackDto r) => r.Id == target.Id;
+
+        internal bool IsMovedProduct(WarehouseRackProductDto p) => p.Id == product.Id;
+
+
         public WarehouseRackProductDto moving;
 
         public Button pick;

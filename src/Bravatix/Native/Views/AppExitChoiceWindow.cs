@@ -125,3 +125,10 @@ public sealed class AppExitChoiceWindow : Window
         return win.ShowDialog() == true ? win.ResultChoice : AppExitChoice.Cancel;
     }
 }
+
+public enum AppExitChoice
+{
+    Cancel,
+    ExitKeepSession,
+    ExitAndLogout,
+}

@@ -352,7 +352,7 @@ public partial class MarketingModuleView : UserControl
             {
                 var request = owner.BuildPostAnalysisRequest(post, category, metrics, force);
                 var resp = await App.Api.AnalyzeMarketingContentAiAsync(request);
-                if (!resp.Success || resp.Result == null)
+                if (!resp.Success || resp.Analysis == null)
                 {
                     statusText.Text = resp.Error ?? "Analisis gagal.";
                     statusText.Foreground = new SolidColorBrush(Color.FromRgb(220, 38, 38));
@@ -360,7 +360,7 @@ public partial class MarketingModuleView : UserControl
                 }
 
                 category = resp.Category ?? category;
-                analysis = resp.Result;
+                analysis = resp.Analysis;
                 chatMessages.Clear();
                 foreach (var msg in owner.ParseAiPostChatMessages(resp.ExtraData?.Chat))
                     chatMessages.Add(msg);

@@ -41,6 +41,7 @@ public partial class PosModuleView : UserControl
             FontFamily = TryFindResource("FigtreeFont") as FontFamily ?? new FontFamily("Segoe UI")
         };
         PhonePromptResult? result = null;
+        var toast = new TextBlock { Visibility = Visibility.Collapsed, TextWrapping = TextWrapping.Wrap, FontSize = 12, Margin = new Thickness(0, 12, 0, 0) };
 
         TextBox MakeInput(string placeholder)
         {
@@ -133,7 +134,7 @@ public partial class PosModuleView : UserControl
 
                 // Kosongkan nama jika walk-in hanya isi HP untuk QRIS/VA (Mayar)
                 string finalName = walkIn && !hasName ? "" : inputName;
-                result = new PhonePromptResult(finalName, digits);
+                result = new PhonePromptResult { Name = finalName, Phone = digits };
                 win.DialogResult = true;
                 return;
             }
@@ -149,7 +150,7 @@ public partial class PosModuleView : UserControl
             }
 
             string resolvedName = walkIn && !hasName ? "" : inputName;
-            result = new PhonePromptResult(resolvedName, digits);
+            result = new PhonePromptResult { Name = resolvedName, Phone = digits };
             win.DialogResult = true;
         };
 
@@ -299,6 +300,7 @@ public partial class PosModuleView : UserControl
         content.Children.Add(phoneLabel);
         content.Children.Add(phoneBox);
         content.Children.Add(phoneHint);
+        content.Children.Add(toast);
         content.Children.Add(buttonRow);
 
         var card = new Border

@@ -16,7 +16,7 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
 {
     private void DrawTextPathGuide(SpkMockupAnnotation ann, Point origin)
     {
-        if (_overlay == null || !_canEdit || _corelTool != CorelTool.Select)
+        if (_overlay == null || !_canEdit || _corelTool != CorelTool.Pick)
         {
             return;
         }
@@ -153,7 +153,7 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
                 e.Handled = true;
                 onCommit?.Invoke();
                 DrawLogos();
-                RefreshNamaStyleBar(SelectedLogo(), toolbarLayout: true);
+                RefreshNamaStyleBar(SelectedLogo(), force: true);
             };
         }
     }
@@ -197,7 +197,7 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
                 var iy = Math.Min(poA.Y, poE.Y);
                 var iw = Math.Max(24, Math.Abs(poE.X - poA.X));
                 var ih = Math.Max(24, Math.Abs(poE.Y - poA.Y));
-                var bmp = NativeImageLoader.LoadBitmap(ann.ImageUrl, decodePixelWidth: 900);
+                var bmp = NativeImageLoader.LoadBitmap(ann.ImageUrl, decodeWidth: 900);
                 var img = new Image { Width = iw, Height = ih, Source = bmp, Stretch = Stretch.Fill, IsHitTestVisible = false };
                 Canvas.SetLeft(img, ix);
                 Canvas.SetTop(img, iy);
@@ -298,8 +298,8 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
                         selected: selected,
                         cornerRadius: cornerRadius,
                         strokeWidth: ann.StrokeWidth,
-                        strokeHex: ann.StrokeColor,
-                        fillHex: ann.FillColor);
+                        strokeColor: ann.StrokeColor,
+                        fillColor: ann.FillColor);
                 Panel.SetZIndex(shape, LayerPaintZ(ann.Z, 0));
                 if (_canEdit)
                 {

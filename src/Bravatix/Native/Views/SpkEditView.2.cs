@@ -40,7 +40,7 @@ public sealed partial class SpkEditView : UserControl
                 {
                     await App.Api.SetSpkJobMockupPreviewAsync(view._spkId, designJobId, "designer_file", activeEditCard);
                     await view.ReloadAsync();
-                    view.Flash($"Mockup pakai file asli: {(combo.SelectedItem as ComboBoxItem)?.Content}", isError: false);
+                    view.Flash($"Mockup pakai file asli: {(combo.SelectedItem as ComboBoxItem)?.Content}", error: false);
                     return;
                 }
 
@@ -82,11 +82,11 @@ public sealed partial class SpkEditView : UserControl
                 foreach (var j in view._spk.Jobs)
                     NativeImageLoader.InvalidateUrl(j.DesignFileUrl);
                 view.RebuildUi();
-                view.Flash($"Contoh mockup: \"{string.Join(" / ", editLines)}\"", isError: false);
+                view.Flash($"Contoh mockup: \"{string.Join(" / ", editLines)}\"", error: false);
             }
             catch (Exception ex)
             {
-                view.Flash(ex.Message, isError: true);
+                view.Flash(ex.Message, error: true);
                 suppress = true;
                 try
                 {

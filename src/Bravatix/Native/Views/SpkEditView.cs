@@ -41,6 +41,7 @@ public sealed partial class SpkEditView : UserControl
 
     public SpkEditView(int spkId)
     {
+        InitializeComponent();
         _spkId = spkId;
         Background = Hex("#F1F5F9");
         FontFamily = new FontFamily("Figtree, Segoe UI, sans-serif");
@@ -271,14 +272,14 @@ public sealed partial class SpkEditView : UserControl
                 {
                     var res = await App.Api.ResetSpkEditLayoutAsync(_spkId);
                     ApplySaved(res.Spk);
-                    Flash(res.Message ?? "Layout direset.", err: false);
+                    Flash(res.Message ?? "Layout direset.", error: false);
                 }
-                catch (Exception ex) { Flash(ex.Message, err: true); }
+                catch (Exception ex) { Flash(ex.Message, error: true); }
             };
             row.Children.Add(reset);
             var save = FootSolid("Simpan", "#F59E0B");
             save.Margin = new Thickness(0, 0, 8, 0);
-            save.Click += async (_, _) => await SaveAsync(exit: false);
+            save.Click += async (_, _) => await SaveAsync();
             row.Children.Add(save);
         }
 
@@ -286,7 +287,7 @@ public sealed partial class SpkEditView : UserControl
         done.Click += async (_, _) =>
         {
             if (_canEdit)
-                await SaveAsync(exit: true);
+                await SaveAsync(silent: true);
             if (Window.GetWindow(this) is MainWindow mw)
                 mw.OpenSpkStudio(_spkId, _spk?.InvoiceNumber ?? _spk?.SpkNumber);
         };
@@ -359,7 +360,7 @@ public sealed partial class SpkEditView : UserControl
         };
         if (_canEdit)
         {
-            var addSize = OutlinePill("+ Size Card", filled: false);
+            var addSize = OutlinePill("+ Size Card");
             addSize.Margin = new Thickness(0, 0, 8, 0);
             addSize.Click += (_, _) =>
             {

@@ -55,35 +55,6 @@ public partial class SpkStudioDetailView : UserControl
         Loaded += async (_, _) => await ReloadAsync();
     }
 
-    private async Task ReloadAsync(bool quiet = false)
-    {
-        try
-        {
-            _flashHost.Children.Clear();
-            var data = await App.Api.GetSpkDetailAsync(_spkId);
-            _spk = data.Spk;
-            _canEdit = App.Api.CurrentUser?.IsOwner == true;
-            _catalog = await App.Api.GetSpkCatalogAsync(_spkId, preview: _canEdit);
-            MergeManualPelangganIntoCatalog();
-            RebuildUi();
-            if (!quiet)
-            {
-                try
-                {
-                    _handoff = await App.Api.GetSpkHandoffAsync(_spkId);
-                }
-                catch
-                {
-                    _handoff = null;
-                }
-            }
-        }
-        catch (Exception ex)
-        {
-            Flash(ex.Message, true);
-        }
-    }
-
     private void MergeManualPelangganIntoCatalog()
     {
         if (_catalog is null || _manualPelanggan.Count == 0) return;

@@ -50,7 +50,7 @@ namespace Bravatix.Native.Views
                         WidthM = width, DepthM = depth, Color = "#F8FAFC", Notes = hanger ? HangerNote : null, Levels = levels
                     };
                     _data.Racks.Add(temp);
-                    DrawRack(temp, selected: true);
+                    DrawRack(temp, true);
                     _selectedRackId = temp.Id;
                     _selectedShapeId = 0;
                     FillRackList();
@@ -58,7 +58,7 @@ namespace Bravatix.Native.Views
                     Highlight();
 
                     var created = await App.Api.CreateWarehouseRackAsync(map.Id,
-                        code, code, temp.XM, temp.YM, width, depth, 2, temp.Levels, "#F8FAFC", temp.Notes);
+                        new WarehouseRackRequest(code, code, temp.XM, temp.YM, width, depth, 2, temp.Levels, "#F8FAFC", temp.Notes));
                     DropTemp(tempId, false);
                     _selectedRackId = created.Racks.MaxBy(r => r.Id)?.Id ?? 0;
                     _selectedShapeId = 0;
@@ -92,7 +92,7 @@ namespace Bravatix.Native.Views
                     Highlight();
 
                     var created = await App.Api.CreateWarehouseShapeAsync(map.Id,
-                        spec.Kind, label, temp.XM, temp.YM, spec.Width, spec.Depth, spec.Color);
+                        new WarehouseShapeRequest(spec.Kind, label, temp.XM, temp.YM, spec.Width, spec.Depth, spec.Color));
                     DropTemp(tempId, true);
                     _selectedShapeId = created.Shapes.MaxBy(s => s.Id)?.Id ?? 0;
                     _selectedRackId = 0;
@@ -204,7 +204,7 @@ namespace Bravatix.Native.Views
                 if (old == null)
                 {
                     _data.Racks.Add(rack);
-                    DrawRack(rack, selected: true);
+                    DrawRack(rack, true);
                     continue;
                 }
 

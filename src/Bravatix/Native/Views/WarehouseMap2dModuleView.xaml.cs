@@ -125,7 +125,7 @@ public partial class WarehouseMap2dModuleView : UserControl
         edit.Click += async (_, e) =>
         {
             e.Handled = true;
-            if (await TryEditRackModelAsync(window, model))
+            if (await EditModelDialogAsync(window, model))
             {
                 await refresh();
             }
@@ -337,7 +337,7 @@ public partial class WarehouseMap2dModuleView : UserControl
             bool addCandidate = selected is not null && _selectedRackId < 1;
             foreach (var box in boxes)
             {
-                box.Rect.Fill = Brushes.Transparent;
+                box.Rect.Background = Brushes.Transparent;
                 box.Stroke = true;
             }
 
@@ -372,7 +372,7 @@ public partial class WarehouseMap2dModuleView : UserControl
                     continue;
                 }
 
-                box.Rect.Fill = new SolidColorBrush(Color.FromRgb(226, 232, 240)) { Opacity = 0.4 };
+                box.Rect.Background = new SolidColorBrush(Color.FromRgb(226, 232, 240)) { Opacity = 0.4 };
                 box.Stroke = false;
             }
         }
@@ -732,99 +732,17 @@ public partial class WarehouseMap2dModuleView : UserControl
 
     private void ShowFillRackEditorPopup(WarehouseRackDto rack)
     {
-        var levels = RackTiers(rack);
-        var rows = RackRows(rack);
-        var window = CreateViewOnlyRackWindow($"Isi rak {rack.Code}");
-        bool picking = false;
-
-        void Build()
+        // Popup "Isi rak": gambar rak, klik kotak/baju untuk cari dan pasang produk di sel itu.
+        var popup = new DisplayRakPopupBootstrap
         {
-            rack = CurrentRackForPanel(rack);
-            RenderRackPopupStage(
-                window,
-                rack,
-                levels,
-                rows,
-                paneClick: FillRackPaneClicked,
-                pickingMode: picking,
-                onDone: () => window.Close());
-        }
-
-        async Task FillRackPaneClicked(int slotLevel, int slotRow)
-        {
-            rack = CurrentRackForPanel(rack);
-            var existing = rack.Products.FirstOrDefault(p =>
-                p.SlotLevel == slotLevel && p.SlotRow == slotRow);
-            var hadAny = rack.Products.Any(p =>
-                p.SlotLevel is > 0 && p.SlotRow is > 0);
-
-            if (existing is null && hadAny && !picking)
-            {
-                picking = true;
-                Build();
-                return;
-            }
-
-            var dlg = new ProductPickerWindow(App.Api, existing is not null);
-            dlg.Owner = window;
-            if (dlg.ShowDialog() != true)
-            {
-                return;
-            }
-
-            if (dlg.PrintThermalLabel)
-            {
-                rack = CurrentRackForPanel(rack);
-                var paneProduct = rack.Products.FirstOrDefault(p =>
-                    p.SlotLevel == slotLevel && p.SlotRow == slotRow);
-                if (paneProduct is not null)
-                {
-                    await PrintLabelAsync(paneProduct);
-                }
-
-                return;
-            }
-
-            if (dlg.Action == ProductPlacementAction.Remove)
-            {
-                if (existing is not null)
-                {
-                    await RemoveRackProductPlacementAsync(rack.Id, existing.SkuId);
-                    rack = await ReloadRackWithProductsAsync(rack.Id);
-                    if (!rack.Products.Any(p =>
-                        p.SlotLevel is > 0 && p.SlotRow is > 0))
-                    {
-                        picking = true;
-                    }
-
-                    StatusText.Text = "Produk dilepas dari rak.";
-                    Build();
-                }
-
-                return;
-            }
-
-            var skuId = dlg.SelectedSku!.SkuId;
-            try
-            {
-                await PlaceRackProductAsync(rack.Id, skuId, slotLevel, slotRow);
-            }
-            catch (Exception ex)
-            {
-                rack = await ReloadRackWithProductsAsync(rack.Id);
-                MessageBox.Show(ex.Message, "Barcode ditolak");
-                Build();
-                return;
-            }
-
-            rack = await ReloadRackWithProductsAsync(rack.Id);
-            picking = false;
-            StatusText.Text = $"{dlg.SelectedSku!.Code} dipasang ke {slotLevel}-{slotRow}";
-            Build();
-        }
-
-        Build();
-        window.Show();
-        window.Activate();
+            view = this,
+            rack = rack,
+            levels = RackTiers(rack),
+            rows = RackRows(rack),
+            window = CreateViewOnlyRackWindow($"Isi rak {rack.Code}"),
+        };
+        popup.Rebuild();
+        popup.window.Show();
+        popup.window.Activate();
     }
 }

@@ -271,26 +271,24 @@ public partial class WarehouseModuleView : UserControl
             ChartStatus,
             _charts.Status.Select(s => s.Label).ToList(),
             _charts.Status.Select(s => s.Value).ToList(),
-            increaseIsBad: false,
-            currencyCenter: "Total picking",
-            slicePalette: new[] { ChartSlateLight, ChartBlue, ChartSlate },
-            sliceHover: true);
+            asCurrency: false,
+            centerCaption: "Total picking",
+            colors: new[] { ChartSlateLight, ChartBlue, ChartSlate },
+            showLegend: true);
 
         AccountingChartRenderer.RenderBars(
             ChartChannels,
             _charts.Channels.Select(c => c.Label).ToList(),
             _charts.Channels.Select(c => c.Value).ToList(),
-            showHeaderTotal: true,
-            tooltipCurrency: false,
-            barColor: [ChartBlue]);
+            asCurrency: false,
+            colors: [ChartBlue]);
 
         AccountingChartRenderer.RenderBars(
             ChartPickers,
             _charts.Pickers.Select(p => p.Name).ToList(),
             _charts.Pickers.Select(p => p.Value).ToList(),
-            showHeaderTotal: true,
-            tooltipCurrency: false,
-            barColor: [ChartSlate]);
+            asCurrency: false,
+            colors: [ChartSlate]);
     }
 
     private void OnChartCanvasSizeChanged(object sender, SizeChangedEventArgs e)
@@ -630,10 +628,10 @@ public partial class WarehouseModuleView : UserControl
         AccountingChartRenderer.RenderDonut(QueueStatusChart,
             new[] { "Belum dibuka", "Sedang dikerjakan" },
             new[] { (double)notOpened, opened },
-            increaseIsBad: false,
-            currencyCenter: $"Invoice",
-            slicePalette: queueSlicePalette,
-            sliceHover: true);
+            asCurrency: false,
+            centerCaption: $"Invoice",
+            colors: queueSlicePalette,
+            showLegend: true);
 
         // Klik bagian donut → filter status (seperti klik batang)
         foreach (var child in QueueStatusChart.Children.OfType<FrameworkElement>())
@@ -1861,7 +1859,7 @@ public partial class WarehouseModuleView : UserControl
                 try
                 {
                     var bmp = await Task.Run(
-                        () => NativeImageLoader.LoadBitmap(product.ImageUrl!, 160, cache: true),
+                        () => NativeImageLoader.LoadBitmap(product.ImageUrl!, 160),
                         token);
                     if (token.IsCancellationRequested || bmp is null)
                     {
@@ -2070,7 +2068,7 @@ public partial class WarehouseModuleView : UserControl
         try
         {
             var bitmap = await Task.Run(
-                () => NativeImageLoader.LoadBitmap(view.ImageUrl, 640, cache: true, preferCached: true),
+                () => NativeImageLoader.TryGetMemoryCached(view.ImageUrl, 640) ?? NativeImageLoader.LoadBitmap(view.ImageUrl, 640),
                 token);
             if (token.IsCancellationRequested)
             {

@@ -391,7 +391,7 @@ public sealed class PickupRackModuleView : UserControl
             ClipToBounds = true,
             ToolTip = tooltip,
         };
-        var image = NativeImageLoader.CreateImage(url, decodePixels: (int)(size * 2));
+        var image = NativeImageLoader.CreateImage(url, decodeWidth: (int)(size * 2));
         if (image is not null)
         {
             image.Stretch = Stretch.UniformToFill;
@@ -446,7 +446,7 @@ public sealed class PickupRackModuleView : UserControl
             }
             var spk = await App.Api.GetSpkAsync(spkId.Value);
             var owner = Window.GetWindow(this);
-            var printPreview = new SpkPrintPreviewWindow(spk, spk.EditLayout, null) { Owner = owner };
+            var printPreview = new SpkPrintPreviewWindow(spk, spk.EditLayout ?? new List<SpkEditLayoutCard>()) { Owner = owner };
             printPreview.ShowDialog();
         }
         catch (Exception ex)

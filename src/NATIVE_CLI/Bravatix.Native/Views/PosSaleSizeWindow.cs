@@ -431,7 +431,7 @@ public sealed class PosSaleSizeWindow : Window
             if (string.IsNullOrWhiteSpace(url)) continue;
             try
             {
-                var bitmap = await Task.Run(() => NativeImageLoader.LoadBitmap(url, decodeWidth: 160, freeze: true));
+                var bitmap = await Task.Run(() => NativeImageLoader.LoadBitmap(url, decodeWidth: 160));
                 if (bitmap is null) continue;
                 await Dispatcher.InvokeAsync(() => ApplyThumbnail(card, bitmap));
             }

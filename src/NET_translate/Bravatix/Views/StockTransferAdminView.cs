@@ -55,12 +55,12 @@ public sealed partial class StockTransferAdminView : System.Windows.Controls.Use
                 var cb = new CheckBox
                 {
                     Content = v.Size,
-                    IsChecked = selectedIds.Contains(v.Id),
+                    IsChecked = selectedIds.Contains(v.ProductVariantId),
                     Margin = new Thickness(0, 0, 0, 6),
                     FontSize = 14,
                     MinWidth = 110
                 };
-                var vid = v.Id;
+                var vid = v.ProductVariantId;
                 cb.Checked += (_, _) =>
                 {
                     selectedIds.Add(vid);
@@ -162,15 +162,23 @@ public sealed partial class StockTransferAdminView : System.Windows.Controls.Use
         addButton.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
         addButton.Click += (_, _) =>
         {
+            if (product.Variants.Count == 0)
+            {
+                AddProductToOpnameDraft(product);
+                RefreshDraftPanel();
+                RefreshPickerCartPanel();
+                win.Close();
+                return;
+            }
             if (selectedIds.Count == 0)
             {
-                StyledDialog.ShowWarning(win, "Pilihan ukuran", "Centang minimal satu ukuran.");
+                MessageBox.Show(win, "Centang minimal satu ukuran.", "Pilihan ukuran", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
             foreach (var id in selectedIds.ToList())
             {
-                var variant = product.Variants.FirstOrDefault(x => x.Id == id);
+                var variant = product.Variants.FirstOrDefault(x => x.ProductVariantId == id);
                 if (variant != null)
                     AddVariantToDraft(variant);
             }

@@ -68,10 +68,10 @@ public sealed class WarehouseRackDto
 public sealed class WarehouseRackModelSlotsDto
 {
     [JsonPropertyName("design_w")]
-    public int DesignW { get; set; } = 1024;
+    public double DesignW { get; set; } = 1024;
 
     [JsonPropertyName("design_h")]
-    public int DesignH { get; set; } = 932;
+    public double DesignH { get; set; } = 932;
 
     [JsonPropertyName("cells")]
     public List<WarehouseRackModelSlotCellDto> Cells { get; set; } = new();

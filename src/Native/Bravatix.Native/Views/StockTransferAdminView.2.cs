@@ -213,21 +213,13 @@ public sealed partial class StockTransferAdminView : UserControl
             FontFamily = UiTheme.Font,
         };
         var root = new DockPanel { Margin = new Thickness(16) };
-        var listHost = new StackPanel();
-        Func<Task> reload = null!;
-        reload = async () =>
-        {
-            var all = await App.Api.GetStockBranchesAsync();
-            listHost.Children.Clear();
-            foreach (var line in all)
-                listHost.Children.Add(BranchManageRow(line, reload));
-        };
-        root.Children.Add(new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = listHost });
-        var addPanel = BuildAddBranchPanel(reload);
+        var branchList = new bli { odi = this, win = win, listHost = new StackPanel() };
+        root.Children.Add(new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = branchList.listHost });
+        var addPanel = BuildAddBranchPanel(branchList.LoadBranchesAsync);
         DockPanel.SetDock(addPanel, Dock.Top);
         root.Children.Insert(0, addPanel);
         win.Content = root;
-        await reload();
+        await branchList.LoadBranchesAsync();
         win.ShowDialog();
     }
 

@@ -115,7 +115,7 @@ public static class DesignImageProcessor
                 var (outW, outH) = OnnxRealEsrganUpscaler.ResolveTargetSize(
                     srcW,
                     srcH,
-                    upscaleFactor: options.UpscaleFactor <= 1 ? 4 : options.UpscaleFactor,
+                    factor: options.UpscaleFactor <= 1 ? 4 : options.UpscaleFactor,
                     options.UpscaleTargetWidth,
                     options.UpscaleTargetHeight,
                     options.UpscaleLongestEdge);

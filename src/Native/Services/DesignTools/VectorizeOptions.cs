@@ -1,5 +1,14 @@
 namespace Bravatix.Native.Services.DesignTools;
 
+/// <summary>Preset vektorisasi: umum, logo (warna datar), foto, atau hitam-putih.</summary>
+public enum VectorizePresetKind
+{
+    General,
+    Logo,
+    Photo,
+    BlackWhite,
+}
+
 /// <summary>Tuning untuk VTracer + fallback (flag visioncortex).</summary>
 public sealed class VectorizeOptions
 {

@@ -263,7 +263,7 @@ public sealed partial class StockTransferAdminView : UserControl
             if (ct.IsCancellationRequested || gen != _imageLoadGen)
                 return;
             var raw = await Task.Run(
-                () => NativeImageLoader.LoadCatalogThumbRaw(url, CatalogThumbWidth, useDiskCache: true),
+                () => NativeImageLoader.LoadCatalogThumbRaw(url, CatalogThumbWidth),
                 ct);
             if (raw is null || gen != _imageLoadGen || ct.IsCancellationRequested)
                 return;
@@ -275,7 +275,7 @@ public sealed partial class StockTransferAdminView : UserControl
                     raw,
                     CatalogThumbWidth,
                     CatalogThumbHeight,
-                    upscaleSmall: false);
+                    cover: false);
                 NativeImageLoader.StoreCatalogThumbCache(url, CatalogThumbWidth, CatalogThumbHeight, fitted);
                 host.Child = new Image
                 {
@@ -340,7 +340,6 @@ public sealed partial class StockTransferAdminView : UserControl
             WindowStyle = System.Windows.WindowStyle.ToolWindow,
         };
 
-        StockTransferVariantOption? selected = null;
         var sizeHost = new WrapPanel { Margin = new Thickness(0, 6, 0, 0) };
         var stockHint = new TextBlock
         {
@@ -365,75 +364,27 @@ public sealed partial class StockTransferAdminView : UserControl
             Background = Brushes.White,
         };
 
-        void BuildSizeButtons()
+        var ctx = new VariantPickerContext
         {
-            sizeHost.Children.Clear();
-            if (product.Variants.Count == 0)
-                return;
-            foreach (var variant in OrderVariants(product.Variants))
-            {
-                var outOfStock = variant.Available <= 0;
-                var label = NormalizeSizeLabel(variant.Size);
-                var chip = new Button
-                {
-                    Content = label,
-                    Margin = new Thickness(0, 0, 6, 6),
-                    Padding = new Thickness(14, 8, 14, 8),
-                    FontWeight = FontWeights.Bold,
-                    FontSize = 13,
-                    Cursor = outOfStock ? Cursors.Arrow : Cursors.Hand,
-                    Tag = variant,
-                    Opacity = outOfStock ? 0.5 : 1,
-                };
-                if (ReferenceEquals(variant, selected))
-                    chip.Style = (Style)picker.FindResource("SeaPrimaryButtonStyle");
-                chip.Click += (_, __) =>
-                {
-                    if (outOfStock)
-                        return;
-                    selected = variant;
-                    BuildSizeButtons();
-                    stockHint!.Text = $"Stok {label}: {variant.Available:N0} pcs";
-                    qtyBox!.Text = "1";
-                };
-                sizeHost.Children.Add(chip);
-            }
-        }
-
-        if (product.Variants.Count > 0)
-            selected = OrderVariants(product.Variants).FirstOrDefault(v => v.Available > 0)
-                ?? OrderVariants(product.Variants).First();
-        BuildSizeButtons();
+            isJasa = isJasa,
+            stockHint = stockHint,
+            product = product,
+            sizeHost = sizeHost,
+            owner = this,
+            qtyBox = qtyBox,
+            win = picker,
+        };
+        ctx.selected = OrderVariants(product.Variants).FirstOrDefault(ctx.IsSelectable)!;
+        ctx.RenderSizes();
 
         var addBtn = PrimaryButton("Tambah ke daftar", Color.FromRgb(14, 165, 233), true);
         addBtn.Height = 42;
         addBtn.MinWidth = 160;
-        addBtn.Click += (_, __) =>
-        {
-            if (product.Variants.Count == 0)
-            {
-                AddDraftLine(product, "", 1, product.UnitCost, null);
-                picker!.DialogResult = true;
-                picker.Close();
-                return;
-            }
-            if (selected is null)
-                return;
-            if (!decimal.TryParse(qtyBox!.Text, System.Globalization.NumberStyles.Integer,
-                CultureInfo.InvariantCulture, out var qty) || qty <= 0)
-                return;
-            AddDraftLine(product, NormalizeSizeLabel(selected.Size), qty, selected.UnitCost, selected.VariantId);
-            picker!.DialogResult = true;
-            picker.Close();
-        };
+        addBtn.Click += ctx.OnConfirmClick;
         var cancelBtn = SoftButton("Batal");
         cancelBtn.Height = 42;
         cancelBtn.Margin = new Thickness(8, 0, 0, 0);
-        cancelBtn.Click += (_, __) =>
-        {
-            picker!.DialogResult = false;
-            picker.Close();
-        };
+        cancelBtn.Click += ctx.OnCancelClick;
 
         var thumb = new Border
         {
@@ -495,22 +446,12 @@ public sealed partial class StockTransferAdminView : UserControl
         var minusBtn = MakePagerBtn("−", false);
         minusBtn.Width = 40;
         minusBtn.Height = 40;
-        minusBtn.Click += (_, __) =>
-        {
-            if (!int.TryParse(qtyBox.Text, out var n))
-                n = 1;
-            qtyBox.Text = Math.Max(1, n - 1).ToString();
-        };
+        minusBtn.Click += ctx.OnMinusClick;
         var plusBtn = MakePagerBtn("+", false);
         plusBtn.Width = 40;
         plusBtn.Height = 40;
         plusBtn.Margin = new Thickness(0);
-        plusBtn.Click += (_, __) =>
-        {
-            if (!int.TryParse(qtyBox.Text, out var n))
-                n = 0;
-            qtyBox.Text = (n + 1).ToString();
-        };
+        plusBtn.Click += ctx.OnPlusClick;
 
         var qtyButtons = new StackPanel
         {

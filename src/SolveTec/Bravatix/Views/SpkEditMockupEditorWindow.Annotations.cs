@@ -69,7 +69,7 @@ namespace Bravatix.Native.Views
                     };
                 }
                 if (_propColorSwatch is not null)
-                    _propColorSwatch.Background = Hex(ann.Color);
+                    _propColorSwatch.Background = Hex(NormalizeHex(ann.Color) ?? "#FFFFFF");
 
                 Sep();
 
@@ -132,9 +132,9 @@ namespace Bravatix.Native.Views
                 row.Children.Add(MkAlign("Kanan", ann.Align == "right", "Rata kanan", "right"));
                 Sep();
 
-                _propColorSwatch = new Border { Width = 20, Height = 20, CornerRadius = new CornerRadius(3), BorderBrush = Hex(_lightTheme ? "#CBD5E1" : "#475569"), BorderThickness = new Thickness(1), Background = Hex(ann.Color), Cursor = System.Windows.Input.Cursors.Hand, Margin = new Thickness(0, 0, 6, 0) };
+                _propColorSwatch = new Border { Width = 20, Height = 20, CornerRadius = new CornerRadius(3), BorderBrush = Hex(_lightTheme ? "#CBD5E1" : "#475569"), BorderThickness = new Thickness(1), Background = Hex(NormalizeHex(ann.Color) ?? "#FFFFFF"), Cursor = System.Windows.Input.Cursors.Hand, Margin = new Thickness(0, 0, 6, 0) };
                 var warnaBtn = new System.Windows.Controls.Button { Content = _propColorSwatch, Width = 28, Height = 28, Padding = new Thickness(2), ToolTip = "Pilih warna (korel.cdr)", VerticalAlignment = System.Windows.VerticalAlignment.Center };
-                var warnaPopup = BuildSpkWarnaPopup((_, h) => { ann.Color = h; });
+                var warnaPopup = BuildSpkWarnaPopup((sw, h) => sw.MouseLeftButtonDown += (_, _) => { ann.Color = h; _propColorSwatch.Background = Hex(h); DrawLogos(); });
                 warnaBtn.Click += (_, _) => warnaPopup.IsOpen = !warnaPopup.IsOpen;
                 row.Children.Add(warnaBtn);
                 _propWarnaPopup = warnaPopup;

@@ -20,9 +20,9 @@ namespace Bravatix.Native.Views
         {
             var row = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
             
-            var (lines, source) = ResolvePreviewLines(GetNamaJob(logo?.Key ?? -1));
-            var job = GetNamaJob(logo?.Key ?? -1);
-            var align = job?.Align ?? "center";
+            var (lines, source) = ResolvePreviewLines(GetNamaJob(logo?.Key));
+            var job = GetNamaJob(logo?.Key);
+            var align = job?.NamaPreviewAlign ?? "center";
             var alignResolved = NormalizeNamaAlign(align);
             var place = logo?.Placement;
 
@@ -53,11 +53,11 @@ namespace Bravatix.Native.Views
 
             var active = lines[activeIdx];
             var displayScale = ResolveDisplayScale(logo);
-            var colorNow = job?.Lines.FirstOrDefault()?.Color
-                ?? active.Color ?? "#0F172A";
+            var colorNow = (logo != null && job != null ? ResolveNamaColorForLogo(logo, job) : null)
+                ?? "#0F172A";
 
-            var boldBtn = MakeToggle("B", LooksSemiBold(active.Weight), "Tebal");
-            var italicBtn = MakeToggle("I", LooksItalic(active.Slant), "Miring");
+            var boldBtn = MakeToggle("B", active.Bold != false, "Tebal");
+            var italicBtn = MakeToggle("I", active.Italic == true, "Miring");
 
             var fontCombo = new ComboBox
             {
@@ -72,11 +72,11 @@ namespace Bravatix.Native.Views
                 BorderBrush = Hex(_lightTheme ? "#A0A0A0" : "#475569"),
                 BorderThickness = new Thickness(1)
             };
-            foreach (var family in FontCatalog.All)
+            foreach (var family in CorelNamaFonts())
                 fontCombo.Items.Add(family);
             _propFontCombo = fontCombo;
 
-            AddStyleSeparator(row);
+            AddCorelPropSeparator(row);
 
             _propTextContent = AddTextField(row, "Teks:", 130);
             _suppressFontApply = true;
@@ -86,7 +86,7 @@ namespace Bravatix.Native.Views
 
             AddLabeledControl(row, "Font:", fontCombo, 120);
 
-            var fontIdx = FontCatalog.IndexOf(string.IsNullOrWhiteSpace(active.Font) ? DefaultPreviewFont : active.Font);
+            var fontIdx = Array.IndexOf(CorelNamaFonts(), string.IsNullOrWhiteSpace(active.Font) ? CorelNamaFonts()[0] : active.Font);
             fontCombo.SelectedIndex = fontIdx >= 0 ? fontIdx : 0;
             fontCombo.SelectionChanged += async (_, _) =>
             {
@@ -110,7 +110,7 @@ namespace Bravatix.Native.Views
                 Foreground = ThemeText(),
                 BorderBrush = Hex(_lightTheme ? "#A0A0A0" : "#475569"),
                 BorderThickness = new Thickness(1),
-                Text = Math.Clamp(active.Size, 10, 72).ToString("0", CultureInfo.InvariantCulture),
+                Text = Math.Clamp(active.Size ?? 100, 10, 200).ToString("0", CultureInfo.InvariantCulture),
                 IsEnabled = true,
                 Opacity = 1
             };
@@ -134,13 +134,13 @@ namespace Bravatix.Native.Views
             _propBoldButton = boldBtn;
             _propItalicButton = italicBtn;
 
-            AddStyleSeparator(row);
+            AddCorelPropSeparator(row);
 
             row.Children.Add(MakeAlignButton("Kiri", alignResolved == "left", "Rata kiri", "left"));
             row.Children.Add(MakeAlignButton("Tengah", alignResolved == "center", "Rata tengah", "center"));
             row.Children.Add(MakeAlignButton("Kanan", alignResolved == "right", "Rata kanan", "right"));
 
-            AddStyleSeparator(row);
+            AddCorelPropSeparator(row);
 
             var flipHBtn = new System.Windows.Controls.Button
             {
@@ -166,7 +166,7 @@ namespace Bravatix.Native.Views
             flipVBtn.Click += (_, _) => ToggleLogoFlip(false);
             row.Children.Add(flipVBtn);
 
-            AddStyleSeparator(row);
+            AddCorelPropSeparator(row);
 
             _propColorSwatch = new Border
             {
@@ -175,7 +175,7 @@ namespace Bravatix.Native.Views
                 CornerRadius = new CornerRadius(3),
                 BorderBrush = Hex(_lightTheme ? "#CBD5E1" : "#475569"),
                 BorderThickness = new Thickness(1),
-                Background = Hex(active.Color),
+                Background = Hex(NormalizeHex(colorNow) ?? "#0F172A"),
                 Cursor = System.Windows.Input.Cursors.Hand,
                 Margin = new Thickness(0, 0, 6, 0)
             };

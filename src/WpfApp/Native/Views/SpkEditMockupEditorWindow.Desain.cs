@@ -284,7 +284,7 @@ internal sealed partial class SpkEditMockupEditorWindow
         main.Children.Add(_rulerLeft);
 
         // Zoom pada Grid pembungkus, bukan pada Canvas, agar ukuran Canvas sendiri tetap.
-        var canvasHost = BuildCanvasHost(readOnly: false);
+        var canvasHost = BuildCanvasHost(rounded: false);
         canvasHost.Margin = new Thickness(0);
         _canvasZoomTransform = new ScaleTransform(_canvasZoom, _canvasZoom);
         var wrapScaled = new Grid { LayoutTransform = _canvasZoomTransform };
@@ -312,7 +312,7 @@ internal sealed partial class SpkEditMockupEditorWindow
             RefreshCorelObjectList();
             RefreshCorelPropertyBar();
             if (_canEdit)
-                RefreshNamaStyleBar(SelectedLogo(), updateHost: true);
+                RefreshNamaStyleBar(SelectedLogo(), force: true);
             Dispatcher.BeginInvoke(new Action(FitCanvasToView), System.Windows.Threading.DispatcherPriority.ApplicationIdle);
         };
         return root;

@@ -458,6 +458,42 @@ public partial class MainWindow : Window
         return msg.Length > 240 ? msg[..240] + "…" : msg;
     }
 
+    /// <summary>Start dari sesi tersimpan: cek ke server, atau pakai cache kalau offline.</summary>
+    private async void OnLoadedRestoreSession(object sender, RoutedEventArgs e)
+    {
+        Loaded -= OnLoadedRestoreSession;
+        var saved = App.Session.Load();
+        try
+        {
+            var fresh = await App.Api.GetMeAsync();
+            if (saved is not null)
+                App.Session.Save(saved.Token, saved.ServerUrl, fresh.User.Username, fresh);
+            ApplySession(fresh);
+        }
+        catch (Exception ex) when (IsUnauthorized(ex))
+        {
+            App.Session.Clear();
+            App.Api.SetToken(null);
+            _forceClose = true;
+            new LoginWindow().Show();
+            Close();
+        }
+        catch (Exception ex)
+        {
+            if (saved?.CachedSession is null)
+            {
+                MessageBox.Show(ShortEx(ex), "Bravatix", MessageBoxButton.OK, MessageBoxImage.Warning);
+                App.Session.Clear();
+                _forceClose = true;
+                new LoginWindow().Show();
+                Close();
+                return;
+            }
+
+            ApplySession(saved.CachedSession, online: false);
+        }
+    }
+
     private void ApplySession(SessionResponse session, bool online = true)
     {
         RefreshUserHeader(session, online);
@@ -1802,6 +1838,45 @@ public partial class MainWindow : Window
     {
         if (_quickFabMenuOpen || _quickFabPanelMode != null)
             PositionQuickFabUnderHeader();
+    }
+
+    /// <summary>Stok berubah (mis. barang diterima): segarkan katalog kasir dan cache offline-nya.</summary>
+    public static async Task NotifyCatalogDirtyAsync()
+    {
+        if (Application.Current?.Windows.OfType<MainWindow>().FirstOrDefault() is { ModuleHost.Content: PosModuleView pos })
+        {
+            await pos.SyncCatalogCacheAsync();
+            return;
+        }
+
+        if (!PosCatalogCache.HasBaseCatalog("produk") && !PosCatalogCache.HasBaseCatalog("jasa"))
+            return;
+        try
+        {
+            await PosCatalogCache.SyncBaseFromServerAsync(
+                async (type, ct) => await App.Api.GetPosCatalogAsync(type, null, null, null, false, ct),
+                async ct => await App.Api.GetPosFiltersAsync(ct));
+        }
+        catch (Exception)
+        {
+            // Cache lama tetap dipakai; kasir bisa sync manual dari Pengaturan.
+        }
+    }
+
+    /// <summary>Pesan singkat di atas jendela utama (tutup sendiri kalau <paramref name="autoClose"/>).</summary>
+    public void ShowNotice(string message, bool autoClose = true)
+    {
+        new PosNoticeWindow(this, "Bravatix", message, autoClose).ShowDialog();
+    }
+
+    /// <summary>Buka menu dari id modulnya (nama tombol "NavXxx" juga diterima).</summary>
+    public void Navigate(string target)
+    {
+        var moduleId = (target.StartsWith("Nav", StringComparison.Ordinal) ? target[3..] : target).Trim().ToLowerInvariant();
+        var item = FindNavItemByModule(moduleId);
+        if (item is null)
+            return;
+        OpenModule(NativeModuleFactory.Create(item, this) ?? ShellView.ForModule(moduleId, item.Label, _session), item.Label);
     }
 
     private NavItem? FindNavItemByModule(string moduleId)

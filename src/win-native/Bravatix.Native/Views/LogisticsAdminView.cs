@@ -132,7 +132,7 @@ public sealed partial class LogisticsAdminView : UserControl
                 return;
             }
 
-            await App.Api.AddPurchaseItemAsync(po.Id, prodId, qty);
+            await App.Api.AddPurchaseOrderItemAsync(po.Id, (picker.SelectedItem as StockItemDto)?.ItemType ?? "product", prodId, qty);
             Flash("Produk ditambahkan.");
             await ShowPurchaseOrderAsync(poId, detail);
         });

@@ -5,6 +5,14 @@ using SkiaSharp;
 
 namespace Bravatix.Native.Services.DesignTools;
 
+/// <summary>Model Real-ESRGAN: umum seimbang, ilustrasi/anime, atau foto maksimal.</summary>
+public enum UpscaleAiProfile
+{
+    Balanced,
+    Illustration,
+    PhotoMax,
+}
+
 /// <summary>
 /// Real-ESRGAN native ONNX — tile ber-padding, output 32-bit RGBA (tidak seperti backend ncnn crash).
 /// Mendukung model foto (4×), ilustrasi anime, dan umum seimbang.

@@ -110,7 +110,7 @@ public sealed partial class SpkEditView : UserControl
             var card = SelectedSizeCard();
             if (card == null)
             {
-                Flash("Pilih Size Card di kiri dulu.", isError: true);
+                Flash("Pilih Size Card di kiri dulu.", error: true);
                 RebuildUi();
                 return;
             }
@@ -273,7 +273,7 @@ public sealed partial class SpkEditView : UserControl
                     }
                     catch (Exception ex)
                     {
-                        Flash(ex.Message, isError: true);
+                        Flash(ex.Message, error: true);
                     }
                 };
                 stack.Children.Add(saveAll);

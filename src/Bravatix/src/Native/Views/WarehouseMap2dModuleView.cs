@@ -129,7 +129,7 @@ public partial class WarehouseMap2dModuleView : UserControl
         if (modelName is "rak1" or "rak2" or "rak3" or "rak4" or "rak5")
             shelfArtImage.Source = new System.Windows.Media.Imaging.BitmapImage(DefaultShelfArtUri(rack));
         else if (!string.IsNullOrWhiteSpace(rack.RackModel?.ImageUrl))
-            LoadViewOnlyMockupAsync(shelfArtImage, rack.RackModel.ImageUrl, 1200);
+            _ = LoadViewOnlyMockupAsync(shelfArtImage, rack.RackModel.ImageUrl, 1200);
         else
             shelfArtImage.Source = new System.Windows.Media.Imaging.BitmapImage(DefaultShelfArtUri(rack));
         root.Children.Add(shelfArtImage);
@@ -173,10 +173,11 @@ public partial class WarehouseMap2dModuleView : UserControl
         };
         root.Children.Add(hitLayer);
 
+        var cellLayer = new RackCellHitLayer { rack = rack, levels = levels, rows = rows, hitLayer = hitLayer, hits = cellHits };
         foreach (var (level, row, hitRect) in GetDisplayRakHitCells(rack.RackModel, levels, rows, designW, designH))
-            AppendDisplayRakCellHit(hitLayer, rack, level, row, hitRect, cellHits);
+            cellLayer.AddCell(level, row, hitRect);
 
-        paintSelection = SelectDisplayRakCell;
+        paintSelection = cellLayer.PaintSelection;
 
         var view = new Viewbox
         {
@@ -425,19 +426,20 @@ public partial class WarehouseMap2dModuleView : UserControl
             sizePanel.Children.Add(w2);
             Inspector.Children.Add(sizePanel);
 
+            var actions = new MapItemActions { view = this, rack = rack };
+            var fields = new RackEditFields { name = nameBox, width = widthBox, depth = depthBox, actions = actions };
             AddColorSwatches(rack.Color, async color =>
             {
-                await SaveRackAsync(nameBox.Text.Trim(), widthBox.Text, depthBox.Text, color);
+                await fields.SaveColor(color);
                 BuildInspector();
             });
-            Inspector.Children.Add(ActionButton("Simpan rak", async () =>
-                await SaveRackAsync(nameBox.Text.Trim(), widthBox.Text, depthBox.Text)));
+            Inspector.Children.Add(ActionButton("Simpan rak", fields.SaveAsync));
             if (_purpose == "display" || _purpose == "building" && !IsHanger(rack))
                 AddRackModelButtons(rack);
             else if (IsHanger(rack))
                 AddDivisionButtons(rack);
             if (IsHanger(rack))
-                Inspector.Children.Add(ActionButton("Putar", () => RotateSelectionAsync()));
+                Inspector.Children.Add(ActionButton("Putar", actions.RotateRack));
 
             if ((_purpose == "display" || _purpose == "building") &&
                 !IsHanger(rack) &&
@@ -457,13 +459,11 @@ public partial class WarehouseMap2dModuleView : UserControl
                 Inspector.Children.Add(SectionLabel("Tambah produk"));
                 Inspector.Children.Add(Hint("Ketik nama atau SKU, lalu klik Cari."));
                 var search = Field("Cari produk", "");
-                search.KeyDown += async (_, e) =>
-                {
-                    if (e.Key == Key.Enter) await AddProductsToSelectedRackAsync(search.Text.Trim());
-                };
-                Inspector.Children.Add(ActionButton("Cari", () => AddProductsToSelectedRackAsync(search.Text.Trim())));
+                var productSearch = new RackProductSearch { search = search, fields = fields };
+                search.KeyDown += productSearch.OnSearchKeyDown;
+                Inspector.Children.Add(ActionButton("Cari", productSearch.SearchAsync));
             }
-            Inspector.Children.Add(ActionButton("Salin rak", () => DuplicateSelectionAsync()));
+            Inspector.Children.Add(ActionButton("Salin rak", actions.DuplicateRack));
             Inspector.Children.Add(ActionButton("Hapus rak", () => DeleteSelectionAsync()));
             return;
         }
@@ -481,16 +481,17 @@ public partial class WarehouseMap2dModuleView : UserControl
             var widthBox = Field("Lebar m", shape.WidthM.ToString("0.##", Inv));
             var depthBox = Field("Tinggi m", shape.DepthM.ToString("0.##", Inv));
 
+            var actions = new MapItemActions { view = this, shape = shape };
+            var fields = new ShapeEditFields { label = labelBox, width = widthBox, depth = depthBox, isZone = isZone, actions = actions };
             AddColorSwatches(shape.Color, async color =>
             {
-                await SaveShapeAsync(labelBox.Text.Trim(), widthBox.Text, depthBox.Text, color);
+                await fields.SaveColor(color);
                 BuildInspector();
             });
 
-            Inspector.Children.Add(ActionButton("Simpan", async () =>
-                await SaveShapeAsync(labelBox.Text.Trim(), widthBox.Text, depthBox.Text)));
-            Inspector.Children.Add(ActionButton("Putar", () => RotateSelectionAsync()));
-            Inspector.Children.Add(ActionButton("Duplikat", () => DuplicateSelectionAsync()));
+            Inspector.Children.Add(ActionButton("Simpan", fields.SaveAsync));
+            Inspector.Children.Add(ActionButton("Putar", actions.RotateShape));
+            Inspector.Children.Add(ActionButton("Duplikat", actions.DuplicateShape));
             Inspector.Children.Add(ActionButton("Hapus", () => DeleteSelectionAsync()));
             return;
         }

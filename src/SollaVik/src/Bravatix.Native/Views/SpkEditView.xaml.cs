@@ -153,13 +153,13 @@ public sealed partial class SpkEditView : UserControl
                         if (Math.Abs(cur.X - noteDragStart.Value.X) < 5 && Math.Abs(cur.Y - noteDragStart.Value.Y) < 5) return;
                         noteDragging = true;
                         noteDragStart = null;
-                        BeginDrag(card, KindCatatan, noteId);
+                        BeginDrag(card, KindNote, noteId);
                     };
                     card.MouseLeftButtonUp += (_, _) =>
                     {
                         // Klik tanpa drag: masuk ke kartu size aktif (single-click)
                         if (!noteDragging)
-                            AssignCatatan(new SpkEditNoteEntry(noteId, note.Tag, note.Text));
+                            AssignNote(noteId);
                     };
                 }
 

@@ -285,6 +285,13 @@ public class PurchaseOrderItemDto
             _ => string.IsNullOrWhiteSpace(Status) ? "—" : Status!,
         };
 
+    [JsonPropertyName("document_kind_code")]
+    public string? DocumentKindCode { get; set; }
+
+    /// <summary>Barcode / identifier yang ditandai untuk permintaan ini (dipakai saat ditolak).</summary>
+    [JsonPropertyName("mark_barcode")]
+    public string? MarkBarcode { get; set; }
+
     [JsonPropertyName("linked_sales_po_numbers")]
     public List<string> LinkedSalesPoNumbers { get; set; } = new();
 
@@ -404,6 +411,10 @@ public sealed class PurchaseOrderLineDto
     /// <summary>Baris dari SPO pelanggan — hanya tambah stok, tanpa selisih ke kasir.</summary>
     [JsonIgnore]
     public bool IsSalesPoLine { get; set; }
+
+    /// <summary>Baris yang benar-benar dibeli (qty disetujui / dipesan &gt; 0), bukan baris yang dibatalkan ke 0.</summary>
+    [JsonIgnore]
+    public bool IsPurchaseLine => (QtyApproved ?? QtyOrdered) > 0;
 
     [JsonPropertyName("qty_counted")]
     public decimal? QtyCounted { get; set; }

@@ -594,7 +594,7 @@ public partial class PosModuleView
 
         CategorySearchBox.Text = string.Empty;
         UpdateCategorySearchPlaceholder();
-        ApplyCategoryListFilter(scrollSelectedIntoView: true);
+        ApplyCategoryListFilter(selectCurrent: true);
         SyncCategoryPickerLabel();
     }
 }

@@ -10,6 +10,9 @@ public sealed partial class NativeApiClient
     private bool _localAiKnown;
     private string _localAiUrl = "";
 
+    /// <summary>The user of the current login or session check.</summary>
+    public Models.UserPayload? CurrentUser { get; private set; }
+
     public NativeApiClient(string serverUrl)
     {
         _http = new HttpClient
@@ -42,6 +45,7 @@ public sealed partial class NativeApiClient
         var result = await response.Content.ReadFromJsonAsync<Models.LoginResponse>(JsonOptions(), cancellationToken)
             ?? throw new InvalidOperationException("Respons login kosong.");
         SetToken(result.Token);
+        CurrentUser = result.User;
         return result;
     }
 
@@ -73,8 +77,10 @@ public sealed partial class NativeApiClient
     {
         var response = await _http.GetAsync("api/native/v1/me", cancellationToken);
         await EnsureSuccessAsync(response, cancellationToken);
-        return await response.Content.ReadFromJsonAsync<Models.SessionResponse>(JsonOptions(), cancellationToken)
+        var session = await response.Content.ReadFromJsonAsync<Models.SessionResponse>(JsonOptions(), cancellationToken)
             ?? throw new InvalidOperationException("Respons sesi kosong.");
+        CurrentUser = session.User;
+        return session;
     }
 
     public async Task<Models.AdminApprovalTokenResponse> GetAdminApprovalTokenAsync(CancellationToken cancellationToken = default)

@@ -7,14 +7,12 @@ namespace Bravatix.Native.Services;
 /// <summary>
 /// Baca database MySQL aplikasi Fingerspot Personnel yang terpasang di PC ini (tabel <c>att_log</c>
 /// dan <c>pegawai</c>). Koneksi dari variabel lingkungan <c>BRAVATIX_PERSONNEL_DB</c>, bila kosong
-/// pakai database bawaan Personnel di PC ini. Penyedia MySQL (paket MySqlConnector) dimuat saat dipakai.
+/// pakai database bawaan Personnel di PC ini (penyedia MySQL: paket MySqlConnector).
 /// </summary>
 public sealed class PersonnelDbClient
 {
     public const string ConnectionEnvVar = "BRAVATIX_PERSONNEL_DB";
     public const string DefaultConnectionString = "Server=localhost;Port=3306;Database=fin_pro;User ID=root;Password=;";
-
-    private const string ProviderType = "MySqlConnector.MySqlConnectorFactory, MySqlConnector";
 
     private readonly string _connectionString;
 
@@ -33,10 +31,7 @@ public sealed class PersonnelDbClient
         bool includeUsers,
         CancellationToken cancellationToken = default)
     {
-        var factory = ResolveFactory();
-        await using var connection = factory.CreateConnection()
-            ?? throw new InvalidOperationException("Penyedia MySQL untuk Personnel tidak tersedia.");
-        connection.ConnectionString = _connectionString;
+        await using var connection = new MySqlConnector.MySqlConnection(_connectionString);
         try
         {
             await connection.OpenAsync(cancellationToken);
@@ -94,13 +89,5 @@ public sealed class PersonnelDbClient
         }
 
         return (logs, users);
-    }
-
-    private static DbProviderFactory ResolveFactory()
-    {
-        var type = Type.GetType(ProviderType, throwOnError: false);
-        var instance = type?.GetField("Instance")?.GetValue(null) as DbProviderFactory;
-        return instance ?? throw new InvalidOperationException(
-            "Baca Personnel butuh penyedia MySQL (MySqlConnector) yang belum terpasang. Pakai mode binary / EasyLink / USB.");
     }
 }

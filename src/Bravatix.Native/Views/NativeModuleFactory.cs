@@ -54,6 +54,32 @@ public static class NativeModuleFactory
             "stats" => new StatsDashboardModuleView(item.Label, ct => App.Api.GetProductionDashboardAsync(cancellationToken: ct)),
             "work-status" => new WorkStatusModuleView(),
             "absensi" or "attendance" => new AbsensiModuleView(item),
+            "production" => new ProductionModuleView(item.Tab ?? "dtf", item.NativeStation),
+            "production-dtf" => new ProductionModuleView("dtf", item.NativeStation),
+            "production-bordir" => new ProductionBordirQueueView(item.NativeStation ?? "desain"),
+            "production-printing" => new ProductionPrintingQueueView(item.NativeStation),
+            "production-dtf-history" => new ProductionDtfHistoryView(),
+            "production-bordir-history" => new ProductionBordirHistoryView(),
+            "production-printing-history" => new ProductionPrintingHistoryView(),
+            "production-dtf-home" or "production-bordir-home" or "production-printing-home" => new StatsDashboardModuleView(
+                item.Label, ct => App.Api.GetProductionDashboardAsync(id["production-".Length..^"-home".Length], cancellationToken: ct)),
+            "designer" or "designer-home" => new DesignerDashboardModuleView(),
+            "designer-job" or "designer-layout" or "designer-history" => new DesignerQueueView(id["designer-".Length..]),
+            "designer-tools" => new DesignerToolsModuleView(),
+            "logistics-admin" => new LogisticsAdminView(item),
+            "admin-po-approval" => LogisticsAdminView.ForAdminPoApproval(),
+            "admin-purchase-approval" => LogisticsAdminView.ForAdminPurchaseApproval(),
+            "admin-purchasing" => LogisticsAdminView.ForAdminPurchasing(),
+            "sales-po" => LogisticsAdminView.ForSalesPo(item),
+            "logistics" => new LogisticsModuleView(string.IsNullOrWhiteSpace(item.Tab) ? "admin" : item.Tab),
+            "shipping" or "logistics-shipping" => new ShippingModuleView(item),
+            "marketplace" or "marketplace-orders" => new MarketplaceModuleView(
+                string.Equals(item.Tab, "tiktok", StringComparison.OrdinalIgnoreCase)
+                || item.Label.Contains("tiktok", StringComparison.OrdinalIgnoreCase) ? "tiktok" : "shopee"),
+            "marketing" or "marketing-upload" or "posts" => new MarketingModuleView("upload"),
+            "marketing-history" or "marketing-calendar" or "marketing-drafts" or "marketing-analytics"
+                or "marketing-comments" or "marketing-dms" => new MarketingModuleView(id["marketing-".Length..]),
+            "admin-qwen-trial" => new QwenTrialModuleView(),
             _ => null,
         };
     }

@@ -16,7 +16,6 @@ using Microsoft.Win32;
 using PdfSharp.Pdf;
 using Velopack;
 using Bravatix.Native.Models;
-using Bravatix.Native.Controls;
 using Bravatix.Native.Services;
 using System.Threading;
 using System.Windows.Media;

@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using Bravatix.Native.Models;
 using SysColor = System.Windows.Media.Color;
 using Bravatix.Native.Services;
-using Bravatix.Native.Stores;
 
 namespace Bravatix.Native.Views;
 

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using Bravatix.Native.Models;
-using Bravatix.Native.Platform;
 using Bravatix.Native.Views.Controls;
 
 namespace Bravatix.Native.Views;

@@ -3,7 +3,6 @@ using Bravatix.Native.Models;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using Bravatix.Native.ViewModels;
 
 namespace Bravatix.Native.Views;
 

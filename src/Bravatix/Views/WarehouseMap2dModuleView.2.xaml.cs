@@ -8,7 +8,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Bravatix.Native.Models;
 using Bravatix.Services;
-using Bravatix.Controls;
 using ContextMenu = System.Windows.Controls.ContextMenu;
 using PreviewKeyDownEventArgs = System.Windows.Input.KeyEventArgs;
 using MenuItem = System.Windows.Controls.MenuItem;

@@ -11,7 +11,6 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using Bravatix.Native.Models;
-using Bravatix.Native.Utils;
 
 namespace Bravatix.Native.Views;
 

@@ -13,7 +13,6 @@ using System.Runtime.InteropServices;
 using Bravatix.Native.Models;
 using SnHistoryOpKind = Bravatix.Native.Services.SpkHistoryOpKind;
 using Bravatix.Native.Services;
-using Bravatix.Native.Serialization;
 using WpfColor = System.Windows.Media.Color;
 using WpfPoint = System.Windows.Point;
 using WpfPointSystem = System.Windows.Point;

@@ -8,7 +8,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
-using Bravatix.Native.Modules;
 using Bravatix.Native.Models;
 
 namespace Bravatix.Native.Views;

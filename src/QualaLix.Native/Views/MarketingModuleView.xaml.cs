@@ -12,8 +12,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using Bravatix.Native;
-using Bravatix.Native.Localization;
-using Bravatix.Native.Navigation;
 using Microsoft.Win32;
 using System.Windows.Media.Imaging;
 using Bravatix.Native.Models;

@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Bravatix.Native.Models;
-using Bravatix.Native.Forms;
 
 namespace Bravatix.Native.Views;
 

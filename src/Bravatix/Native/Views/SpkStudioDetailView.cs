@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using Bravatix.Native.Models;
 using Bravatix.Native.Services;
-using Bravatix.Native.Util;
 
 namespace Bravatix.Native.Views;
 

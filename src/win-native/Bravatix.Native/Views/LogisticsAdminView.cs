@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Bravatix.Native;
 using Bravatix.Native.Models;
-using Bravatix.Native.Printing;
 
 namespace Bravatix.Native.Views;
 

@@ -10,8 +10,6 @@ using System.Net.Http;
 using System.Windows.Documents;
 using Bravatix.Native.Models;
 using Bravatix.Native.Services;
-using Bravatix.Native.ViewModels;
-using ApiClientModel = Bravatix.Native.Models.ApiClient;
 
 namespace Bravatix.Native.Views;
 

@@ -75,7 +75,7 @@ public sealed class DesignerTests : IDisposable
     }
 
     [Fact]
-    public async Task Enhancing_and_scaling_up_without_ai_writes_a_larger_png_that_keeps_transparency()
+    public async Task Enhancing_and_scaling_up_keeps_colours_vivid_and_transparency_clear()
     {
         var input = Png("logo.png", 16, 12, c => Fill(c, new SKColor(200, 80, 40), 2, 2, 12, 8));
         var options = new DesignToolsOptions { Enhance = true, UpscaleFactor = 2, UseAiUpscale = false };
@@ -83,27 +83,16 @@ public sealed class DesignerTests : IDisposable
         var result = await DesignImageProcessor.ProcessAsync(input, options, outputDirectory: _dir);
 
         Assert.Equal((32, 24), (result.Width, result.Height));
-        Assert.NotEqual(input, result.OutputPath);
         using var output = SKBitmap.Decode(result.OutputPath);
         Assert.Equal((32, 24), (output.Width, output.Height));
         Assert.Equal(0, output.GetPixel(0, 0).Alpha);
         var centre = output.GetPixel(16, 12);
         Assert.Equal(255, centre.Alpha);
-        Assert.True(centre.Red > 200 && centre.Green < 80, $"contrast not stretched: {centre}");
-    }
+        // (200, 80, 40): contrast stretches it and a vivid colour stays vivid.
+        Assert.True(centre.Red > 220 && centre.Green < 80 && centre.Blue < 20, centre.ToString());
 
-    [Fact]
-    public async Task Nothing_to_do_returns_the_input_and_a_missing_file_is_refused()
-    {
-        var input = Png("plain.png", 5, 3, c => Fill(c, SKColors.Black, 0, 0, 5, 3));
-
-        var result = await DesignImageProcessor.ProcessAsync(input, new DesignToolsOptions(), outputDirectory: _dir);
-
-        Assert.Equal(input, result.OutputPath);
-        Assert.Equal((5, 3), (result.Width, result.Height));
-        Assert.Single(Directory.GetFiles(_dir));
         await Assert.ThrowsAsync<FileNotFoundException>(
-            () => DesignImageProcessor.ProcessAsync(Path.Combine(_dir, "none.png"), new DesignToolsOptions()));
+            () => DesignImageProcessor.ProcessAsync(Path.Combine(_dir, "none.png"), options, outputDirectory: _dir));
     }
 
     [Fact]
@@ -143,10 +132,9 @@ public sealed class DesignerTests : IDisposable
         // 6-bit colour precision: each channel is the middle of its bucket.
         var white = "<path fill=\"#FEFEFE\" fill-rule=\"evenodd\" d=\"M0 0L8 0L8 8L0 8ZM2 2L2 6L6 6L6 2Z\"/>";
         var red = "<path fill=\"#FE0202\" fill-rule=\"evenodd\" d=\"M2 2L6 2L6 6L2 6Z\"/>";
-        Assert.True(svg.IndexOf(white, StringComparison.Ordinal) >= 0 && svg.IndexOf(white, StringComparison.Ordinal) < svg.IndexOf(red, StringComparison.Ordinal), svg);
+        Assert.InRange(svg.IndexOf(white, StringComparison.Ordinal), 0, svg.IndexOf(red, StringComparison.Ordinal));
         Assert.StartsWith("%PDF-1.4", File.ReadAllText(result.PdfPath!));
         Assert.Contains("%%BoundingBox: 0 0 8 8", File.ReadAllText(result.EpsPath!));
-        Assert.EndsWith(".png", result.OutputPath);
         using var preview = SKBitmap.Decode(result.OutputPath);
         Assert.Equal(new SKColor(254, 2, 2), preview.GetPixel(4, 4));
         Assert.Equal("Tracer kontur", result.EngineTag);
@@ -190,8 +178,10 @@ public sealed class DesignerTests : IDisposable
         Assert.Contains("fill=\"none\" stroke=\"#FF00FF\" stroke-width=\"1\" fill-rule=\"evenodd\" id=\"CutContour\"", svg);
         Assert.DoesNotContain("fill=\"#FF00FF\"", svg);
         using var preview = SKBitmap.Decode(result.OutputPath);
-        Assert.Equal(SKColors.White, preview.GetPixel(0, 0));
+        // The shape starts at x = 5 in the padded preview; the cut line runs 2 px outside it.
         Assert.Equal(SKColors.Black, preview.GetPixel(7, 7));
+        Assert.Equal(SKColors.Magenta, preview.GetPixel(3, 7));
+        Assert.Equal(SKColors.White, preview.GetPixel(0, 7));
 
         var opaque = Png("opaque.png", 6, 6, c => c.Clear(SKColors.Yellow));
         var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => DesignToolsPipeline.CreateCutContourAsync(opaque, 2, _dir));

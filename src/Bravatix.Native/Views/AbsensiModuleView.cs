@@ -1357,7 +1357,7 @@ namespace Bravatix.Native.Views
                     || string.IsNullOrWhiteSpace(_device.SyncMode))
                 {
                     var binPort = _device.DevicePort > 0 ? _device.DevicePort : 5005;
-                    var binary = new FingerspotBinaryClient(_device.DeviceIp, binPort, 45);
+                    var binary = new FingerspotBinaryClient(_device.DeviceIp, binPort, 45, _device.ComKey);
                     IReadOnlyList<FingerspotAttLog> rawLogs = await binary.GetAttLogAsync();
                     var logs = rawLogs.Where(l =>
                     {

@@ -291,7 +291,8 @@ public static class DesignImageProcessor
             float minRgb = Math.Min(r, Math.Min(g, b));
             float sat = maxRgb - minRgb;
             float luma = 0.299f * r + 0.587f * g + 0.114f * b;
-            float boost = vibrance * (1f - Math.Clamp(sat * 1.25f, 0f, 0.85f));
+            // Vibrance: the change (vibrance - 1) is damped on already saturated pixels; they keep their colour.
+            float boost = 1f + (vibrance - 1f) * (1f - Math.Clamp(sat * 1.25f, 0f, 0.85f));
 
             r = luma + (r - luma) * boost;
             g = luma + (g - luma) * boost;

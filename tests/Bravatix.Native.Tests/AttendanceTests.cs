@@ -133,11 +133,11 @@ public class AttendanceTests
         Assert.False(FingerspotDatetime.TryParse(" ", out _));
         Assert.False(FingerspotDatetime.TryParse("jam rusak", out _));
 
-        var scan = new DateTime(2025, 5, 1, 8, 1, 30);
-        var packed = FingerspotDatetime.EncodePacked(scan);
-        Assert.Equal(scan, FingerspotDatetime.DecodePacked(packed));
-        var january31 = FingerspotDatetime.EncodePacked(new DateTime(2025, 1, 31));
-        Assert.Equal(new DateTime(2025, 2, 28), FingerspotDatetime.DecodePacked(january31 + 31u * 24 * 3600));
+        // The machine packs a time as ((((yy*12 + month-1)*31 + day-1)*24 + hour)*60 + minute)*60 + second.
+        static uint Packed(int yy, int month, int day, int hour = 0, int minute = 0, int second = 0) =>
+            (uint)((((((yy * 12L) + month - 1) * 31 + day - 1) * 24 + hour) * 60 + minute) * 60 + second);
+        Assert.Equal(new DateTime(2025, 5, 1, 8, 1, 30), FingerspotDatetime.DecodePacked(Packed(25, 5, 1, 8, 1, 30)));
+        Assert.Equal(new DateTime(2025, 2, 28), FingerspotDatetime.DecodePacked(Packed(25, 2, 31)));
 
         var ex = Assert.Throws<InvalidOperationException>(() => FingerspotBinaryClient.ParseAttLogs([7, 0, 0, 0, 1, 2, 3, 4, 5, 6, 7]));
         Assert.Equal("Format log mesin absensi tidak dikenali.", ex.Message);

@@ -226,8 +226,6 @@ public class PosTests
         Assert.Equal("12345", WhatsAppService.NormalizePhone("12345"));
         Assert.Equal(string.Empty, WhatsAppService.NormalizePhone("tanpa nomor"));
         Assert.Equal(string.Empty, WhatsAppService.NormalizePhone(null));
-        Assert.True(WhatsAppService.IsValidPhone("0812-0000 1111"));
-        Assert.False(WhatsAppService.IsValidPhone("0812-345"));
     }
 
     /// <summary>Moves one of the app's %APPDATA%\BravatixNative folders aside for a test and puts it back afterwards.</summary>

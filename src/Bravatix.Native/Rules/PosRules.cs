@@ -8,10 +8,6 @@ public static class PosDiscountRules
 
     /// <summary>Diskon manual sampai nominal ini boleh langsung dipakai kasir.</summary>
     public const decimal ManualDiscountAutoMax = 50_000m;
-
-    /// <summary>True bila diskon manual <paramref name="amount"/> atas <paramref name="subtotal"/> butuh persetujuan admin.</summary>
-    public static bool ManualDiscountNeedsGrant(decimal amount, decimal subtotal) =>
-        amount > ManualDiscountAutoMax || amount > subtotal * MaxVipDiscountRate;
 }
 
 /// <summary>Kode perangkat permintaan persetujuan admin dari kasir.</summary>

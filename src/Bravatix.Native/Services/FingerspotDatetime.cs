@@ -84,9 +84,4 @@ public static class FingerspotDatetime
         day = Math.Min(day, DateTime.DaysInMonth(year, month));
         return new DateTime(year, month, day, hour, minute, second);
     }
-
-    /// <summary>Kebalikan <see cref="DecodePacked"/>.</summary>
-    public static uint EncodePacked(DateTime value) =>
-        (uint)(((((value.Year % 100) * 12L * 31 + (value.Month - 1) * 31 + value.Day - 1) * 24 + value.Hour) * 60
-                + value.Minute) * 60 + value.Second);
 }

@@ -20,11 +20,4 @@ public static class WhatsAppService
             return "62" + digits;
         return digits;
     }
-
-    /// <summary>Nomor sah untuk WhatsApp: 10–16 digit setelah dinormalkan.</summary>
-    public static bool IsValidPhone(string? raw)
-    {
-        var digits = NormalizePhone(raw);
-        return digits.Length is >= 10 and <= 16;
-    }
 }

@@ -42,25 +42,13 @@ public sealed class ShippingGroupCard
 public sealed class ShippingChartsDto
 {
     [JsonPropertyName("daily")]
-    public List<ShippingDailyPoint> Daily { get; set; } = new();
+    public List<WarehouseDailyPoint> Daily { get; set; } = new();
 
     [JsonPropertyName("channels")]
     public List<ShippingRankItem> Channels { get; set; } = new();
 
     [JsonPropertyName("couriers")]
     public List<ShippingRankItem> Couriers { get; set; } = new();
-}
-
-public sealed class ShippingDailyPoint
-{
-    [JsonPropertyName("label")]
-    public string Label { get; set; } = string.Empty;
-
-    [JsonPropertyName("orders")]
-    public int Orders { get; set; }
-
-    [JsonPropertyName("picked")]
-    public int Picked { get; set; }
 }
 
 public sealed class ShippingRankItem

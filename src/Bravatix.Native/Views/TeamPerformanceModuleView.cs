@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using Bravatix.Native.Models;
+using static Bravatix.Native.Views.ReportUi;
 
 namespace Bravatix.Native.Views;
 
@@ -201,42 +202,6 @@ public sealed class TeamPerformanceModuleView : UserControl, IRefreshableModule
         _status.Foreground = error ? UiTheme.Danger : UiTheme.TextMuted;
     }
 
-    private static DataGrid Table(params (string Header, string Path, string? Format)[] columns)
-    {
-        var grid = new DataGrid
-        {
-            AutoGenerateColumns = false,
-            IsReadOnly = true,
-            CanUserAddRows = false,
-            HeadersVisibility = DataGridHeadersVisibility.Column,
-            GridLinesVisibility = DataGridGridLinesVisibility.Horizontal,
-            HorizontalGridLinesBrush = UiTheme.BorderSubtle,
-            Background = UiTheme.Surface,
-            BorderThickness = new Thickness(0),
-        };
-        foreach (var (header, path, format) in columns)
-        {
-            grid.Columns.Add(new DataGridTextColumn
-            {
-                Header = header,
-                Binding = new Binding(path) { StringFormat = format, ConverterCulture = IdCulture },
-                Width = new DataGridLength(1, DataGridLengthUnitType.Star),
-            });
-        }
-
-        return grid;
-    }
-
-    private static Border Section(string title, UIElement content)
-    {
-        var panel = new StackPanel();
-        panel.Children.Add(Title(title));
-        panel.Children.Add(content);
-        var card = UiTheme.Card(panel);
-        card.Margin = new Thickness(0, 12, 0, 0);
-        return card;
-    }
-
     private static Border TotalCard(string label, string value)
     {
         var panel = new StackPanel();
@@ -254,13 +219,4 @@ public sealed class TeamPerformanceModuleView : UserControl, IRefreshableModule
         panel.Children.Add(input);
         return panel;
     }
-
-    private static TextBlock Title(string text) => new()
-    {
-        Text = text,
-        FontSize = 16,
-        FontWeight = FontWeights.Bold,
-        Foreground = UiTheme.TextTitle,
-        Margin = new Thickness(0, 0, 0, 8),
-    };
 }

@@ -53,8 +53,8 @@ public partial class ShippingModuleView : UserControl
         if (!_showDashboard)
         {
             ApplyTabStyles();
-            await ReloadAsync();
         }
+        await ReloadAsync();
     }
 
     private void ApplyPanel()

@@ -133,15 +133,15 @@ public class MarketplaceTests
         File.WriteAllText(video, "MP4");
         File.WriteAllText(clip, "JPG");
         using var server = new FakeServer()
-            .Reply(201, """{"id":88,"order_id":501,"stage":"packing","status":"recording"}""")
-            .Reply(200, """{"id":88,"order_id":501,"stage":"packing","webcam_video_url":"https://cdn/v.mp4","screen_clip_url":"https://cdn/c.jpg"}""")
-            .Reply(200, """{"id":88,"order_id":501,"stage":"packing","scanned_barcode":"JX123","barcode_matched":true}""")
+            .Reply(201, """{"id":88,"order_id":501,"stage":"sales_packing","status":"recording"}""")
+            .Reply(200, """{"id":88,"order_id":501,"stage":"sales_packing","webcam_video_url":"https://cdn/v.mp4","screen_clip_url":"https://cdn/c.jpg"}""")
+            .Reply(200, """{"id":88,"order_id":501,"stage":"sales_packing","scanned_barcode":"JX123","barcode_matched":true}""")
             .Reply(200, """{"ok":true,"message":"Pesanan TT-1 selesai dipacking.","proof":{"id":88,"status":"completed"}}""");
         var api = new NativeApiClient(server.Url);
 
-        var session = await api.StartMarketplacePackingProofAsync(501, "packing");
+        var session = await api.StartMarketplacePackingProofAsync(501, "sales_packing");
         Assert.Equal("/api/native/v1/marketplace/orders/501/packing-proofs", server.Last.Path);
-        Assert.Equal("packing", JsonDocument.Parse(server.Last.Body).RootElement.GetProperty("stage").GetString());
+        Assert.Equal("sales_packing", JsonDocument.Parse(server.Last.Body).RootElement.GetProperty("stage").GetString());
         Assert.Equal(88, session.Id);
 
         var media = await api.UploadMarketplacePackingMediaAsync(501, session.Id, video, clip, Path.Combine(dir, "none.jpg"));

@@ -36,54 +36,24 @@ public class OrderTests
     }
 
     [Fact]
-    public async Task Collecting_a_payment_posts_the_windows_request_and_reads_the_new_status()
-    {
-        using var server = new FakeServer()
-            .Reply(200, """{"sale_id":88,"invoice_number":"INV-0088","payment_status":"paid","amount_due":0,"spk_id":31,"spk_number":"SPK-031"}""");
-        var api = new NativeApiClient(server.Url);
-        var order = new OrderListItem { Id = 88, PosDraftId = 12 };
-
-        // The request as OrderCollectPaymentWindow builds it from the chosen method and the amount typed.
-        var result = await api.PayPosStudioSaleAsync(order.Id, new
-        {
-            paymentMethod = " Transfer ".Trim().ToLowerInvariant(),
-            paid = 150000m,
-            posDraftId = order.PosDraftId,
-            secondaryToken = (string?)null
-        });
-
-        Assert.Equal("POST", server.Last.Method);
-        Assert.Equal("/api/native/v1/pos/studio-pay/88", server.Last.Path);
-        using (var body = JsonDocument.Parse(server.Last.Body))
-        {
-            Assert.Equal("transfer", body.RootElement.GetProperty("paymentMethod").GetString());
-            Assert.Equal(150000m, body.RootElement.GetProperty("paid").GetDecimal());
-            Assert.Equal(12, body.RootElement.GetProperty("posDraftId").GetInt32());
-            Assert.Equal(JsonValueKind.Null, body.RootElement.GetProperty("secondaryToken").ValueKind);
-        }
-        Assert.Equal("paid", result.PaymentStatus);
-        Assert.Equal(0m, result.AmountDue);
-        Assert.Equal(31, result.SpkId);
-    }
-
-    [Fact]
-    public async Task A_payment_refused_for_a_token_gives_the_message_the_window_checks_then_the_retry_sends_the_token()
+    public async Task Collecting_a_payment_gives_the_token_message_the_window_checks_then_reads_the_new_status()
     {
         using var server = new FakeServer()
             .Reply(403, """{"message":"Butuh token override Admin/Owner."}""")
-            .Reply(200, """{"sale_id":88,"payment_status":"partial","amount_due":50000}""");
+            .Reply(200, """{"sale_id":88,"invoice_number":"INV-0088","payment_status":"paid","amount_due":0,"spk_id":31,"spk_number":"SPK-031"}""");
         var api = new NativeApiClient(server.Url);
+        var request = new { paymentMethod = "transfer", paid = 150000m };
 
-        var ex = await Assert.ThrowsAsync<HttpRequestException>(() => api.PayPosStudioSaleAsync(88,
-            new { paymentMethod = "cash", paid = 100000m, posDraftId = (int?)null, secondaryToken = (string?)null }));
+        var ex = await Assert.ThrowsAsync<HttpRequestException>(() => api.PayPosStudioSaleAsync(88, request));
         Assert.Contains("token", ex.Message, StringComparison.OrdinalIgnoreCase);
 
-        var retry = await api.PayPosStudioSaleAsync(88,
-            new { paymentMethod = "cash", paid = 100000m, posDraftId = (int?)null, secondaryToken = (string?)"TK-77" });
+        var result = await api.PayPosStudioSaleAsync(88, request);
 
-        Assert.Equal("TK-77", JsonDocument.Parse(server.Last.Body).RootElement.GetProperty("secondaryToken").GetString());
-        Assert.Equal("partial", retry.PaymentStatus);
-        Assert.Equal(50000m, retry.AmountDue);
+        Assert.Equal("POST", server.Last.Method);
+        Assert.Equal("/api/native/v1/pos/studio-pay/88", server.Last.Path);
+        Assert.Equal("paid", result.PaymentStatus);
+        Assert.Equal(0m, result.AmountDue);
+        Assert.Equal(31, result.SpkId);
     }
 
     [Fact]

@@ -4,9 +4,34 @@ using Bravatix.Native.Services;
 
 namespace Bravatix.Native.Tests;
 
-/// <summary>Shipping: the work on one invoice, dispatching it and the history, as the shipping view calls them.</summary>
+/// <summary>Shipping: what the view loads first, the work on one invoice, dispatching it and the history, as the shipping view calls them.</summary>
 public class ShippingTests
 {
+    [Fact]
+    public async Task Opening_the_view_loads_the_dashboard_of_seven_days_then_the_queue_reads_its_items()
+    {
+        using var server = new FakeServer()
+            .Reply(200, """{"groups":[{"key":"shopee","label":"Shopee","waiting":4,"no_tracking":1,"shipped_today":2,"shipped_week":9}],"recent":[{"sale_id":88,"invoice_number":"INV-0088","ship_group":"shopee"}],"charts":{"daily":[{"label":"Sen","orders":3,"picked":2}],"channels":[{"label":"Shopee","value":9}],"couriers":[]}}""")
+            .Reply(200, """{"items":[{"sale_id":90,"invoice_number":"INV-0090","customer":"Toko Sinar"}]}""");
+        var api = new NativeApiClient(server.Url);
+
+        var dash = await api.GetShippingDashboardAsync(7, "all", CancellationToken.None);
+
+        Assert.Equal("GET", server.Last.Method);
+        Assert.Equal("/api/native/v1/logistics/shipping/dashboard?days=7&channel=all", server.Last.Path);
+        Assert.Equal("shopee", dash.Groups[0].Key);
+        Assert.Equal(4, dash.Groups[0].Waiting);
+        Assert.Equal(1, dash.Groups[0].NoTracking);
+        Assert.Equal("INV-0088", dash.Recent[0].InvoiceNumber);
+        Assert.Equal(3, dash.Charts.Daily[0].Orders);
+        Assert.Equal(9, dash.Charts.Channels[0].Value);
+
+        var queue = await api.GetShippingQueueAsync(CancellationToken.None);
+
+        Assert.Equal("/api/native/v1/logistics/shipping/queue", server.Last.Path);
+        Assert.Equal(90, Assert.Single(queue).SaleId);
+    }
+
     [Fact]
     public async Task Loading_the_shipping_work_of_an_invoice()
     {

@@ -123,18 +123,13 @@ public partial class MarketingModuleView
             return;
         }
 
-        if (!asDraft && media.Count == 0 && !platforms.All(p => p == "facebook"))
-        {
-            ShowError("Pilih foto atau video dulu (posting teks saja hanya untuk Facebook).");
-            return;
-        }
-
         if (text.Length == 0 && media.Count == 0)
         {
             ShowError("Isi caption atau pilih media.");
             return;
         }
 
+        var uploadEnabled = UploadBtn.IsEnabled;
         UploadBtn.IsEnabled = false;
         DraftBtn.IsEnabled = false;
         try
@@ -169,7 +164,7 @@ public partial class MarketingModuleView
         }
         finally
         {
-            UploadBtn.IsEnabled = true;
+            UploadBtn.IsEnabled = uploadEnabled;
             DraftBtn.IsEnabled = true;
         }
     }
@@ -466,8 +461,6 @@ public partial class MarketingModuleView
             parts.Add("hashtag " + string.Join(" ", tags));
         if (!string.IsNullOrWhiteSpace(post.PostedAtDate))
             parts.Add("tayang " + post.PostedAtDate);
-        if (string.IsNullOrWhiteSpace(userNote))
-            parts.Add("bisnis kaos custom, sablon DTF dan bordir");
         return string.Join("; ", parts);
     }
 

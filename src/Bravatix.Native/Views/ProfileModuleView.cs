@@ -14,6 +14,7 @@ public sealed class ProfileModuleView : UserControl
     private readonly PasswordBox _currentPassword = new();
     private readonly PasswordBox _newPassword = new();
     private readonly PasswordBox _confirmPassword = new();
+    private readonly PasswordBox _currentPin = new();
     private readonly PasswordBox _pin = new();
     private readonly PasswordBox _pinConfirm = new();
     private readonly ComboBox _period = new() { Width = 160 };
@@ -48,6 +49,8 @@ public sealed class ProfileModuleView : UserControl
 
         var pin = new StackPanel { Margin = new Thickness(0, 16, 0, 0) };
         pin.Children.Add(Title(user.HasWorkPin ? "Ganti PIN kerja" : "Buat PIN kerja"));
+        if (user.HasWorkPin)
+            pin.Children.Add(Field("PIN sekarang", _currentPin));
         pin.Children.Add(Field("PIN baru", _pin));
         pin.Children.Add(Field("Ulangi PIN", _pinConfirm));
         pin.Children.Add(Action("Simpan PIN", SavePinAsync));
@@ -101,7 +104,8 @@ public sealed class ProfileModuleView : UserControl
 
     private async Task SavePinAsync()
     {
-        await App.Api.UpdateWorkPinAsync(_pin.Password, _pinConfirm.Password);
+        await App.Api.UpdateWorkPinAsync(_pin.Password, _pinConfirm.Password, currentPin: _currentPin.Password.Length > 0 ? _currentPin.Password : null);
+        _currentPin.Clear();
         _pin.Clear();
         _pinConfirm.Clear();
         ShowStatus("PIN kerja tersimpan.", false);

@@ -17,6 +17,11 @@ public static class WindowWorkArea
                 window.MaxWidth = area.Width;
                 window.MaxHeight = area.Height;
             }
+            else
+            {
+                window.ClearValue(FrameworkElement.MaxWidthProperty);
+                window.ClearValue(FrameworkElement.MaxHeightProperty);
+            }
         };
     }
 

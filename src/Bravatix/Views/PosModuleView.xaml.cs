@@ -532,7 +532,7 @@ namespace Bravatix.Native.Views
 
                 try
                 {
-                    var input = PromptWhatsAppPhone(typedName, walkIn: true, requireName, requirePhone);
+                    var input = PromptWhatsAppPhone(typedName, walkIn: false, requireName, requirePhone);
                     if (input == null)
                         return false;
                     if (requirePhone && string.IsNullOrWhiteSpace(input.Phone))

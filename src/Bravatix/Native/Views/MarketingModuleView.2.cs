@@ -328,7 +328,10 @@ public partial class MarketingModuleView : UserControl
         internal async Task RunAnalysisAsync(bool force, bool fromManual)
         {
             if (nicheBox != null)
+            {
                 App.Config.NicheNote = nicheBox.Text?.Trim() ?? "";
+                App.Config.Save();
+            }
             if (fromManual || force)
             {
                 metrics = ReadManualMetrics();

@@ -34,6 +34,7 @@ public sealed partial class LogisticsAdminView : UserControl
         {
             await App.Api.UpdatePurchaseOrderMetaAsync(po.Id, meta);
             Flash("Deadline dan pengiriman disimpan.");
+            await LoadPurchaseOrdersAsync();
             await ShowPurchaseOrderAsync(poId, detail);
         });
     }
@@ -49,6 +50,7 @@ public sealed partial class LogisticsAdminView : UserControl
         {
             await App.Api.SubmitPurchaseOrderAsync(po.Id);
             Flash("Pengingat dikirim. Owner yang isi qty beli.");
+            await LoadPurchaseOrdersAsync();
             await ShowPurchaseOrderAsync(poId, detail);
         });
     }
@@ -110,6 +112,7 @@ public sealed partial class LogisticsAdminView : UserControl
 
             await App.Api.ApprovePurchaseOrderAsync(po.Id, lines);
             Flash("Pembelian disetujui. Isi no. invoice saat barang masuk.");
+            await LoadPurchaseOrdersAsync();
             await ShowPurchaseOrderAsync(poId, detail);
         });
     }
@@ -133,6 +136,7 @@ public sealed partial class LogisticsAdminView : UserControl
 
             await App.Api.AddPurchaseOrderItemAsync(po.Id, (picker.SelectedItem as StockItemDto)?.ItemType ?? "product", prodId, qty);
             Flash("Produk ditambahkan.");
+            await LoadPurchaseOrdersAsync();
             await ShowPurchaseOrderAsync(poId, detail);
         });
     }

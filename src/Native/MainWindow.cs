@@ -197,8 +197,9 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
             for (int i = 0; i < mnq.handles.Count; i++)
             {
                 var (dx, dy, _, _) = specs[i];
-                Canvas.SetLeft(mnq.handles[i], left + width * dx - 5.0);
-                Canvas.SetTop(mnq.handles[i], top + height * dy - 5.0);
+                Point local = mnq.wrap.RenderTransform.Transform(new Point(width * dx, height * dy));
+                Canvas.SetLeft(mnq.handles[i], left + local.X - mnq.handles[i].Width / 2);
+                Canvas.SetTop(mnq.handles[i], top + local.Y - mnq.handles[i].Height / 2);
             }
         }
 

@@ -252,4 +252,32 @@ public sealed class DesignerTests : IDisposable
         Assert.Equal(DesignFileVerdict.Bad, batch.WorstVerdict);
         Assert.Equal("1 dari 3 file berisiko pecah saat dicetak. Minta file yang lebih besar bila bisa.", batch.Headline);
     }
+
+    [Fact]
+    public async Task Designer_work_on_an_spk_is_opened_accepted_and_completed()
+    {
+        using var server = new FakeServer()
+            .Reply(200, """{"spk":{"id":31,"spk_number":"SPK-031","invoice":"INV-0031","customer":"Toko Maju"},"jobs":[{"id":502,"name":"Logo dada","division":"dtf","quantity":24,"can_upload":true}],"actions":{"can_accept":true}}""")
+            .Reply(200, """{"spk":{"id":31},"jobs":[{"id":502,"designer_accepted_at":"2026-12-10T09:00:00+07:00"}],"actions":{"can_complete":true}}""")
+            .Reply(200, "{}");
+        var api = new NativeApiClient(server.Url);
+
+        var work = await api.GetDesignerWorkAsync(31);
+        Assert.Equal(("GET", "/api/native/v1/designer/spk/31"), (server.Last.Method, server.Last.Path));
+        Assert.Equal(("SPK-031", "Toko Maju"), (work.Spk.SpkNumber, work.Spk.Customer));
+        var job = Assert.Single(work.Jobs);
+        Assert.True(job.CanUpload);
+        Assert.Null(job.DesignerAcceptedAt);
+        Assert.True(work.Actions.CanAccept);
+
+        var accepted = await api.AcceptDesignerSpkAsync(31);
+        Assert.Equal(("POST", "/api/native/v1/designer/spk/31/accept"), (server.Last.Method, server.Last.Path));
+        Assert.Equal(string.Empty, server.Last.Body);
+        Assert.NotNull(Assert.Single(accepted.Jobs).DesignerAcceptedAt);
+        Assert.True(accepted.Actions.CanComplete);
+
+        await api.CompleteDesignerSpkAsync(31, null);
+        Assert.Equal(("POST", "/api/native/v1/designer/spk/31/complete"), (server.Last.Method, server.Last.Path));
+        Assert.Equal("""{"instructions":null}""", server.Last.Body);
+    }
 }

@@ -101,38 +101,6 @@ public class MockupTests
     }
 
     [Fact]
-    public async Task Saving_the_mockup_sends_the_logo_placement_and_its_own_text_lines()
-    {
-        using var server = new FakeServer().Reply(200, """{"message":"Layout disimpan."}""");
-        var api = new NativeApiClient(server.Url);
-        var placement = new SpkDesignPlacement { X = 40, Y = 25, Curve = 35, CurveMode = "circle" };
-        placement.SetScaleX(130, keepAspect: true);
-        var logo = new SpkEditLogoEntry
-        {
-            Key = "l1", JobId = 502, MockupId = 7, Placed = true, Placement = placement, Z = 3,
-            NamaLines = [NamaPreviewLine.FromText(" Budi ", "Anton", 48, true), NamaPreviewLine.FromText("10")],
-        };
-        var card = new SpkEditLayoutCard { Id = "c1", LogoJobs = { logo } };
-
-        await api.SaveSpkEditLayoutAsync(31, [card]);
-
-        using var body = JsonDocument.Parse(server.Last.Body);
-        var sent = body.RootElement.GetProperty("cards")[0].GetProperty("logo_jobs")[0];
-        var p = sent.GetProperty("placement");
-        Assert.Equal(40, p.GetProperty("x").GetDouble());
-        Assert.Equal(130, p.GetProperty("scale_x").GetDouble());
-        Assert.Equal(130, p.GetProperty("scale_y").GetDouble());
-        Assert.Equal("circle", p.GetProperty("curve_mode").GetString());
-        Assert.False(p.TryGetProperty("EffectiveScaleX", out _));
-        Assert.False(p.TryGetProperty("effectiveScaleX", out _));
-        var lines = sent.GetProperty("nama_lines");
-        Assert.Equal("Budi", lines[0].GetProperty("text").GetString());
-        Assert.Equal(48, lines[0].GetProperty("size").GetInt32());
-        Assert.True(lines[0].GetProperty("bold").GetBoolean());
-        Assert.False(lines[1].TryGetProperty("font", out _));
-    }
-
-    [Fact]
     public async Task Saving_the_nama_style_patches_the_job_and_reads_the_spk()
     {
         using var server = new FakeServer()

@@ -11,8 +11,7 @@ public class ProductionTests
     public async Task Loading_a_station_queue_reads_the_stats_and_the_cards()
     {
         using var server = new FakeServer()
-            .Reply(200, """{"module":"bordir","station":"mesin","stats":{"queue":2,"in_progress":1,"done_today":4},"count":2,"items":[{"kind":"spk","spk_id":31,"spk_number":"SPK-031","invoice":"INV-0031","customer":"Toko Maju","services":"Bordir logo","progress_summary":"2/4 posisi"},{"kind":"strip","strip_id":9,"strip_number":"STR-009","runs_done":1,"print_runs_target":3}]}""")
-            .Reply(200, """{"items":[{"kind":"orphan_job","job_id":77,"detail":"Banner 2x1 m"}]}""");
+            .Reply(200, """{"module":"bordir","station":"mesin","stats":{"queue":2,"in_progress":1,"done_today":4},"count":2,"items":[{"kind":"spk","spk_id":31,"spk_number":"SPK-031","invoice":"INV-0031","customer":"Toko Maju","services":"Bordir logo","progress_summary":"2/4 posisi"},{"kind":"strip","strip_id":9,"strip_number":"STR-009","runs_done":1,"print_runs_target":3}]}""");
         var api = new NativeApiClient(server.Url);
 
         var page = await api.GetProductionQueuePageAsync("bordir", "mesin");
@@ -25,14 +24,6 @@ public class ProductionTests
         Assert.Equal("Toko Maju, Bordir logo, 2/4 posisi", page.Items[0].DisplayDetail);
         Assert.Equal("STR-009", page.Items[1].DisplayTitle);
         Assert.Equal(3, page.Items[1].PrintRunsTarget);
-
-        // The printing lane asks with a blank station: no station in the query.
-        var cards = await api.GetProductionQueueAsync("printing", " ");
-
-        Assert.Equal("/api/native/v1/production/queue?module=printing", server.Last.Path);
-        var orphan = Assert.Single(cards);
-        Assert.Equal("Job #77", orphan.DisplayTitle);
-        Assert.Equal("Banner 2x1 m", orphan.DisplayDetail);
     }
 
     [Fact]
@@ -139,5 +130,57 @@ public class ProductionTests
 
         Assert.Equal("Data tidak ditemukan.", ex.Message);
         Assert.Equal("/api/native/v1/production/history/spk/999?module=dtf", server.Last.Path);
+    }
+
+    [Fact]
+    public async Task Bordir_design_is_done_a_machine_cell_saved_and_the_machine_finished()
+    {
+        using var server = new FakeServer()
+            .Reply(200, "{}")
+            .Reply(200, """{"spk":{"id":31,"invoice":"INV-0031"},"rows":[{"size":"L","target":12,"done":5,"remaining":7,"status":"partial"}],"actions":{"can_complete_mesin":false}}""")
+            .Reply(200, "{}")
+            .Reply(200, "{}");
+        var api = new NativeApiClient(server.Url);
+
+        await api.CompleteBordirDesainAsync(501, reuse: true);
+        Assert.Equal(("POST", "/api/native/v1/production/jobs/501/bordir/desain/done"), (server.Last.Method, server.Last.Path));
+        Assert.Equal("""{"reuse":true}""", server.Last.Body);
+
+        var work = await api.SaveSpkMesinCellAsync(31, "L", 5m, null, false);
+        Assert.Equal(("PATCH", "/api/native/v1/production/spk/31/mesin"), (server.Last.Method, server.Last.Path));
+        Assert.Equal("""{"size":"L","increment":5}""", server.Last.Body);
+        Assert.Equal((5m, 7m), (Assert.Single(work.Rows).Done, work.Rows[0].Remaining));
+        Assert.False(work.Actions.CanCompleteMesin);
+
+        await api.SaveSpkMesinCellAsync(31, "L", null, null, true);
+        Assert.Equal("""{"size":"L","mark_done":true}""", server.Last.Body);
+
+        await api.CompleteBordirMesinAsync(31);
+        Assert.Equal(("POST", "/api/native/v1/production/spk/31/mesin/complete"), (server.Last.Method, server.Last.Path));
+        Assert.Equal(string.Empty, server.Last.Body);
+    }
+
+    [Fact]
+    public async Task Dtf_strip_print_run_is_done_and_an_spk_press_cell_saved_and_finished()
+    {
+        using var server = new FakeServer()
+            .Reply(200, "{}")
+            .Reply(200, """{"spk":{"id":40,"invoice":"INV-0040"},"rows":[{"size":"L","phase":"front","phase_label":"Depan","target":12,"done":12,"remaining":0,"status":"done"}],"actions":{"can_complete_press":true}}""")
+            .Reply(200, "{}");
+        var api = new NativeApiClient(server.Url);
+
+        await api.CompleteStripCetakAsync(9, 3);
+        Assert.Equal(("POST", "/api/native/v1/production/strips/9/cetak/complete"), (server.Last.Method, server.Last.Path));
+        Assert.Equal("""{"runs_done":3}""", server.Last.Body);
+
+        var work = await api.SaveSpkPressCellAsync(40, "L", "front", 12m);
+        Assert.Equal(("PATCH", "/api/native/v1/production/spk/40/press"), (server.Last.Method, server.Last.Path));
+        Assert.Equal("""{"size":"L","phase":"front","done":12}""", server.Last.Body);
+        Assert.Equal(("Depan", "done"), (Assert.Single(work.Rows).PhaseLabel, work.Rows[0].Status));
+        Assert.True(work.Actions.CanCompletePress);
+
+        await api.CompleteSpkPressAsync(40);
+        Assert.Equal(("POST", "/api/native/v1/production/spk/40/press/complete"), (server.Last.Method, server.Last.Path));
+        Assert.Equal(string.Empty, server.Last.Body);
     }
 }

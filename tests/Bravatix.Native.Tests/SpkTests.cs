@@ -71,6 +71,8 @@ public class SpkTests
         using var server = new FakeServer()
             .Reply(200, "{\"message\":\"Layout disimpan.\",\"spk\":" + SpkJson + "}");
         var api = new NativeApiClient(server.Url);
+        var placement = new SpkDesignPlacement { X = 40, Y = 25, Curve = 35, CurveMode = "circle" };
+        placement.SetScaleX(130, keepAspect: true);
         var cards = new List<SpkEditLayoutCard>
         {
             new()
@@ -78,7 +80,14 @@ public class SpkTests
                 Id = "c1", Title = "Ukuran L", ActiveMockupId = 7,
                 Mockups = { new SpkEditMockupEntry { Key = "m1", MockupId = 7 } },
                 Items = { new SpkEditItemEntry { Key = "i1", JobId = 501, MockupId = 7 } },
-                LogoJobs = { new SpkEditLogoEntry { Key = "l1", JobId = 502, MockupId = 7, Placed = true } },
+                LogoJobs =
+                {
+                    new SpkEditLogoEntry
+                    {
+                        Key = "l1", JobId = 502, MockupId = 7, Placed = true, Placement = placement, Z = 3,
+                        NamaLines = [NamaPreviewLine.FromText(" Budi ", "Anton", 48, true), NamaPreviewLine.FromText("10")],
+                    },
+                },
             },
             new() { Id = "c2", Type = "catatan_khusus", NoteId = "n1", Tag = "Produksi", Text = "Jahit rapi" },
         };
@@ -97,7 +106,20 @@ public class SpkTests
             Assert.Equal(7, card.GetProperty("mockups")[0].GetProperty("mockup_id").GetInt32());
             Assert.Equal("produk", card.GetProperty("items")[0].GetProperty("kind").GetString());
             Assert.Equal(501, card.GetProperty("items")[0].GetProperty("job_id").GetInt32());
-            Assert.True(card.GetProperty("logo_jobs")[0].GetProperty("placed").GetBoolean());
+            var logo = card.GetProperty("logo_jobs")[0];
+            Assert.True(logo.GetProperty("placed").GetBoolean());
+            var p = logo.GetProperty("placement");
+            Assert.Equal(40, p.GetProperty("x").GetDouble());
+            Assert.Equal(130, p.GetProperty("scale_x").GetDouble());
+            Assert.Equal(130, p.GetProperty("scale_y").GetDouble());
+            Assert.Equal("circle", p.GetProperty("curve_mode").GetString());
+            Assert.False(p.TryGetProperty("EffectiveScaleX", out _));
+            Assert.False(p.TryGetProperty("effectiveScaleX", out _));
+            var lines = logo.GetProperty("nama_lines");
+            Assert.Equal("Budi", lines[0].GetProperty("text").GetString());
+            Assert.Equal(48, lines[0].GetProperty("size").GetInt32());
+            Assert.True(lines[0].GetProperty("bold").GetBoolean());
+            Assert.False(lines[1].TryGetProperty("font", out _));
             Assert.Equal("catatan_khusus", sent[1].GetProperty("type").GetString());
             Assert.Equal("Jahit rapi", sent[1].GetProperty("text").GetString());
         }

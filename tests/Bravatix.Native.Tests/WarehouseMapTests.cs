@@ -1,5 +1,6 @@
 using System.Net.Http;
 using System.Text.Json;
+using Bravatix.Native.Models;
 using Bravatix.Native.Services;
 
 namespace Bravatix.Native.Tests;
@@ -80,6 +81,26 @@ public class WarehouseMapTests
         }
         Assert.Equal(4.25, map.Racks[0].XM);
         Assert.Equal(1.8, map.Racks[0].WidthM);
+    }
+
+    [Fact]
+    public async Task Saving_a_rack_puts_the_keys_of_the_rack_edit_form()
+    {
+        using var server = new FakeServer().Reply(200, MapJson);
+        var api = new NativeApiClient(server.Url);
+
+        var map = await api.UpdateWarehouseRackAsync(7, new WarehouseRackRequest("A", "A", 2.5, 1, 2.4, 0.6, 2, 4, "#F8FAFC", null));
+
+        Assert.Equal("PUT", server.Last.Method);
+        Assert.Equal("/api/native/v1/warehouse-map/racks/7", server.Last.Path);
+        using (var body = JsonDocument.Parse(server.Last.Body))
+        {
+            Assert.Equal(
+                new[] { "code", "label", "xm", "ym", "widthM", "depthM", "bays", "levels", "color", "notes" },
+                body.RootElement.EnumerateObject().Select(p => p.Name));
+            Assert.Equal(2.4, body.RootElement.GetProperty("widthM").GetDouble());
+        }
+        Assert.Equal("Rak A", map.Racks[0].Name);
     }
 
     [Fact]

@@ -153,32 +153,32 @@ public sealed class WarehouseRackModelSlotCellDto
 }
 
 public sealed record WarehouseMapUpdateRequest(
-    [property: JsonPropertyName("name")] string Name,
-    [property: JsonPropertyName("width_m")] double WidthM,
-    [property: JsonPropertyName("depth_m")] double DepthM,
-    [property: JsonPropertyName("height_m")] double HeightM);
+    string Name,
+    double WidthM,
+    double DepthM,
+    double HeightM);
 
 public sealed record WarehouseRackRequest(
-    [property: JsonPropertyName("code")] string Code,
-    [property: JsonPropertyName("name")] string? Name,
-    [property: JsonPropertyName("x_m")] double XM,
-    [property: JsonPropertyName("y_m")] double YM,
-    [property: JsonPropertyName("width_m")] double WidthM,
-    [property: JsonPropertyName("depth_m")] double DepthM,
-    [property: JsonPropertyName("bays")] int Bays,
-    [property: JsonPropertyName("levels")] int Levels,
-    [property: JsonPropertyName("color")] string? Color,
-    [property: JsonPropertyName("notes")] string? Notes);
+    string Code,
+    string? Label,
+    double XM,
+    double YM,
+    double WidthM,
+    double DepthM,
+    int Bays,
+    int Levels,
+    string? Color,
+    string? Notes);
 
 public sealed record WarehouseShapeRequest(
-    [property: JsonPropertyName("kind")] string Kind,
-    [property: JsonPropertyName("label")] string? Label,
-    [property: JsonPropertyName("x_m")] double XM,
-    [property: JsonPropertyName("y_m")] double YM,
-    [property: JsonPropertyName("width_m")] double WidthM,
-    [property: JsonPropertyName("depth_m")] double DepthM,
-    [property: JsonPropertyName("rotation_deg")] int RotationDeg,
-    [property: JsonPropertyName("color")] string? Color)
+    string Kind,
+    string? Label,
+    double XM,
+    double YM,
+    double WidthM,
+    double DepthM,
+    int RotationDeg,
+    string? Color)
 {
     public WarehouseShapeRequest(string kind, string? label, double xM, double yM, double widthM, double depthM, string? color)
         : this(kind, label, xM, yM, widthM, depthM, 0, color)

@@ -387,6 +387,11 @@ public partial class WarehouseMap2dModuleView : UserControl
             FloorHost.ReleaseMouseCapture();
             return;
         }
+        if (IsViewOnly && !_moving && !_resizing)
+        {
+            EndFloorDrag();
+            return;
+        }
         if (_moving)
         {
             _moving = false;

@@ -75,6 +75,46 @@ public sealed class DesignerTests : IDisposable
     }
 
     [Fact]
+    public async Task Dtf_strip_is_created_filled_given_its_layout_file_and_completed_and_a_refusal_gives_the_servers_message()
+    {
+        using var server = new FakeServer()
+            .Reply(201, """{"strip":{"id":9,"strip_number":"STR-009","job_count":0}}""")
+            .Reply(200, """{"detail":{"strip":{"id":9,"strip_number":"STR-009","job_count":1,"invoice_count_label":"1 invoice di strip","invoice_summary":"INV-0031"},"strip_groups":[{"spk_id":31,"invoice":"INV-0031","customer":"Toko Maju","jobs":[{"id":5,"name":"Logo dada","quantity":12}]}]}}""")
+            .Reply(200, """{"ok":true}""")
+            .Reply(200, """{"ok":true}""")
+            .Reply(422, """{"message":"Strip belum punya file layout."}""");
+        var api = new NativeApiClient(server.Url);
+        var layout = Path.Combine(_dir, "STR-009.pdf");
+        File.WriteAllText(layout, "LAYOUTDATA");
+
+        var created = await api.CreateDtfStripAsync();
+        Assert.Equal(("POST", "/api/native/v1/designer/strips"), (server.Last.Method, server.Last.Path));
+        Assert.Equal((9, "STR-009"), (created.Strip.Id, created.Strip.DisplayTitle));
+        Assert.Equal("0 invoice di strip, belum ada invoice", created.Strip.SubtitleLine);
+
+        var filled = await api.AddSpkToStripAsync(9, 31);
+        Assert.Equal(("POST", "/api/native/v1/designer/strips/9/spks"), (server.Last.Method, server.Last.Path));
+        Assert.Equal("""{"spk_id":31}""", server.Last.Body);
+        Assert.Equal("1 invoice di strip, INV-0031", filled.Strip.SubtitleLine);
+        var group = Assert.Single(filled.StripGroups);
+        Assert.Equal((31, "Logo dada", 12m), (group.SpkId, Assert.Single(group.Jobs).Name, group.Jobs[0].Quantity));
+
+        await api.UploadStripLayoutFileAsync(9, layout);
+        Assert.Equal(("POST", "/api/native/v1/designer/strips/9/layout-file"), (server.Last.Method, server.Last.Path));
+        Assert.StartsWith("multipart/form-data", server.Last.ContentType);
+        Assert.Contains("name=file", server.Last.Body);
+        Assert.Contains("filename=STR-009.pdf", server.Last.Body);
+        Assert.Contains("LAYOUTDATA", server.Last.Body);
+
+        await api.CompleteDtfStripAsync(9);
+        Assert.Equal(("POST", "/api/native/v1/designer/strips/9/complete", "{}"), (server.Last.Method, server.Last.Path, server.Last.Body));
+
+        var ex = await Assert.ThrowsAsync<HttpRequestException>(() => api.QueueDtfStripAsync(9));
+        Assert.Equal("/api/native/v1/designer/strips/9/queue", server.Last.Path);
+        Assert.Equal("Strip belum punya file layout.", ex.Message);
+    }
+
+    [Fact]
     public async Task Enhancing_and_scaling_up_keeps_colours_vivid_and_transparency_clear()
     {
         var input = Png("logo.png", 16, 12, c => Fill(c, new SKColor(200, 80, 40), 2, 2, 12, 8));

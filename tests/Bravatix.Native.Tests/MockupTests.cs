@@ -98,6 +98,10 @@ public class MockupTests
         p.SetAspectLocked(true);
         p.SetScaleY(60, p.IsAspectLocked);
         Assert.Equal((60.0, 60.0, 60.0), (p.Scale, p.EffectiveScaleX, p.EffectiveScaleY));
+
+        var unlocked = new SpkDesignPlacement { Scale = 100, ProportionalLock = false };
+        unlocked.SetScaleX(150, unlocked.IsAspectLocked);
+        Assert.Equal((150.0, 100.0), (unlocked.EffectiveScaleX, unlocked.EffectiveScaleY));
     }
 
     [Fact]

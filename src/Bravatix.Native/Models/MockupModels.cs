@@ -99,6 +99,8 @@ public sealed class SpkDesignPlacement
     /// <summary>Lebar (persen skala). Bila proporsi terkunci, tinggi ikut.</summary>
     public void SetScaleX(double value, bool keepAspect)
     {
+        if (!keepAspect)
+            ScaleY ??= EffectiveScaleY;
         ScaleX = value;
         Scale = value;
         if (keepAspect)

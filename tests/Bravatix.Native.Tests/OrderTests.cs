@@ -85,6 +85,21 @@ public class OrderTests
     }
 
     [Fact]
+    public async Task Changing_the_completed_date_sends_it_in_wib_with_colons_under_the_indonesian_culture()
+    {
+        using var server = new FakeServer().Reply(200, "{}");
+        var api = new NativeApiClient(server.Url);
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("id-ID"); // an async test's culture ends with the test
+
+        await api.UpdateOrderCompletedAtAsync(88, new DateTimeOffset(2026, 3, 2, 9, 30, 0, TimeSpan.Zero), " TK-1 ");
+
+        Assert.Equal(("PATCH", "/api/native/v1/orders/88/completed-at"), (server.Last.Method, server.Last.Path));
+        var body = JsonDocument.Parse(server.Last.Body).RootElement;
+        Assert.Equal("2026-03-02 16:30:00", body.GetProperty("completed_at").GetString());
+        Assert.Equal("TK-1", body.GetProperty("approval_token").GetString());
+    }
+
+    [Fact]
     public async Task Creating_an_spk_from_an_order_reads_the_new_spk()
     {
         using var server = new FakeServer()

@@ -58,7 +58,7 @@ public sealed partial class NativeApiClient
     public async Task UpdateOrderCompletedAtAsync(int saleId, DateTimeOffset completedAt, string? approvalToken = null, CancellationToken cancellationToken = default)
     {
         var wibOffset = TimeSpan.FromHours(7);
-        var completedAtLocal = completedAt.ToOffset(wibOffset).ToString("yyyy-MM-dd HH:mm:ss");
+        var completedAtLocal = completedAt.ToOffset(wibOffset).ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
         var response = await _http.PatchAsJsonAsync(
             $"api/native/v1/orders/{saleId}/completed-at",
             new { completed_at = completedAtLocal, approval_token = string.IsNullOrWhiteSpace(approvalToken) ? null : approvalToken.Trim() },

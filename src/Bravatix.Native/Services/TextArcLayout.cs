@@ -71,7 +71,7 @@ public static class TextArcLayout
             return Math.Max(8.0, arcLen / Math.PI);
 
         var half = sweep / 2;
-        var factor = Math.Sin(half) / half;
+        var factor = half >= Math.PI / 2 ? 1.0 / half : Math.Sin(half) / half;
         return Math.Max(8.0, arcLen * factor);
     }
 
@@ -157,12 +157,12 @@ public static class TextArcLayout
                 });
         }
 
-        foreach (var c in text2)
+        foreach (var c in SplitGraphemes(text2))
         {
             var ft = new FormattedText(
-                c.ToString(), culture, FlowDirection.LeftToRight,
+                c, culture, FlowDirection.LeftToRight,
                 typeface, em, brush, pixelsPerDip: 1.0);
-            var w = c == ' '
+            var w = c == " "
                 ? Math.Max(em * 0.28, ft.WidthIncludingTrailingWhitespace)
                 : Math.Max(Math.Max(ft.Width, ft.WidthIncludingTrailingWhitespace), em * 0.22) + em * 0.03;
             graphemes.Add((ft, w));
@@ -220,7 +220,7 @@ public static class TextArcLayout
 
             var rotDeg = Math.Clamp(theta * (180 / Math.PI) * (sign >= 0 ? 1 : -1), -45, 45);
 
-            glyphOut.Add(new GlyphPose(ft, text2[i].ToString(), w, gx, gy, rotDeg));
+            glyphOut.Add(new GlyphPose(ft, ft.Text, w, gx, gy, rotDeg));
             acc += w + (i < graphemes.Count - 1 ? letterGap : 0);
         }
 
@@ -272,12 +272,12 @@ public static class TextArcLayout
         var graphemes = new List<(FormattedText Ft, double Width)>();
         double totalWidth = 0;
         double maxH = em;
-        foreach (var c in text2)
+        foreach (var c in SplitGraphemes(text2))
         {
             var ft = new FormattedText(
-                c.ToString(), culture, FlowDirection.LeftToRight,
+                c, culture, FlowDirection.LeftToRight,
                 typeface, em, brush, pixelsPerDip: 1.0);
-            var w = c == ' '
+            var w = c == " "
                 ? Math.Max(em * 0.28, ft.WidthIncludingTrailingWhitespace)
                 : Math.Max(Math.Max(ft.Width, ft.WidthIncludingTrailingWhitespace), em * 0.22) + em * 0.03;
             graphemes.Add((ft, w));
@@ -327,7 +327,7 @@ public static class TextArcLayout
             // Rotasi yang sangat kecil dibulatkan ke nol
             if (Math.Abs(rotDeg) < 2.5) rotDeg = 0;
 
-            glyphOut.Add(new GlyphPose(ft, text2[i].ToString(), w, ox, oy, rotDeg));
+            glyphOut.Add(new GlyphPose(ft, ft.Text, w, ox, oy, rotDeg));
             minX = Math.Min(minX, ox - w);
             maxX = Math.Max(maxX, ox + w);
             minY = Math.Min(minY, oy - maxH);
@@ -450,6 +450,12 @@ public static class TextArcLayout
             foreach (var p in pts) list.Add(p);
         }
         return list;
+    }
+
+    private static IEnumerable<string> SplitGraphemes(string s)
+    {
+        var e = System.Globalization.StringInfo.GetTextElementEnumerator(s);
+        while (e.MoveNext()) yield return e.GetTextElement();
     }
 
     // ── Bezier helpers ──────────────────────────────

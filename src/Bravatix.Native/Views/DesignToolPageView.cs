@@ -145,12 +145,14 @@ public sealed class DesignToolPageView : UserControl
         {
             var progress = new Progress<BgProgress>(p => _status.Text = $"{p.Percent}%, {p.Message}");
             var input = _input.Text.Trim();
+            var title = _title.Text;
+            var note = _note.Text;
             DesignToolsResult result = _kind switch
             {
                 DesignToolKind.CutContour => await DesignToolsPipeline.CreateCutContourAsync(input, (int)_amount.Value),
                 DesignToolKind.LineLabel => await DesignImageProcessor.ProcessAsync(
                     input, DesignToolsPipeline.LineLabelOptions((int)_amount.Value), progress),
-                _ => await Task.Run(() => DesignToolsPipeline.RenderMobileJobTicket(input, _title.Text, _note.Text)),
+                _ => await Task.Run(() => DesignToolsPipeline.RenderMobileJobTicket(input, title, note)),
             };
 
             _lastOutput = result.SvgPath ?? result.OutputPath;

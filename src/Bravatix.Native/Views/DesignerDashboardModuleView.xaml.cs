@@ -29,6 +29,7 @@ namespace Bravatix.Native.Views
         private string _selectedDesigner;
         private string _period = "month";
         private string _compareMode = "previous";
+        private int _loadVersion;
 
         public DesignerDashboardModuleView()
         {
@@ -181,7 +182,10 @@ namespace Bravatix.Native.Views
             {
                 SubtitleText.Visibility = Visibility.Collapsed;
                 SyncCompareSelection();
+                int version = ++_loadVersion;
                 var data = await App.Api.GetDesignerDashboardAsync(_period, _from, _to, _compareMode, _compareMonth, _compareYear, default);
+                if (version != _loadVersion)
+                    return;
                 Bind(data);
             }
             catch (Exception ex)

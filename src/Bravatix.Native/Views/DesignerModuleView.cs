@@ -15,6 +15,7 @@ public class DesignerModuleView : UserControl, IRefreshableModule
     private readonly ListView _list = new();
     private readonly StackPanel _detail = new() { Margin = new Thickness(16, 0, 0, 0) };
     private readonly TextBlock _status = new() { Foreground = UiTheme.TextMuted };
+    private int _detailVersion;
 
     public DesignerModuleView(string tab)
     {
@@ -76,6 +77,7 @@ public class DesignerModuleView : UserControl, IRefreshableModule
 
     private async Task ShowDetailAsync()
     {
+        var version = ++_detailVersion;
         _detail.Children.Clear();
         if (_list.SelectedItem is not QueueGroupItem { SpkId: { } spkId })
         {
@@ -85,6 +87,10 @@ public class DesignerModuleView : UserControl, IRefreshableModule
         try
         {
             var r = await App.Api.GetDesignerWorkAsync(spkId);
+            if (version != _detailVersion)
+            {
+                return;
+            }
             _detail.Children.Add(new TextBlock
             {
                 Text = r.Spk.SpkNumber,
@@ -207,7 +213,10 @@ public class DesignerModuleView : UserControl, IRefreshableModule
         }
         catch (Exception ex)
         {
-            _detail.Children.Add(new TextBlock { Text = ex.Message, Foreground = UiTheme.Danger });
+            if (version == _detailVersion)
+            {
+                _detail.Children.Add(new TextBlock { Text = ex.Message, Foreground = UiTheme.Danger });
+            }
         }
     }
 }

@@ -103,7 +103,7 @@ namespace Bravatix.Native.Views
             void UpdateCurveModeUi()
             {
                 var showLine = curve != 0;
-                lineEditor.Visibility = showLine ? Visibility.Visible : Visibility.Collapsed;
+                lineEditor.Visibility = Visibility.Visible;
                 straightBtn.Visibility = showLine ? Visibility.Visible : Visibility.Collapsed;
                 modeCombo.Visibility = showLine ? Visibility.Visible : Visibility.Collapsed;
             }

@@ -257,6 +257,25 @@ public sealed class SpkPrintPreviewWindow : Window
         sheet.Measure(new Size(dialog.PrintableAreaWidth, double.PositiveInfinity));
         sheet.Arrange(new Rect(sheet.DesiredSize));
         sheet.UpdateLayout();
-        dialog.PrintVisual(sheet, Title);
+
+        // Lembar yang lebih tinggi dari kertas dipecah menjadi beberapa halaman.
+        var pageSize = new Size(dialog.PrintableAreaWidth, dialog.PrintableAreaHeight);
+        var doc = new System.Windows.Documents.FixedDocument();
+        doc.DocumentPaginator.PageSize = pageSize;
+        for (var top = 0.0; top < sheet.DesiredSize.Height; top += pageSize.Height)
+        {
+            var part = CreateEmbeddableSheet(_spk, _cards);
+            part.LayoutTransform = new ScaleTransform(scale, scale);
+            System.Windows.Documents.FixedPage.SetTop(part, -top);
+            var page = new System.Windows.Documents.FixedPage
+            {
+                Width = pageSize.Width,
+                Height = pageSize.Height,
+                Clip = new RectangleGeometry(new Rect(pageSize)),
+            };
+            page.Children.Add(part);
+            doc.Pages.Add(new System.Windows.Documents.PageContent { Child = page });
+        }
+        dialog.PrintDocument(doc.DocumentPaginator, Title);
     }
 }

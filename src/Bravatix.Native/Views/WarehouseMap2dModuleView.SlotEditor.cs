@@ -127,7 +127,8 @@ public partial class WarehouseMap2dModuleView
     {
         var ordered = boxes
             .OrderBy(b => Math.Round(b.DesignRect.Y + b.DesignRect.Height / 2))
-            .ThenBy(b => b.DesignRect.X)
+            .Chunk(Math.Max(1, rows))
+            .SelectMany(tier => tier.OrderBy(b => b.DesignRect.X))
             .ToList();
         var cells = new List<WarehouseRackModelSlotCellDto>();
         for (var i = 0; i < ordered.Count; i++)

@@ -20,6 +20,7 @@ namespace Bravatix.Native.Views
         private int _page = 1;
         private string _status = "";
         private string _date = "all";
+        private int _loadVersion;
 
         public WebsiteOrdersModuleView()
         {
@@ -96,6 +97,7 @@ namespace Bravatix.Native.Views
 
         private async Task LoadAsync()
         {
+            var version = ++_loadVersion;
             StatusText.Text = "Memuat…";
             try
             {
@@ -115,6 +117,7 @@ namespace Bravatix.Native.Views
 
                 var response = await App.Api.GetWebsiteOrdersAsync(search, status, dateRange,
                     _page, fromDate, toDate);
+                if (version != _loadVersion) return;
                 var items    = response.Items;
 
                 Bravatix.Native.Views.OrderDateGrouping.ApplyWebsite(items);
@@ -136,6 +139,7 @@ namespace Bravatix.Native.Views
             }
             catch (Exception ex)
             {
+                if (version != _loadVersion) return;
                 OrdersList.ItemsSource = null;
                 EmptyText.Visibility   = Visibility.Collapsed;
                 StatusText.Text        = ex.Message;

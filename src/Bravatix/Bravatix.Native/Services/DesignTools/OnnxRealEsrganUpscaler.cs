@@ -498,6 +498,16 @@ public static class OnnxRealEsrganUpscaler
                 var c = colors[i];
                 var ac = alphaCols[i];
                 var a = (byte)Math.Clamp((ac.Red + ac.Green + ac.Blue) / 3, 0, 255);
+                if (a > 0 && a < 255)
+                {
+                    dst[i] = new SKColor(
+                        (byte)Math.Min(255, (c.Red * 255 + a / 2) / a),
+                        (byte)Math.Min(255, (c.Green * 255 + a / 2) / a),
+                        (byte)Math.Min(255, (c.Blue * 255 + a / 2) / a),
+                        a);
+                    continue;
+                }
+
                 dst[i] = new SKColor(c.Red, c.Green, c.Blue, a);
             }
         }
@@ -683,6 +693,7 @@ public static class OnnxRealEsrganUpscaler
             }
 
             await output.FlushAsync(ct).ConfigureAwait(false);
+            await output.DisposeAsync().ConfigureAwait(false);
             var info = new FileInfo(tmp);
             if (info.Length < minBytes)
             {

@@ -147,7 +147,7 @@ public static class BarcodeScannerDeviceService
                     Description = description,
                     Transport = transport,
                     PnpClass = "Ports",
-                    LooksLikeScanner = LooksLikeBarcodeScannerName(hay) || hay.Contains("com", StringComparison.Ordinal),
+                    LooksLikeScanner = LooksLikeBarcodeScannerName(hay),
                     IsPresent = true
                 };
             }

@@ -53,7 +53,7 @@ public partial class MarketingModuleView : UserControl
     private static void ParseMetric(string key, string raw, Dictionary<string, object?> target)
     {
         if (string.IsNullOrWhiteSpace(raw)) return;
-        if (double.TryParse(raw.Trim().Replace(",", "."),
+        if (double.TryParse(raw.Trim(),
             System.Globalization.NumberStyles.Any,
             System.Globalization.CultureInfo.InvariantCulture,
             out var d))

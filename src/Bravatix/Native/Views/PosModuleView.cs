@@ -81,7 +81,7 @@ public partial class PosModuleView : UserControl
         };
         okBtn.Click += (_, _) =>
         {
-            string inputName = walkIn ? null! : nameBox.Text.Trim();
+            string inputName = nameBox.Text.Trim();
             string phoneRaw = phoneBox.Text.Trim();
             string digits = WhatsAppService.NormalizePhone(phoneRaw);
             bool hasName = !string.IsNullOrWhiteSpace(inputName);

@@ -411,10 +411,16 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
 
             var ow = _artboard.Width;
             var oh = _artboard.Height;
-            ann.From.X = Math.Clamp(ann.From.X + (dx / ow * 100), 2, 98);
-            ann.From.Y = Math.Clamp(ann.From.Y + (dy / oh * 100), 2, 98);
-            ann.To.X = Math.Clamp(ann.To.X + (dx / ow * 100), 2, 98);
-            ann.To.Y = Math.Clamp(ann.To.Y + (dy / oh * 100), 2, 98);
+            var mx = Math.Clamp(dx / ow * 100,
+                Math.Min(0, 2 - Math.Min(ann.From.X, ann.To.X)),
+                Math.Max(0, 98 - Math.Max(ann.From.X, ann.To.X)));
+            var my = Math.Clamp(dy / oh * 100,
+                Math.Min(0, 2 - Math.Min(ann.From.Y, ann.To.Y)),
+                Math.Max(0, 98 - Math.Max(ann.From.Y, ann.To.Y)));
+            ann.From.X += mx;
+            ann.From.Y += my;
+            ann.To.X += mx;
+            ann.To.Y += my;
 
             var poA = MockupAnnotationCanvas.PctToPoint(_artboard, ow, oh, ann.From.X, ann.From.Y);
             var poE = MockupAnnotationCanvas.PctToPoint(_artboard, ow, oh, ann.To.X, ann.To.Y);

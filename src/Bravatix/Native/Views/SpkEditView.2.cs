@@ -45,7 +45,7 @@ public sealed partial class SpkEditView : UserControl
                 }
 
                 // Kembalikan pratinjau mockup ke desain sample
-                await App.Api.SetSpkJobMockupPreviewAsync(view._spkId, job.Id, "sample_text", null);
+                await App.Api.SetSpkJobMockupPreviewAsync(view._spkId, designJobId, "sample_text", null);
 
                 var editLines = view.ResolveEditLines(activeEditCard);
                 if (editLines.Count == 0) editLines.Add(activeEditCard);

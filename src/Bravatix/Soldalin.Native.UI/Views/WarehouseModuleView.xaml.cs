@@ -152,7 +152,7 @@ public partial class WarehouseModuleView : UserControl
         box.Foreground = new SolidColorBrush(Color.FromRgb(156, 163, 175));
         box.GotFocus += (_, _) =>
         {
-            if (Equals(box.Tag, placeholder))
+            if (string.Equals(box.Text, placeholder, StringComparison.Ordinal))
             {
                 box.Text = string.Empty;
                 box.Foreground = new SolidColorBrush(Color.FromRgb(17, 24, 39));

@@ -413,7 +413,15 @@ public partial class MarketplacePackingProofWindow : Window
         try
         {
             if (_recorder?.IsRecording == true)
-                await _recorder.StopRecordingAsync();
+            {
+                try
+                {
+                    await _recorder.StopRecordingAsync();
+                }
+                catch
+                {
+                }
+            }
             if (_session != null)
             {
                 try

@@ -634,7 +634,7 @@ public sealed class PosSaleQtyWindow : Window
             return 0m;
         }
 
-        return decimal.TryParse(value, NumberStyles.Number, Id, out var parsedId)
+        return decimal.TryParse(value, NumberStyles.Number & ~NumberStyles.AllowThousands, Id, out var parsedId)
             ? Math.Max(0m, parsedId)
             : decimal.TryParse(value.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out var parsedInv)
                 ? Math.Max(0m, parsedInv)

@@ -14,6 +14,7 @@ public class ProductionModuleView : UserControl
     private readonly ListView _list = new();
     private readonly StackPanel _detail = new() { Margin = new Thickness(16, 0, 0, 0) };
     private readonly TextBlock _status = new();
+    private int _detailVersion;
 
     public ProductionModuleView(string module, string? station = null)
     {
@@ -98,6 +99,7 @@ public class ProductionModuleView : UserControl
 
     private async Task ShowDetailAsync()
     {
+        var version = ++_detailVersion;
         _detail.Children.Clear();
         if (_list.SelectedItem is not QueueGroupItem group)
             return;
@@ -175,6 +177,8 @@ public class ProductionModuleView : UserControl
             }
             catch (Exception ex)
             {
+                if (version != _detailVersion)
+                    return;
                 _detail.Children.Add(new TextBlock
                 {
                     Text = ex.Message,
@@ -188,7 +192,10 @@ public class ProductionModuleView : UserControl
     private async Task ShowSpkWorkAsync(int spkId)
     {
         var station = CurrentStation;
+        var version = _detailVersion;
         var work = await App.Api.GetProductionWorkAsync(spkId, _module, station);
+        if (version != _detailVersion)
+            return;
         foreach (var job in work.Jobs)
         {
             var line = $"{job.Name} ({job.Division}) — {job.Status}";

@@ -91,13 +91,7 @@ namespace Bravatix.Native.Views
             {
                 dc.DrawText(ft3, new Point(36, 36));
                 var noteY = 36 + ft3.Height + 28;
-                var halfX = (align ?? "center").ToLowerInvariant() switch
-                {
-                    "left" => 36,
-                    "right" => dlg.PrintableAreaWidth - 36,
-                    _ => dlg.PrintableAreaWidth / 2.0,
-                };
-                dc.DrawText(ft2, new Point(halfX, noteY));
+                dc.DrawText(ft2, new Point(36, noteY));
                 var rulerY = noteY + ft2.Height + 28;
                 dc.DrawRectangle(System.Windows.Media.Brushes.Black, null, new Rect(36, rulerY, 37.79527559055118, 3));
                 dc.DrawText(ftRef, new Point(36, rulerY + 8));

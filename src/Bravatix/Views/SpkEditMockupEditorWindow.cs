@@ -198,7 +198,13 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
         void TogglePopup(bool open)
         {
             if (open)
+            {
+                list.Items.Clear();
+                foreach (var f in combo.Items)
+                    list.Items.Add(f);
+                list.SelectedItem = combo.SelectedItem;
                 ResizePopupToList();
+            }
             picker.IsOpen = open;
         }
 
@@ -235,7 +241,6 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
         picker.Opened += (_, _) =>
         {
             outsideClick = new PopupOutsideClickWatcher(combo as FrameworkElement, shell);
-            CaptureMouse();
             UpdatePreviewFromSelection();
             Dispatcher.BeginInvoke(ResizePopupToList, System.Windows.Threading.DispatcherPriority.Render);
         };

@@ -138,10 +138,17 @@ public partial class WarehouseMap2dModuleView : UserControl
                     "Hapus",
                     "Batal");
                 if (!ok) return;
-                await App.Api.DeleteWarehouseRackModelAsync(existing.Id);
-                await RefreshLibrary();
-                form.DialogResult = false;
-                form.Close();
+                try
+                {
+                    await App.Api.DeleteWarehouseRackModelAsync(existing.Id);
+                    await RefreshLibrary();
+                    form.DialogResult = false;
+                    form.Close();
+                }
+                catch (Exception ex)
+                {
+                    StyledDialogService.ShowErrorSync(form, "Gagal menghapus", ex.Message);
+                }
             };
             deleteSlot.Children.Add(deleteBtn);
         }

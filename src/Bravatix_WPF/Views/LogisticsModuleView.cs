@@ -672,6 +672,7 @@ public class LogisticsModuleView : UserControl
     private async Task ShowShippingAsync(int saleId)
     {
         var work = await App.Api.GetShippingWorkAsync(saleId);
+        _detail.Children.Clear();
         _shipping = work;
         var sale = _shipping.Sale;
         var prefill = _shipping.Prefill;

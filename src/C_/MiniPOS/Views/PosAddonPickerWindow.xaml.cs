@@ -2090,6 +2090,7 @@ public partial class PosAddonPickerWindow : Window
             if (_openSizeLines.Count > 0)
             {
                 var extraNotes = NotesWithoutUkuran(notes);
+                var addonsAttached = false;
                 for (var i = 0; i < _openSizeLines.Count; i++)
                 {
                     var sizeLine = _openSizeLines[i];
@@ -2102,13 +2103,14 @@ public partial class PosAddonPickerWindow : Window
                         sizeLine.Quantity,
                         null,
                         extraNotes,
-                        i == 0 ? addons : new List<object>(),
+                        !addonsAttached ? addons : new List<object>(),
                         satuanOnly,
                         widthCm,
                         lengthCm,
                         sizeLine.UnitPrice > 0 ? sizeLine.UnitPrice : _openUnitPrice,
                         customNameOverride: SizeDisplayName(_openCustomName, sizeLine.Size),
                         garmentSize: sizeLine.Size);
+                    addonsAttached = true;
                     built.AddRange(await App.Api.BuildPosCartLinesAsync(payload));
                 }
             }

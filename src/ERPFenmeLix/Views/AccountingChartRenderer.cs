@@ -225,7 +225,7 @@ internal static class AccountingChartRenderer
             var valueW = Math.Clamp(w * 0.34, 112d, 148d);
             var barMax = Math.Max(40d, w - pad * 2 - labelW - valueW);
             const double gap = 12;
-            var barH = Math.Min(28d, (h - pad * 2) / Math.Max(1, values.Count) - gap);
+            var barH = Math.Max(0d, Math.Min(28d, (h - pad * 2) / Math.Max(1, values.Count) - gap));
             for (var i = 0; i < values.Count; i++)
             {
                 var top = pad + i * (barH + gap);
@@ -368,7 +368,7 @@ internal static class AccountingChartRenderer
         }
 
         var rowH = Math.Min(34d, (h - 8) / orderIdx.Count);
-        var barH = Math.Min(16d, rowH - 10);
+        var barH = Math.Max(0d, Math.Min(16d, rowH - 10));
         var ci = IdCulture;
         Func<double, string> fmt = asCurrency
             ? v => FormatRp(v)
@@ -709,7 +709,7 @@ internal static class AccountingChartRenderer
             canvas.Children.Add(pk);
             pk.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
             var peakX = X(peakI);
-            var peakLeft = Math.Clamp(peakX - pk.DesiredSize.Width / 2, leftPad, leftPad + plotW - pk.DesiredSize.Width);
+            var peakLeft = Math.Max(leftPad, Math.Min(peakX - pk.DesiredSize.Width / 2, leftPad + plotW - pk.DesiredSize.Width));
             Canvas.SetLeft(pk, peakLeft);
             Canvas.SetTop(pk, Math.Max(topPad - 16, Y(peak) - 20));
         }

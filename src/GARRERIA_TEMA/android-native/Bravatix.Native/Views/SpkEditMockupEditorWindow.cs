@@ -67,6 +67,8 @@ internal sealed partial class SpkEditMockupEditorWindow
             var ah = _artboard.Height;
             var dxPct = (dx / aw) * 100d;
             var dyPct = (dy / ah) * 100d;
+            dxPct = Math.Max(-Math.Min(ann.From.X, ann.To.X), Math.Min(100 - Math.Max(ann.From.X, ann.To.X), dxPct));
+            dyPct = Math.Max(-Math.Min(ann.From.Y, ann.To.Y), Math.Min(100 - Math.Max(ann.From.Y, ann.To.Y), dyPct));
             ann.From.X = Math.Clamp(ann.From.X + dxPct, 0, 100);
             ann.From.Y = Math.Clamp(ann.From.Y + dyPct, 0, 100);
             ann.To.X = Math.Clamp(ann.To.X + dxPct, 0, 100);

@@ -112,7 +112,7 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
         };
         open.Click += async (_, _) =>
         {
-            var picked = PickNamaColor("#000000");
+            var picked = _canEdit ? PickNamaColor("#000000") : null;
             if (picked == null)
             {
                 return;

@@ -67,7 +67,7 @@ public static class NativeImageLoader
         // Disk: delete file dengan berbagai kombinasi decodeWidth yang umum dipakai
         try
         {
-            int?[] widths = { null, 256, 512, 800, 1200, 1600 };
+            int?[] widths = { null, 96, 160, 256, 280, 512, 800, 1200, 1600 };
             foreach (var w in widths)
             {
                 var p1 = DiskPathFor(baseAbs + "|" + (w?.ToString() ?? "full"));
@@ -203,26 +203,30 @@ public static class NativeImageLoader
         var diskKey = abs + "|" + (decodeWidth?.ToString() ?? "full");
         var diskPath = DiskPathFor(diskKey);
         byte[]? bytes = null;
+        BitmapSource? bmp = null;
         if (diskPath != null && File.Exists(diskPath))
         {
-            try { bytes = await File.ReadAllBytesAsync(diskPath, cancellationToken); }
-            catch { bytes = null; }
+            try
+            {
+                bytes = await File.ReadAllBytesAsync(diskPath, cancellationToken);
+                if (bytes.Length > 0) bmp = Decode(bytes, decodeWidth, preferPortrait);
+            }
+            catch { bytes = null; bmp = null; }
         }
 
-        if (bytes is null || bytes.Length == 0)
+        if (bmp is null || bmp.PixelWidth < 1 || bmp.PixelHeight < 1)
         {
             using var resp = await Http.GetAsync(abs, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
             resp.EnsureSuccessStatusCode();
             bytes = await resp.Content.ReadAsByteArrayAsync(cancellationToken);
             if (bytes.Length == 0) return null;
-            if (diskPath != null)
+            bmp = Decode(bytes, decodeWidth, preferPortrait);
+            if (diskPath != null && bmp is not null && bmp.PixelWidth >= 1 && bmp.PixelHeight >= 1)
             {
-                try { await File.WriteAllBytesAsync(diskPath, bytes, cancellationToken); }
+                try { await File.WriteAllBytesAsync(diskPath, bytes, System.Threading.CancellationToken.None); }
                 catch { }
             }
         }
-
-        BitmapSource? bmp = Decode(bytes, decodeWidth, preferPortrait);
 
         if (bmp is null || bmp.PixelWidth < 1 || bmp.PixelHeight < 1) return null;
         lock (Gate)

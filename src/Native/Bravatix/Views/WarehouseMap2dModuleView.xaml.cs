@@ -267,7 +267,7 @@ public partial class WarehouseMap2dModuleView : UserControl
         var pos = e.GetPosition(FloorHost);
         var world = ToWorld(pos);
 
-        if (HitHandle(pos))
+        if (!IsViewOnly && HitHandle(pos))
         {
             _resizing = true;
             _moved = false;

@@ -349,7 +349,7 @@ public partial class AccountingModuleView : UserControl
             return;
         }
 
-        await LoadReportAsync();
+        await RunSafeAsync(LoadReportAsync);
     }
 
     private void ApplyReportPresetDates(string period, bool reload)
@@ -442,7 +442,7 @@ public partial class AccountingModuleView : UserControl
 
     private async void ApplyBalanceSheet_Click(object sender, RoutedEventArgs e)
     {
-        await LoadBalanceSheetAsync();
+        await RunSafeAsync(LoadBalanceSheetAsync);
     }
 
     private void BalanceAsOfBtn_Click(object sender, RoutedEventArgs e)
@@ -506,7 +506,7 @@ public partial class AccountingModuleView : UserControl
 
         _expensePage = 1;
         _expenseCategoryFilter = CategoryFilterBox.SelectedItem is OptionItem { Value: { Length: > 0 } v } ? v : null;
-        await LoadExpensesAsync();
+        await RunSafeAsync(LoadExpensesAsync);
     }
 
     private async void ExpenseDateFilter_Changed(object sender, SelectionChangedEventArgs e)
@@ -533,7 +533,7 @@ public partial class AccountingModuleView : UserControl
 
         ApplyExpenseDatePreset(preset);
         _expensePage = 1;
-        await LoadExpensesAsync();
+        await RunSafeAsync(LoadExpensesAsync);
     }
 
     private async void ExpenseDateRange_Applied(object? sender, EventArgs e)
@@ -546,7 +546,7 @@ public partial class AccountingModuleView : UserControl
         _expenseFrom = ExpenseRangePicker.FromDate;
         _expenseTo = ExpenseRangePicker.ToDate;
         _expensePage = 1;
-        await LoadExpensesAsync();
+        await RunSafeAsync(LoadExpensesAsync);
     }
 
     private void ApplyExpenseDatePreset(string tag)
@@ -616,13 +616,13 @@ public partial class AccountingModuleView : UserControl
         }
 
         _expensePage--;
-        await LoadExpensesAsync();
+        await RunSafeAsync(LoadExpensesAsync);
     }
 
     private async void ExpenseNext_Click(object sender, RoutedEventArgs e)
     {
         _expensePage++;
-        await LoadExpensesAsync();
+        await RunSafeAsync(LoadExpensesAsync);
     }
 
     private void ExpenseList_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -730,7 +730,7 @@ public partial class AccountingModuleView : UserControl
             return;
         }
 
-        await LoadTaxPackAsync();
+        await RunSafeAsync(LoadTaxPackAsync);
     }
 
     private async Task LoadAsync()
@@ -1077,6 +1077,11 @@ public partial class AccountingModuleView : UserControl
             }
         });
 
+        if (!ReferenceEquals(_reportData?.ProductsSold, products))
+        {
+            return;
+        }
+
         ReportProductsList.ItemsSource = null;
         ReportProductsList.ItemsSource = products;
     }
@@ -1167,7 +1172,7 @@ public partial class AccountingModuleView : UserControl
         }
 
         ApplyReceivableDatePreset(preset);
-        await LoadReceivablesAsync();
+        await RunSafeAsync(LoadReceivablesAsync);
     }
 
     private async void ReceivableDateRange_Applied(object? sender, EventArgs e)
@@ -1179,7 +1184,7 @@ public partial class AccountingModuleView : UserControl
 
         _receivableFrom = ReceivableRangePicker.FromDate;
         _receivableTo = ReceivableRangePicker.ToDate;
-        await LoadReceivablesAsync();
+        await RunSafeAsync(LoadReceivablesAsync);
     }
 
     private void ApplyReceivableDatePreset(string tag)
@@ -1444,6 +1449,18 @@ public partial class AccountingModuleView : UserControl
     {
         ErrorPanel.Visibility = Visibility.Collapsed;
         ErrorText.Text = string.Empty;
+    }
+
+    private async Task RunSafeAsync(Func<Task> load)
+    {
+        try
+        {
+            await load();
+        }
+        catch (Exception ex)
+        {
+            ShowError(ex.Message);
+        }
     }
 
     private void ShowFlash(string message)

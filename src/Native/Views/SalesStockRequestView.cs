@@ -944,10 +944,12 @@ public sealed class SalesStockRequestView : UserControl
         int sent = 0;
         string? failure = null;
 
+        string type = _type;
+        var cart = Cart;
         SetBusy(true);
         try
         {
-            foreach (var line in Cart.ToList())
+            foreach (var line in cart.ToList())
             {
                 string itemType = line.Variant != null && line.Variant.Id > 0 ? "product_variant" : "product";
                 int itemId = itemType == "product_variant" ? line.Variant!.Id : line.Product.Id;
@@ -957,8 +959,8 @@ public sealed class SalesStockRequestView : UserControl
 
                 try
                 {
-                    await App.Api.CreateStockRequestAsync(_type, itemType, itemId, line.Qty, notes);
-                    Cart.Remove(line);
+                    await App.Api.CreateStockRequestAsync(type, itemType, itemId, line.Qty, notes);
+                    cart.Remove(line);
                     sent++;
                 }
                 catch (Exception ex)

@@ -528,7 +528,12 @@ public partial class SettingsModuleView : UserControl
     {
         if (!show)
         {
+            var available = _host.CurrentNavigation.Divisions
+                .Select(d => d.Key)
+                .Where(k => !string.IsNullOrWhiteSpace(k))
+                .ToHashSet(StringComparer.OrdinalIgnoreCase);
             var othersVisible = MenuDivisionOptions
+                .Where(x => available.Count == 0 || available.Contains(x.Key))
                 .Any(x => !string.Equals(x.Key, key, StringComparison.OrdinalIgnoreCase) && !LocalPrefs.IsNavDivisionHidden(x.Key));
             if (!othersVisible)
             {

@@ -382,8 +382,8 @@ namespace Bravatix.Native.Views
             if (shape != null)
             {
                 var box = MeasureShapeBox(shape);
-                double dx = xPct - box.cx;
-                double dy = yPct - box.cy;
+                double dx = Math.Min(Math.Max(xPct - box.cx, -Math.Min(shape.From.X, shape.To.X)), 100 - Math.Max(shape.From.X, shape.To.X));
+                double dy = Math.Min(Math.Max(yPct - box.cy, -Math.Min(shape.From.Y, shape.To.Y)), 100 - Math.Max(shape.From.Y, shape.To.Y));
                 shape.From.X = Math.Clamp(shape.From.X + dx, 0, 100);
                 shape.From.Y = Math.Clamp(shape.From.Y + dy, 0, 100);
                 shape.To.X = Math.Clamp(shape.To.X + dx, 0, 100);

@@ -272,12 +272,12 @@ public sealed class WorkStatusTimelineControl : FrameworkElement
         var design = timeline.Parallel.Design;
         var production = timeline.Production;
         var complete = timeline.Complete;
-        if (layout.DualTrack && layout.XFork.HasValue && layout.XParallel.HasValue && layout.XMerge.HasValue && layout.XProduction.HasValue)
+        if (layout.DualTrack && layout.XFork.HasValue && layout.XParallel.HasValue && layout.XMerge.HasValue)
         {
             var xFork = layout.XFork.Value;
             var xParallel = layout.XParallel.Value;
             var xMerge = layout.XMerge.Value;
-            var xProduction = layout.XProduction.Value;
+            var xProduction = layout.XProduction ?? layout.XComplete ?? (xMerge + 14);
             DrawPolyline(dc, LineColor(sales), (layout.XSales + 14, layout.Cy), (xFork, layout.Cy));
             DrawPolyline(dc, LineColor(sales), (xFork, layout.Cy), (xFork, layout.Wy), (xParallel - 14, layout.Wy));
             DrawPolyline(dc, LineColor(sales), (xFork, layout.Cy), (xFork, layout.Dy), (xParallel - 14, layout.Dy));
@@ -299,12 +299,15 @@ public sealed class WorkStatusTimelineControl : FrameworkElement
                 DrawPolyline(dc, LineColor(warehouse), (xParallel + 14, layout.Cy), (xComplete - 14, layout.Cy));
             }
         }
-        else if (layout.ShowDesign && layout.XParallel.HasValue && layout.XProduction.HasValue)
+        else if (layout.ShowDesign && layout.XParallel.HasValue)
         {
             var xParallel = layout.XParallel.Value;
-            var xProduction = layout.XProduction.Value;
+            var xNext = layout.XProduction ?? layout.XComplete;
             DrawPolyline(dc, LineColor(sales), (layout.XSales + 14, layout.Cy), (xParallel - 14, layout.Cy));
-            DrawPolyline(dc, LineColor(design), (xParallel + 14, layout.Cy), (xProduction - 14, layout.Cy));
+            if (xNext.HasValue)
+            {
+                DrawPolyline(dc, LineColor(design), (xParallel + 14, layout.Cy), (xNext.Value - 14, layout.Cy));
+            }
         }
         else if (layout.ShowProduction && layout.XProduction.HasValue)
         {

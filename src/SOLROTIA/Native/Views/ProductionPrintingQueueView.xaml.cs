@@ -372,8 +372,8 @@ public partial class ProductionPrintingQueueView : UserControl
         var addBtn = new Button { Content = "Simpan", Style = (Style)FindResource("PpOrangeBtn"), Height = 32, Margin = new Thickness(0, 0, 6, 0) };
         addBtn.Click += async (_, _) =>
         {
-            if (!decimal.TryParse(incBox.Text.Trim(), NumberStyles.Number, IdCulture, out var inc) &&
-                !decimal.TryParse(incBox.Text.Trim(), out inc) || inc <= 0)
+            if (!decimal.TryParse(incBox.Text.Trim(), NumberStyles.Number & ~NumberStyles.AllowThousands, IdCulture, out var inc) &&
+                !decimal.TryParse(incBox.Text.Trim(), NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out inc) || inc <= 0)
             {
                 System.Windows.MessageBox.Show("Isi jumlah yang valid.", "Bravatix");
                 return;

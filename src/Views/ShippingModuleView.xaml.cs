@@ -27,6 +27,7 @@ public partial class ShippingModuleView : UserControl
     private bool _showDashboard;
     private bool _historyMode;
     private bool _busy;
+    private bool _reloadPending;
     private int _chartDays = 7;
     private string _dashChannel = "all";
     private ShippingDashboardResponse? _dash;
@@ -67,6 +68,7 @@ public partial class ShippingModuleView : UserControl
     {
         if (_busy)
         {
+            _reloadPending = true;
             return;
         }
 
@@ -91,6 +93,11 @@ public partial class ShippingModuleView : UserControl
         finally
         {
             _busy = false;
+            if (_reloadPending)
+            {
+                _reloadPending = false;
+                _ = ReloadAsync();
+            }
         }
     }
 

@@ -391,7 +391,7 @@ public static class PosReceiptUi
         var name = item.Name ?? "";
         var suffixMatch = System.Text.RegularExpressions.Regex.Match(
             name,
-            @"\s*(?:[-–·]|)\s*[\(\[]?(XS|S|M|L|XL|XXL|2XL|3XL|4XL|5XL|6XL|7XL|ALL(?:\s*SIZE)?)[\)\]]?\s*$",
+            @"\s*(?:[-–·]|)\s*[\(\[]?\b(XS|S|M|L|XL|XXL|2XL|3XL|4XL|5XL|6XL|7XL|ALL(?:\s*SIZE)?)[\)\]]?\s*$",
             System.Text.RegularExpressions.RegexOptions.IgnoreCase);
         if (suffixMatch.Success && IsGarmentSizeToken(suffixMatch.Groups[1].Value))
             return NormalizeSizeToken(suffixMatch.Groups[1].Value);
@@ -448,7 +448,7 @@ public static class PosReceiptUi
 
         var cleaned = System.Text.RegularExpressions.Regex.Replace(
             notes,
-            @"(?:Ukuran(?:\s+cetak)?|Panjang cetak):\s*[^·]+(?:\s*·\s*[^·]+)*",
+            @"Ukuran:\s*[^·]+|(?:Ukuran\s+cetak|Panjang cetak):\s*[^·]+(?:\s*·\s*[^·]+)*",
             "",
             System.Text.RegularExpressions.RegexOptions.IgnoreCase);
         cleaned = cleaned.Trim(' ', '·', '\t');

@@ -29,6 +29,7 @@ public sealed partial class LogisticsAdminView : UserControl
     private readonly StackPanel _hubTabHost = new() { Orientation = System.Windows.Controls.Orientation.Horizontal };
     private readonly Dictionary<string, Button> _hubTabButtons = new(StringComparer.OrdinalIgnoreCase);
     private readonly Grid _host = new();
+    private int _switchSeq;
 
     private string _activeTab = "ringkasan";
     private readonly string _initialTab;
@@ -416,6 +417,7 @@ public sealed partial class LogisticsAdminView : UserControl
         if (_warehouseOpnameMode && key == "transfer")
             key = "opname";
 
+        var seq = ++_switchSeq;
         var prevTab = _activeTab;
         _activeTab = key;
         var nextHub = _approvalInboxMode ? null : ResolveHub(key);
@@ -457,11 +459,13 @@ public sealed partial class LogisticsAdminView : UserControl
                 "salah-baju" => await BuildWrongItemMismatchesAsync(),
                 _ => TextBlockMuted("Halaman tidak dikenal.")
             };
+            if (seq != _switchSeq) return;
             _host.Children.Clear();
             _host.Children.Add(content);
         }
         catch (Exception ex)
         {
+            if (seq != _switchSeq) return;
             _host.Children.Clear();
             _host.Children.Add(TextBlockDanger(ex.Message));
         }

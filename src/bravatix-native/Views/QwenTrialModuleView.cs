@@ -892,10 +892,11 @@ public sealed class QwenTrialModuleView : UserControl
         DependencyObject? node = button;
         while (node is not null)
         {
-            node = LogicalTreeHelper.GetParent(node);
-            if (node is Border { Parent: Panel panel } border)
+            node = VisualTreeHelper.GetParent(node);
+            if (node is ContentPresenter presenter
+                && ItemsControl.ItemsControlFromItemContainer(presenter) is ItemsControl list)
             {
-                panel.Children.Remove(border);
+                list.Items.Remove(list.ItemContainerGenerator.ItemFromContainer(presenter));
                 return;
             }
         }

@@ -510,7 +510,10 @@ public partial class MessagesModuleView : UserControl
                     bmp.UriSource = new Uri(mediaUrl);
                     bmp.CacheOption = BitmapCacheOption.OnLoad;
                     bmp.EndInit();
-                    bmp.Freeze();
+                    if (!bmp.IsDownloading)
+                    {
+                        bmp.Freeze();
+                    }
                     image = bmp;
                 }
                 catch

@@ -25,7 +25,7 @@ public sealed partial class LogisticsAdminView : UserControl
             var pending = lines.Count(l => l.QtyCounted == null);
             var chips = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
             chips.Children.Add(CountChip($"{lines.Count} item"));
-            chips.Children.Add(CountChip(pending > 0 ? $"{pending} dihitung" : "Belum dihitung"));
+            chips.Children.Add(CountChip(pending < lines.Count ? $"{lines.Count - pending} dihitung" : "Belum dihitung"));
             if (captured.DeadlineDate is not null)
                 chips.Children.Add(CountChip(captured.IsOverdue
                     ? $"Deadline {captured.DeadlineText}, {captured.DeadlineHint}"
@@ -217,7 +217,7 @@ public sealed partial class LogisticsAdminView : UserControl
                     if (l.QtyCounted is null) continue;
                     value = 0;
                 }
-                else if (!decimal.TryParse(raw, NumberStyles.Any, CultureInfo.InvariantCulture, out value) || value < 0)
+                else if (!decimal.TryParse(raw.Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out value) || value < 0)
                 {
                     Flash($"Jumlah untuk {CleanLabel(l.Label)} tidak valid.", true);
                     return;

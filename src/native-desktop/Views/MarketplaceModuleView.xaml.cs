@@ -22,6 +22,7 @@ public partial class MarketplaceModuleView : UserControl
     private int _page = 1;
     private bool _packingMode;
     private bool _loading;
+    private bool _reloadPending;
     private bool _dateUpdating;
     private string _date = "all";
     private string _sort = "newest";
@@ -1479,6 +1480,7 @@ public partial class MarketplaceModuleView : UserControl
     {
         if (_loading)
         {
+            _reloadPending = true;
             return;
         }
 
@@ -1574,6 +1576,11 @@ public partial class MarketplaceModuleView : UserControl
         finally
         {
             _loading = false;
+            if (_reloadPending)
+            {
+                _reloadPending = false;
+                await LoadAsync();
+            }
         }
     }
 

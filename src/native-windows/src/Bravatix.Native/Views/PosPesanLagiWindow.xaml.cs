@@ -24,7 +24,7 @@ public partial class PosPesanLagiWindow : Window
     private PosReorderCart? _cart;
     private PosDiscountPreset? _selectedDiscount;
     private bool _paying;
-    private bool _searching;
+    private int _searchSeq;
     private string _searchType = "produk";
 
     public PosReceipt? CompletedReceipt { get; private set; }
@@ -175,17 +175,18 @@ public partial class PosPesanLagiWindow : Window
         var q = (SearchBox.Text ?? string.Empty).Trim();
         if (q.Length < 2)
         {
+            _searchSeq++;
             _searchHits.Clear();
             SearchResults.Visibility = Visibility.Collapsed;
             SearchHintText.Text = "Ketik minimal 2 huruf untuk cari produk/jasa.";
             return;
         }
-        if (_searching) return;
-        _searching = true;
+        var seq = ++_searchSeq;
         SearchHintText.Text = "Mencari…";
         try
         {
             var res = await App.Api.GetPosCatalogAsync(_searchType, q);
+            if (seq != _searchSeq) return;
             _searchHits.Clear();
             foreach (var it in res.Items.Take(12))
                 _searchHits.Add(PesanLagiSearchHit.FromCatalog(it));
@@ -198,12 +199,9 @@ public partial class PosPesanLagiWindow : Window
         }
         catch (Exception ex)
         {
+            if (seq != _searchSeq) return;
             SearchHintText.Text = HumanizeError(ex.Message);
             SearchResults.Visibility = Visibility.Collapsed;
-        }
-        finally
-        {
-            _searching = false;
         }
     }
 

@@ -22,6 +22,7 @@ public partial class WorkStatusModuleView : UserControl
     private string? _date;
     private WorkStatusCounts _counts = new();
     private bool _loading;
+    private bool _reloadPending;
     private bool _suppressSalesChange;
     private bool _suppressModuleToggle;
     private bool _salesOptionsReady;
@@ -198,7 +199,7 @@ public partial class WorkStatusModuleView : UserControl
     private async void OnDateFilterChanged(object sender, SelectionChangedEventArgs e)
     {
         UpdateClearDateVisibility();
-        if (!IsLoaded || _loading) return;
+        if (!IsLoaded) return;
         _date = DateFilter.SelectedDate?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         _page = 1;
         await LoadAsync();
@@ -386,13 +387,14 @@ public partial class WorkStatusModuleView : UserControl
 
     private async Task LoadAsync()
     {
-        if (_loading) return;
+        if (_loading) { _reloadPending = true; return; }
         _loading = true;
         StatusText.Text = "Memuat…";
 
         try
         {
             var res = await App.Api.GetWorkStatusAsync(_filter, SearchBox.Text.Trim(), _page, _date, _salesId);
+            if (_reloadPending) return;
             _counts = res.Counts;
             _page = Math.Max(1, res.Page);
             if (res.SalesFilter is int salesId) _salesId = salesId;
@@ -423,7 +425,15 @@ public partial class WorkStatusModuleView : UserControl
             EmptyText.Text = ex.Message;
             StatusText.Text = "Gagal memuat";
         }
-        finally { _loading = false; }
+        finally
+        {
+            _loading = false;
+            if (_reloadPending)
+            {
+                _reloadPending = false;
+                await LoadAsync();
+            }
+        }
     }
 
     private void ApplyModuleToggleUi(bool canToggle, bool enabled)

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net.Http;
 using System.Text.Json;
 using Bravatix.Native.Models;
@@ -75,11 +76,14 @@ public class PosTests
             Items = { new PosCheckoutItem { ProductId = 12, Name = "Kaos Polos Hitam L", Quantity = 2, UnitPrice = 45000 } },
         };
 
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("id-ID");
         var entry = PosOfflineSaleQueue.Enqueue(request, 90000, "Budi", "Rina", 7);
+        CultureInfo.CurrentCulture = culture;
         PosOfflineSaleQueue.Enqueue(request, 90000, "Budi", "Rina", 7); // same sale saved twice stays one entry
 
         Assert.StartsWith("OFF-", entry.LocalId);
-        Assert.EndsWith("+07:00", request.ServedAt);
+        Assert.Matches(@"T\d\d:\d\d:\d\d\+07:00$", request.ServedAt);
         var pending = Assert.Single(PosOfflineSaleQueue.ListPending());
         Assert.Equal(entry.LocalId, pending.LocalId);
         Assert.Equal(90000m, pending.Total);

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Text.Json;
 using Bravatix.Native.Models;
@@ -58,7 +59,7 @@ public static class PosOfflineSaleQueue
 
         var now = DateTimeOffset.Now;
         if (string.IsNullOrWhiteSpace(request.ServedAt))
-            request.ServedAt = now.ToOffset(TimeSpan.FromHours(7)).ToString("yyyy-MM-dd'T'HH:mm:sszzz");
+            request.ServedAt = now.ToOffset(TimeSpan.FromHours(7)).ToString("yyyy-MM-dd'T'HH:mm:sszzz", CultureInfo.InvariantCulture);
 
         var entry = new QueuedOfflineSale
         {
@@ -146,7 +147,7 @@ public static class PosOfflineSaleQueue
                     entry.Request.CashierUserId = entry.CashierUserId;
 
                 if (string.IsNullOrWhiteSpace(entry.Request.ServedAt))
-                    entry.Request.ServedAt = entry.CreatedAt.ToOffset(TimeSpan.FromHours(7)).ToString("yyyy-MM-dd'T'HH:mm:sszzz");
+                    entry.Request.ServedAt = entry.CreatedAt.ToOffset(TimeSpan.FromHours(7)).ToString("yyyy-MM-dd'T'HH:mm:sszzz", CultureInfo.InvariantCulture);
 
                 var notes = entry.Request.Notes ?? "";
                 if (!notes.Contains(entry.LocalId, StringComparison.OrdinalIgnoreCase))

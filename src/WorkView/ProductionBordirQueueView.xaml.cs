@@ -1133,8 +1133,8 @@ public partial class ProductionBordirQueueView : UserControl
             return false;
         }
 
-        return decimal.TryParse(text.Trim(), NumberStyles.Number, IdCulture, out value) ||
-               decimal.TryParse(text.Trim(), out value);
+        return decimal.TryParse(text.Trim(), NumberStyles.Number & ~NumberStyles.AllowThousands, IdCulture, out value) ||
+               decimal.TryParse(text.Trim(), NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value);
     }
 
     private static string FormatQty(decimal value)

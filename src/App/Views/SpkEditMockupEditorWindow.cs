@@ -339,6 +339,9 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
 
     private void MoveAnnotationByPercent(SpkMockupAnnotation ann, double dpx, double dpy)
     {
+        var points = new[] { ann.From, ann.To }.Concat(ann.Points ?? []).Concat(ann.PathPoints ?? []).ToList();
+        dpx = Math.Max(-points.Min(p => p.X), Math.Min(100 - points.Max(p => p.X), dpx));
+        dpy = Math.Max(-points.Min(p => p.Y), Math.Min(100 - points.Max(p => p.Y), dpy));
         ann.From.X = Math.Clamp(ann.From.X + dpx, 0, 100);
         ann.From.Y = Math.Clamp(ann.From.Y + dpy, 0, 100);
         ann.To.X = Math.Clamp(ann.To.X + dpx, 0, 100);

@@ -137,12 +137,7 @@ internal sealed partial class SpkEditMockupEditorWindow
             var ah = _artboard.Height;
             var dxPct = (dx / aw) * 100d;
             var dyPct = (dy / ah) * 100d;
-            ann.From.X = Math.Clamp(ann.From.X + dxPct, 0, 100);
-            ann.From.Y = Math.Clamp(ann.From.Y + dyPct, 0, 100);
-            ann.To.X = Math.Clamp(ann.To.X + dxPct, 0, 100);
-            ann.To.Y = Math.Clamp(ann.To.Y + dyPct, 0, 100);
-            if (ann.Points is { Count: > 0 })
-                foreach (var p in ann.Points) { p.X = Math.Clamp(p.X + dxPct, 0, 100); p.Y = Math.Clamp(p.Y + dyPct, 0, 100); }
+            MoveAnnotationByPercent(ann, dxPct, dyPct);
             poly.Points.Clear();
             if (ann.Points is { Count: > 1 })
                 foreach (var p in ann.Points) poly.Points.Add(MockupAnnotationCanvas.PctToPoint(_artboard, aw, ah, p.X, p.Y));

@@ -67,6 +67,8 @@ internal sealed partial class SpkEditMockupEditorWindow
             var ah = _artboard.Height;
             var dxPct = (dx / aw) * 100d;
             var dyPct = (dy / ah) * 100d;
+            dxPct = Math.Max(-Math.Min(ann.From.X, ann.To.X), Math.Min(100 - Math.Max(ann.From.X, ann.To.X), dxPct));
+            dyPct = Math.Max(-Math.Min(ann.From.Y, ann.To.Y), Math.Min(100 - Math.Max(ann.From.Y, ann.To.Y), dyPct));
             ann.From.X = Math.Clamp(ann.From.X + dxPct, 0, 100);
             ann.From.Y = Math.Clamp(ann.From.Y + dyPct, 0, 100);
             ann.To.X = Math.Clamp(ann.To.X + dxPct, 0, 100);
@@ -135,12 +137,7 @@ internal sealed partial class SpkEditMockupEditorWindow
             var ah = _artboard.Height;
             var dxPct = (dx / aw) * 100d;
             var dyPct = (dy / ah) * 100d;
-            ann.From.X = Math.Clamp(ann.From.X + dxPct, 0, 100);
-            ann.From.Y = Math.Clamp(ann.From.Y + dyPct, 0, 100);
-            ann.To.X = Math.Clamp(ann.To.X + dxPct, 0, 100);
-            ann.To.Y = Math.Clamp(ann.To.Y + dyPct, 0, 100);
-            if (ann.Points is { Count: > 0 })
-                foreach (var p in ann.Points) { p.X = Math.Clamp(p.X + dxPct, 0, 100); p.Y = Math.Clamp(p.Y + dyPct, 0, 100); }
+            MoveAnnotationByPercent(ann, dxPct, dyPct);
             poly.Points.Clear();
             if (ann.Points is { Count: > 1 })
                 foreach (var p in ann.Points) poly.Points.Add(MockupAnnotationCanvas.PctToPoint(_artboard, aw, ah, p.X, p.Y));

@@ -172,7 +172,7 @@ public partial class WarehouseMap2dModuleView
         internal Task RemoveTier() => view.SetRackDivisionAsync(rack, tiers - 1, rows);
     }
 
-    private sealed partial class bpp
+    private sealed partial class RackModelPicker
     {
         public WarehouseMap2dModuleView view = null!;
         public WarehouseRackDto rack = null!;

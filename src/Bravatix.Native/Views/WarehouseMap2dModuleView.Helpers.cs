@@ -174,7 +174,7 @@ public partial class WarehouseMap2dModuleView
 
     private async Task ShowRackModelPickerAsync(WarehouseRackDto rack)
     {
-        var picker = new bpp
+        var picker = new RackModelPicker
         {
             view = this,
             rack = rack,

@@ -295,10 +295,10 @@ public partial class WarehouseMap2dModuleView : UserControl
             cellProducts == 0 ? "kosong" : $"{cellProducts} produk"
         };
 
-        // Keadaan popup (sel terpilih, halaman produk) dan tombol panahnya ada di boj.
-        var popup = new boj
+        // Keadaan popup (sel terpilih, halaman produk) dan tombol panahnya ada di ViewOnlyCellsPopup.
+        var popup = new ViewOnlyCellsPopup
         {
-            osi = this,
+            view = this,
             rack = rack,
             window = window,
             levels = levels,
@@ -349,7 +349,7 @@ public partial class WarehouseMap2dModuleView : UserControl
             window.Content = chrome;
         }
 
-        popup.osl = BuildCellsPage;
+        popup.showCellsPage = BuildCellsPage;
         _viewOnlyEscapeOverride = popup.TryReturnToRack;
         window.PreviewKeyDown += popup.HandleKeyDown;
 

@@ -10,9 +10,9 @@ namespace Bravatix.Native.Views;
 public partial class WarehouseMap2dModuleView : System.Windows.Controls.UserControl
 {
     /// <summary>Popup rak mode lihat saja: pilih sel dengan panah, Enter/Spasi buka produk di sel.</summary>
-    private sealed partial class boj
+    private sealed partial class ViewOnlyCellsPopup
     {
-        public WarehouseMap2dModuleView osi = null!;
+        public WarehouseMap2dModuleView view = null!;
         public WarehouseRackDto rack = null!;
         public Window window = null!;
         public int levels;
@@ -24,7 +24,7 @@ public partial class WarehouseMap2dModuleView : System.Windows.Controls.UserCont
         public List<(int, int)> cellOrder = new();
         public (int, int) picked;
         public Action<int, int>? paintSelection;
-        public Action osl = null!;
+        public Action showCellsPage = null!;
 
         internal void HandleKeyDown(object sender, KeyEventArgs e)
         {
@@ -66,24 +66,24 @@ public partial class WarehouseMap2dModuleView : System.Windows.Controls.UserCont
         internal void OpenCell(int level, int row)
         {
             onProductsPage = true;
-            osi.ArmViewOnlyClickGuard();
-            osi.EnsureViewOnlyCellSlots(rack);
+            view.ArmViewOnlyClickGuard();
+            view.EnsureViewOnlyCellSlots(rack);
             var products = ProductsInCell(rack, level, row, levels, rows);
             var title = CellTitle(rack, level, row);
             var heading = products.Count == 0
                 ? title + ", kosong"
                 : products.Count == 1 ? title + ", 1 produk" : $"{title}, {products.Count} produk";
-            var chrome = osi.BuildViewOnlyPopupChrome(
+            var chrome = view.BuildViewOnlyPopupChrome(
                 window,
                 rack,
                 heading,
                 [title, products.Count == 0 ? "kosong" : $"{products.Count} produk"],
-                osl,
+                showCellsPage,
                 out Border body);
             body.Padding = new Thickness(16);
             body.Child = products.Count == 0
                 ? BuildViewOnlyEmptyState(hanging ? "Bagian kosong" : "Posisi kosong", "Kembali ke rak, lalu klik baju lain.")
-                : osi.BuildPremiumProductGallery(products);
+                : view.BuildPremiumProductGallery(products);
             body.Opacity = 0;
             body.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(180))
             {
@@ -96,7 +96,7 @@ public partial class WarehouseMap2dModuleView : System.Windows.Controls.UserCont
         {
             if (warehouseSplit || !onProductsPage)
                 return false;
-            osl();
+            showCellsPage();
             return true;
         }
     }
@@ -104,7 +104,7 @@ public partial class WarehouseMap2dModuleView : System.Windows.Controls.UserCont
     private sealed class RackCellClick
     {
         public DisplayRakHit hit = null!;
-        public boj popup = null!;
+        public ViewOnlyCellsPopup popup = null!;
 
         internal void OnMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {

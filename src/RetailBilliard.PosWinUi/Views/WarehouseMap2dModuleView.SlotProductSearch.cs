@@ -244,12 +244,12 @@ public partial class WarehouseMap2dModuleView
             VerticalAlignment = VerticalAlignment.Center
         };
         DockPanel.SetDock(detach, Dock.Right);
-        var detachState = new bqb
+        var detachState = new SlotProductDetach
         {
             lepas = detach,
             rack = rack,
             product = product,
-            oxz = this,
+            view = this,
             owner = owner,
             afterDetach = afterDetach ?? (() => { }),
         };

@@ -115,12 +115,12 @@ public partial class WarehouseMap2dModuleView : UserControl
         }
     }
 
-    private sealed partial class bqb
+    private sealed partial class SlotProductDetach
     {
         public Button lepas = null!;
         public WarehouseRackDto rack = null!;
         public WarehouseRackProductDto product = null!;
-        public WarehouseMap2dModuleView oxz = null!;
+        public WarehouseMap2dModuleView view = null!;
         public Action afterDetach = null!;
         public Window owner = null!;
 
@@ -131,18 +131,18 @@ public partial class WarehouseMap2dModuleView : UserControl
             {
                 long targetId = rack.Id;
                 await App.Api.DetachWarehouseRackProductAsync(targetId, product.Id).ConfigureAwait(true);
-                foreach (WarehouseRackDto rackDto in oxz._data?.Racks ?? new List<WarehouseRackDto>())
+                foreach (WarehouseRackDto rackDto in view._data?.Racks ?? new List<WarehouseRackDto>())
                 {
                     List<WarehouseRackProductDto> products = rackDto.Products;
                     products.RemoveAll(p => p.Id == product.Id);
                 }
-                WarehouseRackDto? rackDto3 = oxz._data?.Racks.FirstOrDefault(r => r.Id == targetId);
-                if (rackDto3 != null && oxz._rackHost.ContainsKey(rackDto3.Id))
+                WarehouseRackDto? targetRack = view._data?.Racks.FirstOrDefault(r => r.Id == targetId);
+                if (targetRack != null && view._rackHost.ContainsKey(targetRack.Id))
                 {
-                    oxz.RedrawRack(rackDto3);
-                    oxz.Highlight();
+                    view.RedrawRack(targetRack);
+                    view.Highlight();
                 }
-                oxz.StatusText.Text = "Produk dilepas.";
+                view.StatusText.Text = "Produk dilepas.";
                 afterDetach();
             }
             catch (Exception ex)

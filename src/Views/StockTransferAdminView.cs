@@ -13,7 +13,7 @@ namespace Bravatix.Native.Views;
 
 public sealed partial class StockTransferAdminView : UserControl
 {
-    private sealed partial class bli
+    private sealed partial class BranchManagerList
     {
         public async Task LoadBranchesAsync()
         {
@@ -37,9 +37,9 @@ public sealed partial class StockTransferAdminView : UserControl
                 foreach (var row in branches)
                 {
                     listHost.Children.Add(
-                        odi.BuildBranchRow(
+                        view.BuildBranchRow(
                             row,
-                            odj ??= odl,
+                            reloadBranches ??= ReloadBranches,
                             win));
                 }
 

@@ -21,14 +21,14 @@ public sealed partial class StockTransferAdminView : UserControl
     private static readonly SolidColorBrush BrandCyan = new(Color.FromRgb(14, 165, 233));
 
     /// <summary>Closure kelola gudang: memuat daftar gudang (termasuk nonaktif) ke <c>listHost</c>.</summary>
-    private sealed partial class bli
+    private sealed partial class BranchManagerList
     {
-        public StockTransferAdminView odi = null!;
+        public StockTransferAdminView view = null!;
         public StackPanel listHost = null!;
         public Window win = null!;
-        public Func<Task>? odj;
+        public Func<Task>? reloadBranches;
 
-        private Task odl() => LoadBranchesAsync();
+        private Task ReloadBranches() => LoadBranchesAsync();
     }
 
     // ============================================================

@@ -213,7 +213,7 @@ public sealed partial class StockTransferAdminView : UserControl
             FontFamily = UiTheme.Font,
         };
         var root = new DockPanel { Margin = new Thickness(16) };
-        var branchList = new bli { odi = this, win = win, listHost = new StackPanel() };
+        var branchList = new BranchManagerList { view = this, win = win, listHost = new StackPanel() };
         root.Children.Add(new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = branchList.listHost });
         var addPanel = BuildAddBranchPanel(branchList.LoadBranchesAsync);
         DockPanel.SetDock(addPanel, Dock.Top);

@@ -504,9 +504,9 @@ public partial class MarketingModuleView
     }
 
     /// <summary>Gabung catatan niche pengguna dan catatan otomatis (tanpa dobel).</summary>
-    internal static class vl
+    internal static class NicheNotes
     {
-        internal static string saf(string? userNote, string? autoNote)
+        internal static string Merge(string? userNote, string? autoNote)
         {
             var user = (userNote ?? string.Empty).Trim();
             var auto = (autoNote ?? string.Empty).Trim();

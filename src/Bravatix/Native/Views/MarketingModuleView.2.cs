@@ -337,7 +337,7 @@ public partial class MarketingModuleView : UserControl
                 metrics = ReadManualMetrics();
                 category = metrics.Count > 0 ? autoCategory : "unknown";
                 var autoNote = owner.BuildNicheAutoNote(post, autoCategory, App.Config.NicheNote);
-                var merged = MarketingModuleView.vl.saf(App.Config.NicheNote, autoNote);
+                var merged = MarketingModuleView.NicheNotes.Merge(App.Config.NicheNote, autoNote);
                 if (metrics.Count > 0)
                     metrics["niche_note"] = merged;
                 else

@@ -18,11 +18,11 @@ namespace Bravatix.Native.Views;
 
 internal sealed partial class SpkEditMockupEditorWindow : Window
 {
-	private sealed partial class bar
+	private sealed partial class FreeTextStyleBar
 	{
 		internal void ApplyFreeText()
 		{
-			ann.Text = mjm._propTextContent?.Text ?? ann.Text;
+			ann.Text = window._propTextContent?.Text ?? ann.Text;
 			if (fontCombo.SelectedItem is string text)
 			{
 				ann.Font = text;
@@ -33,9 +33,9 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
 			}
 			ann.Bold = boldBtn.IsChecked == true;
 			ann.Italic = italicBtn.IsChecked == true;
-			mjm.DrawLogos();
-			mjm.RefreshCorelObjectList();
-			mjm.SetCorelStatus("Teks bebas diperbarui");
+			window.DrawLogos();
+			window.RefreshCorelObjectList();
+			window.SetCorelStatus("Teks bebas diperbarui");
 		}
 
 		internal void OnFontComboSelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -45,66 +45,66 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
 				return;
 			}
 			ann.Font = text;
-			mjm.DrawLogos();
+			window.DrawLogos();
 		}
 
 		internal void OnCurveChanged(double c)
 		{
-			mjm.BeginCurveHistoryOnce();
+			window.BeginCurveHistoryOnce();
 			ann.Curve = c;
 			if (Math.Abs(c) < 0.5)
 			{
 				ann.CurveMode = "arc";
 				ann.PathPoints = null;
 			}
-			mjm.ScheduleCurveCommit(c, CommitCurve);
+			window.ScheduleCurveCommit(c, CommitCurve);
 		}
 
 		internal Task CommitCurve(double value)
 		{
-			mjm.DrawLogos();
+			window.DrawLogos();
 			return Task.CompletedTask;
 		}
 
 		internal void SetCurveMode(string m)
 		{
-			mjm.PushDesignHistory();
+			window.PushDesignHistory();
 			ann.CurveMode = m;
 			if (m == "bezier")
 			{
-				mjm.EnsureBezierPath(ann);
+				window.EnsureBezierPath(ann);
 			}
 			else
 			{
 				ann.PathPoints = null;
 			}
-			mjm.DrawLogos();
+			window.DrawLogos();
 		}
 
 		internal void SetLetterSpacing(double? s)
 		{
-			mjm.PushDesignHistory();
+			window.PushDesignHistory();
 			ann.LetterSpacing = s;
-			mjm.DrawLogos();
+			window.DrawLogos();
 		}
 
 		internal void SetPathOffset(double o)
 		{
-			mjm.PushDesignHistory();
+			window.PushDesignHistory();
 			ann.PathOffset = o;
-			mjm.DrawLogos();
+			window.DrawLogos();
 		}
 
 		internal void StraightenText()
 		{
-			mjm.PushDesignHistory();
+			window.PushDesignHistory();
 			ann.Curve = 0.0;
 			ann.CurveMode = "arc";
 			ann.PathPoints = null;
 			ann.PathOffset = 0.0;
-			mjm.DrawLogos();
-			mjm.RefreshNamaStyleBar(mjm.SelectedLogo(), force: true);
-			mjm.SetCorelStatus("Teks lurus");
+			window.DrawLogos();
+			window.RefreshNamaStyleBar(window.SelectedLogo(), force: true);
+			window.SetCorelStatus("Teks lurus");
 		}
 
 		internal Task ApplyFreeTextTask()
@@ -128,7 +128,7 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
 	{
 		public ToggleButton button;
 
-		public bar owner;
+		public FreeTextStyleBar owner;
 
 		internal void OnChecked(object sender, RoutedEventArgs e)
 		{
@@ -139,8 +139,8 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
 
 		internal void OnUnchecked(object sender, RoutedEventArgs e)
 		{
-			button.Background = ((!owner.mjm._lightTheme) ? SpkEditMockupEditorWindow.Hex("#334155") : Brushes.White);
-			button.Foreground = owner.mjm.ThemeText();
+			button.Background = ((!owner.window._lightTheme) ? SpkEditMockupEditorWindow.Hex("#334155") : Brushes.White);
+			button.Foreground = owner.window.ThemeText();
 			button.BorderThickness = new Thickness(1.0);
 		}
 	}
@@ -149,13 +149,13 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
 	{
 		public string align;
 
-		public bar owner;
+		public FreeTextStyleBar owner;
 
 		internal void OnAlignClick(object sender, RoutedEventArgs e)
 		{
 			owner.ann.Align = align;
-			owner.mjm.DrawLogos();
-			owner.mjm.RefreshNamaStyleBar(owner.mjm.SelectedLogo(), force: true);
+			owner.window.DrawLogos();
+			owner.window.RefreshNamaStyleBar(owner.window.SelectedLogo(), force: true);
 		}
 	}
 
@@ -163,15 +163,15 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
 	{
 		public string hex;
 
-		public bar owner;
+		public FreeTextStyleBar owner;
 
 		internal void OnSwatchMouseDown(object sender, MouseButtonEventArgs e)
 		{
 			e.Handled = true;
 			owner.warnaPopup.IsOpen = false;
 			owner.ann.Color = hex;
-			owner.mjm.DrawLogos();
-			owner.mjm.RefreshNamaStyleBar(owner.mjm.SelectedLogo(), force: true);
+			owner.window.DrawLogos();
+			owner.window.RefreshNamaStyleBar(owner.window.SelectedLogo(), force: true);
 		}
 	}
 

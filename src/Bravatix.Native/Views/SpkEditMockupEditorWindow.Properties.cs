@@ -217,8 +217,8 @@ namespace Bravatix.Native.Views
             if (_namaStyleHost == null || !_canEdit)
                 return;
             _namaStyleHost.Visibility = Visibility.Visible;
-            // Handler bar teks bebas ada di closure bar (+ ToggleButtonStyler, AlignOption, ColorSwatch).
-            var fb = new bar { mjm = this, ann = ann };
+            // Handler bar teks bebas ada di closure FreeTextStyleBar (+ ToggleButtonStyler, AlignOption, ColorSwatch).
+            var fb = new FreeTextStyleBar { window = this, ann = ann };
             _freeTextBar = fb;
             var row = NewNamaStyleRow();
             _namaStyleHost.Children.Add(row);

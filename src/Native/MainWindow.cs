@@ -16,62 +16,62 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
     {
         internal void mnm(object sender, MouseButtonEventArgs e)
         {
-            if (!mnl.mnj.mni._canEdit)
+            if (!logoScope.artboard.window._canEdit)
             {
                 return;
             }
-            mnl.mnj.mni.SelectLogoKey(mnl.logo.Key, additive: false);
-            mnl.mnj.mni.UpdateScaleLabel();
-            mnl.mnj.mni.RefreshNamaStyleBar(mnl.logo, true);
-            mnl.mnj.mni.RefreshCorelPropertyBar();
-            mnl.mnj.mni.RefreshCorelObjectList();
+            logoScope.artboard.window.SelectLogoKey(logoScope.logo.Key, additive: false);
+            logoScope.artboard.window.UpdateScaleLabel();
+            logoScope.artboard.window.RefreshNamaStyleBar(logoScope.logo, true);
+            logoScope.artboard.window.RefreshCorelPropertyBar();
+            logoScope.artboard.window.RefreshCorelObjectList();
             if (SpkEditMockupEditorWindow.IsNamaMark(job))
             {
-                mnl.mnj.mni.ShowTextObjectContextMenu(wrap, true);
+                logoScope.artboard.window.ShowTextObjectContextMenu(wrap, true);
                 e.Handled = true;
             }
         }
 
         internal void mnn(object sender, MouseButtonEventArgs e)
         {
-            if (!mnl.mnj.mni._canEdit)
+            if (!logoScope.artboard.window._canEdit)
             {
                 return;
             }
-            if (mnl.mnj.mni.IsApkDesain)
+            if (logoScope.artboard.window.IsApkDesain)
             {
-                int tool = (int)mnl.mnj.mni._corelTool;
+                int tool = (int)logoScope.artboard.window._corelTool;
                 if (tool >= 1 && tool <= 6)
                 {
                     return;
                 }
             }
             bool ctrl = (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control;
-            bool wasSelected = mnl.mnj.mni.IsLogoSelected(mnl.logo.Key);
-            mnl.mnj.mni.SelectLogoKey(mnl.logo.Key, ctrl);
-            if (mnl.mnj.mni.IsApkDesain && e.ClickCount >= 2 && !ctrl)
+            bool wasSelected = logoScope.artboard.window.IsLogoSelected(logoScope.logo.Key);
+            logoScope.artboard.window.SelectLogoKey(logoScope.logo.Key, ctrl);
+            if (logoScope.artboard.window.IsApkDesain && e.ClickCount >= 2 && !ctrl)
             {
-                mnl.mnj.mni.UpdateScaleLabel();
-                mnl.mnj.mni.RefreshNamaStyleBar(mnl.logo, true);
+                logoScope.artboard.window.UpdateScaleLabel();
+                logoScope.artboard.window.RefreshNamaStyleBar(logoScope.logo, true);
                 e.Handled = true;
-                object task = mnl.mnj.mni.ShowEditTextDialogAsync(mnl.logo);
+                object task = logoScope.artboard.window.ShowEditTextDialogAsync(logoScope.logo);
             }
             else if (ctrl || !wasSelected)
             {
-                mnl.mnj.mni.DrawLogos();
-                mnl.mnj.mni.UpdateScaleLabel();
-                mnl.mnj.mni.RefreshCorelPropertyBar();
-                mnl.mnj.mni.RefreshNamaStyleBar(mnl.logo, true);
-                mnl.mnj.mni.RefreshCorelObjectList();
-                mnl.mnj.mni.UpdateSelectionStatus();
+                logoScope.artboard.window.DrawLogos();
+                logoScope.artboard.window.UpdateScaleLabel();
+                logoScope.artboard.window.RefreshCorelPropertyBar();
+                logoScope.artboard.window.RefreshNamaStyleBar(logoScope.logo, true);
+                logoScope.artboard.window.RefreshCorelObjectList();
+                logoScope.artboard.window.UpdateSelectionStatus();
                 e.Handled = true;
             }
             else
             {
-                SpkDesignPlacement placement = mnl.mnj.mni.EnsurePlacement(mnl.logo);
+                SpkDesignPlacement placement = logoScope.artboard.window.EnsurePlacement(logoScope.logo);
                 lastPlX = placement.X;
                 lastPlY = placement.Y;
-                dragStart = e.GetPosition(mnl.mnj.mni._overlay);
+                dragStart = e.GetPosition(logoScope.artboard.window._overlay);
                 didDrag = false;
                 wrap.CaptureMouse();
                 e.Handled = true;
@@ -88,7 +88,7 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
             {
                 wrap.CaptureMouse();
             }
-            Point point = e.GetPosition(mnl.mnj.mni._overlay);
+            Point point = e.GetPosition(logoScope.artboard.window._overlay);
             double dx = point.X - dragStart.Value.X;
             double dy = point.Y - dragStart.Value.Y;
             if (!didDrag && Math.Abs(dx) < 2.0 && Math.Abs(dy) < 2.0)
@@ -97,7 +97,7 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
             }
             if (!didDrag)
             {
-                mnl.mnj.mni.PushDesignHistory();
+                logoScope.artboard.window.PushDesignHistory();
             }
             didDrag = true;
             double left = Canvas.GetLeft(wrap) + dx;
@@ -110,23 +110,23 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
                 Canvas.SetTop(handle, Canvas.GetTop(handle) + dy);
             }
             dragStart = point;
-            SpkDesignPlacement placement = mnl.mnj.mni.EnsurePlacement(mnl.logo);
-            double pctX = (left + wrap.Width / 2.0 - mnl.mnj.mni._artboard.X) / mnl.mnj.aw * 100.0;
-            double pctY = (top + wrap.Height / 2.0 - mnl.mnj.mni._artboard.Y) / mnl.mnj.ah * 100.0;
+            SpkDesignPlacement placement = logoScope.artboard.window.EnsurePlacement(logoScope.logo);
+            double pctX = (left + wrap.Width / 2.0 - logoScope.artboard.window._artboard.X) / logoScope.artboard.aw * 100.0;
+            double pctY = (top + wrap.Height / 2.0 - logoScope.artboard.window._artboard.Y) / logoScope.artboard.ah * 100.0;
             placement.X = Math.Clamp(pctX, 2.0, 98.0);
             placement.Y = Math.Clamp(pctY, 2.0, 98.0);
             double deltaX = placement.X - lastPlX;
             double deltaY = placement.Y - lastPlY;
             lastPlX = placement.X;
             lastPlY = placement.Y;
-            if (mnl.mnj.mni.SelectionCount() > 1 && (Math.Abs(deltaX) > 0.0001 || Math.Abs(deltaY) > 0.0001))
+            if (logoScope.artboard.window.SelectionCount() > 1 && (Math.Abs(deltaX) > 0.0001 || Math.Abs(deltaY) > 0.0001))
             {
-                mnl.mnj.mni.NudgeSelectionByPercent(deltaX, deltaY, mnl.logo.Key, null);
-                mnl.mnj.mni.TranslateSelectionVisuals(dx, dy, "logo:" + mnl.logo.Key);
+                logoScope.artboard.window.NudgeSelectionByPercent(deltaX, deltaY, logoScope.logo.Key, null);
+                logoScope.artboard.window.TranslateSelectionVisuals(dx, dy, "logo:" + logoScope.logo.Key);
             }
-            mnl.mnj.mni.ShowSnapGuides(SpkEditMockupEditorWindow.NearSnapGuide(pctX), SpkEditMockupEditorWindow.NearSnapGuide(pctY));
-            mnl.logo.Placed = true;
-            mnl.logo.MockupId = mnl.mnj.activeMockupId;
+            logoScope.artboard.window.ShowSnapGuides(SpkEditMockupEditorWindow.NearSnapGuide(pctX), SpkEditMockupEditorWindow.NearSnapGuide(pctY));
+            logoScope.logo.Placed = true;
+            logoScope.logo.MockupId = logoScope.artboard.activeMockupId;
             e.Handled = true;
         }
 
@@ -138,25 +138,25 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
             }
             if (didDrag)
             {
-                SpkDesignPlacement placement = mnl.mnj.mni.EnsurePlacement(mnl.logo);
+                SpkDesignPlacement placement = logoScope.artboard.window.EnsurePlacement(logoScope.logo);
                 double snappedX = SpkEditMockupEditorWindow.SnapPct(placement.X, out var _);
                 double snappedY = SpkEditMockupEditorWindow.SnapPct(placement.Y, out var _);
                 double deltaX = snappedX - placement.X;
                 double deltaY = snappedY - placement.Y;
                 placement.X = Math.Clamp(snappedX, 2.0, 98.0);
                 placement.Y = Math.Clamp(snappedY, 2.0, 98.0);
-                if (mnl.mnj.mni.SelectionCount() > 1 && (Math.Abs(deltaX) > 0.0001 || Math.Abs(deltaY) > 0.0001))
+                if (logoScope.artboard.window.SelectionCount() > 1 && (Math.Abs(deltaX) > 0.0001 || Math.Abs(deltaY) > 0.0001))
                 {
-                    mnl.mnj.mni.NudgeSelectionByPercent(deltaX, deltaY, mnl.logo.Key, null);
+                    logoScope.artboard.window.NudgeSelectionByPercent(deltaX, deltaY, logoScope.logo.Key, null);
                 }
             }
             dragStart = null;
-            mnl.mnj.mni.ClearSnapGuides();
+            logoScope.artboard.window.ClearSnapGuides();
             e.Handled = true;
-            mnl.mnj.mni.DrawLogos();
-            mnl.mnj.mni.UpdateScaleLabel();
-            mnl.mnj.mni.RefreshCorelPropertyBar();
-            mnl.mnj.mni.UpdateSelectionStatus();
+            logoScope.artboard.window.DrawLogos();
+            logoScope.artboard.window.UpdateScaleLabel();
+            logoScope.artboard.window.RefreshCorelPropertyBar();
+            logoScope.artboard.window.UpdateSelectionStatus();
         }
     }
 
@@ -181,11 +181,11 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
 
         internal (double W, double H) mns(SpkDesignPlacement pl)
         {
-            if (!mnq.mnl.mnj.mni.IsApkDesain || !(mnq.mnl.mnj.mni._pxPerCm > 1.0))
+            if (!mnq.logoScope.artboard.window.IsApkDesain || !(mnq.logoScope.artboard.window._pxPerCm > 1.0))
             {
-                return NativeImageLoader.LogoDisplaySizeXy(mnq.mnl.mnj.aw, pl, contentAspect, 22.0);
+                return NativeImageLoader.LogoDisplaySizeXy(mnq.logoScope.artboard.aw, pl, contentAspect, 22.0);
             }
-            return mnq.mnl.mnj.mni.LogoSizeRealCm(pl, contentAspect);
+            return mnq.logoScope.artboard.window.LogoSizeRealCm(pl, contentAspect);
         }
 
         internal void mnt()
@@ -209,7 +209,7 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
             {
                 return;
             }
-            Point point = e.GetPosition(mnq.mnl.mnj.mni._overlay);
+            Point point = e.GetPosition(mnq.logoScope.artboard.window._overlay);
             double dx = point.X - resizeStart.Value.X;
             double dy = point.Y - resizeStart.Value.Y;
             bool fromCenter = Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift);
@@ -227,12 +227,12 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
                 Canvas.SetLeft(mnq.wrap, namaBottomLeft);
                 Canvas.SetTop(mnq.wrap, namaBottomTop);
                 mnt();
-                mnq.mnl.mnj.mni.SetCorelStatus($"Baris bawah {mnq.mnl.mnj.mni.TextSizePctToHeightCm(namaBottomLive):0.##} cm");
+                mnq.logoScope.artboard.window.SetCorelStatus($"Baris bawah {mnq.logoScope.artboard.window.TextSizePctToHeightCm(namaBottomLive):0.##} cm");
                 e.Handled = true;
                 return;
             }
             namaFontDrag = false;
-            SpkDesignPlacement placement = mnq.mnl.mnj.mni.EnsurePlacement(mnq.mnl.logo);
+            SpkDesignPlacement placement = mnq.logoScope.artboard.window.EnsurePlacement(mnq.logoScope.logo);
             string edge = activeEdge;
             bool isCorner = edge == "nw" || edge == "ne" || edge == "se" || edge == "sw";
             bool keepAspect = isCorner && placement.IsAspectLocked;
@@ -294,8 +294,8 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
                 left = (anchorLeft ? startLeft : (anchorRight ? (right - w) : (centerX - w / 2.0)));
                 top = (anchorTop ? startTop : (anchorBottom ? (bottom - h) : (centerY - h / 2.0)));
             }
-            placement.X = (left + w / 2.0 - mnq.mnl.mnj.mni._artboard.X) / Math.Max(1.0, mnq.mnl.mnj.aw) * 100.0;
-            placement.Y = (top + h / 2.0 - mnq.mnl.mnj.mni._artboard.Y) / Math.Max(1.0, mnq.mnl.mnj.ah) * 100.0;
+            placement.X = (left + w / 2.0 - mnq.logoScope.artboard.window._artboard.X) / Math.Max(1.0, mnq.logoScope.artboard.aw) * 100.0;
+            placement.Y = (top + h / 2.0 - mnq.logoScope.artboard.window._artboard.Y) / Math.Max(1.0, mnq.logoScope.artboard.ah) * 100.0;
             mnq.wrap.Width = w;
             mnq.wrap.Height = h;
             mnq.mark.Width = w;
@@ -309,8 +309,8 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
             Canvas.SetLeft(mnq.wrap, left);
             Canvas.SetTop(mnq.wrap, top);
             mnt();
-            mnq.mnl.mnj.mni.UpdateScaleLabel();
-            mnq.mnl.mnj.mni.SetCorelStatus(edge switch
+            mnq.logoScope.artboard.window.UpdateScaleLabel();
+            mnq.logoScope.artboard.window.SetCorelStatus(edge switch
             {
                 "n" => fromCenter ? "Atas dan bawah" : "Atas",
                 "s" => fromCenter ? "Atas dan bawah" : "Bawah",
@@ -330,10 +330,10 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
 
         internal void mnw(object sender, MouseButtonEventArgs e)
         {
-            mnv.mnq.mnl.mnj.mni._selectedLogoKey = mnv.mnq.mnl.logo.Key;
-            mnv.resizeStart = e.GetPosition(mnv.mnq.mnl.mnj.mni._overlay);
+            mnv.mnq.logoScope.artboard.window._selectedLogoKey = mnv.mnq.logoScope.logo.Key;
+            mnv.resizeStart = e.GetPosition(mnv.mnq.logoScope.artboard.window._overlay);
             mnv.activeEdge = edge;
-            var (width, height) = mnv.mns(mnv.mnq.mnl.mnj.mni.EnsurePlacement(mnv.mnq.mnl.logo));
+            var (width, height) = mnv.mns(mnv.mnq.logoScope.artboard.window.EnsurePlacement(mnv.mnq.logoScope.logo));
             mnv.startW = width;
             mnv.startH = height;
             mnv.startLeft = Canvas.GetLeft(mnv.mnq.wrap);
@@ -349,7 +349,7 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
             mnv.namaFontDrag = false;
             if (SpkEditMockupEditorWindow.IsNamaMark(mnv.mnq.job) && edge == "s")
             {
-                List<NamaPreviewLine> lines = SpkEditMockupEditorWindow.ResolveNamaLinesForLogo(mnv.mnq.mnl.logo, mnv.mnq.job);
+                List<NamaPreviewLine> lines = SpkEditMockupEditorWindow.ResolveNamaLinesForLogo(mnv.mnq.logoScope.logo, mnv.mnq.job);
                 mnv.namaBottomStart = ((lines.Count > 0) ? (lines[lines.Count - 1].Size ?? 100) : 100);
                 mnv.namaBottomLive = mnv.namaBottomStart;
                 mnv.namaBottomTop = mnv.startTop;
@@ -371,16 +371,16 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
             e.Handled = true;
             if (commitFont && mnv.mnq.job != null)
             {
-                List<NamaPreviewLine> lines = SpkEditMockupEditorWindow.ResolveNamaLinesForLogo(mnv.mnq.mnl.logo, mnv.mnq.job);
+                List<NamaPreviewLine> lines = SpkEditMockupEditorWindow.ResolveNamaLinesForLogo(mnv.mnq.logoScope.logo, mnv.mnq.job);
                 if (lines.Count > 0)
                 {
                     lines[lines.Count - 1].Size = bottomSize;
-                    mnv.mnq.mnl.mnj.mni._activeTextLineIndex = lines.Count - 1;
-                    object task = mnv.mnq.mnl.mnj.mni.CommitNamaStyleAsync(mnv.mnq.mnl.logo, mnv.mnq.job, SpkEditMockupEditorWindow.ResolveNamaColorForLogo(mnv.mnq.mnl.logo, mnv.mnq.job), lines, SpkEditMockupEditorWindow.ResolveNamaAlignForLogo(mnv.mnq.mnl.logo, mnv.mnq.job));
+                    mnv.mnq.logoScope.artboard.window._activeTextLineIndex = lines.Count - 1;
+                    object task = mnv.mnq.logoScope.artboard.window.CommitNamaStyleAsync(mnv.mnq.logoScope.logo, mnv.mnq.job, SpkEditMockupEditorWindow.ResolveNamaColorForLogo(mnv.mnq.logoScope.logo, mnv.mnq.job), lines, SpkEditMockupEditorWindow.ResolveNamaAlignForLogo(mnv.mnq.logoScope.logo, mnv.mnq.job));
                     return;
                 }
             }
-            mnv.mnq.mnl.mnj.mni.DrawLogos();
+            mnv.mnq.logoScope.artboard.window.DrawLogos();
         }
     }
 

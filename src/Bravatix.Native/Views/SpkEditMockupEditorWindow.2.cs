@@ -875,8 +875,6 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
 		public double ah;
 
 		public int? activeMockupId;
-
-		public SpkEditMockupEditorWindow mni => window;
 	}
 
 	private sealed class LogoScope
@@ -884,8 +882,6 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
 		public SpkEditLogoEntry logo;
 
 		public ArtboardScope artboard;
-
-		public ArtboardScope mnj => artboard;
 
 		internal bool IsLogoJob(SpkJobItem j)
 		{

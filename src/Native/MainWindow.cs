@@ -12,9 +12,9 @@ namespace Bravatix.Native.Views;
 
 internal sealed partial class SpkEditMockupEditorWindow : Window
 {
-    private sealed partial class bbk
+    private sealed partial class LogoDrag
     {
-        internal void mnm(object sender, MouseButtonEventArgs e)
+        internal void OnRightMouseUp(object sender, MouseButtonEventArgs e)
         {
             if (!logoScope.artboard.window._canEdit)
             {
@@ -32,7 +32,7 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
             }
         }
 
-        internal void mnn(object sender, MouseButtonEventArgs e)
+        internal void OnMouseDown(object sender, MouseButtonEventArgs e)
         {
             if (!logoScope.artboard.window._canEdit)
             {
@@ -78,7 +78,7 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
             }
         }
 
-        internal void mno(object sender, MouseEventArgs e)
+        internal void OnMouseMove(object sender, MouseEventArgs e)
         {
             if (!dragStart.HasValue || e.LeftButton != MouseButtonState.Pressed)
             {
@@ -130,7 +130,7 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
             e.Handled = true;
         }
 
-        internal void mnp(object sender, MouseButtonEventArgs e)
+        internal void OnMouseUp(object sender, MouseButtonEventArgs e)
         {
             if (wrap.IsMouseCaptured)
             {
@@ -176,7 +176,7 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
         public double namaBottomTop;
         public double namaBottomLeft;
         public double baseLogoW;
-        public bbk mnq;
+        public LogoDrag mnq;
         public MouseEventHandler mnr;
 
         internal (double W, double H) mns(SpkDesignPlacement pl)

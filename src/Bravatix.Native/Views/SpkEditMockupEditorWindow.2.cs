@@ -889,7 +889,7 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
 		}
 	}
 
-	private sealed partial class bbk
+	private sealed partial class LogoDrag
 	{
 		public Grid wrap;
 

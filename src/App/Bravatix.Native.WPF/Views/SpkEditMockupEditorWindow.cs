@@ -447,8 +447,8 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
 
             if (_canEdit)
             {
-                // Handler klik/geser/resize logo ada di closure bbk/bbl/bbm.
-                var drag = new bbk
+                // Handler klik/geser/resize logo ada di closure LogoDrag/bbl/bbm.
+                var drag = new LogoDrag
                 {
                     logoScope = new LogoScope { logo = logo, artboard = artboardScope },
                     job = job,
@@ -502,10 +502,10 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
                     resize.mnt();
                 }
 
-                wrap.PreviewMouseRightButtonUp += drag.mnm;
-                wrap.PreviewMouseLeftButtonDown += drag.mnn;
-                wrap.PreviewMouseMove += drag.mno;
-                wrap.PreviewMouseLeftButtonUp += drag.mnp;
+                wrap.PreviewMouseRightButtonUp += drag.OnRightMouseUp;
+                wrap.PreviewMouseLeftButtonDown += drag.OnMouseDown;
+                wrap.PreviewMouseMove += drag.OnMouseMove;
+                wrap.PreviewMouseLeftButtonUp += drag.OnMouseUp;
             }
         }
 

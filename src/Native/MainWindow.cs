@@ -160,7 +160,7 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
         }
     }
 
-    private sealed class bbl
+    private sealed class LogoResizeHandles
     {
         public double contentAspect;
         public (double Dx, double Dy, Cursor cursor, string Edge)[] specs;
@@ -176,63 +176,63 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
         public double namaBottomTop;
         public double namaBottomLeft;
         public double baseLogoW;
-        public LogoDrag mnq;
-        public MouseEventHandler mnr;
+        public LogoDrag logoDrag;
+        public MouseEventHandler mouseMoveHandler;
 
-        internal (double W, double H) mns(SpkDesignPlacement pl)
+        internal (double W, double H) LogoBoxSize(SpkDesignPlacement pl)
         {
-            if (!mnq.logoScope.artboard.window.IsApkDesain || !(mnq.logoScope.artboard.window._pxPerCm > 1.0))
+            if (!logoDrag.logoScope.artboard.window.IsApkDesain || !(logoDrag.logoScope.artboard.window._pxPerCm > 1.0))
             {
-                return NativeImageLoader.LogoDisplaySizeXy(mnq.logoScope.artboard.aw, pl, contentAspect, 22.0);
+                return NativeImageLoader.LogoDisplaySizeXy(logoDrag.logoScope.artboard.aw, pl, contentAspect, 22.0);
             }
-            return mnq.logoScope.artboard.window.LogoSizeRealCm(pl, contentAspect);
+            return logoDrag.logoScope.artboard.window.LogoSizeRealCm(pl, contentAspect);
         }
 
-        internal void mnt()
+        internal void PositionHandles()
         {
-            double left = Canvas.GetLeft(mnq.wrap);
-            double top = Canvas.GetTop(mnq.wrap);
-            double width = mnq.wrap.Width;
-            double height = mnq.wrap.Height;
-            for (int i = 0; i < mnq.handles.Count; i++)
+            double left = Canvas.GetLeft(logoDrag.wrap);
+            double top = Canvas.GetTop(logoDrag.wrap);
+            double width = logoDrag.wrap.Width;
+            double height = logoDrag.wrap.Height;
+            for (int i = 0; i < logoDrag.handles.Count; i++)
             {
                 var (dx, dy, _, _) = specs[i];
-                Point local = mnq.wrap.RenderTransform.Transform(new Point(width * dx, height * dy));
-                Canvas.SetLeft(mnq.handles[i], left + local.X - mnq.handles[i].Width / 2);
-                Canvas.SetTop(mnq.handles[i], top + local.Y - mnq.handles[i].Height / 2);
+                Point local = logoDrag.wrap.RenderTransform.Transform(new Point(width * dx, height * dy));
+                Canvas.SetLeft(logoDrag.handles[i], left + local.X - logoDrag.handles[i].Width / 2);
+                Canvas.SetTop(logoDrag.handles[i], top + local.Y - logoDrag.handles[i].Height / 2);
             }
         }
 
-        internal void mnu(object sender, MouseEventArgs e)
+        internal void OnHandleMouseMove(object sender, MouseEventArgs e)
         {
             if (!resizeStart.HasValue || e.LeftButton != MouseButtonState.Pressed || activeEdge == null)
             {
                 return;
             }
-            Point point = e.GetPosition(mnq.logoScope.artboard.window._overlay);
+            Point point = e.GetPosition(logoDrag.logoScope.artboard.window._overlay);
             double dx = point.X - resizeStart.Value.X;
             double dy = point.Y - resizeStart.Value.Y;
             bool fromCenter = Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift);
-            if (!fromCenter && SpkEditMockupEditorWindow.IsNamaMark(mnq.job) && activeEdge == "s" && namaBottomStart >= 20)
+            if (!fromCenter && SpkEditMockupEditorWindow.IsNamaMark(logoDrag.job) && activeEdge == "s" && namaBottomStart >= 20)
             {
                 namaFontDrag = true;
                 namaBottomLive = (int)Math.Clamp(Math.Round(namaBottomStart + dy / 1.8), 20.0, 160.0);
                 double grow = startH * (namaBottomLive - namaBottomStart) / Math.Max(40, namaBottomStart);
-                mnq.wrap.Width = startW;
-                mnq.wrap.Height = Math.Max(28.0, startH + grow);
-                mnq.mark.Width = startW;
-                mnq.mark.Height = startH;
-                mnq.mark.VerticalAlignment = VerticalAlignment.Top;
-                mnq.mark.HorizontalAlignment = HorizontalAlignment.Center;
-                Canvas.SetLeft(mnq.wrap, namaBottomLeft);
-                Canvas.SetTop(mnq.wrap, namaBottomTop);
-                mnt();
-                mnq.logoScope.artboard.window.SetCorelStatus($"Baris bawah {mnq.logoScope.artboard.window.TextSizePctToHeightCm(namaBottomLive):0.##} cm");
+                logoDrag.wrap.Width = startW;
+                logoDrag.wrap.Height = Math.Max(28.0, startH + grow);
+                logoDrag.mark.Width = startW;
+                logoDrag.mark.Height = startH;
+                logoDrag.mark.VerticalAlignment = VerticalAlignment.Top;
+                logoDrag.mark.HorizontalAlignment = HorizontalAlignment.Center;
+                Canvas.SetLeft(logoDrag.wrap, namaBottomLeft);
+                Canvas.SetTop(logoDrag.wrap, namaBottomTop);
+                PositionHandles();
+                logoDrag.logoScope.artboard.window.SetCorelStatus($"Baris bawah {logoDrag.logoScope.artboard.window.TextSizePctToHeightCm(namaBottomLive):0.##} cm");
                 e.Handled = true;
                 return;
             }
             namaFontDrag = false;
-            SpkDesignPlacement placement = mnq.logoScope.artboard.window.EnsurePlacement(mnq.logoScope.logo);
+            SpkDesignPlacement placement = logoDrag.logoScope.artboard.window.EnsurePlacement(logoDrag.logoScope.logo);
             string edge = activeEdge;
             bool isCorner = edge == "nw" || edge == "ne" || edge == "se" || edge == "sw";
             bool keepAspect = isCorner && placement.IsAspectLocked;
@@ -273,7 +273,7 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
                 placement.SetScaleX(Math.Round(newW / baseLogoW * 100.0, 0), false);
                 placement.SetScaleY(Math.Round(newH / baseLogoW * 100.0, 0), false);
             }
-            var (w, h) = mns(placement);
+            var (w, h) = LogoBoxSize(placement);
             double right = startLeft + startW;
             double bottom = startTop + startH;
             double centerX = startLeft + startW / 2.0;
@@ -294,23 +294,23 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
                 left = (anchorLeft ? startLeft : (anchorRight ? (right - w) : (centerX - w / 2.0)));
                 top = (anchorTop ? startTop : (anchorBottom ? (bottom - h) : (centerY - h / 2.0)));
             }
-            placement.X = (left + w / 2.0 - mnq.logoScope.artboard.window._artboard.X) / Math.Max(1.0, mnq.logoScope.artboard.aw) * 100.0;
-            placement.Y = (top + h / 2.0 - mnq.logoScope.artboard.window._artboard.Y) / Math.Max(1.0, mnq.logoScope.artboard.ah) * 100.0;
-            mnq.wrap.Width = w;
-            mnq.wrap.Height = h;
-            mnq.mark.Width = w;
-            mnq.mark.Height = h;
-            mnq.mark.HorizontalAlignment = HorizontalAlignment.Stretch;
-            mnq.mark.VerticalAlignment = VerticalAlignment.Stretch;
-            if (mnq.mark is Image image)
+            placement.X = (left + w / 2.0 - logoDrag.logoScope.artboard.window._artboard.X) / Math.Max(1.0, logoDrag.logoScope.artboard.aw) * 100.0;
+            placement.Y = (top + h / 2.0 - logoDrag.logoScope.artboard.window._artboard.Y) / Math.Max(1.0, logoDrag.logoScope.artboard.ah) * 100.0;
+            logoDrag.wrap.Width = w;
+            logoDrag.wrap.Height = h;
+            logoDrag.mark.Width = w;
+            logoDrag.mark.Height = h;
+            logoDrag.mark.HorizontalAlignment = HorizontalAlignment.Stretch;
+            logoDrag.mark.VerticalAlignment = VerticalAlignment.Stretch;
+            if (logoDrag.mark is Image image)
             {
                 image.Stretch = Stretch.Fill;
             }
-            Canvas.SetLeft(mnq.wrap, left);
-            Canvas.SetTop(mnq.wrap, top);
-            mnt();
-            mnq.logoScope.artboard.window.UpdateScaleLabel();
-            mnq.logoScope.artboard.window.SetCorelStatus(edge switch
+            Canvas.SetLeft(logoDrag.wrap, left);
+            Canvas.SetTop(logoDrag.wrap, top);
+            PositionHandles();
+            logoDrag.logoScope.artboard.window.UpdateScaleLabel();
+            logoDrag.logoScope.artboard.window.SetCorelStatus(edge switch
             {
                 "n" => fromCenter ? "Atas dan bawah" : "Atas",
                 "s" => fromCenter ? "Atas dan bawah" : "Bawah",
@@ -322,65 +322,65 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
         }
     }
 
-    private sealed class bbm
+    private sealed class LogoHandleDrag
     {
         public string edge;
         public Border hnd;
-        public bbl mnv;
+        public LogoResizeHandles resize;
 
-        internal void mnw(object sender, MouseButtonEventArgs e)
+        internal void OnHandleMouseDown(object sender, MouseButtonEventArgs e)
         {
-            mnv.mnq.logoScope.artboard.window._selectedLogoKey = mnv.mnq.logoScope.logo.Key;
-            mnv.resizeStart = e.GetPosition(mnv.mnq.logoScope.artboard.window._overlay);
-            mnv.activeEdge = edge;
-            var (width, height) = mnv.mns(mnv.mnq.logoScope.artboard.window.EnsurePlacement(mnv.mnq.logoScope.logo));
-            mnv.startW = width;
-            mnv.startH = height;
-            mnv.startLeft = Canvas.GetLeft(mnv.mnq.wrap);
-            mnv.startTop = Canvas.GetTop(mnv.mnq.wrap);
-            if (double.IsNaN(mnv.startLeft))
+            resize.logoDrag.logoScope.artboard.window._selectedLogoKey = resize.logoDrag.logoScope.logo.Key;
+            resize.resizeStart = e.GetPosition(resize.logoDrag.logoScope.artboard.window._overlay);
+            resize.activeEdge = edge;
+            var (width, height) = resize.LogoBoxSize(resize.logoDrag.logoScope.artboard.window.EnsurePlacement(resize.logoDrag.logoScope.logo));
+            resize.startW = width;
+            resize.startH = height;
+            resize.startLeft = Canvas.GetLeft(resize.logoDrag.wrap);
+            resize.startTop = Canvas.GetTop(resize.logoDrag.wrap);
+            if (double.IsNaN(resize.startLeft))
             {
-                mnv.startLeft = 0.0;
+                resize.startLeft = 0.0;
             }
-            if (double.IsNaN(mnv.startTop))
+            if (double.IsNaN(resize.startTop))
             {
-                mnv.startTop = 0.0;
+                resize.startTop = 0.0;
             }
-            mnv.namaFontDrag = false;
-            if (SpkEditMockupEditorWindow.IsNamaMark(mnv.mnq.job) && edge == "s")
+            resize.namaFontDrag = false;
+            if (SpkEditMockupEditorWindow.IsNamaMark(resize.logoDrag.job) && edge == "s")
             {
-                List<NamaPreviewLine> lines = SpkEditMockupEditorWindow.ResolveNamaLinesForLogo(mnv.mnq.logoScope.logo, mnv.mnq.job);
-                mnv.namaBottomStart = ((lines.Count > 0) ? (lines[lines.Count - 1].Size ?? 100) : 100);
-                mnv.namaBottomLive = mnv.namaBottomStart;
-                mnv.namaBottomTop = mnv.startTop;
-                mnv.namaBottomLeft = mnv.startLeft;
+                List<NamaPreviewLine> lines = SpkEditMockupEditorWindow.ResolveNamaLinesForLogo(resize.logoDrag.logoScope.logo, resize.logoDrag.job);
+                resize.namaBottomStart = ((lines.Count > 0) ? (lines[lines.Count - 1].Size ?? 100) : 100);
+                resize.namaBottomLive = resize.namaBottomStart;
+                resize.namaBottomTop = resize.startTop;
+                resize.namaBottomLeft = resize.startLeft;
             }
             hnd.CaptureMouse();
             e.Handled = true;
         }
 
-        internal void mnx(object sender, MouseButtonEventArgs e)
+        internal void OnHandleMouseUp(object sender, MouseButtonEventArgs e)
         {
             hnd.ReleaseMouseCapture();
-            bool commitFont = mnv.namaFontDrag && SpkEditMockupEditorWindow.IsNamaMark(mnv.mnq.job) && edge == "s" && mnv.namaBottomStart >= 20 && mnv.namaBottomLive >= 20 && mnv.namaBottomLive != mnv.namaBottomStart;
-            int bottomSize = mnv.namaBottomLive;
-            mnv.resizeStart = null;
-            mnv.activeEdge = null;
-            mnv.namaBottomStart = -1;
-            mnv.namaBottomLive = -1;
+            bool commitFont = resize.namaFontDrag && SpkEditMockupEditorWindow.IsNamaMark(resize.logoDrag.job) && edge == "s" && resize.namaBottomStart >= 20 && resize.namaBottomLive >= 20 && resize.namaBottomLive != resize.namaBottomStart;
+            int bottomSize = resize.namaBottomLive;
+            resize.resizeStart = null;
+            resize.activeEdge = null;
+            resize.namaBottomStart = -1;
+            resize.namaBottomLive = -1;
             e.Handled = true;
-            if (commitFont && mnv.mnq.job != null)
+            if (commitFont && resize.logoDrag.job != null)
             {
-                List<NamaPreviewLine> lines = SpkEditMockupEditorWindow.ResolveNamaLinesForLogo(mnv.mnq.logoScope.logo, mnv.mnq.job);
+                List<NamaPreviewLine> lines = SpkEditMockupEditorWindow.ResolveNamaLinesForLogo(resize.logoDrag.logoScope.logo, resize.logoDrag.job);
                 if (lines.Count > 0)
                 {
                     lines[lines.Count - 1].Size = bottomSize;
-                    mnv.mnq.logoScope.artboard.window._activeTextLineIndex = lines.Count - 1;
-                    object task = mnv.mnq.logoScope.artboard.window.CommitNamaStyleAsync(mnv.mnq.logoScope.logo, mnv.mnq.job, SpkEditMockupEditorWindow.ResolveNamaColorForLogo(mnv.mnq.logoScope.logo, mnv.mnq.job), lines, SpkEditMockupEditorWindow.ResolveNamaAlignForLogo(mnv.mnq.logoScope.logo, mnv.mnq.job));
+                    resize.logoDrag.logoScope.artboard.window._activeTextLineIndex = lines.Count - 1;
+                    object task = resize.logoDrag.logoScope.artboard.window.CommitNamaStyleAsync(resize.logoDrag.logoScope.logo, resize.logoDrag.job, SpkEditMockupEditorWindow.ResolveNamaColorForLogo(resize.logoDrag.logoScope.logo, resize.logoDrag.job), lines, SpkEditMockupEditorWindow.ResolveNamaAlignForLogo(resize.logoDrag.logoScope.logo, resize.logoDrag.job));
                     return;
                 }
             }
-            mnv.mnq.logoScope.artboard.window.DrawLogos();
+            resize.logoDrag.logoScope.artboard.window.DrawLogos();
         }
     }
 

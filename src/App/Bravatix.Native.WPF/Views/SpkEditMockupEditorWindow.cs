@@ -447,7 +447,7 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
 
             if (_canEdit)
             {
-                // Handler klik/geser/resize logo ada di closure LogoDrag/bbl/bbm.
+                // Handler klik/geser/resize logo ada di closure LogoDrag/LogoResizeHandles/LogoHandleDrag.
                 var drag = new LogoDrag
                 {
                     logoScope = new LogoScope { logo = logo, artboard = artboardScope },
@@ -460,9 +460,9 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
                 };
                 if (isMainSelected)
                 {
-                    var resize = new bbl
+                    var resize = new LogoResizeHandles
                     {
-                        mnq = drag,
+                        logoDrag = drag,
                         contentAspect = aspect,
                         specs = ResizeHandleSpecs(),
                         baseLogoW = IsApkDesain && _pxPerCm > 1d ? Math.Max(1, 8 * _pxPerCm) : Math.Max(1, aw * 0.2),
@@ -493,13 +493,13 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
                         drag.handles.Add(hnd);
                         Panel.SetZIndex(hnd, 120);
                         _overlay.Children.Add(hnd);
-                        var handleDrag = new bbm { mnv = resize, edge = edge, hnd = hnd };
-                        hnd.PreviewMouseLeftButtonDown += handleDrag.mnw;
-                        hnd.PreviewMouseMove += resize.mnr ??= resize.mnu;
-                        hnd.PreviewMouseLeftButtonUp += handleDrag.mnx;
+                        var handleDrag = new LogoHandleDrag { resize = resize, edge = edge, hnd = hnd };
+                        hnd.PreviewMouseLeftButtonDown += handleDrag.OnHandleMouseDown;
+                        hnd.PreviewMouseMove += resize.mouseMoveHandler ??= resize.OnHandleMouseMove;
+                        hnd.PreviewMouseLeftButtonUp += handleDrag.OnHandleMouseUp;
                     }
 
-                    resize.mnt();
+                    resize.PositionHandles();
                 }
 
                 wrap.PreviewMouseRightButtonUp += drag.OnRightMouseUp;

@@ -384,12 +384,12 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
         }
     }
 
-    private sealed class bbt
+    private sealed class ShapeResizeHandles
     {
         public FrameworkElement grip;
         public (double Dx, double Dy, Cursor cursor, string Edge)[] specs;
         public List<Border> handles;
-        public SpkEditMockupEditorWindow moz;
+        public SpkEditMockupEditorWindow window;
         public Shape shape;
         public SpkMockupAnnotation ann;
         public Point? resizeStart;
@@ -398,9 +398,9 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
         public double startTop;
         public double startW;
         public double startH;
-        public MouseEventHandler mpa;
+        public MouseEventHandler mouseMoveHandler;
 
-        internal void mpb()
+        internal void PositionHandles()
         {
             double left = Canvas.GetLeft(grip);
             double top = Canvas.GetTop(grip);
@@ -422,9 +422,9 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
             }
         }
 
-        internal void mpc(double left, double top, double w, double h)
+        internal void ApplyShapeBox(double left, double top, double w, double h)
         {
-            if (moz._artboard.Width < 2.0)
+            if (window._artboard.Width < 2.0)
             {
                 return;
             }
@@ -438,26 +438,26 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
             Canvas.SetTop(grip, top);
             grip.Width = w;
             grip.Height = h;
-            var (fromX, fromY) = MockupAnnotationCanvas.PointToPct(moz._artboard, moz._artboard.Width, moz._artboard.Height, new Point(left, top));
-            var (toX, toY) = MockupAnnotationCanvas.PointToPct(moz._artboard, moz._artboard.Width, moz._artboard.Height, new Point(left + w, top + h));
+            var (fromX, fromY) = MockupAnnotationCanvas.PointToPct(window._artboard, window._artboard.Width, window._artboard.Height, new Point(left, top));
+            var (toX, toY) = MockupAnnotationCanvas.PointToPct(window._artboard, window._artboard.Width, window._artboard.Height, new Point(left + w, top + h));
             ann.From.X = Math.Clamp(fromX, 0.0, 100.0);
             ann.From.Y = Math.Clamp(fromY, 0.0, 100.0);
             ann.To.X = Math.Clamp(toX, 0.0, 100.0);
             ann.To.Y = Math.Clamp(toY, 0.0, 100.0);
-            mpb();
-            if (moz._pxPerCm > 1.0)
+            PositionHandles();
+            if (window._pxPerCm > 1.0)
             {
-                moz.SetCorelStatus($"Ukuran {w / moz._pxPerCm:0.##} × {h / moz._pxPerCm:0.##} cm");
+                window.SetCorelStatus($"Ukuran {w / window._pxPerCm:0.##} × {h / window._pxPerCm:0.##} cm");
             }
         }
 
-        internal void mpd(object sender, MouseEventArgs e)
+        internal void OnHandleMouseMove(object sender, MouseEventArgs e)
         {
             if (!resizeStart.HasValue || e.LeftButton != MouseButtonState.Pressed || activeEdge == null)
             {
                 return;
             }
-            Point point = e.GetPosition(moz._overlay);
+            Point point = e.GetPosition(window._overlay);
             double dx = point.X - resizeStart.Value.X;
             double dy = point.Y - resizeStart.Value.Y;
             bool fromCenter = Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift);
@@ -481,8 +481,8 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
             {
                 newH = startH - (fromCenter ? (dy * 2.0) : dy);
             }
-            double maxW = Math.Max(8.0, moz._artboard.Width * 0.98);
-            double maxH = Math.Max(8.0, moz._artboard.Height * 0.98);
+            double maxW = Math.Max(8.0, window._artboard.Width * 0.98);
+            double maxH = Math.Max(8.0, window._artboard.Height * 0.98);
             newW = Math.Clamp(newW, 8.0, maxW);
             newH = Math.Clamp(newH, 8.0, maxH);
             if (isCorner && startW > 1.0)
@@ -517,50 +517,50 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
                     top = startTop;
                 }
             }
-            mpc(left, top, newW, newH);
+            ApplyShapeBox(left, top, newW, newH);
             e.Handled = true;
         }
     }
 
-    private sealed class bbu
+    private sealed class ShapeHandleDrag
     {
         public string edge;
         public Border hnd;
-        public bbt mpe;
+        public ShapeResizeHandles resize;
 
-        internal void mpf(object sender, MouseButtonEventArgs e)
+        internal void OnHandleMouseDown(object sender, MouseButtonEventArgs e)
         {
-            mpe.moz._selectedAnnotationId = mpe.ann.Id;
-            mpe.moz._selectedLogoKey = null;
-            mpe.resizeStart = e.GetPosition(mpe.moz._overlay);
-            mpe.activeEdge = edge;
-            mpe.startLeft = Canvas.GetLeft(mpe.grip);
-            mpe.startTop = Canvas.GetTop(mpe.grip);
-            if (double.IsNaN(mpe.startLeft))
+            resize.window._selectedAnnotationId = resize.ann.Id;
+            resize.window._selectedLogoKey = null;
+            resize.resizeStart = e.GetPosition(resize.window._overlay);
+            resize.activeEdge = edge;
+            resize.startLeft = Canvas.GetLeft(resize.grip);
+            resize.startTop = Canvas.GetTop(resize.grip);
+            if (double.IsNaN(resize.startLeft))
             {
-                mpe.startLeft = 0.0;
+                resize.startLeft = 0.0;
             }
-            if (double.IsNaN(mpe.startTop))
+            if (double.IsNaN(resize.startTop))
             {
-                mpe.startTop = 0.0;
+                resize.startTop = 0.0;
             }
-            mpe.startW = Math.Max(8.0, mpe.grip.Width);
-            mpe.startH = Math.Max(8.0, mpe.grip.Height);
+            resize.startW = Math.Max(8.0, resize.grip.Width);
+            resize.startH = Math.Max(8.0, resize.grip.Height);
             hnd.CaptureMouse();
             e.Handled = true;
         }
 
-        internal void mpg(object sender, MouseButtonEventArgs e)
+        internal void OnHandleMouseUp(object sender, MouseButtonEventArgs e)
         {
             if (hnd.IsMouseCaptured)
             {
                 hnd.ReleaseMouseCapture();
             }
-            mpe.resizeStart = null;
-            mpe.activeEdge = null;
+            resize.resizeStart = null;
+            resize.activeEdge = null;
             e.Handled = true;
-            mpe.moz.DrawLogos();
-            mpe.moz.RefreshCorelPropertyBar();
+            resize.window.DrawLogos();
+            resize.window.RefreshCorelPropertyBar();
         }
     }
 

@@ -564,7 +564,7 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
         }
     }
 
-    private sealed partial class bbx
+    private sealed partial class TextResizeHandles
     {
         public FrameworkElement grip;
         public (double Dx, double Dy, Cursor cursor, string Edge)[] specs;
@@ -573,15 +573,15 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
         public SpkMockupAnnotation ann;
         public double startSize;
         public FrameworkElement textVisual;
-        public SpkEditMockupEditorWindow mpp;
+        public SpkEditMockupEditorWindow window;
         public Point? resizeStart;
         public string activeEdge;
         public double startLeft;
         public double startTop;
         public double startW;
-        public MouseEventHandler mpq;
+        public MouseEventHandler mouseMoveHandler;
 
-        internal void mpr()
+        internal void PositionHandles()
         {
             double left = Canvas.GetLeft(grip);
             double top = Canvas.GetTop(grip);

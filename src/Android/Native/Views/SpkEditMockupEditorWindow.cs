@@ -22,7 +22,7 @@ using WinPoint = System.Windows.Point;
 namespace Bravatix.Native.Views;
 
 internal sealed partial class SpkEditMockupEditorWindow : Window {
-    private sealed partial class bbx {
+    private sealed partial class TextResizeHandles {
         internal void ApplyTextBox(double left, double top, double w, double h) {
             w = Math.Max(16d, w);
             h = Math.Max(16d, h);
@@ -36,17 +36,17 @@ internal sealed partial class SpkEditMockupEditorWindow : Window {
             textVisual.RenderTransform = new ScaleTransform(scale, scale);
             Canvas.SetLeft(textVisual, left);
             Canvas.SetTop(textVisual, top);
-            if (mpp._artboard.Width > 2d) {
-                var (fromX, fromY) = MockupAnnotationCanvas.PointToPct(mpp._artboard, mpp._artboard.Width, mpp._artboard.Height, new WinPoint(left, top));
-                var (toX, toY) = MockupAnnotationCanvas.PointToPct(mpp._artboard, mpp._artboard.Width, mpp._artboard.Height, new WinPoint(left + w, top + h));
+            if (window._artboard.Width > 2d) {
+                var (fromX, fromY) = MockupAnnotationCanvas.PointToPct(window._artboard, window._artboard.Width, window._artboard.Height, new WinPoint(left, top));
+                var (toX, toY) = MockupAnnotationCanvas.PointToPct(window._artboard, window._artboard.Width, window._artboard.Height, new WinPoint(left + w, top + h));
                 ann.From.X = Math.Clamp(fromX, 0d, 100d);
                 ann.From.Y = Math.Clamp(fromY, 0d, 100d);
                 ann.To.X = Math.Clamp(toX, 0d, 100d);
                 ann.To.Y = Math.Clamp(toY, 0d, 100d);
             }
-            mpr();
-            if (mpp._pxPerCm > 1d) {
-                mpp.SetCorelStatus($"Ukuran teks {mpp.TextSizePctToHeightCm(ann.Size ?? 100d):0.##} cm");
+            PositionHandles();
+            if (window._pxPerCm > 1d) {
+                window.SetCorelStatus($"Ukuran teks {window.TextSizePctToHeightCm(ann.Size ?? 100d):0.##} cm");
             }
         }
 
@@ -54,7 +54,7 @@ internal sealed partial class SpkEditMockupEditorWindow : Window {
             if (resizeStart is not { } start || e.LeftButton != MouseButtonState.Pressed || activeEdge == null) {
                 return;
             }
-            var pos = e.GetPosition(mpp._overlay);
+            var pos = e.GetPosition(window._overlay);
             var dx = pos.X - start.X;
             var dy = pos.Y - start.Y;
             var fromCenter = Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift);
@@ -73,8 +73,8 @@ internal sealed partial class SpkEditMockupEditorWindow : Window {
             if (edge.Contains('n')) {
                 h = startH - (fromCenter ? dy * 2d : dy);
             }
-            var maxW = Math.Max(16d, mpp._artboard.Width * 0.98);
-            var maxH = Math.Max(16d, mpp._artboard.Height * 0.98);
+            var maxW = Math.Max(16d, window._artboard.Width * 0.98);
+            var maxH = Math.Max(16d, window._artboard.Height * 0.98);
             w = Math.Clamp(w, 16d, maxW);
             h = Math.Clamp(h, 16d, maxH);
             if (startW > 1d) {
@@ -110,12 +110,12 @@ internal sealed partial class SpkEditMockupEditorWindow : Window {
     private sealed class TextHandleDrag {
         public string edge;
         public Border handle;
-        public bbx resize;
+        public TextResizeHandles resize;
 
         internal void OnHandleMouseDown(object sender, MouseButtonEventArgs e) {
-            resize.mpp._selectedAnnotationId = resize.ann.Id;
-            resize.mpp._selectedLogoKey = null;
-            resize.resizeStart = e.GetPosition(resize.mpp._overlay);
+            resize.window._selectedAnnotationId = resize.ann.Id;
+            resize.window._selectedLogoKey = null;
+            resize.resizeStart = e.GetPosition(resize.window._overlay);
             resize.activeEdge = edge;
             resize.startLeft = Canvas.GetLeft(resize.grip);
             resize.startTop = Canvas.GetTop(resize.grip);
@@ -140,9 +140,9 @@ internal sealed partial class SpkEditMockupEditorWindow : Window {
             resize.activeEdge = null;
             resize.textVisual.RenderTransform = Transform.Identity;
             e.Handled = true;
-            resize.mpp.DrawLogos();
-            resize.mpp.RefreshCorelPropertyBar();
-            resize.mpp.RefreshNamaStyleBar(null, true);
+            resize.window.DrawLogos();
+            resize.window.RefreshCorelPropertyBar();
+            resize.window.RefreshNamaStyleBar(null, true);
         }
     }
 

@@ -12,73 +12,73 @@ namespace Bravatix.Native.Views;
 
 internal sealed partial class SpkEditMockupEditorWindow : Window
 {
-    private sealed partial class bbk
+    private sealed partial class LogoDrag
     {
-        internal void mnm(object sender, MouseButtonEventArgs e)
+        internal void OnRightMouseUp(object sender, MouseButtonEventArgs e)
         {
-            if (!mnl.mnj.mni._canEdit)
+            if (!logoScope.artboard.window._canEdit)
             {
                 return;
             }
-            mnl.mnj.mni.SelectLogoKey(mnl.logo.Key, additive: false);
-            mnl.mnj.mni.UpdateScaleLabel();
-            mnl.mnj.mni.RefreshNamaStyleBar(mnl.logo, true);
-            mnl.mnj.mni.RefreshCorelPropertyBar();
-            mnl.mnj.mni.RefreshCorelObjectList();
+            logoScope.artboard.window.SelectLogoKey(logoScope.logo.Key, additive: false);
+            logoScope.artboard.window.UpdateScaleLabel();
+            logoScope.artboard.window.RefreshNamaStyleBar(logoScope.logo, true);
+            logoScope.artboard.window.RefreshCorelPropertyBar();
+            logoScope.artboard.window.RefreshCorelObjectList();
             if (SpkEditMockupEditorWindow.IsNamaMark(job))
             {
-                mnl.mnj.mni.ShowTextObjectContextMenu(wrap, true);
+                logoScope.artboard.window.ShowTextObjectContextMenu(wrap, true);
                 e.Handled = true;
             }
         }
 
-        internal void mnn(object sender, MouseButtonEventArgs e)
+        internal void OnMouseDown(object sender, MouseButtonEventArgs e)
         {
-            if (!mnl.mnj.mni._canEdit)
+            if (!logoScope.artboard.window._canEdit)
             {
                 return;
             }
-            if (mnl.mnj.mni.IsApkDesain)
+            if (logoScope.artboard.window.IsApkDesain)
             {
-                int tool = (int)mnl.mnj.mni._corelTool;
+                int tool = (int)logoScope.artboard.window._corelTool;
                 if (tool >= 1 && tool <= 6)
                 {
                     return;
                 }
             }
             bool ctrl = (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control;
-            bool wasSelected = mnl.mnj.mni.IsLogoSelected(mnl.logo.Key);
-            mnl.mnj.mni.SelectLogoKey(mnl.logo.Key, ctrl);
-            if (mnl.mnj.mni.IsApkDesain && e.ClickCount >= 2 && !ctrl)
+            bool wasSelected = logoScope.artboard.window.IsLogoSelected(logoScope.logo.Key);
+            logoScope.artboard.window.SelectLogoKey(logoScope.logo.Key, ctrl);
+            if (logoScope.artboard.window.IsApkDesain && e.ClickCount >= 2 && !ctrl)
             {
-                mnl.mnj.mni.UpdateScaleLabel();
-                mnl.mnj.mni.RefreshNamaStyleBar(mnl.logo, true);
+                logoScope.artboard.window.UpdateScaleLabel();
+                logoScope.artboard.window.RefreshNamaStyleBar(logoScope.logo, true);
                 e.Handled = true;
-                object task = mnl.mnj.mni.ShowEditTextDialogAsync(mnl.logo);
+                object task = logoScope.artboard.window.ShowEditTextDialogAsync(logoScope.logo);
             }
             else if (ctrl || !wasSelected)
             {
-                mnl.mnj.mni.DrawLogos();
-                mnl.mnj.mni.UpdateScaleLabel();
-                mnl.mnj.mni.RefreshCorelPropertyBar();
-                mnl.mnj.mni.RefreshNamaStyleBar(mnl.logo, true);
-                mnl.mnj.mni.RefreshCorelObjectList();
-                mnl.mnj.mni.UpdateSelectionStatus();
+                logoScope.artboard.window.DrawLogos();
+                logoScope.artboard.window.UpdateScaleLabel();
+                logoScope.artboard.window.RefreshCorelPropertyBar();
+                logoScope.artboard.window.RefreshNamaStyleBar(logoScope.logo, true);
+                logoScope.artboard.window.RefreshCorelObjectList();
+                logoScope.artboard.window.UpdateSelectionStatus();
                 e.Handled = true;
             }
             else
             {
-                SpkDesignPlacement placement = mnl.mnj.mni.EnsurePlacement(mnl.logo);
+                SpkDesignPlacement placement = logoScope.artboard.window.EnsurePlacement(logoScope.logo);
                 lastPlX = placement.X;
                 lastPlY = placement.Y;
-                dragStart = e.GetPosition(mnl.mnj.mni._overlay);
+                dragStart = e.GetPosition(logoScope.artboard.window._overlay);
                 didDrag = false;
                 wrap.CaptureMouse();
                 e.Handled = true;
             }
         }
 
-        internal void mno(object sender, MouseEventArgs e)
+        internal void OnMouseMove(object sender, MouseEventArgs e)
         {
             if (!dragStart.HasValue || e.LeftButton != MouseButtonState.Pressed)
             {
@@ -88,7 +88,7 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
             {
                 wrap.CaptureMouse();
             }
-            Point point = e.GetPosition(mnl.mnj.mni._overlay);
+            Point point = e.GetPosition(logoScope.artboard.window._overlay);
             double dx = point.X - dragStart.Value.X;
             double dy = point.Y - dragStart.Value.Y;
             if (!didDrag && Math.Abs(dx) < 2.0 && Math.Abs(dy) < 2.0)
@@ -97,7 +97,7 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
             }
             if (!didDrag)
             {
-                mnl.mnj.mni.PushDesignHistory();
+                logoScope.artboard.window.PushDesignHistory();
             }
             didDrag = true;
             double left = Canvas.GetLeft(wrap) + dx;
@@ -110,27 +110,27 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
                 Canvas.SetTop(handle, Canvas.GetTop(handle) + dy);
             }
             dragStart = point;
-            SpkDesignPlacement placement = mnl.mnj.mni.EnsurePlacement(mnl.logo);
-            double pctX = (left + wrap.Width / 2.0 - mnl.mnj.mni._artboard.X) / mnl.mnj.aw * 100.0;
-            double pctY = (top + wrap.Height / 2.0 - mnl.mnj.mni._artboard.Y) / mnl.mnj.ah * 100.0;
+            SpkDesignPlacement placement = logoScope.artboard.window.EnsurePlacement(logoScope.logo);
+            double pctX = (left + wrap.Width / 2.0 - logoScope.artboard.window._artboard.X) / logoScope.artboard.aw * 100.0;
+            double pctY = (top + wrap.Height / 2.0 - logoScope.artboard.window._artboard.Y) / logoScope.artboard.ah * 100.0;
             placement.X = Math.Clamp(pctX, 2.0, 98.0);
             placement.Y = Math.Clamp(pctY, 2.0, 98.0);
             double deltaX = placement.X - lastPlX;
             double deltaY = placement.Y - lastPlY;
             lastPlX = placement.X;
             lastPlY = placement.Y;
-            if (mnl.mnj.mni.SelectionCount() > 1 && (Math.Abs(deltaX) > 0.0001 || Math.Abs(deltaY) > 0.0001))
+            if (logoScope.artboard.window.SelectionCount() > 1 && (Math.Abs(deltaX) > 0.0001 || Math.Abs(deltaY) > 0.0001))
             {
-                mnl.mnj.mni.NudgeSelectionByPercent(deltaX, deltaY, mnl.logo.Key, null);
-                mnl.mnj.mni.TranslateSelectionVisuals(dx, dy, "logo:" + mnl.logo.Key);
+                logoScope.artboard.window.NudgeSelectionByPercent(deltaX, deltaY, logoScope.logo.Key, null);
+                logoScope.artboard.window.TranslateSelectionVisuals(dx, dy, "logo:" + logoScope.logo.Key);
             }
-            mnl.mnj.mni.ShowSnapGuides(SpkEditMockupEditorWindow.NearSnapGuide(pctX), SpkEditMockupEditorWindow.NearSnapGuide(pctY));
-            mnl.logo.Placed = true;
-            mnl.logo.MockupId = mnl.mnj.activeMockupId;
+            logoScope.artboard.window.ShowSnapGuides(SpkEditMockupEditorWindow.NearSnapGuide(pctX), SpkEditMockupEditorWindow.NearSnapGuide(pctY));
+            logoScope.logo.Placed = true;
+            logoScope.logo.MockupId = logoScope.artboard.activeMockupId;
             e.Handled = true;
         }
 
-        internal void mnp(object sender, MouseButtonEventArgs e)
+        internal void OnMouseUp(object sender, MouseButtonEventArgs e)
         {
             if (wrap.IsMouseCaptured)
             {
@@ -138,29 +138,29 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
             }
             if (didDrag)
             {
-                SpkDesignPlacement placement = mnl.mnj.mni.EnsurePlacement(mnl.logo);
+                SpkDesignPlacement placement = logoScope.artboard.window.EnsurePlacement(logoScope.logo);
                 double snappedX = SpkEditMockupEditorWindow.SnapPct(placement.X, out var _);
                 double snappedY = SpkEditMockupEditorWindow.SnapPct(placement.Y, out var _);
                 double deltaX = snappedX - placement.X;
                 double deltaY = snappedY - placement.Y;
                 placement.X = Math.Clamp(snappedX, 2.0, 98.0);
                 placement.Y = Math.Clamp(snappedY, 2.0, 98.0);
-                if (mnl.mnj.mni.SelectionCount() > 1 && (Math.Abs(deltaX) > 0.0001 || Math.Abs(deltaY) > 0.0001))
+                if (logoScope.artboard.window.SelectionCount() > 1 && (Math.Abs(deltaX) > 0.0001 || Math.Abs(deltaY) > 0.0001))
                 {
-                    mnl.mnj.mni.NudgeSelectionByPercent(deltaX, deltaY, mnl.logo.Key, null);
+                    logoScope.artboard.window.NudgeSelectionByPercent(deltaX, deltaY, logoScope.logo.Key, null);
                 }
             }
             dragStart = null;
-            mnl.mnj.mni.ClearSnapGuides();
+            logoScope.artboard.window.ClearSnapGuides();
             e.Handled = true;
-            mnl.mnj.mni.DrawLogos();
-            mnl.mnj.mni.UpdateScaleLabel();
-            mnl.mnj.mni.RefreshCorelPropertyBar();
-            mnl.mnj.mni.UpdateSelectionStatus();
+            logoScope.artboard.window.DrawLogos();
+            logoScope.artboard.window.UpdateScaleLabel();
+            logoScope.artboard.window.RefreshCorelPropertyBar();
+            logoScope.artboard.window.UpdateSelectionStatus();
         }
     }
 
-    private sealed class bbl
+    private sealed class LogoResizeHandles
     {
         public double contentAspect;
         public (double Dx, double Dy, Cursor cursor, string Edge)[] specs;
@@ -176,63 +176,63 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
         public double namaBottomTop;
         public double namaBottomLeft;
         public double baseLogoW;
-        public bbk mnq;
-        public MouseEventHandler mnr;
+        public LogoDrag logoDrag;
+        public MouseEventHandler mouseMoveHandler;
 
-        internal (double W, double H) mns(SpkDesignPlacement pl)
+        internal (double W, double H) LogoBoxSize(SpkDesignPlacement pl)
         {
-            if (!mnq.mnl.mnj.mni.IsApkDesain || !(mnq.mnl.mnj.mni._pxPerCm > 1.0))
+            if (!logoDrag.logoScope.artboard.window.IsApkDesain || !(logoDrag.logoScope.artboard.window._pxPerCm > 1.0))
             {
-                return NativeImageLoader.LogoDisplaySizeXy(mnq.mnl.mnj.aw, pl, contentAspect, 22.0);
+                return NativeImageLoader.LogoDisplaySizeXy(logoDrag.logoScope.artboard.aw, pl, contentAspect, 22.0);
             }
-            return mnq.mnl.mnj.mni.LogoSizeRealCm(pl, contentAspect);
+            return logoDrag.logoScope.artboard.window.LogoSizeRealCm(pl, contentAspect);
         }
 
-        internal void mnt()
+        internal void PositionHandles()
         {
-            double left = Canvas.GetLeft(mnq.wrap);
-            double top = Canvas.GetTop(mnq.wrap);
-            double width = mnq.wrap.Width;
-            double height = mnq.wrap.Height;
-            for (int i = 0; i < mnq.handles.Count; i++)
+            double left = Canvas.GetLeft(logoDrag.wrap);
+            double top = Canvas.GetTop(logoDrag.wrap);
+            double width = logoDrag.wrap.Width;
+            double height = logoDrag.wrap.Height;
+            for (int i = 0; i < logoDrag.handles.Count; i++)
             {
                 var (dx, dy, _, _) = specs[i];
-                Point local = mnq.wrap.RenderTransform.Transform(new Point(width * dx, height * dy));
-                Canvas.SetLeft(mnq.handles[i], left + local.X - mnq.handles[i].Width / 2);
-                Canvas.SetTop(mnq.handles[i], top + local.Y - mnq.handles[i].Height / 2);
+                Point local = logoDrag.wrap.RenderTransform.Transform(new Point(width * dx, height * dy));
+                Canvas.SetLeft(logoDrag.handles[i], left + local.X - logoDrag.handles[i].Width / 2);
+                Canvas.SetTop(logoDrag.handles[i], top + local.Y - logoDrag.handles[i].Height / 2);
             }
         }
 
-        internal void mnu(object sender, MouseEventArgs e)
+        internal void OnHandleMouseMove(object sender, MouseEventArgs e)
         {
             if (!resizeStart.HasValue || e.LeftButton != MouseButtonState.Pressed || activeEdge == null)
             {
                 return;
             }
-            Point point = e.GetPosition(mnq.mnl.mnj.mni._overlay);
+            Point point = e.GetPosition(logoDrag.logoScope.artboard.window._overlay);
             double dx = point.X - resizeStart.Value.X;
             double dy = point.Y - resizeStart.Value.Y;
             bool fromCenter = Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift);
-            if (!fromCenter && SpkEditMockupEditorWindow.IsNamaMark(mnq.job) && activeEdge == "s" && namaBottomStart >= 20)
+            if (!fromCenter && SpkEditMockupEditorWindow.IsNamaMark(logoDrag.job) && activeEdge == "s" && namaBottomStart >= 20)
             {
                 namaFontDrag = true;
                 namaBottomLive = (int)Math.Clamp(Math.Round(namaBottomStart + dy / 1.8), 20.0, 160.0);
                 double grow = startH * (namaBottomLive - namaBottomStart) / Math.Max(40, namaBottomStart);
-                mnq.wrap.Width = startW;
-                mnq.wrap.Height = Math.Max(28.0, startH + grow);
-                mnq.mark.Width = startW;
-                mnq.mark.Height = startH;
-                mnq.mark.VerticalAlignment = VerticalAlignment.Top;
-                mnq.mark.HorizontalAlignment = HorizontalAlignment.Center;
-                Canvas.SetLeft(mnq.wrap, namaBottomLeft);
-                Canvas.SetTop(mnq.wrap, namaBottomTop);
-                mnt();
-                mnq.mnl.mnj.mni.SetCorelStatus($"Baris bawah {mnq.mnl.mnj.mni.TextSizePctToHeightCm(namaBottomLive):0.##} cm");
+                logoDrag.wrap.Width = startW;
+                logoDrag.wrap.Height = Math.Max(28.0, startH + grow);
+                logoDrag.mark.Width = startW;
+                logoDrag.mark.Height = startH;
+                logoDrag.mark.VerticalAlignment = VerticalAlignment.Top;
+                logoDrag.mark.HorizontalAlignment = HorizontalAlignment.Center;
+                Canvas.SetLeft(logoDrag.wrap, namaBottomLeft);
+                Canvas.SetTop(logoDrag.wrap, namaBottomTop);
+                PositionHandles();
+                logoDrag.logoScope.artboard.window.SetCorelStatus($"Baris bawah {logoDrag.logoScope.artboard.window.TextSizePctToHeightCm(namaBottomLive):0.##} cm");
                 e.Handled = true;
                 return;
             }
             namaFontDrag = false;
-            SpkDesignPlacement placement = mnq.mnl.mnj.mni.EnsurePlacement(mnq.mnl.logo);
+            SpkDesignPlacement placement = logoDrag.logoScope.artboard.window.EnsurePlacement(logoDrag.logoScope.logo);
             string edge = activeEdge;
             bool isCorner = edge == "nw" || edge == "ne" || edge == "se" || edge == "sw";
             bool keepAspect = isCorner && placement.IsAspectLocked;
@@ -273,7 +273,7 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
                 placement.SetScaleX(Math.Round(newW / baseLogoW * 100.0, 0), false);
                 placement.SetScaleY(Math.Round(newH / baseLogoW * 100.0, 0), false);
             }
-            var (w, h) = mns(placement);
+            var (w, h) = LogoBoxSize(placement);
             double right = startLeft + startW;
             double bottom = startTop + startH;
             double centerX = startLeft + startW / 2.0;
@@ -294,23 +294,23 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
                 left = (anchorLeft ? startLeft : (anchorRight ? (right - w) : (centerX - w / 2.0)));
                 top = (anchorTop ? startTop : (anchorBottom ? (bottom - h) : (centerY - h / 2.0)));
             }
-            placement.X = (left + w / 2.0 - mnq.mnl.mnj.mni._artboard.X) / Math.Max(1.0, mnq.mnl.mnj.aw) * 100.0;
-            placement.Y = (top + h / 2.0 - mnq.mnl.mnj.mni._artboard.Y) / Math.Max(1.0, mnq.mnl.mnj.ah) * 100.0;
-            mnq.wrap.Width = w;
-            mnq.wrap.Height = h;
-            mnq.mark.Width = w;
-            mnq.mark.Height = h;
-            mnq.mark.HorizontalAlignment = HorizontalAlignment.Stretch;
-            mnq.mark.VerticalAlignment = VerticalAlignment.Stretch;
-            if (mnq.mark is Image image)
+            placement.X = (left + w / 2.0 - logoDrag.logoScope.artboard.window._artboard.X) / Math.Max(1.0, logoDrag.logoScope.artboard.aw) * 100.0;
+            placement.Y = (top + h / 2.0 - logoDrag.logoScope.artboard.window._artboard.Y) / Math.Max(1.0, logoDrag.logoScope.artboard.ah) * 100.0;
+            logoDrag.wrap.Width = w;
+            logoDrag.wrap.Height = h;
+            logoDrag.mark.Width = w;
+            logoDrag.mark.Height = h;
+            logoDrag.mark.HorizontalAlignment = HorizontalAlignment.Stretch;
+            logoDrag.mark.VerticalAlignment = VerticalAlignment.Stretch;
+            if (logoDrag.mark is Image image)
             {
                 image.Stretch = Stretch.Fill;
             }
-            Canvas.SetLeft(mnq.wrap, left);
-            Canvas.SetTop(mnq.wrap, top);
-            mnt();
-            mnq.mnl.mnj.mni.UpdateScaleLabel();
-            mnq.mnl.mnj.mni.SetCorelStatus(edge switch
+            Canvas.SetLeft(logoDrag.wrap, left);
+            Canvas.SetTop(logoDrag.wrap, top);
+            PositionHandles();
+            logoDrag.logoScope.artboard.window.UpdateScaleLabel();
+            logoDrag.logoScope.artboard.window.SetCorelStatus(edge switch
             {
                 "n" => fromCenter ? "Atas dan bawah" : "Atas",
                 "s" => fromCenter ? "Atas dan bawah" : "Bawah",
@@ -322,74 +322,74 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
         }
     }
 
-    private sealed class bbm
+    private sealed class LogoHandleDrag
     {
         public string edge;
         public Border hnd;
-        public bbl mnv;
+        public LogoResizeHandles resize;
 
-        internal void mnw(object sender, MouseButtonEventArgs e)
+        internal void OnHandleMouseDown(object sender, MouseButtonEventArgs e)
         {
-            mnv.mnq.mnl.mnj.mni._selectedLogoKey = mnv.mnq.mnl.logo.Key;
-            mnv.resizeStart = e.GetPosition(mnv.mnq.mnl.mnj.mni._overlay);
-            mnv.activeEdge = edge;
-            var (width, height) = mnv.mns(mnv.mnq.mnl.mnj.mni.EnsurePlacement(mnv.mnq.mnl.logo));
-            mnv.startW = width;
-            mnv.startH = height;
-            mnv.startLeft = Canvas.GetLeft(mnv.mnq.wrap);
-            mnv.startTop = Canvas.GetTop(mnv.mnq.wrap);
-            if (double.IsNaN(mnv.startLeft))
+            resize.logoDrag.logoScope.artboard.window._selectedLogoKey = resize.logoDrag.logoScope.logo.Key;
+            resize.resizeStart = e.GetPosition(resize.logoDrag.logoScope.artboard.window._overlay);
+            resize.activeEdge = edge;
+            var (width, height) = resize.LogoBoxSize(resize.logoDrag.logoScope.artboard.window.EnsurePlacement(resize.logoDrag.logoScope.logo));
+            resize.startW = width;
+            resize.startH = height;
+            resize.startLeft = Canvas.GetLeft(resize.logoDrag.wrap);
+            resize.startTop = Canvas.GetTop(resize.logoDrag.wrap);
+            if (double.IsNaN(resize.startLeft))
             {
-                mnv.startLeft = 0.0;
+                resize.startLeft = 0.0;
             }
-            if (double.IsNaN(mnv.startTop))
+            if (double.IsNaN(resize.startTop))
             {
-                mnv.startTop = 0.0;
+                resize.startTop = 0.0;
             }
-            mnv.namaFontDrag = false;
-            if (SpkEditMockupEditorWindow.IsNamaMark(mnv.mnq.job) && edge == "s")
+            resize.namaFontDrag = false;
+            if (SpkEditMockupEditorWindow.IsNamaMark(resize.logoDrag.job) && edge == "s")
             {
-                List<NamaPreviewLine> lines = SpkEditMockupEditorWindow.ResolveNamaLinesForLogo(mnv.mnq.mnl.logo, mnv.mnq.job);
-                mnv.namaBottomStart = ((lines.Count > 0) ? (lines[lines.Count - 1].Size ?? 100) : 100);
-                mnv.namaBottomLive = mnv.namaBottomStart;
-                mnv.namaBottomTop = mnv.startTop;
-                mnv.namaBottomLeft = mnv.startLeft;
+                List<NamaPreviewLine> lines = SpkEditMockupEditorWindow.ResolveNamaLinesForLogo(resize.logoDrag.logoScope.logo, resize.logoDrag.job);
+                resize.namaBottomStart = ((lines.Count > 0) ? (lines[lines.Count - 1].Size ?? 100) : 100);
+                resize.namaBottomLive = resize.namaBottomStart;
+                resize.namaBottomTop = resize.startTop;
+                resize.namaBottomLeft = resize.startLeft;
             }
             hnd.CaptureMouse();
             e.Handled = true;
         }
 
-        internal void mnx(object sender, MouseButtonEventArgs e)
+        internal void OnHandleMouseUp(object sender, MouseButtonEventArgs e)
         {
             hnd.ReleaseMouseCapture();
-            bool commitFont = mnv.namaFontDrag && SpkEditMockupEditorWindow.IsNamaMark(mnv.mnq.job) && edge == "s" && mnv.namaBottomStart >= 20 && mnv.namaBottomLive >= 20 && mnv.namaBottomLive != mnv.namaBottomStart;
-            int bottomSize = mnv.namaBottomLive;
-            mnv.resizeStart = null;
-            mnv.activeEdge = null;
-            mnv.namaBottomStart = -1;
-            mnv.namaBottomLive = -1;
+            bool commitFont = resize.namaFontDrag && SpkEditMockupEditorWindow.IsNamaMark(resize.logoDrag.job) && edge == "s" && resize.namaBottomStart >= 20 && resize.namaBottomLive >= 20 && resize.namaBottomLive != resize.namaBottomStart;
+            int bottomSize = resize.namaBottomLive;
+            resize.resizeStart = null;
+            resize.activeEdge = null;
+            resize.namaBottomStart = -1;
+            resize.namaBottomLive = -1;
             e.Handled = true;
-            if (commitFont && mnv.mnq.job != null)
+            if (commitFont && resize.logoDrag.job != null)
             {
-                List<NamaPreviewLine> lines = SpkEditMockupEditorWindow.ResolveNamaLinesForLogo(mnv.mnq.mnl.logo, mnv.mnq.job);
+                List<NamaPreviewLine> lines = SpkEditMockupEditorWindow.ResolveNamaLinesForLogo(resize.logoDrag.logoScope.logo, resize.logoDrag.job);
                 if (lines.Count > 0)
                 {
                     lines[lines.Count - 1].Size = bottomSize;
-                    mnv.mnq.mnl.mnj.mni._activeTextLineIndex = lines.Count - 1;
-                    object task = mnv.mnq.mnl.mnj.mni.CommitNamaStyleAsync(mnv.mnq.mnl.logo, mnv.mnq.job, SpkEditMockupEditorWindow.ResolveNamaColorForLogo(mnv.mnq.mnl.logo, mnv.mnq.job), lines, SpkEditMockupEditorWindow.ResolveNamaAlignForLogo(mnv.mnq.mnl.logo, mnv.mnq.job));
+                    resize.logoDrag.logoScope.artboard.window._activeTextLineIndex = lines.Count - 1;
+                    object task = resize.logoDrag.logoScope.artboard.window.CommitNamaStyleAsync(resize.logoDrag.logoScope.logo, resize.logoDrag.job, SpkEditMockupEditorWindow.ResolveNamaColorForLogo(resize.logoDrag.logoScope.logo, resize.logoDrag.job), lines, SpkEditMockupEditorWindow.ResolveNamaAlignForLogo(resize.logoDrag.logoScope.logo, resize.logoDrag.job));
                     return;
                 }
             }
-            mnv.mnq.mnl.mnj.mni.DrawLogos();
+            resize.logoDrag.logoScope.artboard.window.DrawLogos();
         }
     }
 
-    private sealed class bbt
+    private sealed class ShapeResizeHandles
     {
         public FrameworkElement grip;
         public (double Dx, double Dy, Cursor cursor, string Edge)[] specs;
         public List<Border> handles;
-        public SpkEditMockupEditorWindow moz;
+        public SpkEditMockupEditorWindow window;
         public Shape shape;
         public SpkMockupAnnotation ann;
         public Point? resizeStart;
@@ -398,9 +398,9 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
         public double startTop;
         public double startW;
         public double startH;
-        public MouseEventHandler mpa;
+        public MouseEventHandler mouseMoveHandler;
 
-        internal void mpb()
+        internal void PositionHandles()
         {
             double left = Canvas.GetLeft(grip);
             double top = Canvas.GetTop(grip);
@@ -422,9 +422,9 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
             }
         }
 
-        internal void mpc(double left, double top, double w, double h)
+        internal void ApplyShapeBox(double left, double top, double w, double h)
         {
-            if (moz._artboard.Width < 2.0)
+            if (window._artboard.Width < 2.0)
             {
                 return;
             }
@@ -438,26 +438,26 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
             Canvas.SetTop(grip, top);
             grip.Width = w;
             grip.Height = h;
-            var (fromX, fromY) = MockupAnnotationCanvas.PointToPct(moz._artboard, moz._artboard.Width, moz._artboard.Height, new Point(left, top));
-            var (toX, toY) = MockupAnnotationCanvas.PointToPct(moz._artboard, moz._artboard.Width, moz._artboard.Height, new Point(left + w, top + h));
+            var (fromX, fromY) = MockupAnnotationCanvas.PointToPct(window._artboard, window._artboard.Width, window._artboard.Height, new Point(left, top));
+            var (toX, toY) = MockupAnnotationCanvas.PointToPct(window._artboard, window._artboard.Width, window._artboard.Height, new Point(left + w, top + h));
             ann.From.X = Math.Clamp(fromX, 0.0, 100.0);
             ann.From.Y = Math.Clamp(fromY, 0.0, 100.0);
             ann.To.X = Math.Clamp(toX, 0.0, 100.0);
             ann.To.Y = Math.Clamp(toY, 0.0, 100.0);
-            mpb();
-            if (moz._pxPerCm > 1.0)
+            PositionHandles();
+            if (window._pxPerCm > 1.0)
             {
-                moz.SetCorelStatus($"Ukuran {w / moz._pxPerCm:0.##} × {h / moz._pxPerCm:0.##} cm");
+                window.SetCorelStatus($"Ukuran {w / window._pxPerCm:0.##} × {h / window._pxPerCm:0.##} cm");
             }
         }
 
-        internal void mpd(object sender, MouseEventArgs e)
+        internal void OnHandleMouseMove(object sender, MouseEventArgs e)
         {
             if (!resizeStart.HasValue || e.LeftButton != MouseButtonState.Pressed || activeEdge == null)
             {
                 return;
             }
-            Point point = e.GetPosition(moz._overlay);
+            Point point = e.GetPosition(window._overlay);
             double dx = point.X - resizeStart.Value.X;
             double dy = point.Y - resizeStart.Value.Y;
             bool fromCenter = Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift);
@@ -481,8 +481,8 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
             {
                 newH = startH - (fromCenter ? (dy * 2.0) : dy);
             }
-            double maxW = Math.Max(8.0, moz._artboard.Width * 0.98);
-            double maxH = Math.Max(8.0, moz._artboard.Height * 0.98);
+            double maxW = Math.Max(8.0, window._artboard.Width * 0.98);
+            double maxH = Math.Max(8.0, window._artboard.Height * 0.98);
             newW = Math.Clamp(newW, 8.0, maxW);
             newH = Math.Clamp(newH, 8.0, maxH);
             if (isCorner && startW > 1.0)
@@ -517,54 +517,54 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
                     top = startTop;
                 }
             }
-            mpc(left, top, newW, newH);
+            ApplyShapeBox(left, top, newW, newH);
             e.Handled = true;
         }
     }
 
-    private sealed class bbu
+    private sealed class ShapeHandleDrag
     {
         public string edge;
         public Border hnd;
-        public bbt mpe;
+        public ShapeResizeHandles resize;
 
-        internal void mpf(object sender, MouseButtonEventArgs e)
+        internal void OnHandleMouseDown(object sender, MouseButtonEventArgs e)
         {
-            mpe.moz._selectedAnnotationId = mpe.ann.Id;
-            mpe.moz._selectedLogoKey = null;
-            mpe.resizeStart = e.GetPosition(mpe.moz._overlay);
-            mpe.activeEdge = edge;
-            mpe.startLeft = Canvas.GetLeft(mpe.grip);
-            mpe.startTop = Canvas.GetTop(mpe.grip);
-            if (double.IsNaN(mpe.startLeft))
+            resize.window._selectedAnnotationId = resize.ann.Id;
+            resize.window._selectedLogoKey = null;
+            resize.resizeStart = e.GetPosition(resize.window._overlay);
+            resize.activeEdge = edge;
+            resize.startLeft = Canvas.GetLeft(resize.grip);
+            resize.startTop = Canvas.GetTop(resize.grip);
+            if (double.IsNaN(resize.startLeft))
             {
-                mpe.startLeft = 0.0;
+                resize.startLeft = 0.0;
             }
-            if (double.IsNaN(mpe.startTop))
+            if (double.IsNaN(resize.startTop))
             {
-                mpe.startTop = 0.0;
+                resize.startTop = 0.0;
             }
-            mpe.startW = Math.Max(8.0, mpe.grip.Width);
-            mpe.startH = Math.Max(8.0, mpe.grip.Height);
+            resize.startW = Math.Max(8.0, resize.grip.Width);
+            resize.startH = Math.Max(8.0, resize.grip.Height);
             hnd.CaptureMouse();
             e.Handled = true;
         }
 
-        internal void mpg(object sender, MouseButtonEventArgs e)
+        internal void OnHandleMouseUp(object sender, MouseButtonEventArgs e)
         {
             if (hnd.IsMouseCaptured)
             {
                 hnd.ReleaseMouseCapture();
             }
-            mpe.resizeStart = null;
-            mpe.activeEdge = null;
+            resize.resizeStart = null;
+            resize.activeEdge = null;
             e.Handled = true;
-            mpe.moz.DrawLogos();
-            mpe.moz.RefreshCorelPropertyBar();
+            resize.window.DrawLogos();
+            resize.window.RefreshCorelPropertyBar();
         }
     }
 
-    private sealed partial class bbx
+    private sealed partial class TextResizeHandles
     {
         public FrameworkElement grip;
         public (double Dx, double Dy, Cursor cursor, string Edge)[] specs;
@@ -573,15 +573,15 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
         public SpkMockupAnnotation ann;
         public double startSize;
         public FrameworkElement textVisual;
-        public SpkEditMockupEditorWindow mpp;
+        public SpkEditMockupEditorWindow window;
         public Point? resizeStart;
         public string activeEdge;
         public double startLeft;
         public double startTop;
         public double startW;
-        public MouseEventHandler mpq;
+        public MouseEventHandler mouseMoveHandler;
 
-        internal void mpr()
+        internal void PositionHandles()
         {
             double left = Canvas.GetLeft(grip);
             double top = Canvas.GetTop(grip);

@@ -447,8 +447,8 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
 
             if (_canEdit)
             {
-                // Handler klik/geser/resize logo ada di closure bbk/bbl/bbm.
-                var drag = new bbk
+                // Handler klik/geser/resize logo ada di closure LogoDrag/LogoResizeHandles/LogoHandleDrag.
+                var drag = new LogoDrag
                 {
                     logoScope = new LogoScope { logo = logo, artboard = artboardScope },
                     job = job,
@@ -460,9 +460,9 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
                 };
                 if (isMainSelected)
                 {
-                    var resize = new bbl
+                    var resize = new LogoResizeHandles
                     {
-                        mnq = drag,
+                        logoDrag = drag,
                         contentAspect = aspect,
                         specs = ResizeHandleSpecs(),
                         baseLogoW = IsApkDesain && _pxPerCm > 1d ? Math.Max(1, 8 * _pxPerCm) : Math.Max(1, aw * 0.2),
@@ -493,19 +493,19 @@ internal sealed partial class SpkEditMockupEditorWindow : Window
                         drag.handles.Add(hnd);
                         Panel.SetZIndex(hnd, 120);
                         _overlay.Children.Add(hnd);
-                        var handleDrag = new bbm { mnv = resize, edge = edge, hnd = hnd };
-                        hnd.PreviewMouseLeftButtonDown += handleDrag.mnw;
-                        hnd.PreviewMouseMove += resize.mnr ??= resize.mnu;
-                        hnd.PreviewMouseLeftButtonUp += handleDrag.mnx;
+                        var handleDrag = new LogoHandleDrag { resize = resize, edge = edge, hnd = hnd };
+                        hnd.PreviewMouseLeftButtonDown += handleDrag.OnHandleMouseDown;
+                        hnd.PreviewMouseMove += resize.mouseMoveHandler ??= resize.OnHandleMouseMove;
+                        hnd.PreviewMouseLeftButtonUp += handleDrag.OnHandleMouseUp;
                     }
 
-                    resize.mnt();
+                    resize.PositionHandles();
                 }
 
-                wrap.PreviewMouseRightButtonUp += drag.mnm;
-                wrap.PreviewMouseLeftButtonDown += drag.mnn;
-                wrap.PreviewMouseMove += drag.mno;
-                wrap.PreviewMouseLeftButtonUp += drag.mnp;
+                wrap.PreviewMouseRightButtonUp += drag.OnRightMouseUp;
+                wrap.PreviewMouseLeftButtonDown += drag.OnMouseDown;
+                wrap.PreviewMouseMove += drag.OnMouseMove;
+                wrap.PreviewMouseLeftButtonUp += drag.OnMouseUp;
             }
         }
 

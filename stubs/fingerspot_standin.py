@@ -3,7 +3,7 @@
 
 It answers the three ways Bravatix Native reads a machine (src/Bravatix.Native/Services/):
   --mode binary   FingerspotBinaryClient: TCP frames 50 50 82 7D + length, then command, checksum,
-                  session, reply id, data (connect, prepare/read/free buffer, exit).
+                  session, reply id, data (connect, free sizes, prepare/read/free buffer, exit).
   --mode soap     FingerspotClient: HTTP POST /iWsService with GetDate, GetAttLog, GetAllUserInfo.
   --mode easylink EasyLinkClient: HTTP POST dev/info, scanlog/all/paging, user/all/paging (form sn, limit).
 
@@ -27,7 +27,7 @@ from http.server import BaseHTTPRequestHandler, HTTPServer
 from urllib.parse import parse_qs
 
 MAGIC = b"\x50\x50\x82\x7d"
-CMD_CONNECT, CMD_EXIT, CMD_AUTH = 1000, 1001, 1102
+CMD_GET_FREE_SIZES, CMD_CONNECT, CMD_EXIT, CMD_AUTH = 50, 1000, 1001, 1102
 CMD_PREPARE_DATA, CMD_DATA, CMD_FREE_DATA, CMD_PREPARE_BUFFER, CMD_READ_BUFFER = 1500, 1501, 1502, 1503, 1504
 CMD_ACK_OK, CMD_ACK_ERROR, CMD_ACK_UNAUTH = 2000, 2001, 2005
 CMD_ATTLOG_RRQ, CMD_USERTEMP_RRQ = 13, 9
@@ -133,6 +133,10 @@ class BinaryHandler(socketserver.BaseRequestHandler):
                     send(frame(CMD_ACK_OK if authed else CMD_ACK_UNAUTH, reply_id))
                 elif not authed:
                     send(frame(CMD_ACK_UNAUTH, reply_id))
+                elif command == CMD_GET_FREE_SIZES:
+                    counts = [0] * 20
+                    counts[4], counts[8] = len(data["users"]), len(data["logs"])
+                    send(frame(CMD_ACK_OK, reply_id, struct.pack("<20i", *counts)))
                 elif command == CMD_PREPARE_BUFFER:
                     wanted = struct.unpack_from("<H", body, 1)[0]
                     buffer = attlog_buffer(data) if wanted == CMD_ATTLOG_RRQ else user_buffer(data) if wanted == CMD_USERTEMP_RRQ else None

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net.Http;
+using System.Text;
 using System.Text.Json;
 using Bravatix.Native.Models;
 using Bravatix.Native.Services;
@@ -142,6 +143,32 @@ public class AttendanceTests
         var ex = Assert.Throws<InvalidOperationException>(() => FingerspotBinaryClient.ParseAttLogs([7, 0, 0, 0, 1, 2, 3, 4, 5, 6, 7]));
         Assert.Equal("Format log mesin absensi tidak dikenali.", ex.Message);
         Assert.Empty(FingerspotBinaryClient.ParseAttLogs([1, 0]));
+
+        // Old machines send 16-byte scans and 28-byte staff records; 5 scans (80 bytes) or 18 staff (504 bytes)
+        // also divide by 40 and 72, so the count the machine reports decides.
+        var oldLogs = new byte[4 + 5 * 16];
+        var oldUsers = new byte[4 + 18 * 28];
+        BitConverter.GetBytes(5 * 16).CopyTo(oldLogs, 0);
+        BitConverter.GetBytes(18 * 28).CopyTo(oldUsers, 0);
+        for (var i = 0; i < 18; i++)
+        {
+            if (i < 5)
+            {
+                BitConverter.GetBytes(i + 1).CopyTo(oldLogs, 4 + i * 16);
+                BitConverter.GetBytes(Packed(25, 5, 1, 8, i)).CopyTo(oldLogs, 8 + i * 16);
+                oldLogs[13 + i * 16] = 1;
+            }
+
+            Encoding.ASCII.GetBytes("U" + i).CopyTo(oldUsers, 12 + i * 28);
+            BitConverter.GetBytes(100 + i).CopyTo(oldUsers, 28 + i * 28);
+        }
+
+        var scans = FingerspotBinaryClient.ParseAttLogs(oldLogs, 5);
+        Assert.Equal(new[] { "1", "2", "3", "4", "5" }, scans.Select(l => l.Pin));
+        Assert.Equal(("2025-05-01 08:04:00", 1), (scans[4].DateTime, scans[4].Status));
+        var staff = FingerspotBinaryClient.ParseUsers(oldUsers, 18);
+        Assert.Equal(18, staff.Count);
+        Assert.Equal(("U17", "117"), (staff[17].Name, staff[17].Pin));
     }
 
     [Fact]

@@ -49,6 +49,21 @@ public class PosTests
     }
 
     [Fact]
+    public async Task Ordering_again_reads_the_earlier_orders_items_with_their_mockups()
+    {
+        using var server = new FakeServer()
+            .Reply(200, """{"parent_sale_id":501,"parent_invoice":"INV/2026/12/0501","customer_id":9,"items":[{"product_id":12,"product_variant_id":30,"name":"Kaos Polos Hitam (L)","quantity":2,"qty_wait":2,"unit_price":45000,"image_url":"/storage/mockup/501-1.png","name_roster":"Andi"}]}""");
+        var api = new NativeApiClient(server.Url);
+
+        var cart = await api.GetPosReorderCartAsync(501, "TOK 1");
+
+        Assert.Equal("/api/native/v1/pos/reorder/501?approval_token=TOK%201", server.Last.Path);
+        var item = Assert.Single(cart.Items);
+        Assert.Equal((12, 30, "Kaos Polos Hitam (L)", 2m, 2m, 45000m), (item.ProductId, item.ProductVariantId, item.Name, item.Quantity, item.QtyWait, item.UnitPrice));
+        Assert.Equal(("/storage/mockup/501-1.png", "Andi"), (item.ImageUrl, item.NameRoster));
+    }
+
+    [Fact]
     public async Task A_refused_or_empty_checkout_answer_is_an_error()
     {
         using var server = new FakeServer()

@@ -12,6 +12,7 @@ namespace Bravatix.Native.Services;
 /// </summary>
 public sealed class FingerspotBinaryClient
 {
+    public const ushort CmdGetFreeSizes = 50;
     public const ushort CmdConnect = 1000;
     public const ushort CmdExit = 1001;
     public const ushort CmdAuth = 1102;
@@ -57,15 +58,32 @@ public sealed class FingerspotBinaryClient
     /// <summary>Semua scan di mesin.</summary>
     public async Task<IReadOnlyList<FingerspotAttLog>> GetAttLogAsync(CancellationToken cancellationToken = default)
     {
-        var data = await WithSessionAsync(ct => ReadWithBufferAsync(CmdAttLogRrq, 0, ct), cancellationToken);
-        return ParseAttLogs(data);
+        var count = 0;
+        var data = await WithSessionAsync(async ct =>
+        {
+            count = await ReadCountAsync(32, ct);
+            return await ReadWithBufferAsync(CmdAttLogRrq, 0, ct);
+        }, cancellationToken);
+        return ParseAttLogs(data, count);
     }
 
     /// <summary>Semua pegawai yang terdaftar di mesin.</summary>
     public async Task<IReadOnlyList<FingerspotUser>> GetAllUserInfoAsync(CancellationToken cancellationToken = default)
     {
-        var data = await WithSessionAsync(ct => ReadWithBufferAsync(CmdUserTempRrq, FctUser, ct), cancellationToken);
-        return ParseUsers(data);
+        var count = 0;
+        var data = await WithSessionAsync(async ct =>
+        {
+            count = await ReadCountAsync(16, ct);
+            return await ReadWithBufferAsync(CmdUserTempRrq, FctUser, ct);
+        }, cancellationToken);
+        return ParseUsers(data, count);
+    }
+
+    /// <summary>Jumlah yang dilaporkan mesin (CMD_GET_FREE_SIZES): pegawai di byte 16, rekaman scan di byte 32.</summary>
+    private async Task<int> ReadCountAsync(int offset, CancellationToken ct)
+    {
+        var reply = await CommandAsync(CmdGetFreeSizes, [], ct);
+        return reply.Data.Length >= offset + 4 ? BinaryPrimitives.ReadInt32LittleEndian(reply.Data.AsSpan(offset)) : 0;
     }
 
     private async Task<byte[]> WithSessionAsync(Func<CancellationToken, Task<byte[]>> work, CancellationToken cancellationToken)
@@ -334,8 +352,9 @@ public sealed class FingerspotBinaryClient
     /// <summary>
     /// Baca rekaman scan. Data diawali panjang total (4 byte), lalu rekaman 40 byte
     /// (uid, PIN 24 byte, verifikasi, waktu terkemas, status, cadangan) atau rekaman lama 16 byte.
+    /// Bila panjang cocok dengan keduanya, jumlah rekaman dari mesin (<paramref name="count"/>) yang menentukan.
     /// </summary>
-    public static List<FingerspotAttLog> ParseAttLogs(byte[] data)
+    public static List<FingerspotAttLog> ParseAttLogs(byte[] data, int count = 0)
     {
         var logs = new List<FingerspotAttLog>();
         if (data.Length < 4)
@@ -346,6 +365,10 @@ public sealed class FingerspotBinaryClient
         var total = (int)Math.Min(BinaryPrimitives.ReadUInt32LittleEndian(data), (uint)(data.Length - 4));
         var body = data.AsSpan(4, total);
         var recordSize = total % 40 == 0 ? 40 : total % 16 == 0 ? 16 : 0;
+        if (count > 0 && total == count * 16)
+        {
+            recordSize = 16;
+        }
         if (recordSize == 0)
         {
             throw new InvalidOperationException("Format log mesin absensi tidak dikenali.");
@@ -394,8 +417,9 @@ public sealed class FingerspotBinaryClient
     /// <summary>
     /// Baca daftar pegawai. Data diawali panjang total (4 byte), lalu rekaman 72 byte
     /// (uid, hak akses, sandi 8, nama 24, kartu, grup, PIN 24) atau rekaman lama 28 byte.
+    /// Bila panjang cocok dengan keduanya, jumlah pegawai dari mesin (<paramref name="count"/>) yang menentukan.
     /// </summary>
-    public static List<FingerspotUser> ParseUsers(byte[] data)
+    public static List<FingerspotUser> ParseUsers(byte[] data, int count = 0)
     {
         var users = new List<FingerspotUser>();
         if (data.Length < 4)
@@ -406,6 +430,10 @@ public sealed class FingerspotBinaryClient
         var total = (int)Math.Min(BinaryPrimitives.ReadUInt32LittleEndian(data), (uint)(data.Length - 4));
         var body = data.AsSpan(4, total);
         var recordSize = total % 72 == 0 ? 72 : total % 28 == 0 ? 28 : 0;
+        if (count > 0 && total == count * 28)
+        {
+            recordSize = 28;
+        }
         if (recordSize == 0)
         {
             throw new InvalidOperationException("Format daftar pegawai mesin absensi tidak dikenali.");

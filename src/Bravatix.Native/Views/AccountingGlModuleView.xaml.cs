@@ -29,7 +29,7 @@ public partial class AccountingGlModuleView : UserControl
         SyncPrivacyEyeUi();
         SyncTabStyles();
         SyncPeriodStyles();
-        AccountingAmountPrivacy.Changed += OnPrivacyChanged;
+        Loaded += (_, _) => AccountingAmountPrivacy.Changed += OnPrivacyChanged;
         Unloaded += (_, _) => AccountingAmountPrivacy.Changed -= OnPrivacyChanged;
         Loaded += async (_, _) => await LoadAsync();
     }

@@ -60,7 +60,7 @@ public partial class AccountingModuleView : UserControl
         ConfigureForMode();
         InitTaxPeriodPickers();
         SyncPrivacyEyeUi();
-        AccountingAmountPrivacy.Changed += OnPrivacyChanged;
+        Loaded += (_, _) => AccountingAmountPrivacy.Changed += OnPrivacyChanged;
         Unloaded += (_, _) =>
         {
             AccountingAmountPrivacy.Changed -= OnPrivacyChanged;

@@ -92,6 +92,29 @@ public partial class PosPesanLagiWindow : Window
             StyleSearchTypeButtons();
             LoadingOverlay.Visibility = Visibility.Collapsed;
 
+            foreach (var item in _cart.Items)
+            {
+                var line = new PesanLagiLine
+                {
+                    ProductId = item.ProductId ?? 0,
+                    ParentProductId = item.ParentProductId,
+                    PosAddonId = item.PosAddonId,
+                    Name = item.Name,
+                    Sku = item.Sku,
+                    UnitLabel = item.UnitLabel,
+                    ImageUrl = item.ImageUrl,
+                    QtyTakeNow = item.QtyTakeNow,
+                    QtyWait = item.QtyWait,
+                    NameRoster = item.NameRoster,
+                    Notes = item.Notes,
+                    UnitPrice = item.UnitPrice,
+                    Quantity = item.Quantity,
+                    SelectedVariant = item.ProductVariantId is > 0 ? new PosProductVariant { Id = item.ProductVariantId.Value } : null,
+                };
+                line.PropertyChanged += OnLinePropertyChanged;
+                _lines.Add(line);
+            }
+
             foreach (var line in _lines)
             {
                 _ = line.LoadMockupAsync();
